@@ -1,0 +1,50 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+using Deployment.Storage;
+
+using Microsoft.Extensions.Configuration;
+
+namespace Deployment.Repository;
+
+public abstract class ConfigurationBasedRepositoryCollectionBase<TRepository, TKey, TVersion> : IRepositoryCollection<TRepository, TKey, TVersion>
+    where TRepository : IRepository<TKey, TVersion>
+{
+    private readonly CancellationTokenSource _repositoriesCts = new CancellationTokenSource();
+    private readonly Task<ICollection<TRepository>> _repositoriesTask;
+
+    /// <summary>
+    /// Building starts at construction; every call below awaits the same task.
+    /// </summary>
+    protected ConfigurationBasedRepositoryCollectionBase(IConfiguration configuration, Action<StorageBuilder> configureStorages, Func<IConfiguration, RepositoryBuilderBase<TKey, TVersion, TRepository>> builderFactory)
+    {
+        _repositoriesTask = builderFactory(configuration)
+            .ConfigureStorages(configureStorages)
+            .BuildAsync(_repositoriesCts.Token);
+    }
+
+    public async Task<IEnumerable<string>> GetRepositoryNamesAsync(CancellationToken cancellationToken = default)
+    {
+        // Cancelling any caller's token cancels the shared build for all callers, and the
+        // registration is never removed.
+        cancellationToken.Register(() => { _repositoriesCts.Cancel(); });
+        return (await _repositoriesTask).Select(r => r.Name);
+    }
+
+    public async Task<TRepository?> GetRepositoryAsync(string name, CancellationToken cancellationToken = default)
+    {
+        cancellationToken.Register(() => { _repositoriesCts.Cancel(); });
+        return (await _repositoriesTask).FirstOrDefault(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase));
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        // Waits for the build to finish, and rethrows its failure, before disposing.
+        foreach (var repository in await _repositoriesTask)
+        {
+            await repository.DisposeAsync();
+        }
+    }
+}

@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using System.IO.Abstractions;
+using System.Net.Http;
+using System.Threading.Tasks;
+
+using Deployment.Common;
+using Deployment.Repository.Internal;
+
+namespace Deployment.Repository
+{
+    /// <summary>
+    /// Content download; content type is application/json only when built from a URI descriptor.
+    /// </summary>
+    public class RepositoryContentDownload : RepositoryDownloadBase
+    {
+        private RepositoryContentDownload(TemporaryStream stream, String etag, String contentType, Boolean wasCreatedFromDirectUri)
+            : base(stream, etag, contentType, wasCreatedFromDirectUri)
+        { }
+
+        public static Task<RepositoryContentDownload> CreateFromStreamAsync(Stream stream, String etag, IFileSystem fileSystem, AsyncContext ctx)
+        {
+            return CreateFromStreamAsync(stream, etag, fileSystem, (s, e) => new RepositoryContentDownload(s, e, "application/octet-stream", false), ctx);
+        }
+
+        public static Task<RepositoryContentDownload> CreateFromHttpResponseAsync(HttpResponseMessage responseMessage, IFileSystem fileSystem, AsyncContext ctx)
+        {
+            // The direct-URI flag follows the response: true when the server answered with a JSON
+            // redirect descriptor.
+            return CreateFromHttpResponseAsync(responseMessage, fileSystem, (s, e, w) => new RepositoryContentDownload(s, e, "application/octet-stream", w), ctx);
+        }
+
+        public static RepositoryContentDownload CreateFromUri(Uri requestUri, String etag, IFileSystem fileSystem)
+        {
+            // The content holds the descriptor JSON, not the artifact, so the content type and
+            // direct-URI flag are set to match.
+            return CreateFromUri(requestUri, etag, fileSystem, (s, e) => new RepositoryContentDownload(s, e, "application/json", true));
+        }
+    }
+}

@@ -1,0 +1,37 @@
+using System.CommandLine;
+using System.IO;
+using System.Threading.Tasks;
+using ELREVIA.Installer.Models;
+using ELREVIA.Installer.Services;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
+
+using Deployment.Repository.Package;
+
+namespace ELREVIA.ValreFen.CLI;
+
+public sealed class InstallAddOnCommand : Command
+{
+  /// <summary>
+  /// Install an Add-On to an existing installation.
+  /// </summary>
+  /// <param name="location">The installation location. If it is not provided then the command tries to find an installation.</param>
+  /// <param name="version">The exact version that is installed. For example: "1.2.3". If it is not provided then only the ID is taken into account which can lead to a downgrade.</param>
+  /// <param name="channel">(new line separated) resource stream containing informations about newly added packages.</param>
+  /// <param name="interactive">If set to true then a dialog is shown that requires user input.</param>
+  public async Task<int> InstallAddOnAsync(DirectoryInfo location, string id, string version, string channel, FileInfo channelFile, bool interactive, IConsole console)
+  {
+    channel = await Common.ParseChannel(channel, channelFile, console) ?? PackageRepository.OnlineChannel;
+    var installation = Common.GetInstallation(ServiceContainer.ServiceProvider.GetService<IInstallationTarget>(), location, console);
+    var packageKey = Common.ParsePackageKey(id);
+    // Without a version, the version in the id is used. With one, a range "ID_VERSION - version"
+    // is built, e.g. "A/1.0" with "2.0" gives "1.0.0 - 2.0".
+    version = version == null || version == string.Empty ? packageKey!.Version.ToString() : packageKey.Version + " - " + version;
+    // The return value of InstallPackages decides the exit code; an exception is not turned into
+    // Failed here.
+    if (await installation.InstallPackages(packageKey!.Id, version, interactive, channel))
+      return ReturnValues.Success;
+
+    return ReturnValues.Failed;
+  }
+}

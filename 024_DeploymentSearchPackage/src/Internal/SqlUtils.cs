@@ -1,0 +1,27 @@
+namespace Deployment.Search.Package.Internal
+{
+    internal static class SqlUtils
+    {
+        /// <summary>
+        /// Converts a user-provided match pattern to an SQL LIKE-compatible pattern.
+        /// </summary>
+        /// <param name="pattern">The match pattern to be converted.</param>
+        /// <returns>The converted match pattern.</returns>
+        public static string ConvertToSqlLikeString(string pattern)
+        {
+            if (pattern == null)
+            {
+                return null;
+            }
+
+            // ToLower uses the current culture, which must agree with how the stored lowercased
+            // columns were produced.
+            pattern = pattern.ToLower();
+            // * maps to % and ? maps to _, e.g. "App*v?" becomes "app%v_". Literal % or _ in the
+            // input are passed through and still act as wildcards.
+            pattern = pattern.Replace('*', '%');
+            pattern = pattern.Replace('?', '_');
+            return pattern;
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Windows.Controls;
+
+namespace ELREVIA.Installer.WPF.Controls
+{
+    /// <summary>
+    /// Interaction logic for InstallationCard.xaml
+    /// </summary>
+    [ExcludeFromCodeCoverage]
+    public partial class InstallationCard : UserControl
+    {
+    }
+}

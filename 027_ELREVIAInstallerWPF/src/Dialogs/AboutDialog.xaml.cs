@@ -1,0 +1,10 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace ELREVIA.Installer.WPF.Dialogs;
+
+[ExcludeFromCodeCoverage]
+public partial class AboutDialog : UserControl
+{
+}

@@ -1,0 +1,12 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Windows;
+using System.Windows.Controls;
+
+
+
+namespace ELREVIA.Installer.WPF.Dialogs;
+
+[ExcludeFromCodeCoverage]
+public partial class ConfirmationDialog : UserControl
+{
+}

@@ -1,0 +1,9 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Windows.Controls;
+
+namespace ELREVIA.Installer.WPF.Dialogs;
+
+[ExcludeFromCodeCoverage]
+public partial class InstallerProgressDialog : UserControl
+{
+}

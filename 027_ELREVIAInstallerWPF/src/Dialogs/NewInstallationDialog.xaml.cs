@@ -1,0 +1,14 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Windows;
+using System.Windows.Controls;
+
+using Installer.Api.Messages;
+
+
+
+namespace ELREVIA.Installer.WPF.Dialogs;
+
+[ExcludeFromCodeCoverage]
+public partial class NewInstallationDialog : UserControl
+{
+}

@@ -1,0 +1,8 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Windows;
+
+namespace ELREVIA.Installer.WPF.Dialogs;
+
+public partial class RunInstallerPlanDialog : Window
+{
+}

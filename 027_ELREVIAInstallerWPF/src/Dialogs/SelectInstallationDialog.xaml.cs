@@ -1,0 +1,11 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Windows;
+
+
+
+namespace ELREVIA.Installer.WPF.Dialogs;
+
+[ExcludeFromCodeCoverage]
+public partial class SelectInstallationDialog : Window 
+{
+}

@@ -1,0 +1,89 @@
+using ELREVIA.Installer.Models;
+
+using CommunityToolkit.Mvvm.Messaging;
+
+using Deployment.Repository;
+using Deployment.Repository.Package;
+using Deployment.Repository.Versioning;
+
+namespace ELREVIA.Installer.WPF.Messages
+{
+    internal sealed class BackgroundTaskMessage(ObservableTask backgroundTask)
+    {
+        public ObservableTask BackgroundTask { get; } = backgroundTask;
+
+    }
+
+    public class InstallationsUpdatedMessage(Installation[] availableInstallations)
+    {
+        public Installation[] Installations { get; } = availableInstallations;
+    }
+
+    public sealed class InstallerPlanMessage
+    {
+        public InstallerPlan Plan { get; }
+
+        /// <summary>
+        /// Invoked with the plan's success flag.
+        /// </summary>
+        public Action<bool> OnCompleted { get; }
+
+        public Action? OnHandled { get; init; }
+
+        public string? InfoHeader { get; }
+
+        public string? WarningHeader { get; }
+
+        public string? WarningText { get; }
+
+        public string? WarningConfirmationText { get; }
+    }
+
+    public static class MessengerExtensions
+    {
+        /// <summary>
+        /// Broadcasts the task for display and waits for its completion source; the result is the
+        /// bool it completes with.
+        /// </summary>
+        public static async Task<bool> SendAndWait(this IMessenger messenger, ObservableTask observableTask)
+        {
+            _ = messenger.Send(new BackgroundTaskMessage(observableTask));
+            // Never returns if nobody completes TaskCompletion.
+            return await observableTask.TaskCompletion.Task.ConfigureAwait(true);
+        }
+    }
+
+    internal sealed class NavigationMessage
+    {
+        public string Key { get; }
+        public NavigationEvent Event { get; }
+    }
+
+    internal sealed class NavigationRequestMessage
+    {
+        public string Key { get; }
+        public NavigationRequest Request { get; }
+    }
+
+    public sealed class NotificationMessage
+    {
+        public string Notification { get; }
+    }
+
+    internal sealed class PackageInstalledMessage
+    {
+        public ArtifactId<PackageKey, SemanticVersion> PackageId { get; }
+        public string PackageFile { get; }
+        public string InstallationPath { get; }
+    }
+
+    internal sealed class SelfUpdateMessage
+    {
+        public Func<ObservableTask> UpdateTaskFactory { get; }
+    }
+
+    public sealed class SetupChannelChangedMessage
+    {
+        public string Channel { get; set; }
+    }
+}

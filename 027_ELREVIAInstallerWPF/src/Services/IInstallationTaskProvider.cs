@@ -1,0 +1,36 @@
+using System.Collections.Generic;
+using System.Threading;
+using ELREVIA.Installer.Models;
+using ELREVIA.Installer.Services;
+using ELREVIA.Installer.WPF.Utils;
+
+namespace ELREVIA.Installer.WPF.Services
+{
+    /// <summary>
+    /// Provides installation processes with UI feedback.
+    /// </summary>
+    public interface IInstallationTaskProvider
+    {
+        /// <summary>
+        /// Creates a task to download packages.
+        /// </summary>
+        ObservableTask DownloadPackages(string channel, PackageInfo[] packages, string targetFolder);
+        /// <summary>
+        /// Creates a task to install packages, showing process feedback and result messages.
+        /// </summary>
+        ObservableTask InstallPackages(PackageInfo[] packages, IInstallationInfo target, IEnumerable<string> targetProfiles);
+
+        (ObservableTask DownloadPackages, ObservableTask InstallPackages) DownloadAndInstallPackage(
+            string channel,
+            PackageInfo packageInfo,
+            Installation? targetInstallation,
+            IEnumerable<string>? targetProfiles,
+            SemaphoreSlim? downloadSemaphore,
+            SemaphoreSlim? installSemaphore);
+        /// <summary>
+        /// Resolves and installs the dependency closure; a null channel means the configured
+        /// channels are used.
+        /// </summary>
+        ObservableTask ResolveAllDependencies(Installation? target, IList<PackageInfo> packages, ILocalPackageHandler packageHandler, string? channel = null);
+    }
+}

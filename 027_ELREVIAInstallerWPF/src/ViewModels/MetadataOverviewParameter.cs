@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+using ELREVIA.Installer.Models;
+
+namespace ELREVIA.Installer.WPF.ViewModels
+{
+    public sealed class MetadataOverviewParameter
+    {
+        /// <summary>
+        /// The null-forgiving default still leaves this null until a caller sets it.
+        /// </summary>
+        public IEnumerable<PackageInfo>? PackagesToInstall { get; set; } = null!;
+        public string? TargetInstallationPath { get; set; }
+        public string? Channel { get; set; }
+        public IEnumerable<string>? PackageFilePaths { get; set; }
+        /// <summary>
+        /// When true, only the listed packages are used and their dependencies are not resolved.
+        /// </summary>
+        public bool SkipDependencyResolution { get; set; } = false;
+    }
+}

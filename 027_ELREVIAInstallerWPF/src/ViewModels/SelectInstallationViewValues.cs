@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+using ELREVIA.Installer.Models;
+
+namespace ELREVIA.Installer.WPF.ViewModels;
+
+/// <summary>
+/// Data shown by the selection view; Installations is imported as non-null.
+/// </summary>
+public class SelectInstallationViewValues
+{
+    public string Explanation { get; }
+    public IEnumerable<Installation> Installations { get; }
+    public string Error { get; }
+    public bool Autostart { get; }
+}
