@@ -24,7 +24,7 @@ public interface IStorage : IAsyncDisposable
     /// </summary>
     /// <param name="prefix">The optional prefix to be used.</param>
     /// <returns>An observable for enumeration.</returns>
-    IObservable<string> EnumerateObjects(string? prefix);
+    IObservable<string> EnumerateObjects(string? prefix = null);
 
     /// <summary>
     /// Determines whether an object exists in the storage.

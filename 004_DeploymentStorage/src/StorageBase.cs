@@ -76,7 +76,7 @@ public abstract class StorageBase : IStorage
     /// <summary>
     /// The state is checked when the observable is created, not when it is subscribed to.
     /// </summary>
-    public IObservable<string> EnumerateObjects(string prefix)
+    public IObservable<string> EnumerateObjects(string? prefix = null)
     {
         AssertOperationalState();
         return DoEnumerateObjects(prefix);
@@ -135,7 +135,7 @@ public abstract class StorageBase : IStorage
 
     protected abstract Task DoDisposeAsync();
 
-    protected abstract IObservable<string> DoEnumerateObjects(string prefix);
+    protected abstract IObservable<string> DoEnumerateObjects(string? prefix);
 
     protected abstract Task<bool> DoesExistObjectAsync(string key, CancellationToken cancellationToken);
 

@@ -11,10 +11,13 @@ public class StorageException : Exception
     /// <summary>
     /// ParamName names the argument that caused the failure, as with ArgumentException.
     /// </summary>
-    public StorageException(string paramName, string message, Exception innerException) : base(message, innerException)
+    public StorageException(string? paramName, string message, Exception? innerException) : base(message, innerException)
     {
         ParamName = paramName;
     }
+
+    public StorageException(string message, Exception? innerException) : this(null, message, innerException)
+    { }
 
     /// <summary>
     /// The serialization constructor does not restore ParamName, so it is null after
@@ -27,7 +30,7 @@ public class StorageException : Exception
     /// <summary>
     /// Name of the invalid parameter.
     /// </summary>
-    public string ParamName { get; }
+    public string? ParamName { get; }
 }
 
 /// <summary>
@@ -36,7 +39,7 @@ public class StorageException : Exception
 [Serializable]
 public class StorageNoSuchKeyException : StorageException
 {
-    public StorageNoSuchKeyException(string paramName, string message, Exception innerException)
+    public StorageNoSuchKeyException(string paramName, string message, Exception? innerException = null)
         : base(paramName, message, innerException)
     { }
 
@@ -51,7 +54,7 @@ public class StorageNoSuchKeyException : StorageException
 [Serializable]
 public class StorageInvalidKeyException : StorageException
 {
-    public StorageInvalidKeyException(string paramName, string message, Exception innerException)
+    public StorageInvalidKeyException(string paramName, string message, Exception? innerException = null)
         : base(paramName, message, innerException)
     { }
 

@@ -17,7 +17,7 @@ public static class StorageExtensions
     /// <param name="prefix">The optional prefix to be used.</param>
     /// <param name="cancellationToken">The cancellation token to be used.</param>
     /// <returns>The enumerated objects' keys or an <see cref="OperationCanceledException"/> if the enumeration has been cancelled.</returns>
-    public static Task<IEnumerable<string>> EnumerateObjectsAsync(this IStorage storage, string? prefix, CancellationToken cancellationToken = default)
+    public static Task<IEnumerable<string>> EnumerateObjectsAsync(this IStorage storage, string? prefix = null, CancellationToken cancellationToken = default)
     {
         // The whole listing is gathered in memory and the task completes only once the observable
         // completes; cancelling the token cancels the task.

@@ -97,6 +97,7 @@ namespace Deployment.Storage.ZipArchive
         public ValueTask DisposeAsync()
         {
             _archive?.Dispose();
+            IsDisposed = true;
 
             return new ValueTask(Task.CompletedTask);
         }
@@ -201,6 +202,7 @@ namespace Deployment.Storage.ZipArchive
 
         public Task InitializeAsync(CancellationToken cancellationToken = default)
         {
+            IsInitialized = true;
             return Task.CompletedTask;
         }
 
