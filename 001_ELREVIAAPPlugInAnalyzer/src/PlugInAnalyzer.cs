@@ -72,6 +72,7 @@ namespace ELREVIA.APPlugInAnalyzer
                 catch (Exception e)
                 {
                     failedAssemblyFiles[interfaceFile] = e;
+                    _logger.LogError($"Analysis of '{interfaceFile}' failed: {e.Message}");
                 }
             }
 
@@ -143,6 +144,7 @@ namespace ELREVIA.APPlugInAnalyzer
                 catch (Exception e)
                 {
                     failedAssemblyFiles[file] = e;
+                    _logger.LogError($"Analysis of '{file}' failed: {e.Message}");
                 }
             }
 
@@ -163,7 +165,8 @@ namespace ELREVIA.APPlugInAnalyzer
                 InterfaceComponents = assemblies.Values.Where(asm => asm.IsInterface()).Select(itfAssembly => _resultFactory.InterfaceComponent(itfAssembly, assemblies.Values, includeTypeInfos, context.BaseDir)).ToArray(),
                 GacComponents = assemblies.Values.Where(asm => asm.IsGac()).Select(asm => _resultFactory.GacComponent(asm, context.BaseDir)).ToArray(),
                 DependentLicenseAgreementResourceInfos = assemblies.Values.Where(asm => asm.IsInterface() || asm.IsGac()).Select(asm => _resultFactory.LicenseAgreementResourceInfo(asm)).ToArray(),
-                FailedDependencies = context.FailedDependencies.Select(failedDependency => _resultFactory.FailedDependency(failedDependency, context.FailedButFoundInGac)).ToArray(),
+                // Bundle files that could not be analyzed are reported with the failed dependencies.
+                FailedDependencies = context.FailedDependencies.Concat(failedAssemblyFiles.Select(f => new KeyValuePair<string, string>(f.Key, f.Value.Message))).Select(failedDependency => _resultFactory.FailedDependency(failedDependency, context.FailedButFoundInGac)).ToArray(),
             };
         }
     }

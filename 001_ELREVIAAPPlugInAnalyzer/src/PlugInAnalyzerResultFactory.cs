@@ -189,7 +189,7 @@ namespace ELREVIA.APPlugInAnalyzer
             // Paths are compared by exact string equality, so differences in case or separators
             // count as different files.
             bool AbsolutePathsContains(string path)
-                => linkedFiles.Any(p => p.AbsolutePath == path);
+                => linkedFiles.Any(p => p.fullPath == path);
 
             var moduleFiles = new List<string>();
 
@@ -207,7 +207,7 @@ namespace ELREVIA.APPlugInAnalyzer
 
             return new RelatedFiles
             {
-                LinkedResources = linkedFiles.Select(p => p.FoundPath).ToArray(),
+                LinkedResources = linkedFiles.Select(p => p.relativePath).ToArray(),
                 ModuleFiles = moduleFiles,
                 SatelliteAssemblies = _relatedFilesCollector.GetSatelliteAssemblies(assemblyInfo.Location)
             };

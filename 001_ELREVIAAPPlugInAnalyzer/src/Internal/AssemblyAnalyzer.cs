@@ -255,12 +255,10 @@ namespace ELREVIA.APPlugInAnalyzer.Internal
             {
                 var reference = metaReader.GetAssemblyReference(refHandle);
 
-                // The culture comes from the referencing assembly's own definition, not from the
-                // reference, so every reference takes the definition's culture.
-                var culture = GetCulture(metaReader, asmDef.Culture);
-                // The reference blob may be empty, a token, or a full key, and it is hex-encoded
-                // as it is, without reducing it to a token.
-                var publicKeyToken = metaReader.GetBlobBytes(reference.PublicKeyOrToken).ToHexToken();
+                var culture = GetCulture(metaReader, reference.Culture);
+                // The reference blob may be empty, a token, or a full key; a full key is reduced
+                // to its token.
+                var publicKeyToken = metaReader.GetBlobBytes(reference.PublicKeyOrToken).GetKeyTokenFromFullKey().ToHexToken();
 
                 var assemblyFullName = NameHelper.GetAssemblyFullName(
                     metaReader.GetString(reference.Name),
@@ -306,7 +304,7 @@ namespace ELREVIA.APPlugInAnalyzer.Internal
                     {
                         // When several matching attributes exist, the last one read sets the
                         // value.
-                        if (fullName == "_3S.ElreVia.Core.Components.LicenseAgreementResourceNameAttribute")
+                        if (fullName == "PELTELOR.ElreVia.Core.Components.LicenseAgreementResourceNameAttribute")
                         {
                             assemblyInfo.LicenseAgreementResourceName = attributeAnalyzer.GetFirstFixedValueAsString(attrib);
                         }
@@ -388,7 +386,7 @@ namespace ELREVIA.APPlugInAnalyzer.Internal
 
             // Guid.Parse and int.Parse throw on malformed attribute values, and that failure ends
             // the analysis of this assembly.
-            var handled = IfStringAttribute("_3S.ElreVia.Core.Components.PlugInGuidAttribute", s => Guid.Parse(s), v => plugInInfo.Guid = v)
+            var handled = IfStringAttribute("PELTELOR.ElreVia.Core.Components.PlugInGuidAttribute", s => Guid.Parse(s), v => plugInInfo.Guid = v)
                 ||
                 IfStringAttribute(AttributeNames.Company, s => s, v => assemblyInfo.Company = v)
                 ||
@@ -402,13 +400,13 @@ namespace ELREVIA.APPlugInAnalyzer.Internal
                 ||
                 IfStringAttribute(AttributeNames.Trademark, s => s, v => assemblyInfo.Trademark = v)
                 ||
-                IfStringArrayAttribute("_3S.ElreVia.Core.Licensing.LicenseProtectionAttribute", s => s, v => plugInInfo.LicenseProtectionData = v)
+                IfStringArrayAttribute("PELTELOR.ElreVia.Core.Licensing.LicenseProtectionAttribute", s => s, v => plugInInfo.LicenseProtectionData = v)
                 ||
-                IfStringArrayAttribute("_3S.ElreVia.Core.Licensing.AlternativeLicenseProtectionAttribute", s => s, v => plugInInfo.AlternativeLicenseProtectionData = v)
+                IfStringArrayAttribute("PELTELOR.ElreVia.Core.Licensing.AlternativeLicenseProtectionAttribute", s => s, v => plugInInfo.AlternativeLicenseProtectionData = v)
                 ||
-                IfStringAttribute("_3S.ElreVia.Core.Components.PlugInLayerAttribute", s => int.Parse(s), v => plugInInfo.APLayer = v)
+                IfStringAttribute("PELTELOR.ElreVia.Core.Components.PlugInLayerAttribute", s => int.Parse(s), v => plugInInfo.APLayer = v)
                 ||
-                IfStringAttribute("_3S.ElreVia.Core.Components.LicenseAgreementResourceNameAttribute", s => s, v => assemblyInfo.LicenseAgreementResourceName = v)
+                IfStringAttribute("PELTELOR.ElreVia.Core.Components.LicenseAgreementResourceNameAttribute", s => s, v => assemblyInfo.LicenseAgreementResourceName = v)
                 ;
 
             if (handled)
@@ -416,7 +414,7 @@ namespace ELREVIA.APPlugInAnalyzer.Internal
                 return;
             }
 
-            if (fullName == "_3S.ElreVia.Core.Components.PlugInKeyAttribute")
+            if (fullName == "PELTELOR.ElreVia.Core.Components.PlugInKeyAttribute")
             {
                 // The first constructor value is the key and every following value is a key flag;
                 // an attribute without values would fail when props[0] is read.
@@ -428,7 +426,7 @@ namespace ELREVIA.APPlugInAnalyzer.Internal
                 return;
             }
 
-            if (fullName == "_3S.ElreVia.Core.Components.AdditionalFileReferencesAttribute")
+            if (fullName == "PELTELOR.ElreVia.Core.Components.AdditionalFileReferencesAttribute")
             {
                 var additionalFileRefs = GetAdditionalFileRefs(attrib, attributeAnalyzer, out bool optional, out bool usePatternMatching);
                 // When the first constructor value is not a string array, the attribute is
@@ -444,7 +442,7 @@ namespace ELREVIA.APPlugInAnalyzer.Internal
                     assemblyInfo.AdditionalFileReferences.Add(fileReference);
                 }
             }
-            else if (fullName == "_3S.ElreVia.Core.Components.AlternativeLicenseInformationTextAttribute")
+            else if (fullName == "PELTELOR.ElreVia.Core.Components.AlternativeLicenseInformationTextAttribute")
             {
                 var props = attributeAnalyzer.GetAttributeValues(attrib, out _);
                 plugInInfo.AlternativeLicenseInformationTextResourceName = (string)props[0];

@@ -116,7 +116,7 @@ namespace ELREVIA.APPlugInAnalyzer.Internal
             var satellites = new List<string>();
             foreach (var subDirName in _fileSystem.Directory.GetDirectories(baseDir))
             {
-                var subDir = _fileSystem.DirectoryInfo.FromDirectoryName(subDirName);
+                var subDir = _fileSystem.DirectoryInfo.New(subDirName);
                 // Subfolder names are cached across instances, including failures stored as null,
                 // so invalid names are probed only once per process.
                 if (!s_cultureInfoMap.TryGetValue(subDir.Name, out var culture))
@@ -143,7 +143,7 @@ namespace ELREVIA.APPlugInAnalyzer.Internal
                     {
                         try
                         {
-                            using var stream = _fileSystem.FileStream.Create(fullPath, FileMode.Open, FileAccess.Read);
+                            using var stream = _fileSystem.FileStream.New(fullPath, FileMode.Open, FileAccess.Read);
                             using var peFile = new PEReader(stream);
                             var metaReader = peFile.GetMetadataReader();
                             // Only files with an assembly manifest count; a bare module or an

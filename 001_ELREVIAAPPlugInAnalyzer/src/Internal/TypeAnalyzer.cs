@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Reflection.Metadata;
 using System.Text;
+using ELREVIA.APPlugInAnalyzer.Internal.Disassembling;
 
 namespace ELREVIA.APPlugInAnalyzer.Internal
 {
@@ -133,21 +134,21 @@ namespace ELREVIA.APPlugInAnalyzer.Internal
         {
             switch (fullName)
             {
-                case "_3S.ElreVia.Core.Components.TypeGuidAttribute":
+                case "PELTELOR.ElreVia.Core.Components.TypeGuidAttribute":
                     // Guid.Parse throws if the first fixed argument is missing or is not in a GUID
                     // format, and that stops processing of the whole type.
                     typeGuid = Guid.Parse(_attributeAnalyzer.GetFirstFixedValueAsString(attrib)!);
                     break;
-                case "_3S.ElreVia.Core.Components.ReleasedClassAttribute":
-                case "_3S.ElreVia.Core.Components.ReleasedInterfaceAttribute":
-                case "_3S.ElreVia.Core.Components.ReleasedDelegateAttribute":
+                case "PELTELOR.ElreVia.Core.Components.ReleasedClassAttribute":
+                case "PELTELOR.ElreVia.Core.Components.ReleasedInterfaceAttribute":
+                case "PELTELOR.ElreVia.Core.Components.ReleasedDelegateAttribute":
                     // The class, interface and delegate release markers all set the same flag.
                     isReleased = true;
                     break;
-                case "_3S.ElreVia.Core.Components.SystemInterfaceAttribute":
+                case "PELTELOR.ElreVia.Core.Components.SystemInterfaceAttribute":
                     systemInterface = _attributeAnalyzer.GetFirstFixedValueAsString(attrib);
                     break;
-                case "_3S.ElreVia.Core.Components.APTypeForwardedFromAttribute":
+                case "PELTELOR.ElreVia.Core.Components.APTypeForwardedFromAttribute":
                     typeForwardedFrom = _attributeAnalyzer.GetFirstFixedValueAsString(attrib);
                     break;
             }
@@ -242,10 +243,10 @@ namespace ELREVIA.APPlugInAnalyzer.Internal
                     {
                         switch (fullName)
                         {
-                            case "_3S.ElreVia.Core.Components.TypeGuidAttribute":
+                            case "PELTELOR.ElreVia.Core.Components.TypeGuidAttribute":
                                 classInfo.TypeGuid = Guid.Parse(_attributeAnalyzer.GetFirstFixedValueAsString(attrib)!);
                                 break;
-                            case "_3S.ElreVia.Core.Components.SystemInterfaceAttribute":
+                            case "PELTELOR.ElreVia.Core.Components.SystemInterfaceAttribute":
                                 classInfo.SystemInterface = _attributeAnalyzer.GetFirstFixedValueAsString(attrib);
                                 break;
                         }
@@ -457,7 +458,7 @@ namespace ELREVIA.APPlugInAnalyzer.Internal
                     {
                         switch (fullName)
                         {
-                            case "_3S.ElreVia.Core.Components.ReleasedEnumMemberAttribute":
+                            case "PELTELOR.ElreVia.Core.Components.ReleasedEnumMemberAttribute":
                                 isReleaseEnumValue = true;
                                 break;
                         }
