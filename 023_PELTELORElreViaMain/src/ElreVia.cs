@@ -65,7 +65,7 @@ namespace PELTELOR.ElreVia.Main
             bool bNoUI = ContainsSwitch(args, CMDLINE_OPTION_NOUI);
 
             //Show error message if "Corrupted" file exists
-            var stCurrentFolder = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            var stCurrentFolder = Path.GetDirectoryName(Application.ExecutablePath);
             string stCorruptedFilePath = Path.Combine(stCurrentFolder, "Corrupted");
 
             // Report message also when "Corrupted" inside additional folder exists
@@ -543,6 +543,7 @@ namespace PELTELOR.ElreVia.Main
                             }
                         }
 
+                        process.WaitForExit();
                         if (process.ExitCode != 0)/*error*/
                         {
                             string stErrorMessage = Resources.CompleteDeferredInstallFailed;

@@ -1,0 +1,1 @@
+# The ELREVIA profile: one plug-in assembly name per line (the host itself is always loaded).

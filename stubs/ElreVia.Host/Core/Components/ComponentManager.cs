@@ -1,0 +1,101 @@
+// Stand-in for the IDE host framework: the component manager. It finds the plug-ins beside the
+// program, activates a profile (with the host's licence checks) and creates instances by type GUID
+// and the system instances by [SystemInterface].
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using PELTELOR.ElreVia.Core.Licensing;
+
+namespace PELTELOR.ElreVia.Core.Components
+{
+    public class ComponentManager
+    {
+        static bool s_bShadowCopyFiles;
+        static string s_stAdditionalRootFolder;
+        ILicensingInitializationReporter _licReporter;
+        Profile _profile;
+
+        public static ComponentManager Singleton { get; private set; }
+
+        public static void SetSetShadowCopyFiles(bool bShadowCopy) => s_bShadowCopyFiles = bShadowCopy;
+
+        public static void SetAdditionalRootFolder(string stFolder) => s_stAdditionalRootFolder = stFolder;
+
+        protected ComponentManager()
+        {
+            Singleton = this;
+            RootFolder = Path.GetDirectoryName(Application.ExecutablePath);
+        }
+
+        public string RootFolder { get; }
+        public string ProfilesFolder => Path.Combine(RootFolder, "Profiles");
+        public string DeferredInstallFolder => Path.Combine(RootFolder, "DeferredInstall");
+        public bool ShadowCopyFiles => s_bShadowCopyFiles;
+
+        public PlugInCache PlugInCache { get; private set; }
+
+        public CultureInfo CultureOverride { get; set; }
+        public bool SameStartupCultureAsOS { get; set; } = true;
+        public CultureInfo SpecificStartupCulture { get; set; } = CultureInfo.CurrentUICulture;
+
+        public void InitializePlugInCache(string stPlugInFolder, ILicensingInitializationReporter licReporter, out bool bRestartProcessRequired)
+        {
+            _licReporter = licReporter;
+            PlugInCache = new PlugInCache(new[] { stPlugInFolder ?? RootFolder, s_stAdditionalRootFolder }.Where(f => !string.IsNullOrEmpty(f)));
+            bRestartProcessRequired = false;
+        }
+
+        public Profile ActiveProfile => _profile;
+
+        /// <summary>Activates the named profile: its plug-ins are checked for licences and become active.
+        /// An unknown profile throws.</summary>
+        public string ActiveProfileName
+        {
+            get { return _profile?.Name; }
+            set
+            {
+                var profile = Profile.Load(ProfilesFolder, value);
+                var plugIns = PlugInCache.PlugIns.Where(p => p.Name != null && profile.PlugIns.Contains(p.Assembly.GetName().Name, StringComparer.OrdinalIgnoreCase)).ToList();
+                for (int i = 0; i < plugIns.Count; i++)
+                {
+                    PlugInCache.OnLicenseCheckProgressChanged(new LicenseProgressEventArgs(plugIns[i].Title, i, plugIns.Count));
+                    plugIns[i].Active = LicenseProtectionAttribute.IsLicensed(plugIns[i].Assembly);
+                    if (!plugIns[i].Active && _licReporter?.ContinueWithoutLicense(plugIns[i].Title) == false)
+                        Environment.Exit(1);
+                }
+                _profile = profile;
+            }
+        }
+
+        internal IEnumerable<Type> ActiveTypes => PlugInCache.ActivePlugIns.SelectMany(p => p.Types);
+
+        public void CreateSystemInstances(Action<PlugInName, Guid, int, int> callback)
+        {
+            var types = (from p in PlugInCache.ActivePlugIns
+                         from t in p.Types
+                         let itf = (SystemInterfaceAttribute)Attribute.GetCustomAttribute(t, typeof(SystemInterfaceAttribute), false)
+                         where itf != null
+                         select new { p.Name, Type = t, itf.Interface }).ToList();
+            for (int i = 0; i < types.Count; i++)
+            {
+                callback?.Invoke(types[i].Name, TypeGuidAttribute.FromType(types[i].Type)?.Guid ?? Guid.Empty, i, types.Count);
+                SystemInstances.Register(types[i].Interface, Activator.CreateInstance(types[i].Type, true));
+            }
+        }
+
+        public object CreateInstance(Guid typeGuid)
+        {
+            var type = ActiveTypes.FirstOrDefault(t => TypeGuidAttribute.FromType(t)?.Guid == typeGuid);
+            if (type == null)
+                throw new ArgumentException($"No type with the GUID {typeGuid} in the active profile.");
+            return Activator.CreateInstance(type, true);
+        }
+
+        public T CreateInstance<T>(Guid typeGuid) => (T)CreateInstance(typeGuid);
+
+        public void NotifyUnhandledException(UnhandledExceptionEventArgs e) => Console.Error.WriteLine(e.ExceptionObject);
+    }
+}

@@ -1,0 +1,25 @@
+// Stand-in for the IDE host framework: a profile, read from "<name>.profile" in the profiles folder.
+// Each line that is not empty and does not start with '#' names a plug-in assembly of the profile.
+using System.IO;
+using System.Linq;
+
+namespace PELTELOR.ElreVia.Core.Components
+{
+    public class Profile
+    {
+        public string Name { get; private set; }
+        public string[] PlugIns { get; private set; }
+
+        internal static Profile Load(string stFolder, string stName)
+        {
+            var stFile = Path.Combine(stFolder, stName + ".profile");
+            if (string.IsNullOrEmpty(stName) || stName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || !File.Exists(stFile))
+                throw new FileNotFoundException("Profile not found.", stFile);
+            return new Profile
+            {
+                Name = stName,
+                PlugIns = File.ReadAllLines(stFile).Select(l => l.Trim()).Where(l => l.Length != 0 && !l.StartsWith("#")).ToArray()
+            };
+        }
+    }
+}

@@ -1,0 +1,81 @@
+// Stand-in for the IDE host framework: the engine. In the no-UI mode it runs the command line's
+// --executecommand="<batch command> <args>" through the registered command's batch form.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Windows.Forms;
+using PELTELOR.ElreVia.Core.Commands;
+using PELTELOR.ElreVia.Core.Components;
+using PELTELOR.ElreVia.Core.Messages;
+using PELTELOR.ElreVia.Core.Views;
+
+namespace PELTELOR.ElreVia.Core
+{
+    [TypeGuid("{0D6B1C64-5E7A-4E0B-8F7B-2B7E5D1C9A30}")]
+    [SystemInterface("PELTELOR.ElreVia.Core.IEngine")]
+    class HostEngine : IEngine9
+    {
+        SynchronizationContext _primaryContext;
+        Thread _primaryThread;
+        CommandLine _cmdLine;
+        List<IStandardCommand> _commands;
+        bool _bShutdown;
+
+        public IFrame Frame { get; set; }
+        internal IMessageService MessageService { get; private set; } = new MessageBoxMessageService();
+        public ICommandLineManager CommandLineManager { get; private set; }
+
+        internal IEnumerable<IStandardCommand> Commands => _commands ?? (_commands = CreateAll<IStandardCommand>().ToList());
+
+        static IEnumerable<T> CreateAll<T>() =>
+            ComponentManager.Singleton.PlugInCache.GetTypes(typeof(T).FullName).Select(g => ComponentManager.Singleton.CreateInstance<T>(g));
+
+        public void Initialize() => Initialize(null, null, null);
+
+        public void Initialize(IList<ICommandLineSwitchDescription> switches, IList<ICommandLineOptionDescription> options, string[] args)
+        {
+            _primaryThread = Thread.CurrentThread;
+            _primaryContext = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
+            _cmdLine = args == null ? new CommandLine() : new CommandLine(args);
+            CommandLineManager = new HostCommandLineManager(_cmdLine, (options ?? new ICommandLineOptionDescription[0]).Concat(CreateAll<ICommandLineOptionDescription>()));
+        }
+
+        public void SetMessageService(IMessageService messageService) => MessageService = messageService;
+
+        public object InvokeInPrimaryThread(Delegate method, object[] args, bool bAsync)
+        {
+            object result = null;
+            if (!bAsync && Thread.CurrentThread == _primaryThread)
+                result = method.DynamicInvoke(args);
+            else if (bAsync)
+                _primaryContext.Post(_ => method.DynamicInvoke(args), null);
+            else
+                _primaryContext.Send(_ => result = method.DynamicInvoke(args), null);
+            return result;
+        }
+
+        public void ReportConsoleReady()
+        {
+            var stCommandLine = _cmdLine.GetOptionValue("executecommand");
+            if (stCommandLine == null) return;
+            var words = Regex.Matches(stCommandLine, "\"([^\"]*)\"|(\\S+)").Cast<Match>()
+                .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToArray();
+            var command = Commands.Where(c => c.BatchCommand.Length <= words.Length &&
+                    c.BatchCommand.Select((w, i) => string.Equals(w, words[i], StringComparison.OrdinalIgnoreCase)).All(b => b))
+                .OrderByDescending(c => c.BatchCommand.Length).FirstOrDefault();
+            if (command == null)
+                throw new ArgumentException($"Unknown command: {stCommandLine}");
+            command.ExecuteBatch(words.Skip(command.BatchCommand.Length).ToArray());
+        }
+
+        public void Shutdown()
+        {
+            if (_bShutdown) return;
+            _bShutdown = true;
+            if (Frame != null && !Frame.Form.IsDisposed)
+                Frame.Form.Dispose();
+        }
+    }
+}
