@@ -68,8 +68,10 @@ namespace Deployment.Storage.S3
 				regionEndpoint = FallbackRegionFactory.GetRegionEndpoint() ?? RegionEndpoint.EUCentral1;
 			}
 
-			var s3Config = CreateAWSConfig<AmazonS3Config>(regionEndpoint);
-			var sqsConfig = CreateAWSConfig<AmazonSQSConfig>(regionEndpoint, useDualStack: false);
+			var s3Config = CreateAWSConfig<AmazonS3Config>(regionEndpoint, configuration.ServiceUrl, useDualStack: configuration.ServiceUrl == null);
+			var sqsConfig = CreateAWSConfig<AmazonSQSConfig>(regionEndpoint, configuration.ServiceUrl, useDualStack: false);
+			// A service of its own address knows no bucket host names
+			s3Config.ForcePathStyle = configuration.ServiceUrl != null;
 
 			if (configuration.AccessKey == null && configuration.SecretKey == null)
 			{
@@ -108,7 +110,7 @@ namespace Deployment.Storage.S3
 			LongPollMessages();
 		}
 
-		private static TConfig CreateAWSConfig<TConfig>(RegionEndpoint regionEndpoint, bool useDualStack = true) where TConfig : ClientConfig, new()
+		private static TConfig CreateAWSConfig<TConfig>(RegionEndpoint regionEndpoint, string? serviceUrl, bool useDualStack = true) where TConfig : ClientConfig, new()
 		{
 			TConfig config;
 
@@ -125,6 +127,12 @@ namespace Deployment.Storage.S3
 				{
 					RegionEndpoint = regionEndpoint,
 				};
+			}
+
+			if (serviceUrl != null)
+			{
+				config.ServiceURL = serviceUrl;
+				config.AuthenticationRegion = regionEndpoint.SystemName;
 			}
 
 			return config;
@@ -387,10 +395,12 @@ namespace Deployment.Storage.S3
 			if (res == ExistsResult.IsDirectory)
 			{
 				throw new StorageInvalidKeyException(nameof(key), "Key refers to a directory.");
+			} else if (res == ExistsResult.IsFile)
+			{
+				await SetCacheSafeAsync(null);
+				return await DoGetObjectMetadataAsync(key, cancellationToken);
 			} else
 			{
-				// The key is absent from the cache even when S3 reports it as a file, so a cache
-				// miss always ends in an exception.
 				throw new StorageNoSuchKeyException(nameof(key), "Object does not exist.");
 			}
 		}
@@ -695,6 +705,8 @@ namespace Deployment.Storage.S3
 				BucketName = _bucket,
 				Key = key,
 				Expires = DateTime.UtcNow.AddHours(1),
+				// The SDK defaults to https; a configured service address keeps its own scheme
+				Protocol = _s3.Config.ServiceURL?.StartsWith("http:", StringComparison.OrdinalIgnoreCase) == true ? Protocol.HTTP : Protocol.HTTPS,
 			};
 
 			return new Uri(_s3.GetPreSignedURL(presignedUrlRequest));
