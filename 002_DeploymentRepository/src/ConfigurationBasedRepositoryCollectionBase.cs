@@ -27,16 +27,12 @@ public abstract class ConfigurationBasedRepositoryCollectionBase<TRepository, TK
 
     public async Task<IEnumerable<string>> GetRepositoryNamesAsync(CancellationToken cancellationToken = default)
     {
-        // Cancelling any caller's token cancels the shared build for all callers, and the
-        // registration is never removed.
-        cancellationToken.Register(() => { _repositoriesCts.Cancel(); });
-        return (await _repositoriesTask).Select(r => r.Name);
+        return (await _repositoriesTask.WaitAsync(cancellationToken)).Select(r => r.Name);
     }
 
     public async Task<TRepository?> GetRepositoryAsync(string name, CancellationToken cancellationToken = default)
     {
-        cancellationToken.Register(() => { _repositoriesCts.Cancel(); });
-        return (await _repositoriesTask).FirstOrDefault(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase));
+        return (await _repositoriesTask.WaitAsync(cancellationToken)).FirstOrDefault(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase));
     }
 
     public async ValueTask DisposeAsync()

@@ -34,9 +34,11 @@ public abstract class RepositoryBase<TKey, TVersion> : IRepository<TKey, TVersio
                 await repository.DisposeAsync();
             }
 
+            // A storage shared by several repositories is disposed by the first of them only; the
+            // storage refuses a second disposal, as it refuses one before initialization.
             foreach (var storage in GetAssociatedStorages())
             {
-                await storage.DisposeAsync();
+                if (storage is { IsInitialized: true, IsDisposed: false }) await storage.DisposeAsync();
             }
         }
     }

@@ -135,9 +135,7 @@ public abstract class RepositoryBuilderBase<TKey, TVersion, TRepository>
         }
         catch (Exception ex)
         {
-            // The caught exception's inner exception, not the exception itself, becomes the new
-            // inner exception.
-            throw new ConfigurationErrorsException($"{section.Path}: invalid configuration for '{kind}': {ex.Message}", ex.InnerException);
+            throw new ConfigurationErrorsException($"{section.Path}: invalid configuration for '{kind}': {ex.Message}", ex);
         }
     }
 

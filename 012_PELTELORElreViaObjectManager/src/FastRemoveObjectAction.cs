@@ -6,7 +6,6 @@ using PELTELOR.ElreVia.Core;
 using System.Diagnostics;
 using System.Security.Principal;
 using System.Security.AccessControl;
-using PELTELOR.ElreVia.DeviceObject;
 
 namespace PELTELOR.ElreVia.ObjectManager
 {

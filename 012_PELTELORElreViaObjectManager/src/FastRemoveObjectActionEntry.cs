@@ -4,7 +4,6 @@ using PELTELOR.ElreVia.Utilities;
 using PELTELOR.ElreVia.Core;
 using System.Security.Principal;
 using System.Security.AccessControl;
-using PELTELOR.ElreVia.DeviceObject;
 
 namespace PELTELOR.ElreVia.ObjectManager
 {

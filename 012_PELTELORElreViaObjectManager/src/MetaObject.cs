@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Reflection;
 
 using PELTELOR.ElreVia.Core;
-using PELTELOR.ElreVia.Core.AccessControl;
 using PELTELOR.ElreVia.Core.Components;
 using PELTELOR.ElreVia.Core.Objects;
 using PELTELOR.ElreVia.Utilities;

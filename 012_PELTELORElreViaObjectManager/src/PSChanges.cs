@@ -1,7 +1,6 @@
 using System;
 
 using PELTELOR.ElreVia.Core.Objects;
-using PELTELOR.ElreVia.ObjectManager.Objects;
 
 namespace PELTELOR.ElreVia.ObjectManager
 {

@@ -2453,7 +2453,8 @@ namespace PELTELOR.ElreVia.ObjectManager
 
             if (!stExtension.StartsWith("."))
                 stExtension = "." + stExtension;
-            return Path.Combine(_stWorkingFolder, stEntry + stExtension);
+            // entry names are case-insensitive (auxiliary names are kept lower case), also on case-sensitive file systems
+            return Path.Combine(_stWorkingFolder, stEntry.ToLowerInvariant() + stExtension);
         }
 
         private string GetZipEntryPath(string stEntry, string stExtension)

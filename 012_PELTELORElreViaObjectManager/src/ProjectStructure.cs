@@ -162,7 +162,7 @@ internal class ProjectStructure : IProjectStructure9
 	{
 		using (SaveCritical.Xaction())
 		{
-			return AddMultipleObjects(roots, creationHandler, true, ActionContext.User);
+			return AddMultipleObjects(roots, creationHandler, setPastedObject, ActionContext.User);
 		}
 	}
 
@@ -216,6 +216,22 @@ internal class ProjectStructure : IProjectStructure9
 
 			return result;
 		}
+	}
+
+	/// <summary>
+	/// Queues the virtual node below its parent (a real node, or the virtual parent's data), then its
+	/// children below it.
+	/// </summary>
+	private void AddMultipleRecursively<TVirtualPSNode>(LList<SVMultipleAdditionData<TVirtualPSNode>> svPendingAdditions,
+		SVMultipleAdditionData<TVirtualPSNode> parentData, IPSNode parentNode, IVirtualPSNode virtualNode,
+		ObjectAdditionProgressHandler<TVirtualPSNode> creationHandler, bool setPastedObject, ActionContext context)
+		where TVirtualPSNode : IVirtualPSNode
+	{
+		SVMultipleAdditionData<TVirtualPSNode> data = new SVMultipleAdditionData<TVirtualPSNode>(ProjectHandle, parentData, parentNode,
+			(TVirtualPSNode)virtualNode, creationHandler, setPastedObject);
+		svPendingAdditions.Add(data);
+		foreach (IVirtualPSNode child in virtualNode.ChildNodes)
+			AddMultipleRecursively(svPendingAdditions, data, null, child, creationHandler, setPastedObject, context);
 	}
 
 	/// <summary>

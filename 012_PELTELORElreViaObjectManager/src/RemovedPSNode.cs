@@ -2,7 +2,6 @@ using System;
 using System.IO;
 
 using PELTELOR.ElreVia.Core.Objects;
-using PELTELOR.ElreVia.ObjectManager.Objects;
 using PELTELOR.ElreVia.Utilities;
 
 namespace PELTELOR.ElreVia.ObjectManager

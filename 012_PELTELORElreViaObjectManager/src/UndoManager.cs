@@ -461,13 +461,13 @@ namespace PELTELOR.ElreVia.ObjectManager
         {
             get
             {
-                // Compares references, so it is true exactly when the top of the undo stack is the
-                // action recorded as the save point; with an empty stack, true when no save point
-                // is set.
+                // Compares references, so it is false exactly when the top of the undo stack is the
+                // action recorded as the save point; with an empty stack, true when a save point
+                // is set (the saved state was undone).
                 if (this._undoActionStack.Count > 0)
-                    return ((object)this._savePoint == (object)this._undoActionStack.Peek());
+                    return ((object)this._savePoint != (object)this._undoActionStack.Peek());
                 else
-                    return (this._savePoint == null);
+                    return (this._savePoint != null);
             }
         }
 

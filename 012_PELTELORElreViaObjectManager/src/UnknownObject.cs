@@ -1,5 +1,4 @@
 using System;
-using PELTELOR.ElreVia.Core.AccessControl;
 using PELTELOR.ElreVia.Core.Objects;
 using PELTELOR.ElreVia.Core.Components;
 using PELTELOR.ElreVia.Utilities;

@@ -213,6 +213,7 @@ namespace PELTELOR.ElreVia.OnlineHelp
                 // Random name for the sync file the viewer removes once it accepts connections; it
                 // is also used as the sync handshake token.
                 stAuthFile = Path.GetRandomFileName();
+                AuthFile.Create(stAuthFile).Close();
                 string stLogFile = APEnvironment.Engine.CommandLineManager.GetOption("onlinehelplogfile");
                 LStringBuilder commandLine = new LStringBuilder();
                 // Passes our process id to the viewer as --pid.

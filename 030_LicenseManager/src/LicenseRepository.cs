@@ -6,12 +6,12 @@ using System.Xml;
 using System.Xml.Linq;
 using System.Xml.XPath;
 
-using _3S.ElreVia.Core.Components;
-using _3S.ElreVia.Core.Objects;
+using PELTELOR.ElreVia.Core.Components;
+using PELTELOR.ElreVia.Core.Objects;
 
-using _3S.ElreVia.IniFiles;
-using _3S.ElreVia.LicenseManagement;
-using _3S.ElreVia.Utilities;
+using PELTELOR.ElreVia.IniFiles;
+using PELTELOR.ElreVia.LicenseManagement;
+using PELTELOR.ElreVia.Utilities;
 
 namespace LicenseManager
 {

@@ -1,9 +1,9 @@
 using System.Linq;
 using System.Windows.Forms;
 
-using _3S.ElreVia.Core.Components;
-using _3S.ElreVia.Core.Objects;
-using _3S.ElreVia.LicenseManagement;
+using PELTELOR.ElreVia.Core.Components;
+using PELTELOR.ElreVia.Core.Objects;
+using PELTELOR.ElreVia.LicenseManagement;
 
 namespace LicenseManager
 {

@@ -1,29 +1,29 @@
 namespace LicenseManager
 {
-	using _3S.ElreVia.ControlsContrib.Controls;
-	using _3S.ElreVia.Utilities;
+	using PELTELOR.ElreVia.ControlsContrib.Controls;
+	using PELTELOR.ElreVia.Utilities;
 	using System;
 	using System.Collections.Generic;
 	using System.Linq;
 	using System.Windows.Forms;
 
 	// STSUB_DOKU: AssociatedOnlineHelpTopic
-	[_3S.ElreVia.Core.OnlineHelp.AssociatedOnlineHelpTopicAttribute( "elrevia.chm::/_cds_installing_license.htm" )]
-	public class UpdateLicensesWizardDialog : _3S.ElreVia.ControlsContrib.Forms.WizardDialog
+	[PELTELOR.ElreVia.Core.OnlineHelp.AssociatedOnlineHelpTopicAttribute( "elrevia.chm::/_cds_installing_license.htm" )]
+	public class UpdateLicensesWizardDialog : PELTELOR.ElreVia.ControlsContrib.Forms.WizardDialog
 	{
-		private IDictionary<_3S.ElreVia.LicenseManagement.ILicenseContainer, IEnumerable<_3S.ElreVia.LicenseManagement.ILicenseInfo>> _containerToLicenses;
-		private _3S.ElreVia.LicenseManagement.ILicenseContainer _container;
-		private _3S.ElreVia.ControlsContrib.Controls.WizardPage _previousPage;
-		private _3S.ElreVia.ControlsContrib.Controls.WizardPage _nextPage;
+		private IDictionary<PELTELOR.ElreVia.LicenseManagement.ILicenseContainer, IEnumerable<PELTELOR.ElreVia.LicenseManagement.ILicenseInfo>> _containerToLicenses;
+		private PELTELOR.ElreVia.LicenseManagement.ILicenseContainer _container;
+		private PELTELOR.ElreVia.ControlsContrib.Controls.WizardPage _previousPage;
+		private PELTELOR.ElreVia.ControlsContrib.Controls.WizardPage _nextPage;
 		private IEnumerable<uint> _defaultFirmcodes;
-		private _3S.ElreVia.Utilities.LDictionary<string, int> _licenseToId;
+		private PELTELOR.ElreVia.Utilities.LDictionary<string, int> _licenseToId;
 		private bool _bDuringRefill;
-		private _3S.ElreVia.LicenseManagement.ILicenseRepositoryResult _repositoryResult;
-		private _3S.ElreVia.Utilities.LList<_3S.ElreVia.LicenseManagement.ILicenseActivationContext> _allLicenseActivationContexts;
+		private PELTELOR.ElreVia.LicenseManagement.ILicenseRepositoryResult _repositoryResult;
+		private PELTELOR.ElreVia.Utilities.LList<PELTELOR.ElreVia.LicenseManagement.ILicenseActivationContext> _allLicenseActivationContexts;
 		private bool _bMixedTicket;
 		private bool _bOpenLicensesAvailable;
-		private _3S.ElreVia.LicenseManagement.ILicenseContext _context;
-		private _3S.ElreVia.CodeMeter.ITicketInformation _ticketInformation;
+		private PELTELOR.ElreVia.LicenseManagement.ILicenseContext _context;
+		private PELTELOR.ElreVia.CodeMeter.ITicketInformation _ticketInformation;
 		private bool _communicationManagerInitialized;
 		private System.ComponentModel.IContainer components;
 		private string _stDefaultLicenseServer = string.Empty;
@@ -38,7 +38,7 @@ namespace LicenseManager
 		/// containerToLicenses must not be null. An empty server string keeps the existing default,
 		/// which is an empty string.
 		/// </summary>
-		public void Initialize( IDictionary<_3S.ElreVia.LicenseManagement.ILicenseContainer, IEnumerable<_3S.ElreVia.LicenseManagement.ILicenseInfo>> containerToLicenses, string stDefaultLicenseServer, IEnumerable<uint> defaultFirmCodes, _3S.ElreVia.LicenseManagement.ILicenseContext context )
+		public void Initialize( IDictionary<PELTELOR.ElreVia.LicenseManagement.ILicenseContainer, IEnumerable<PELTELOR.ElreVia.LicenseManagement.ILicenseInfo>> containerToLicenses, string stDefaultLicenseServer, IEnumerable<uint> defaultFirmCodes, PELTELOR.ElreVia.LicenseManagement.ILicenseContext context )
 		{
 			_containerToLicenses = containerToLicenses ?? throw new ArgumentNullException( "containerToLicenses" );
 			if ( !string.IsNullOrEmpty( stDefaultLicenseServer ) )
@@ -61,9 +61,9 @@ namespace LicenseManager
 			Dictionary<string, string> licenseServers = new Dictionary<string, string>();
 			if ( _containerToLicenses != null )
 			{
-				foreach ( IEnumerable<_3S.ElreVia.LicenseManagement.ILicenseInfo> licenses in _containerToLicenses.Values )
+				foreach ( IEnumerable<PELTELOR.ElreVia.LicenseManagement.ILicenseInfo> licenses in _containerToLicenses.Values )
 				{
-					foreach ( _3S.ElreVia.LicenseManagement.ILicenseInfo license in licenses )
+					foreach ( PELTELOR.ElreVia.LicenseManagement.ILicenseInfo license in licenses )
 					{
 						// The first activation URL seen per company wins. Companies with no URL
 						// are skipped, so one of their later licenses that has a URL can still be
@@ -94,9 +94,9 @@ namespace LicenseManager
 			Dictionary<string, KeyValuePair<uint, string>> vendors = new Dictionary<string, KeyValuePair<uint, string>>();
 			if ( _containerToLicenses != null )
 			{
-				foreach ( IEnumerable<_3S.ElreVia.LicenseManagement.ILicenseInfo> licenses in _containerToLicenses.Values )
+				foreach ( IEnumerable<PELTELOR.ElreVia.LicenseManagement.ILicenseInfo> licenses in _containerToLicenses.Values )
 				{
-					foreach ( _3S.ElreVia.LicenseManagement.ILicenseInfo license in licenses )
+					foreach ( PELTELOR.ElreVia.LicenseManagement.ILicenseInfo license in licenses )
 					{
 						if ( !vendors.ContainsKey( license.Company ) )
 						{
@@ -117,8 +117,8 @@ namespace LicenseManager
 			if ( _containerToLicenses != null )
 			{
 				// Fill containers to comboboxes
-				foreach ( _3S.ElreVia.LicenseManagement.ILicenseContainer container in System.Linq.Enumerable.Where<_3S.ElreVia.LicenseManagement.ILicenseContainer>( _containerToLicenses.Keys,
-					delegate( _3S.ElreVia.LicenseManagement.ILicenseContainer container )
+				foreach ( PELTELOR.ElreVia.LicenseManagement.ILicenseContainer container in System.Linq.Enumerable.Where<PELTELOR.ElreVia.LicenseManagement.ILicenseContainer>( _containerToLicenses.Keys,
+					delegate( PELTELOR.ElreVia.LicenseManagement.ILicenseContainer container )
 					{
 						return container.CanUpdateLicenses;
 					} ) )
@@ -153,14 +153,14 @@ namespace LicenseManager
 			e.Cancel = true; // Cancels moving towards the next wizard page
 			string stErrorMessage = string.Empty;
 
-			_3S.ElreVia.ControlsContrib.Controls.WizardPage wp = GetSelectedPage();
+			PELTELOR.ElreVia.ControlsContrib.Controls.WizardPage wp = GetSelectedPage();
 
 			if ( wp == _activationPage )
 			{
 				// Per-ticket state is reset on each Next from the activation page, so contexts
 				// from an earlier ticket are never reused.
 				_bMixedTicket = false;
-				_allLicenseActivationContexts = new _3S.ElreVia.Utilities.LList<_3S.ElreVia.LicenseManagement.ILicenseActivationContext>();
+				_allLicenseActivationContexts = new PELTELOR.ElreVia.Utilities.LList<PELTELOR.ElreVia.LicenseManagement.ILicenseActivationContext>();
 
 				// Activation with online ticket activation license server
 				string stTicketId = _ticketIdTextBox.Text;
@@ -187,9 +187,9 @@ namespace LicenseManager
 					_stUrl = stLicenseServerUrl;
 
 					// Switching between CM IP SW and remote modes is not supported at the moment, so CM API is initialized for remote web server exclusively
-					_3S.ElreVia.CodeMeter.CodeMeterWebCommunicationManager.Initialize( _stUrl, LicenseHelper.GetTemporaryAbsoluteFilename );
+					PELTELOR.ElreVia.CodeMeter.CodeMeterWebCommunicationManager.Initialize( _stUrl, LicenseHelper.GetTemporaryAbsoluteFilename );
 
-					_licenseToId = new _3S.ElreVia.Utilities.LDictionary<string, int>();
+					_licenseToId = new PELTELOR.ElreVia.Utilities.LDictionary<string, int>();
 					_lvLicenses.Items.Clear();
 					this.Cursor = System.Windows.Forms.Cursors.WaitCursor;
 
@@ -200,10 +200,10 @@ namespace LicenseManager
 					// The lookup yields nothing when the ticket information is null or temporarily
 					// blocked. In that case no page is filled in, and the code still moves on to
 					// _nextPage.
-					_ticketInformation = _3S.ElreVia.CodeMeter.CodeMeterWebCommunicationManager.GetTicketInformation( stTicketId );
+					_ticketInformation = PELTELOR.ElreVia.CodeMeter.CodeMeterWebCommunicationManager.GetTicketInformation( stTicketId );
 					if ( ( null != _ticketInformation ) && ( false == _ticketInformation.TempBlocked ) )
 					{
-						foreach ( _3S.ElreVia.CodeMeter.ITicketLicense tl in _ticketInformation.TicketLicenses )
+						foreach ( PELTELOR.ElreVia.CodeMeter.ITicketLicense tl in _ticketInformation.TicketLicenses )
 						{
 							string stTicketLicenseName = tl.Name;
 
@@ -240,14 +240,14 @@ namespace LicenseManager
 								// Remember the association between license name and CM license ID for activation
 								_licenseToId[ stTicketLicenseName ] = tl.TicketLicenseId;
 
-								foreach ( _3S.ElreVia.CodeMeter.ILicensingSystem licensingSystem in tl.LicensingSystems )
+								foreach ( PELTELOR.ElreVia.CodeMeter.ILicensingSystem licensingSystem in tl.LicensingSystems )
 								{
 									// Contexts are looked up by firm code and the typed ticket ID.
 									// Context TicketId is later overwritten with the first '|'
 									// part of the extended identification, so for mixed tickets
 									// the lookup may miss and a new context may be created.
 									LicenseActivationContext activationContext = System.Linq.Enumerable.FirstOrDefault( _allLicenseActivationContexts,
-									delegate( _3S.ElreVia.LicenseManagement.ILicenseActivationContext p )
+									delegate( PELTELOR.ElreVia.LicenseManagement.ILicenseActivationContext p )
 									{
 										return p.FirmCode == licensingSystem.FirmCode && p.TicketId == stTicketId;
 									} ) as LicenseActivationContext;
@@ -653,13 +653,13 @@ namespace LicenseManager
 		/// that case it returns the first ticket license with no activations. It throws when every
 		/// license already has activations.
 		/// </summary>
-		private IList<int> GetRelevantLicenseIdForSubscriptionRenewal( IList<_3S.ElreVia.CodeMeter.ITicketLicense> ticketLicenses, IDictionary<string, int> totalLicenses, IDictionary<string, int> licenseToId )
+		private IList<int> GetRelevantLicenseIdForSubscriptionRenewal( IList<PELTELOR.ElreVia.CodeMeter.ITicketLicense> ticketLicenses, IDictionary<string, int> totalLicenses, IDictionary<string, int> licenseToId )
 		{
 			IList<int> licIds = null;
 			if ( ( 1 == totalLicenses.Count ) && ( licenseToId.ContainsKey( System.Linq.Enumerable.First( totalLicenses.Keys ) ) ) )
 			{
 				// Find the id of the only not yet activated license
-				foreach ( _3S.ElreVia.CodeMeter.ITicketLicense tl in ticketLicenses )
+				foreach ( PELTELOR.ElreVia.CodeMeter.ITicketLicense tl in ticketLicenses )
 				{
 					if ( ( null == tl.Activations ) || ( 0 == tl.Activations.Count ) )
 					{
@@ -684,7 +684,7 @@ namespace LicenseManager
 		/// as a fallback), then 5000304 for a soft container. Without ticket information the input
 		/// set is returned unchanged, with no alternative.
 		/// </summary>
-		private HashSet<uint> TryToPickSingleFirmCodeToUse( HashSet<uint> codes, _3S.ElreVia.CodeMeter.ITicketInformation ticketInformation, out HashSet<uint> alternativeSingleCodeToUse )
+		private HashSet<uint> TryToPickSingleFirmCodeToUse( HashSet<uint> codes, PELTELOR.ElreVia.CodeMeter.ITicketInformation ticketInformation, out HashSet<uint> alternativeSingleCodeToUse )
 		{
 
 			alternativeSingleCodeToUse = null;
@@ -698,11 +698,11 @@ namespace LicenseManager
 
 			// Only the licensing systems of the first ticket license are examined. A ticket with
 			// an empty license list throws here.
-			foreach ( _3S.ElreVia.CodeMeter.ILicensingSystem ls in ticketInformation.TicketLicenses[ 0 ].LicensingSystems )
+			foreach ( PELTELOR.ElreVia.CodeMeter.ILicensingSystem ls in ticketInformation.TicketLicenses[ 0 ].LicensingSystems )
 			{
 				ticketCodes.Add( ls.FirmCode );
 			}
-			if ( _context.Container == _3S.ElreVia.LicenseManagement.LicenseContainer.PROTECTIONDEVICE )
+			if ( _context.Container == PELTELOR.ElreVia.LicenseManagement.LicenseContainer.PROTECTIONDEVICE )
 			{
 				// In context of PC containers, only desktop names shall be checked one to one
 				if ( this.TicketsContentMatches( ticketCodes, codes, 101597 ) )
@@ -728,7 +728,7 @@ namespace LicenseManager
 
 			// Special case: in future builds after adapation on 2018-02-07 a "cheap 3s device container" containing 5000304 will be delivered.
 			// In such a case the 5000304 may be detected and must not removed such as in case of a normal online containers.
-			if ( _context.Container == _3S.ElreVia.LicenseManagement.LicenseContainer.SOFTCONTAINER )
+			if ( _context.Container == PELTELOR.ElreVia.LicenseManagement.LicenseContainer.SOFTCONTAINER )
 			{
 				if ( this.TicketsContentMatches( ticketCodes, codes, 5000304 ) )
 				{
@@ -738,7 +738,7 @@ namespace LicenseManager
 			}
 
 			// Finally, based upon available licenses for PELTELOR we should avoid activation of PELTELOR base firmcode
-			if ( _context.Target == _3S.ElreVia.LicenseManagement.LicenseTarget.RUNTIMESYSTEM )
+			if ( _context.Target == PELTELOR.ElreVia.LicenseManagement.LicenseTarget.RUNTIMESYSTEM )
 			{
 				if ( codes.Contains( 6000437 ) )
 				{
@@ -764,7 +764,7 @@ namespace LicenseManager
 		/// </summary>
 		private bool TicketsContentMatches( HashSet<uint> ticketCodes, HashSet<uint> codesToMatch, uint firmCodeToCheck )
 		{
-			if ( _container is _3S.ElreVia.LicenseManagement.ILicenseContainer2 container )
+			if ( _container is PELTELOR.ElreVia.LicenseManagement.ILicenseContainer2 container )
 			{
 				return container.FirmCodes.Contains( firmCodeToCheck ) && ticketCodes.Contains( firmCodeToCheck ) && codesToMatch.Contains( firmCodeToCheck );
 			}
@@ -776,10 +776,10 @@ namespace LicenseManager
 			// workaround aka bugfix, must be there due to some dialog logic implementation
 			if ( _lvLicenses.CheckedItems.Count > 0 && _bOpenLicensesAvailable )
 			{
-				wizardControl.EnableNextButton = _3S.ElreVia.ControlsContrib.Controls.WizardControl.Status.ENABLED;
+				wizardControl.EnableNextButton = PELTELOR.ElreVia.ControlsContrib.Controls.WizardControl.Status.ENABLED;
 				return;
 			}
-			wizardControl.EnableNextButton = _3S.ElreVia.ControlsContrib.Controls.WizardControl.Status.DISABLED;
+			wizardControl.EnableNextButton = PELTELOR.ElreVia.ControlsContrib.Controls.WizardControl.Status.DISABLED;
 		}
 
 		private bool PerformLegacyLicenseActivation( string stTicketId, string url, HashSet<uint> relevantFirmCodes )
@@ -810,9 +810,9 @@ namespace LicenseManager
 				HashSet<uint> availableFirmCodes = new HashSet<uint>();
 				if ( _containerToLicenses != null )
 				{
-					foreach ( IEnumerable<_3S.ElreVia.LicenseManagement.ILicenseInfo> licenses in _containerToLicenses.Values )
+					foreach ( IEnumerable<PELTELOR.ElreVia.LicenseManagement.ILicenseInfo> licenses in _containerToLicenses.Values )
 					{
-						foreach ( _3S.ElreVia.LicenseManagement.ILicenseInfo license in licenses )
+						foreach ( PELTELOR.ElreVia.LicenseManagement.ILicenseInfo license in licenses )
 						{
 							availableFirmCodes.Add( license.FirmCode );
 						}
@@ -853,7 +853,7 @@ namespace LicenseManager
 
 		protected override void OnFinishClick( object sender, System.EventArgs e )
 		{
-			_3S.ElreVia.ControlsContrib.Controls.WizardPage wp = GetSelectedPage();
+			PELTELOR.ElreVia.ControlsContrib.Controls.WizardPage wp = GetSelectedPage();
 
 			if ( wp == _requestPage )
 			{
@@ -902,7 +902,7 @@ namespace LicenseManager
 						return;
 					}
 
-					_3S.ElreVia.Utilities.AuthFile.Copy( stTemp, _contextFileTextBox.Text , true);
+					PELTELOR.ElreVia.Utilities.AuthFile.Copy( stTemp, _contextFileTextBox.Text , true);
 				}
 				catch ( Exception ex )
 				{
@@ -914,7 +914,7 @@ namespace LicenseManager
 				{
 					try
 					{
-						_3S.ElreVia.Utilities.AuthFile.Delete( stTemp );
+						PELTELOR.ElreVia.Utilities.AuthFile.Delete( stTemp );
 					}
 					catch { }
 
@@ -963,7 +963,7 @@ namespace LicenseManager
 		}
 
 
-		protected override void OnWizardPageEnter( _3S.ElreVia.ControlsContrib.Controls.WizardPage wp, _3S.ElreVia.ControlsContrib.Controls.WizardControl wc )
+		protected override void OnWizardPageEnter( PELTELOR.ElreVia.ControlsContrib.Controls.WizardPage wp, PELTELOR.ElreVia.ControlsContrib.Controls.WizardControl wc )
 		{
 			base.OnWizardPageEnter( wp, wc );
 
@@ -1018,20 +1018,20 @@ namespace LicenseManager
 				_nextPage = visiblePages[ currentIndex + 1 ];
 			}
 
-			wizardControl.EnableBackButton = ( _previousPage != null ) ? _3S.ElreVia.ControlsContrib.Controls.WizardControl.Status.ENABLED : _3S.ElreVia.ControlsContrib.Controls.WizardControl.Status.DISABLED;
-			wizardControl.EnableCancelButton = _3S.ElreVia.ControlsContrib.Controls.WizardControl.Status.ENABLED;
-			wizardControl.EnableCloseButton = _3S.ElreVia.ControlsContrib.Controls.WizardControl.Status.DISABLED;
+			wizardControl.EnableBackButton = ( _previousPage != null ) ? PELTELOR.ElreVia.ControlsContrib.Controls.WizardControl.Status.ENABLED : PELTELOR.ElreVia.ControlsContrib.Controls.WizardControl.Status.DISABLED;
+			wizardControl.EnableCancelButton = PELTELOR.ElreVia.ControlsContrib.Controls.WizardControl.Status.ENABLED;
+			wizardControl.EnableCloseButton = PELTELOR.ElreVia.ControlsContrib.Controls.WizardControl.Status.DISABLED;
 			if ( currentPage == _selectLicensesPage )
 			{
-				wizardControl.EnableFinishButton = _3S.ElreVia.ControlsContrib.Controls.WizardControl.Status.DISABLED;
+				wizardControl.EnableFinishButton = PELTELOR.ElreVia.ControlsContrib.Controls.WizardControl.Status.DISABLED;
 			}
 			else
 			{
-				wizardControl.EnableFinishButton = ( _nextPage == null ) ? _3S.ElreVia.ControlsContrib.Controls.WizardControl.Status.ENABLED : _3S.ElreVia.ControlsContrib.Controls.WizardControl.Status.DISABLED;
+				wizardControl.EnableFinishButton = ( _nextPage == null ) ? PELTELOR.ElreVia.ControlsContrib.Controls.WizardControl.Status.ENABLED : PELTELOR.ElreVia.ControlsContrib.Controls.WizardControl.Status.DISABLED;
 			}
-			wizardControl.EnableHelpButton = _3S.ElreVia.ControlsContrib.Controls.WizardControl.Status.DISABLED;
-			wizardControl.EnableNextButton = ( _nextPage != null ) ? _3S.ElreVia.ControlsContrib.Controls.WizardControl.Status.ENABLED : _3S.ElreVia.ControlsContrib.Controls.WizardControl.Status.DISABLED;
-			wizardControl.EnableUpdateButton = _3S.ElreVia.ControlsContrib.Controls.WizardControl.Status.DISABLED;
+			wizardControl.EnableHelpButton = PELTELOR.ElreVia.ControlsContrib.Controls.WizardControl.Status.DISABLED;
+			wizardControl.EnableNextButton = ( _nextPage != null ) ? PELTELOR.ElreVia.ControlsContrib.Controls.WizardControl.Status.ENABLED : PELTELOR.ElreVia.ControlsContrib.Controls.WizardControl.Status.DISABLED;
+			wizardControl.EnableUpdateButton = PELTELOR.ElreVia.ControlsContrib.Controls.WizardControl.Status.DISABLED;
 
 		}
 
@@ -1050,11 +1050,11 @@ namespace LicenseManager
 					if ( _repositoryResult != null )
 					{
 						// If the license registry was used to scan tickets we don't need to show the select licenses page
-						return new _3S.ElreVia.ControlsContrib.Controls.WizardPage[] { _whatToDoPage, _activationPage, _activationFinishPage };
+						return new PELTELOR.ElreVia.ControlsContrib.Controls.WizardPage[] { _whatToDoPage, _activationPage, _activationFinishPage };
 					}
 					else
 					{
-						return new _3S.ElreVia.ControlsContrib.Controls.WizardPage[] { _whatToDoPage, _activationPage, _selectLicensesPage, _activationFinishPage };
+						return new PELTELOR.ElreVia.ControlsContrib.Controls.WizardPage[] { _whatToDoPage, _activationPage, _selectLicensesPage, _activationFinishPage };
 					}
 				}
 
@@ -1065,35 +1065,35 @@ namespace LicenseManager
 				var selelctedPage = this.GetSelectedPage();
 				if ( selelctedPage == _selectLicensesPage )
 				{
-					return new _3S.ElreVia.ControlsContrib.Controls.WizardPage[] { this._whatToDoPage, this._activationPage, _selectLicensesPage, _activationFinishPage };
+					return new PELTELOR.ElreVia.ControlsContrib.Controls.WizardPage[] { this._whatToDoPage, this._activationPage, _selectLicensesPage, _activationFinishPage };
 				}
 				else
 				{
-					return new _3S.ElreVia.ControlsContrib.Controls.WizardPage[] { _whatToDoPage, _activationPage, _activationFinishPage };
+					return new PELTELOR.ElreVia.ControlsContrib.Controls.WizardPage[] { _whatToDoPage, _activationPage, _activationFinishPage };
 				}
 			}
 			else if ( _installLicenseRadioButton.Checked )
 			{
-				return new _3S.ElreVia.ControlsContrib.Controls.WizardPage[] { _whatToDoPage, _installationPage };
+				return new PELTELOR.ElreVia.ControlsContrib.Controls.WizardPage[] { _whatToDoPage, _installationPage };
 			}
 			else if ( _requestLicenseRadioButton.Checked )
 			{
-				return new _3S.ElreVia.ControlsContrib.Controls.WizardPage[] { _whatToDoPage, _requestPage };
+				return new PELTELOR.ElreVia.ControlsContrib.Controls.WizardPage[] { _whatToDoPage, _requestPage };
 			}
 			else
 			{
-				return new _3S.ElreVia.ControlsContrib.Controls.WizardPage[] { _whatToDoPage };
+				return new PELTELOR.ElreVia.ControlsContrib.Controls.WizardPage[] { _whatToDoPage };
 			}
 		}
 
-		private void SelectPage( _3S.ElreVia.ControlsContrib.Controls.WizardPage wizardPage )
+		private void SelectPage( PELTELOR.ElreVia.ControlsContrib.Controls.WizardPage wizardPage )
 		{
 			_bDuringRefill = true;
 			wizardControl.SelectedIndex = wizardControl.WizardPages.IndexOf( wizardPage );
 			_bDuringRefill = false;
 		}
 
-		private _3S.ElreVia.ControlsContrib.Controls.WizardPage GetSelectedPage()
+		private PELTELOR.ElreVia.ControlsContrib.Controls.WizardPage GetSelectedPage()
 		{
 			return wizardControl.WizardPages[ wizardControl.SelectedIndex];
 		}
@@ -1133,7 +1133,7 @@ namespace LicenseManager
 
 		private void OnBtnSelectFromRepClick( object sender, System.EventArgs e )
 		{
-			_3S.ElreVia.LicenseManagement.ILicenseRepositoryService service = APEnvironment.TryCreateLicenseRepositoryService();
+			PELTELOR.ElreVia.LicenseManagement.ILicenseRepositoryService service = APEnvironment.TryCreateLicenseRepositoryService();
 			if ( null != service )
 			{
 				_repositoryResult = service.Invoke();
@@ -1185,13 +1185,13 @@ namespace LicenseManager
 				// later change of server does not reinitialize it here, although Next does.
 				if ( !this._communicationManagerInitialized )
 				{
-					_3S.ElreVia.CodeMeter.CodeMeterWebCommunicationManager.Initialize( ls, LicenseHelper.GetTemporaryAbsoluteFilename );
+					PELTELOR.ElreVia.CodeMeter.CodeMeterWebCommunicationManager.Initialize( ls, LicenseHelper.GetTemporaryAbsoluteFilename );
 					_communicationManagerInitialized = true;
 				}
-				_3S.ElreVia.CodeMeter.ITicketInformation ti = null;
+				PELTELOR.ElreVia.CodeMeter.ITicketInformation ti = null;
 				try
 				{
-					ti = _3S.ElreVia.CodeMeter.CodeMeterWebCommunicationManager.GetTicketInformation( stTicketId );
+					ti = PELTELOR.ElreVia.CodeMeter.CodeMeterWebCommunicationManager.GetTicketInformation( stTicketId );
 				}
 				catch ( Exception )
 				{
@@ -1206,7 +1206,7 @@ namespace LicenseManager
 		/// preferring 6000437, then 5000304, then 101597. If no container matches, the current
 		/// selection is left as it is.
 		/// </summary>
-		private void PreSelectContainer( _3S.ElreVia.CodeMeter.ITicketInformation ticketInformation )
+		private void PreSelectContainer( PELTELOR.ElreVia.CodeMeter.ITicketInformation ticketInformation )
 		{
 			bool contains6000437 = false;
 			bool contains101597 = false;
@@ -1225,24 +1225,24 @@ namespace LicenseManager
 			}
 
 			// Use container from web
-			_3S.ElreVia.LicenseManagement.ILicenseContainer bestContainer = null;
+			PELTELOR.ElreVia.LicenseManagement.ILicenseContainer bestContainer = null;
 
 			// Order: Use dongle container first
 			if ( contains6000437 )
 			{
-				bestContainer = _containerToLicenses.Keys.OfType<_3S.ElreVia.LicenseManagement.ILicenseContainer2>().FirstOrDefault( p => p.FirmCodes.Any( fc => fc == 6000437 ) );
+				bestContainer = _containerToLicenses.Keys.OfType<PELTELOR.ElreVia.LicenseManagement.ILicenseContainer2>().FirstOrDefault( p => p.FirmCodes.Any( fc => fc == 6000437 ) );
 			}
 
 			// Then we try the activation key
 			if ( bestContainer == null && contains5000304 )
 			{
-				bestContainer = _containerToLicenses.Keys.OfType<_3S.ElreVia.LicenseManagement.ILicenseContainer2>().FirstOrDefault( p => p.FirmCodes.Any( fc => fc == 5000304 ) );
+				bestContainer = _containerToLicenses.Keys.OfType<PELTELOR.ElreVia.LicenseManagement.ILicenseContainer2>().FirstOrDefault( p => p.FirmCodes.Any( fc => fc == 5000304 ) );
 			}
 
 			// Use PC desktop scenario container only if the other container could not be found
 			if ( bestContainer == null && contains101597 )
 			{
-				bestContainer = _containerToLicenses.Keys.OfType<_3S.ElreVia.LicenseManagement.ILicenseContainer2>().FirstOrDefault( p => p.FirmCodes.Any( fc => fc == 101597 ) );
+				bestContainer = _containerToLicenses.Keys.OfType<PELTELOR.ElreVia.LicenseManagement.ILicenseContainer2>().FirstOrDefault( p => p.FirmCodes.Any( fc => fc == 101597 ) );
 			}
 
 			if ( null != bestContainer )
@@ -1297,32 +1297,32 @@ namespace LicenseManager
 		private void InitializeComponent()
 		{
 			System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(UpdateLicensesWizardDialog));
-			this._whatToDoPage = new _3S.ElreVia.ControlsContrib.Controls.WizardPage();
+			this._whatToDoPage = new PELTELOR.ElreVia.ControlsContrib.Controls.WizardPage();
 			this._installLicenseRadioButton = new System.Windows.Forms.RadioButton();
 			this._requestLicenseRadioButton = new System.Windows.Forms.RadioButton();
 			this._activateLicenseRadioButton = new System.Windows.Forms.RadioButton();
-			this._activationPage = new _3S.ElreVia.ControlsContrib.Controls.WizardPage();
+			this._activationPage = new PELTELOR.ElreVia.ControlsContrib.Controls.WizardPage();
 			this._lbContainer = new System.Windows.Forms.Label();
 			this._cbContainer = new System.Windows.Forms.ComboBox();
 			this._lbSelectedLicenses = new System.Windows.Forms.Label();
 			this._btnSelectFromRep = new System.Windows.Forms.Button();
 			this._licenseServerComboBox = new System.Windows.Forms.ComboBox();
 			this._ticketIdTextBox = new System.Windows.Forms.MaskedTextBox();
-			this._requestPage = new _3S.ElreVia.ControlsContrib.Controls.WizardPage();
+			this._requestPage = new PELTELOR.ElreVia.ControlsContrib.Controls.WizardPage();
 			this._cbContainer2 = new System.Windows.Forms.ComboBox();
 			this._contextFileButton = new System.Windows.Forms.Button();
 			this._contextFileTextBox = new System.Windows.Forms.TextBox();
 			this._vendorComboBox = new System.Windows.Forms.ComboBox();
-			this._installationPage = new _3S.ElreVia.ControlsContrib.Controls.WizardPage();
+			this._installationPage = new PELTELOR.ElreVia.ControlsContrib.Controls.WizardPage();
 			this.label16 = new System.Windows.Forms.Label();
 			this._cbContainer3 = new System.Windows.Forms.ComboBox();
 			this.label14 = new System.Windows.Forms.Label();
 			this._installLicenseButton = new System.Windows.Forms.Button();
 			this._installLicenseTextBox = new System.Windows.Forms.TextBox();
-			this._activationFinishPage = new _3S.ElreVia.ControlsContrib.Controls.WizardPage();
+			this._activationFinishPage = new PELTELOR.ElreVia.ControlsContrib.Controls.WizardPage();
 			this._saveRequestFileDialog = new System.Windows.Forms.SaveFileDialog();
 			this._installLicenseFileDialog = new System.Windows.Forms.OpenFileDialog();
-			this._selectLicensesPage = new _3S.ElreVia.ControlsContrib.Controls.WizardPage();
+			this._selectLicensesPage = new PELTELOR.ElreVia.ControlsContrib.Controls.WizardPage();
 			this.label12 = new System.Windows.Forms.Label();
 			this._lvLicenses = new System.Windows.Forms.ListView();
 			this.columnHeader1 = new System.Windows.Forms.ColumnHeader();
@@ -1368,7 +1368,7 @@ namespace LicenseManager
 			resources.ApplyResources(this.wizardControl, "wizardControl");
 			this.wizardControl.Picture = ((System.Drawing.Image)(resources.GetObject("wizardControl.Picture")));
 			this.wizardControl.SelectedIndex = 1;
-			this.wizardControl.WizardPages.AddRange(new _3S.ElreVia.ControlsContrib.Controls.WizardPage[] {
+			this.wizardControl.WizardPages.AddRange(new PELTELOR.ElreVia.ControlsContrib.Controls.WizardPage[] {
             this._whatToDoPage,
             this._activationPage,
             this._selectLicensesPage,
@@ -1714,24 +1714,24 @@ namespace LicenseManager
 		}
 
 		#endregion
-		private _3S.ElreVia.ControlsContrib.Controls.WizardPage _whatToDoPage;
+		private PELTELOR.ElreVia.ControlsContrib.Controls.WizardPage _whatToDoPage;
 		private System.Windows.Forms.RadioButton _activateLicenseRadioButton;
 		private System.Windows.Forms.RadioButton _requestLicenseRadioButton;
 		private System.Windows.Forms.RadioButton _installLicenseRadioButton;
 		private WizardPage _activationPage;
 		private System.Windows.Forms.MaskedTextBox _ticketIdTextBox;
 		private System.Windows.Forms.ComboBox _licenseServerComboBox;
-		private _3S.ElreVia.ControlsContrib.Controls.WizardPage _requestPage;
+		private PELTELOR.ElreVia.ControlsContrib.Controls.WizardPage _requestPage;
 		private System.Windows.Forms.ComboBox _vendorComboBox;
 		private System.Windows.Forms.Button _contextFileButton;
 		private System.Windows.Forms.TextBox _contextFileTextBox;
-		private _3S.ElreVia.ControlsContrib.Controls.WizardPage _installationPage;
+		private PELTELOR.ElreVia.ControlsContrib.Controls.WizardPage _installationPage;
 		private System.Windows.Forms.Button _installLicenseButton;
 		private System.Windows.Forms.TextBox _installLicenseTextBox;
-		private _3S.ElreVia.ControlsContrib.Controls.WizardPage _activationFinishPage;
+		private PELTELOR.ElreVia.ControlsContrib.Controls.WizardPage _activationFinishPage;
 		private System.Windows.Forms.SaveFileDialog _saveRequestFileDialog;
 		private System.Windows.Forms.OpenFileDialog _installLicenseFileDialog;
-		private _3S.ElreVia.ControlsContrib.Controls.WizardPage _selectLicensesPage;
+		private PELTELOR.ElreVia.ControlsContrib.Controls.WizardPage _selectLicensesPage;
 		private System.Windows.Forms.Label label12;
 		private System.Windows.Forms.ListView _lvLicenses;
 		private System.Windows.Forms.ColumnHeader columnHeader1;

@@ -6,9 +6,7 @@ using PELTELOR.ElreVia.VarDeclObject;
 using PELTELOR.ElreVia.ImplementationObject;
 using PELTELOR.ElreVia.LanguageModelUtilities;
 using PELTELOR.ElreVia.Core.Components;
-using PELTELOR.ElreVia.Compiler;
 using PELTELOR.ElreVia.Core.LanguageModel;
-using PELTELOR.ElreVia.Core.Storage;
 
 namespace PELTELOR.ElreVia.PropertyObject
 {

@@ -5,10 +5,8 @@ using PELTELOR.ElreVia.Core.Objects;
 using PELTELOR.ElreVia.VarDeclObject;
 using PELTELOR.ElreVia.ImplementationObject;
 using PELTELOR.ElreVia.LanguageModelUtilities;
-using PELTELOR.ElreVia.Core.Storage;
 
 using PELTELOR.ElreVia.Core.Components;
-using PELTELOR.ElreVia.Compiler;
 using PELTELOR.ElreVia.Core.LanguageModel;
 using PELTELOR.ElreVia.Core.Messages;
 using PELTELOR.ElreVia.Core;

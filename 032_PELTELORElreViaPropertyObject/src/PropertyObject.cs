@@ -6,8 +6,6 @@ using PELTELOR.ElreVia.LanguageModelUtilities;
 using PELTELOR.ElreVia.VarDeclObject;
 using PELTELOR.ElreVia.ImplementationObject;
 
-using PELTELOR.ElreVia.Compiler;
-using PELTELOR.ElreVia.Core.Storage;
 using PELTELOR.ElreVia.Refactoring;
 using PELTELOR.ElreVia.Core.LanguageModel;
 using PELTELOR.ElreVia.Core.Messages;

@@ -50,7 +50,9 @@ public sealed class FileSystemStorage : StorageBase
         => Observable.Defer(() => _fileSystem.Directory.EnumerateFiles(_rootDirectory, "*", SearchOption.AllDirectories)
             .Select(path => _fileSystem.Path.GetRelativePath(_rootDirectory, path).Replace(_fileSystem.Path.DirectorySeparatorChar, '/'))
             .Where(key => prefix == null || key.StartsWith(prefix, StringComparison.Ordinal))
-            .ToObservable());
+            // Off the caller's thread: callers that block inside their own callbacks (the proxy
+            // updater's Finally) would otherwise wait on their own trampoline.
+            .ToObservable(System.Reactive.Concurrency.TaskPoolScheduler.Default));
 
     protected override Task<bool> DoesExistObjectAsync(string key, CancellationToken cancellationToken)
         => Task.FromResult(_fileSystem.File.Exists(GetPath(key, nameof(key))));

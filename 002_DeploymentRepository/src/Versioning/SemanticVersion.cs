@@ -51,6 +51,20 @@ namespace Deployment.Repository.Versioning
             }
         }
 
+        public static SemanticVersion Parse(string v) => new SemanticVersion(v);
+
+        public static SemanticVersion Zero { get; } = new SemanticVersion("0.0.0");
+
+        /// <summary>
+        /// The lowest version there is: 0.0.0 with the lowest pre-release label.
+        /// </summary>
+        public static SemanticVersion MinSemanticVersion { get; } = new SemanticVersion("0.0.0-0");
+
+        /// <summary>
+        /// True when the given version is this version or higher, this one taken as the minimum.
+        /// </summary>
+        public bool Satisfies(string version) => Parse(version) >= this;
+
         internal NuGet.Versioning.NuGetVersion NuGetVersion { get; }
 
         /// <inheritdoc/>

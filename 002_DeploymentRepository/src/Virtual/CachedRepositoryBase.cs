@@ -1,3 +1,4 @@
+using Deployment.Common;
 using Deployment.Repository.Internal;
 using Deployment.Storage;
 using System;

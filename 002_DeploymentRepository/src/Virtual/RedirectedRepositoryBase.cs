@@ -26,7 +26,7 @@ namespace Deployment.Repository.Virtual
         /// <param name="asyncSelector">Delegate that returns source key/version, overriding specified key/version; or null if no redirection necessary for the specified key/version.</param>
         /// <param name="environment"><see cref="Common.IEnvironment"/> in which this <see cref="IRepository{TKey,TVersion}"/> instance runs.</param>
         protected RedirectedRepositoryBase(string name, bool isPublic, IRepository<TKey, TVersion> sourceRepository, System.Func<TKey, TVersion, System.Threading.Tasks.Task<Redirection>> asyncSelector, Common.IEnvironment environment)
-            : base(environment, isConfiguredSelf: false)
+            : base(environment, constructedByConfiguration: false)
         {
             this.Name = name ?? throw new System.ArgumentNullException(nameof(name));
             this.IsPublic = isPublic;
@@ -42,7 +42,7 @@ namespace Deployment.Repository.Virtual
         /// <param name="configuration">Configuration.</param>
         /// <param name="environment"><see cref="Common.IEnvironment"/> in which this <see cref="IRepository{TKey,TVersion}"/> instance runs.</param>
         protected RedirectedRepositoryBase(RedirectedRepositoryConfiguration<TKey, TVersion> configuration, Common.IEnvironment environment)
-            : base(environment, isConfiguredSelf: true)
+            : base(environment, constructedByConfiguration: true)
         {
             if (configuration == null)
                 throw new System.ArgumentNullException(nameof(configuration));

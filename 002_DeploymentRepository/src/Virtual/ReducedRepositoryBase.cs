@@ -29,7 +29,7 @@ namespace Deployment.Repository.Virtual
         /// <param name="predicate">The predicate that determines which artifacts are included in this repository.</param>
         /// <param name="environment"><see cref="Common.IEnvironment"/> in which this <see cref="IRepository{TKey,TVersion}"/> instance runs.</param>
         protected ReducedRepositoryBase(string name, bool isPublic, IRepository<TKey, TVersion> sourceRepository, System.Func<TKey, TVersion, System.Threading.Tasks.Task<bool>> predicate, Common.IEnvironment environment)
-            : base(environment, isConfiguredSelf: false)
+            : base(environment, constructedByConfiguration: false)
         {
             this.Name = name ?? throw new System.ArgumentNullException(nameof(name));
             this.IsPublic = isPublic;
@@ -43,7 +43,7 @@ namespace Deployment.Repository.Virtual
         /// <param name="configuration">Configuration.</param>
         /// <param name="environment"><see cref="Common.IEnvironment"/> in which this <see cref="IRepository{TKey,TVersion}"/> instance runs.</param>
         protected ReducedRepositoryBase(ReducedRepositoryConfiguration<TKey, TVersion> configuration, Common.IEnvironment environment)
-            : base(environment, isConfiguredSelf: true)
+            : base(environment, constructedByConfiguration: true)
         {
             if (configuration == null)
                 throw new System.ArgumentNullException(nameof(configuration));

@@ -1,3 +1,4 @@
+using Deployment.Repository.Source;
 using Deployment.Repository.Versioning;
 
 namespace Deployment.Repository.Package.Source

@@ -1,1 +1,9 @@
 # The ELREVIA profile: one plug-in assembly name per line (the host itself is always loaded).
+PELTELOR.ElreVia.CodeMeter
+PELTELOR.ElreVia.DeviceCommunicationEditor
+LicenseManager
+PELTELOR.ElreVia.ObjectManager
+PELTELOR.ElreVia.PropertyObject
+PELTELOR.ElreVia.PlugIns
+PELTELOR.ElreVia.MessageView
+PELTELOR.ElreVia.OnlineHelp

@@ -15,7 +15,7 @@ namespace PELTELOR.ElreVia.Core
 {
     [TypeGuid("{0D6B1C64-5E7A-4E0B-8F7B-2B7E5D1C9A30}")]
     [SystemInterface("PELTELOR.ElreVia.Core.IEngine")]
-    class HostEngine : IEngine9
+    class HostEngine : IEngine11
     {
         SynchronizationContext _primaryContext;
         Thread _primaryThread;
@@ -24,6 +24,15 @@ namespace PELTELOR.ElreVia.Core
         bool _bShutdown;
 
         public IFrame Frame { get; set; }
+        public event EngineExitingEventHandler Exiting;
+        public IOEMCustomization OEMCustomization { get; } = new OEMCustomization();
+        public IResourceManager ResourceManager { get; } = new HostResourceManager();
+        public Desktop.IEditorManager EditorManager { get; } = new Desktop.HostEditorManager();
+        public IProjectManager Projects { get; } = new HostProjectManager();
+        int _nLengthyOperations;
+        public bool LengthyOperationIsActive => _nLengthyOperations > 0;
+        public Objects.IProgressCallback StartLengthyOperation() { _nLengthyOperations++; return new HostProgressCallback(this); }
+        internal void EndLengthyOperation(HostProgressCallback progress) { if (_nLengthyOperations > 0) _nLengthyOperations--; }
         internal IMessageService MessageService { get; private set; } = new MessageBoxMessageService();
         public ICommandLineManager CommandLineManager { get; private set; }
 
@@ -74,6 +83,7 @@ namespace PELTELOR.ElreVia.Core
         {
             if (_bShutdown) return;
             _bShutdown = true;
+            Exiting?.Invoke();
             if (Frame != null && !Frame.Form.IsDisposed)
                 Frame.Form.Dispose();
         }

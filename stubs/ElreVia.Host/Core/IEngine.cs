@@ -7,11 +7,21 @@ using PELTELOR.ElreVia.Core.Views;
 
 namespace PELTELOR.ElreVia.Core
 {
+    public delegate void EngineExitingEventHandler();
+
     public interface IEngine
     {
         IFrame Frame { get; set; }
+        IOEMCustomization OEMCustomization { get; }
+        IResourceManager ResourceManager { get; }
+        Desktop.IEditorManager EditorManager { get; }
+        IProjectManager Projects { get; }
+        Objects.IProgressCallback StartLengthyOperation();
+        bool LengthyOperationIsActive { get; }
         void Initialize();
         void Shutdown();
+        /// <summary>Raised when the engine shuts down.</summary>
+        event EngineExitingEventHandler Exiting;
         object InvokeInPrimaryThread(Delegate method, object[] args, bool bAsync);
     }
 
@@ -20,7 +30,11 @@ namespace PELTELOR.ElreVia.Core
         void SetMessageService(IMessageService messageService);
     }
 
-    public interface IEngine7 : IEngine2
+    public interface IEngine3 : IEngine2
+    {
+    }
+
+    public interface IEngine7 : IEngine3
     {
         /// <summary>Called in the no-UI mode once the console is set up: runs the batch work of the command line.</summary>
         void ReportConsoleReady();
@@ -31,5 +45,9 @@ namespace PELTELOR.ElreVia.Core
         /// <summary>Initializes with the program's own switch and option descriptions; args null means the process's arguments.</summary>
         void Initialize(IList<ICommandLineSwitchDescription> switches, IList<ICommandLineOptionDescription> options, string[] args);
         ICommandLineManager CommandLineManager { get; }
+    }
+
+    public interface IEngine11 : IEngine9
+    {
     }
 }

@@ -12,7 +12,11 @@ namespace PELTELOR.ElreVia.Core
 
         public static object Get(string stInterface) => s_instances.TryGetValue(stInterface, out var o) ? o : null;
 
+        internal static IEnumerable<object> All => s_instances.Values;
+
         public static IEngine Engine => (IEngine)Get(typeof(IEngine).FullName);
+
+        public static Objects.IObjectManager ObjectManager => (Objects.IObjectManager)Get(typeof(Objects.IObjectManager).FullName);
 
         public static IMessageStorage MessageStorage => (IMessageStorage)Get(typeof(IMessageStorage).FullName);
 

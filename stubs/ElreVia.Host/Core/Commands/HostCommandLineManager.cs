@@ -16,6 +16,8 @@ namespace PELTELOR.ElreVia.Core.Commands
             _options = options;
         }
 
+        public string GetOption(string stOption) => _cmdLine.GetOptionValue(stOption);
+
         public IList<string> CreateCommandLineInfoCache()
         {
             var errors = new List<string>();

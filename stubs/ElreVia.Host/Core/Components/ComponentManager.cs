@@ -27,10 +27,13 @@ namespace PELTELOR.ElreVia.Core.Components
         protected ComponentManager()
         {
             Singleton = this;
-            RootFolder = Path.GetDirectoryName(Application.ExecutablePath);
+            // The program's folder (also when the host runs inside another process, e.g. a test runner).
+            RootFolder = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
         }
 
         public string RootFolder { get; }
+        /// <summary>The folder of the program and its helper programs.</summary>
+        public string CommonFolder => RootFolder;
         public string ProfilesFolder => Path.Combine(RootFolder, "Profiles");
         public string DeferredInstallFolder => Path.Combine(RootFolder, "DeferredInstall");
         public bool ShadowCopyFiles => s_bShadowCopyFiles;
@@ -95,6 +98,9 @@ namespace PELTELOR.ElreVia.Core.Components
         }
 
         public T CreateInstance<T>(Guid typeGuid) => (T)CreateInstance(typeGuid);
+
+        /// <summary>The active type with that type GUID, or null.</summary>
+        public Type GetType(Guid typeGuid) => ActiveTypes.FirstOrDefault(t => TypeGuidAttribute.FromType(t)?.Guid == typeGuid);
 
         public void NotifyUnhandledException(UnhandledExceptionEventArgs e) => Console.Error.WriteLine(e.ExceptionObject);
     }

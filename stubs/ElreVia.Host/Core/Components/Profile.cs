@@ -1,5 +1,6 @@
 // Stand-in for the IDE host framework: a profile, read from "<name>.profile" in the profiles folder.
 // Each line that is not empty and does not start with '#' names a plug-in assembly of the profile.
+using System;
 using System.IO;
 using System.Linq;
 
@@ -9,6 +10,13 @@ namespace PELTELOR.ElreVia.Core.Components
     {
         public string Name { get; private set; }
         public string[] PlugIns { get; private set; }
+
+        /// <summary>The exact version of the active plug-in with that GUID when the profile holds it, otherwise null.</summary>
+        public VersionConstraint GetVersionConstraint(Guid plugInGuid)
+        {
+            var plugIn = ComponentManager.Singleton?.PlugInCache?.PlugIns.FirstOrDefault(p => p.Name?.Guid == plugInGuid);
+            return plugIn != null && PlugIns.Contains(plugIn.Assembly.GetName().Name, StringComparer.OrdinalIgnoreCase) ? new ExactVersionConstraint(plugIn.Name.Version) : null;
+        }
 
         internal static Profile Load(string stFolder, string stName)
         {

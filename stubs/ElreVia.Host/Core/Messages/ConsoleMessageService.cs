@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace PELTELOR.ElreVia.Core.Messages
 {
-    public class ConsoleMessageService : IMessageService
+    public class ConsoleMessageService : IMessageServiceWithKeys
     {
         readonly bool _bNoPrompts;
 

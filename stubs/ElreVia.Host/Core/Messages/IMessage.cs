@@ -7,6 +7,10 @@ namespace PELTELOR.ElreVia.Core.Messages
     {
         string Text { get; }
         Severity Severity { get; }
+        /// <summary>The source position: the object (Guid.Empty for none) and the position in it.</summary>
+        int ProjectHandle { get; }
+        System.Guid ObjectGuid { get; }
+        long Position { get; }
     }
 
     public interface IMessage4 : IMessage

@@ -3,7 +3,7 @@ using System.Windows.Forms;
 
 namespace PELTELOR.ElreVia.Core.Messages
 {
-    class MessageBoxMessageService : IMessageService
+    class MessageBoxMessageService : IMessageServiceWithKeys
     {
         static void Show(string stMessage, object[] args, MessageBoxIcon icon) =>
             MessageBox.Show(ConsoleMessageService.Format(stMessage, args), "ELREVIA", MessageBoxButtons.OK, icon);

@@ -1,6 +1,8 @@
 // Stand-in for the IDE host framework: the frame, a plain window with one menu that lists the
-// registered commands and runs the chosen one.
+// registered commands and runs the chosen one; the views it opens are tabs below the menu.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
 using PELTELOR.ElreVia.Core.Components;
 
@@ -9,6 +11,9 @@ namespace PELTELOR.ElreVia.Core.Views
     [TypeGuid("{F9E83065-701C-4cb4-90D4-DDC4C1FB8EB6}")]
     class HostFrame : IFrame
     {
+        readonly TabControl _tabs = new TabControl { Dock = DockStyle.Fill };
+        readonly List<KeyValuePair<Guid, IView>> _views = new List<KeyValuePair<Guid, IView>>();
+
         public HostFrame()
         {
             Form = new Form { Text = "ELREVIA - " + ComponentManager.Singleton.ActiveProfileName, Width = 800, Height = 600 };
@@ -16,21 +21,82 @@ namespace PELTELOR.ElreVia.Core.Views
             foreach (var command in ((HostEngine)SystemInstances.Engine).Commands)
             {
                 if (!command.IsVisible(false)) continue;
-                var item = new ToolStripMenuItem(command.Name) { ToolTipText = command.ToolTipText, Enabled = command.Enabled };
+                var item = new ToolStripMenuItem(command.Name) { ToolTipText = command.ToolTipText };
                 item.Click += (s, e) =>
                 {
                     try { command.ExecuteBatch(command.CreateBatchArguments()); }
                     catch (Exception ex) { SystemInstances.MessageService.Error(ex.Message, "CommandFailed"); }
                 };
+                // Asked when the menu opens: a command may look at the frame, which exists only then.
+                menu.DropDownOpening += (s, e) => item.Enabled = command.Enabled;
                 menu.DropDownItems.Add(item);
                 command.AddedToUI();
             }
             var strip = new MenuStrip();
             strip.Items.Add(menu);
             Form.MainMenuStrip = strip;
+            Form.Controls.Add(_tabs);
             Form.Controls.Add(strip);
         }
 
         public Form Form { get; }
+
+        public IView[] GetViews(Guid viewFactoryGuid) => _views.Where(v => v.Key == viewFactoryGuid).Select(v => v.Value).ToArray();
+
+        public IView OpenView(Guid viewFactoryGuid, string stParameters)
+        {
+            var view = GetViews(viewFactoryGuid).FirstOrDefault();
+            if (view == null)
+            {
+                view = ComponentManager.Singleton.CreateInstance<IViewFactory>(viewFactoryGuid).Create(stParameters);
+                if (view == null) return null;
+                Add(viewFactoryGuid, view);
+            }
+            ActiveView = view;
+            return view;
+        }
+
+        public IView ActiveView
+        {
+            get { return _views.Select(v => v.Value).FirstOrDefault(v => v.Control.Parent == _tabs.SelectedTab); }
+            set
+            {
+                if (value == null) return;
+                _tabs.SelectedTab = (TabPage)value.Control.Parent;
+                value.Control.Focus();
+            }
+        }
+
+        public IView OpenEditorView(int nProjectHandle, Guid objectGuid, long nPosition)
+        {
+            var objectManager = SystemInstances.ObjectManager;
+            if (objectManager == null || !objectManager.ExistsObject(nProjectHandle, objectGuid)) return null;
+            var view = new EditorView(objectManager.GetFullName(nProjectHandle, objectGuid), nPosition);
+            Add(Guid.Empty, view);
+            ActiveView = view;
+            return view;
+        }
+
+        void Add(Guid viewFactoryGuid, IView view)
+        {
+            var page = new TabPage(view.Caption);
+            view.Control.Dock = DockStyle.Fill;
+            page.Controls.Add(view.Control);
+            _tabs.TabPages.Add(page);
+            _views.Add(new KeyValuePair<Guid, IView>(viewFactoryGuid, view));
+        }
+
+        /// <summary>This host has no editors of its own: the editor view names the object and the position it shows.</summary>
+        class EditorView : IView
+        {
+            internal EditorView(string stObject, long nPosition)
+            {
+                Caption = stObject;
+                Control = new Label { Text = $"{stObject} @ {nPosition}" };
+            }
+
+            public Control Control { get; }
+            public string Caption { get; }
+        }
     }
 }

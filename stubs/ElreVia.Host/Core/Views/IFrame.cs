@@ -1,4 +1,5 @@
 // Stand-in for the IDE host framework: the main window.
+using System;
 using System.Windows.Forms;
 
 namespace PELTELOR.ElreVia.Core.Views
@@ -6,5 +7,12 @@ namespace PELTELOR.ElreVia.Core.Views
     public interface IFrame
     {
         Form Form { get; }
+        /// <summary>The open views that the factory with that type GUID made.</summary>
+        IView[] GetViews(Guid viewFactoryGuid);
+        /// <summary>Shows the factory's open view, or creates and shows one.</summary>
+        IView OpenView(Guid viewFactoryGuid, string stParameters);
+        IView ActiveView { get; set; }
+        /// <summary>Opens the editor of that object at that position; null when the object does not exist.</summary>
+        IView OpenEditorView(int nProjectHandle, Guid objectGuid, long nPosition);
     }
 }

@@ -75,10 +75,9 @@ namespace PELTELOR.ElreVia.DeviceCommunicationEditor
             // Firm code 6000437 is dropped before the request so no update file is fetched for it;
             // it is only used later in the confirmation step.
             ActivateLicense_RemoveUfc(dongleToFirmCodes, container);
-            // ContainerSerial is not set here, so the confirmation step reads a null serial and
-            // its catch swallows the result.
             ActivateRegularTicket(new TicketActivationDetails {
                 ContainerHandle = container.Handle,
+                ContainerSerial = container.SerialNumber,
                 TicketId = stTicket,
                 LicenseIds = licenseIds.Values,
                 FirmCodes = dongleToFirmCodes[container],
@@ -158,8 +157,7 @@ namespace PELTELOR.ElreVia.DeviceCommunicationEditor
             // Every failure in the confirmation is swallowed so it never fails an activation that
             // has already been applied.
             try {
-                // Only containers whose serial starts with "130-" or "3-" are confirmed; a null
-                // serial throws here and ends in the empty catch.
+                // Only containers whose serial starts with "130-" or "3-" are confirmed.
                 if (details.ContainerSerial.StartsWith("130-", StringComparison.InvariantCultureIgnoreCase) || 
                     details.ContainerSerial.StartsWith("3-", StringComparison.InvariantCultureIgnoreCase))
                 {

@@ -3,14 +3,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using _3S.ElreVia.Core;
-using _3S.ElreVia.Core.Components;
-using _3S.ElreVia.Core.Online;
-using _3S.ElreVia.Utilities;
-using _3S.ElreVia.CodeMeter;
-using _3S.ElreVia.LicenseManagement;
+using PELTELOR.ElreVia.Core;
+using PELTELOR.ElreVia.Core.Components;
+using PELTELOR.ElreVia.Core.Online;
+using PELTELOR.ElreVia.Utilities;
+using PELTELOR.ElreVia.CodeMeter;
+using PELTELOR.ElreVia.LicenseManagement;
 
-namespace _3S.ElreVia.DeviceCommunicationEditor
+namespace PELTELOR.ElreVia.DeviceCommunicationEditor
 {
     /// <summary>
     /// Exposes one license container on a connected controller, reached through the online device,
@@ -169,8 +169,7 @@ namespace _3S.ElreVia.DeviceCommunicationEditor
                 bool bErr;
                 rtsCom.ActivateUpdatedContextFile(stFilename, Handle, out bErr);
                 
-                // Returns the error flag from the device, so true here means the install failed.
-                return bErr;
+                return !bErr;
             }        
         }
 

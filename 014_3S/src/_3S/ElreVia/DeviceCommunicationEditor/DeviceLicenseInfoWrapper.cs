@@ -1,8 +1,8 @@
 using System;
 using System.Diagnostics;
-using _3S.ElreVia.LicenseManagement;
+using PELTELOR.ElreVia.LicenseManagement;
 
-namespace _3S.ElreVia.DeviceCommunicationEditor
+namespace PELTELOR.ElreVia.DeviceCommunicationEditor
 {
 	// Wraps a license info of the CodeMeter assembly into the license management interface.
 	[DebuggerDisplay("Name: {Name}, ProductCode: {ProductCode}, FeatureMap: {FeatureMap}")]

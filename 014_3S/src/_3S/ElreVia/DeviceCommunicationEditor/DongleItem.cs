@@ -1,6 +1,6 @@
 using System;
 
-namespace _3S.ElreVia.DeviceCommunicationEditor
+namespace PELTELOR.ElreVia.DeviceCommunicationEditor
 {
     /// <summary>
     /// A container as listed by the device: a handle (-1 when unset) and an info text holding

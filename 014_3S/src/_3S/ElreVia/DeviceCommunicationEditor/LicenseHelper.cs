@@ -3,9 +3,9 @@ using System.Drawing;
 using System.Diagnostics;
 using System.IO;
 
-using _3S.ElreVia.Utilities;
+using PELTELOR.ElreVia.Utilities;
 
-namespace _3S.ElreVia.DeviceCommunicationEditor
+namespace PELTELOR.ElreVia.DeviceCommunicationEditor
 {
     /// <summary>
     /// Shared constants and paths for device licensing; OEM customization values override the

@@ -1,4 +1,4 @@
-namespace _3S.ElreVia.DeviceCommunicationEditor {
+namespace PELTELOR.ElreVia.DeviceCommunicationEditor {
     using System.Xml.Serialization;
 
     /// <remarks/>

@@ -1,0 +1,6 @@
+namespace Deployment.Repository;
+
+public enum RepositoryProgressUnit
+{
+    Bytes
+}

@@ -1,0 +1,79 @@
+// Stand-in for the IDE's declaration (VarDeclObject) and implementation (ImplementationObject) plug-ins:
+// the embedded objects that hold a POU's declaration text and its structured text body.
+using System;
+using PELTELOR.ElreVia.Core.Components;
+using PELTELOR.ElreVia.Core.Objects;
+
+[assembly: PlugInGuid("{9D2F4B6A-8C1E-4A3B-B5D7-2E4F6A8C0B13}")]
+
+namespace PELTELOR.ElreVia.VarDeclObject
+{
+    public interface ITextVarDeclObject : IEmbeddedObject
+    {
+        string TextDocument { get; set; }
+        string GetDeclarationSnippet();
+    }
+
+    [TypeGuid("{3A5C7E9B-1D2F-4B6A-8C0E-5F7A9B1C3D24}")]
+    public class TextVarDeclObject : GenericObject2, ITextVarDeclObject
+    {
+        [DefaultSerialization("TextDocument")] [DefaultDuplication(DuplicationMethod.Copy)] string _stText = string.Empty;
+        public string TextDocument { get => _stText; set => _stText = value ?? string.Empty; }
+        public string GetDeclarationSnippet() => _stText;
+    }
+}
+
+namespace PELTELOR.ElreVia.ImplementationObject
+{
+    public interface IImplementationObject : IEmbeddedObject
+    {
+        string TextDocument { get; set; }
+        string GetImplementationSnippet();
+    }
+
+    public interface IImplementationObjectFactory
+    {
+        IImplementationObject Create();
+    }
+
+    [TypeGuid("{5B7D9F1A-2C4E-4A6B-9D8F-0E2A4C6E8B35}")]
+    public class StructuredTextImplementationObject : GenericObject2, IImplementationObject
+    {
+        [DefaultSerialization("TextDocument")] [DefaultDuplication(DuplicationMethod.Copy)] string _stText = string.Empty;
+        public string TextDocument { get => _stText; set => _stText = value ?? string.Empty; }
+        public string GetImplementationSnippet() => _stText;
+    }
+
+    [TypeGuid("{6C8E0A2B-3D5F-4B7C-8E9A-1F3B5D7F9C46}")]
+    public class StructuredTextImplementationObjectFactory : IImplementationObjectFactory
+    {
+        public IImplementationObject Create() => new StructuredTextImplementationObject();
+    }
+}
+
+namespace PELTELOR.ElreVia.InputAssistant
+{
+    public interface IInputAssistantService { }
+    public interface IStructuredTypesInputAssistantCategory { }
+    public interface IStandardTypesInputAssistantCategory { }
+}
+
+namespace PELTELOR.ElreVia.Refactoring
+{
+    public interface IRefactoringService { }
+}
+
+namespace PELTELOR.ElreVia.LanguageModelUtilities
+{
+    public interface ICrossReferenceService { }
+}
+
+namespace PELTELOR.ElreVia.ProjectCompare
+{
+    public interface IObjectComparer { }
+}
+
+namespace PELTELOR.ElreVia.ProjectLocalization
+{
+    public interface ILocalizationManager { }
+}
