@@ -86,16 +86,16 @@ namespace Deployment.Search.Package
 						foreach (var entry in fileStream.Entries.Where(e => !string.IsNullOrEmpty(e.Name)))
 						{
 							// Some guards against silly archives:
-							// - Make sure that Windows path separators are used
+							// - Make sure that the platform's path separators are used
 							// - Don't allow for paths pointing outside the temp directory (zip slip protection)
-							var fullPath = entry.FullName.Replace('/', '\\').TrimStart('\\');
+							var fullPath = entry.FullName.Replace('\\', '/').Replace('/', System.IO.Path.DirectorySeparatorChar).TrimStart(System.IO.Path.DirectorySeparatorChar);
 
 							string destination = System.IO.Path.GetFullPath(fileSystem.Path.Join(tempDirectory, fullPath));
 
 							// The prefix check drops any entry whose resolved path escapes
-							// tempDirectory, e.g. "..\x.dll" resolves beside the folder and is
+							// tempDirectory, e.g. "../x.dll" resolves beside the folder and is
 							// skipped with a warning rather than failing the package.
-							if (!destination.StartsWith(tempDirectory))
+							if (!destination.StartsWith(tempDirectory + System.IO.Path.DirectorySeparatorChar))
 							{
 								if (logger != null)
 								{
@@ -109,7 +109,7 @@ namespace Deployment.Search.Package
 							fileSystem.Directory.CreateDirectory(parentDirectory);
 						
 							using (var srcStream = entry.Open())
-							using (var dstStream = fileSystem.FileStream.Create(destination, System.IO.FileMode.CreateNew)) // Note: This will not overwrite existing files. This is by design so that databank extraction to the same directory will not overwrite any files.
+							using (var dstStream = fileSystem.FileStream.New(destination, System.IO.FileMode.CreateNew)) // Note: This will not overwrite existing files. This is by design so that databank extraction to the same directory will not overwrite any files.
 							{
 								srcStream.CopyTo(dstStream);
 							}
@@ -120,7 +120,7 @@ namespace Deployment.Search.Package
 				// Analyze plug-ins in temporary directory ...
 				plugInFiles = fileSystem.Directory.GetFiles(tempDirectory, "*.plugin.dll", System.IO.SearchOption.AllDirectories);
 
-				return analyzer.AnalyzePlugInBundle(plugInFiles, extractDescription: true, extractConfigurationProperties: true);
+				return analyzer.AnalyzePlugInBundle(plugInFiles);
 			}
 			catch (Exception ex)
 			{

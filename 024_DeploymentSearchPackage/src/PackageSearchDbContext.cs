@@ -78,14 +78,14 @@ namespace Deployment.Search.Package
                 Version = artifact.Version,
                 ETag = payload.ETag,
                 ETagLower = payload.ETag?.ToLowerInvariant(),
-                RequiredInstallerVersion = payload.PackageManifest.RequiredInstallerVersion,
-                Name = CreateLocalizedStrings<PName>(dbPackage, payload.PackageManifest.Name),
-                Vendor = CreateLocalizedStrings<PVendor>(dbPackage, payload.PackageManifest.Vendor),
-                Copyright = CreateLocalizedStrings<PCopyright>(dbPackage, payload.PackageManifest.Copyright),
-                Description = CreateLocalizedStrings<PDescription>(dbPackage, payload.PackageManifest.Description),
-                PlugIns = CreatePlugIns(dbPackage, payload.PlugInBundle),
-                Tags = CreateOrGetTags(dbPackage, payload.Tags)
+                RequiredInstallerVersion = payload.PackageManifest.RequiredInstallerVersion
             };
+            pPackage.Name = CreateLocalizedStrings<PName>(pPackage, payload.PackageManifest.Name);
+            pPackage.Vendor = CreateLocalizedStrings<PVendor>(pPackage, payload.PackageManifest.Vendor);
+            pPackage.Copyright = CreateLocalizedStrings<PCopyright>(pPackage, payload.PackageManifest.Copyright);
+            pPackage.Description = CreateLocalizedStrings<PDescription>(pPackage, payload.PackageManifest.Description);
+            pPackage.PlugIns = CreatePlugIns(pPackage, payload.PlugInBundle);
+            pPackage.Tags = CreateOrGetTags(pPackage, payload.Tags);
 
             dbPackage = pPackage;
             Add(dbPackage);

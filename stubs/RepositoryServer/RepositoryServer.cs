@@ -1,6 +1,7 @@
 // Stand-in for the deployment repository web service (not in the first commit): serves local
 // repositories over HTTP the way Deployment.Repository.Source.RemoteRepositoryBase asks for them:
-// GET api/1/repositories/{urlPart}/{name}/keys|versions|metadata|content|browsedata.
+// GET api/1/repositories/{urlPart}/{name}/keys|versions|metadata|content|browsedata, and search
+// when the server is given a search (the query holds the serialized search criteria).
 using System.Net;
 using System.Reactive.Linq;
 using System.Text;
@@ -16,12 +17,15 @@ public sealed class RepositoryServer<TKey, TVersion> : IDisposable
     private readonly HttpListener _listener = new();
     private readonly IReadOnlyDictionary<string, IRepository<TKey, TVersion>> _repositories;
     private readonly JsonConverter[] _jsonConverters;
+    private readonly Func<string, IDictionary<string, string>, Task<IList<ArtifactId<TKey, TVersion>>>>? _search;
 
     /// <summary>
     /// Listens on http://127.0.0.1:{port}/ and serves each repository under its name.
     /// </summary>
-    public RepositoryServer(int port, IReadOnlyDictionary<string, IRepository<TKey, TVersion>> repositories, JsonConverter[] jsonConverters)
+    public RepositoryServer(int port, IReadOnlyDictionary<string, IRepository<TKey, TVersion>> repositories, JsonConverter[] jsonConverters,
+        Func<string, IDictionary<string, string>, Task<IList<ArtifactId<TKey, TVersion>>>>? search = null)
     {
+        _search = search;
         _repositories = repositories;
         _jsonConverters = jsonConverters;
         BaseAddress = new Uri($"http://127.0.0.1:{port}/");
@@ -87,6 +91,14 @@ public sealed class RepositoryServer<TKey, TVersion> : IDisposable
                     break;
                 case "content":
                     await WriteDownloadAsync(response, await repository.GetContentAsync(handler.GetKeyFromDictionary(parameters), handler.GetVersionFromDictionary(parameters), etag));
+                    break;
+                case "search" when _search != null:
+                    var found = await _search(segments[4], parameters);
+                    await WriteJsonAsync(response, new
+                    {
+                        Items = found.Skip(start).Take(PageSize).Select(id => new { id.Key, id.Version }).ToArray(),
+                        ContinuationToken = NextToken(start, found.Count)
+                    });
                     break;
                 case "browsedata":
                     await WriteDownloadAsync(response, await repository.GetBrowseDataAsync(etag));

@@ -14,9 +14,7 @@ namespace Deployment.Search.Package.Internal
                 return null;
             }
 
-            // ToLower uses the current culture, which must agree with how the stored lowercased
-            // columns were produced.
-            pattern = pattern.ToLower();
+            pattern = pattern.ToLowerInvariant();
             // * maps to % and ? maps to _, e.g. "App*v?" becomes "app%v_". Literal % or _ in the
             // input are passed through and still act as wildcards.
             pattern = pattern.Replace('*', '%');

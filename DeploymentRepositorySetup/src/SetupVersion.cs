@@ -1,0 +1,19 @@
+namespace Deployment.Repository.Setup;
+
+public class SetupVersion : IEquatable<SetupVersion>
+{
+    public SetupVersion(string value)
+    {
+        Value = value ?? throw new ArgumentNullException(nameof(value));
+    }
+
+    public string Value { get; }
+
+    public bool Equals(SetupVersion? other) => other is not null && Value == other.Value;
+
+    public override bool Equals(object? obj) => Equals(obj as SetupVersion);
+
+    public override int GetHashCode() => Value.GetHashCode();
+
+    public override string ToString() => Value;
+}
