@@ -6,7 +6,6 @@ using System.Text;
 using System.Windows.Forms;
 using TD.SandBar;
 using PELTELOR.ElreVia.Controls;
-using PELTELOR.ElreVia.Controls.Collections;
 using PELTELOR.ElreVia.Controls.Common;
 using PELTELOR.ElreVia.Controls.Controls;
 using PELTELOR.ElreVia.Core;
@@ -221,7 +220,7 @@ namespace PELTELOR.ElreVia.StaticAnalysisManager
             // view is not cleared when it closes.
             if (APEnvironment.Engine.Frame != null && APEnvironment.Engine.Frame is IFrame4)
             {
-                ((IFrame4)APEnvironment.Engine.Frame).ViewClosing += new ViewCancelEventHandler(this.OnViewClosing);
+                ((IFrame4)APEnvironment.Engine.Frame).ViewClosing += new ViewCancelEventHandler(OnViewClosing);
             }
 
             APEnvironment.ObjectMgr.ProjectClosed += new ProjectClosedEventHandler(OnProjectClosed);
@@ -298,7 +297,7 @@ namespace PELTELOR.ElreVia.StaticAnalysisManager
 
         #region OnProjectClosed
 
-        private void OnProjectClosed(object sender, ProjectClosedEventArgs e)
+        private void OnProjectClosed(object sender, ProjectEventArgs e)
         {
             // Only closing the primary project closes this view; closing a library project leaves
             // it open.
@@ -674,7 +673,7 @@ namespace PELTELOR.ElreVia.StaticAnalysisManager
                 int iColumnWidth = (_treeTableView.Width - 25) / _treeTableView.Columns.Count;
                 int iExtColumnWidth = iColumnWidth;
 
-                if ( iExtColumnWidth < 200 )
+                if ( iExtColumnWidth < 200 && _treeTableView.Columns.Count > 1 )
                 {
                     iColumnWidth = (_treeTableView.Width - 25 - 200) / (_treeTableView.Columns.Count - 1);
                     iExtColumnWidth = 200;

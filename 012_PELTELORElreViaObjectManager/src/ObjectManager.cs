@@ -15,7 +15,7 @@ namespace PELTELOR.ElreVia.ObjectManager
 	/// </summary>
 	[TypeGuid("{6C0E8A42-9B1D-4F3A-8E5C-2D4F6A8B0C17}")]
 	[SystemInterface("PELTELOR.ElreVia.Core.Objects.IObjectManager")]
-	internal class ObjectManager : IObjectManager, ISVInterceptionProvider2
+	internal class ObjectManager : IObjectManager6, ISVInterceptionProvider2
 	{
 		private readonly LDictionary<int, Project> _projects = new LDictionary<int, Project>();
 		private int _nLastProjectHandle;
@@ -65,6 +65,12 @@ namespace PELTELOR.ElreVia.ObjectManager
 				project.UndoManager.SetSavePoint();
 				RaiseProjectDirtyChanged(nProjectHandle);
 			}
+		}
+
+		public void SaveProject(int nProjectHandle, Stream stream, string stStreamName, Profile profile, string stProfileName, IArchiveReporter reporter)
+		{
+			using (SaveCritical.Xaction())
+				GetProject(nProjectHandle).Save(stream, stStreamName, profile, stProfileName, (SaveArchiveReporter)reporter);
 		}
 
 		public void CloseProject(int nProjectHandle)

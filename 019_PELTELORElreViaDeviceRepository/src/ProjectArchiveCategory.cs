@@ -16,17 +16,8 @@ using PELTELOR.ElreVia.Core.Components;
 using PELTELOR.ElreVia.Core.Objects;
 using PELTELOR.ElreVia.Core.Device;
 using PELTELOR.ElreVia.Utilities;
-using PELTELOR.ElreVia.Core.Commands;
-using PELTELOR.ElreVia.Core.Extension;
-using PELTELOR.ElreVia.DeviceObject.Controls;
-using PELTELOR.ElreVia.DeviceObject;
-using PELTELOR.ElreVia.Core.Project;
-using PELTELOR.ElreVia.FdtCommunicationManager;
-using PELTELOR.ElreVia.Core.ErrorTransport;
-using PELTELOR.ElreVia.LibraryManagement;
 using PELTELOR.ElreVia.ProjectArchive;
-using PELTELOR.ElreVia.Compression;
-using PELTELOR.ElreVia.Compression.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 
 namespace PELTELOR.ElreVia.DeviceRepository
 {
@@ -295,7 +286,7 @@ namespace PELTELOR.ElreVia.DeviceRepository
 			}
 		}
 
-		string GetDevicePath(IRepositorySource source, IDeviceIdentification devId)
+		internal static string GetDevicePath(IRepositorySource source, IDeviceIdentification devId)
 		{
 			Uri uri = new Uri(source.LocationUrl);
 			string stRoot = uri.LocalPath;
@@ -324,7 +315,7 @@ namespace PELTELOR.ElreVia.DeviceRepository
 				int nRead;
 				while ((nRead = fileStream.Read(s_buffer, 0, s_buffer.Length)) > 0)
 				{
-					crc.Update(s_buffer, 0, nRead);
+					crc.Update(new ArraySegment<byte>(s_buffer, 0, nRead));
 				}
 			}
 			return crc.Value;
@@ -478,20 +469,20 @@ namespace PELTELOR.ElreVia.DeviceRepository
 				// the repository use notifyHandler to prompt the user
 				if (bInstalledVersion)
 				{
-					// With no notify handler the answer defaults to No, so an installed device is
+					// With no notify handler the answer defaults to DontOverwrite, so an installed device is
 					// never overwritten without a prompt.
-					PromptOverwriteResult res = PromptOverwriteResult.No;
+					PromptOverwriteResult res = PromptOverwriteResult.DontOverwrite;
 					if (notifyHandler != null)
 						res = notifyHandler.PromptOverwrite(stDeviceName, null);
 					switch (res)
 					{
-						case PromptOverwriteResult.Yes:
+						case PromptOverwriteResult.Overwrite:
 							break;
-						// Cancel returns false to stop the whole extraction. No keeps the
+						// CancelAction returns false to stop the whole extraction. DontOverwrite keeps the
 						// installed device and goes on with the other items.
-						case PromptOverwriteResult.Cancel:
+						case PromptOverwriteResult.CancelAction:
 							return false;
-						case PromptOverwriteResult.No:
+						case PromptOverwriteResult.DontOverwrite:
 						default:
 							return true;
 					}

@@ -1,5 +1,4 @@
 using PELTELOR.ElreVia.Controls.Controls;
-using PELTELOR.ElreVia.Core.Framework;
 using System;
 using System.Diagnostics;
 using System.Drawing;

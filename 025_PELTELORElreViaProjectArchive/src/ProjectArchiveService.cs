@@ -10,7 +10,7 @@ using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using PELTELOR.ElreVia.Controls.Common;
 
-using PELTELOR.ElreVia.Compression.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 using PELTELOR.ElreVia.Utilities;
 
 namespace PELTELOR.ElreVia.ProjectArchive
@@ -33,11 +33,13 @@ namespace PELTELOR.ElreVia.ProjectArchive
             PluginGuid = PlugInGuidAttribute.FromAssembly(typeof(ProjectArchiveService).Assembly).Guid;
             UnicodeMinVersion = new Version(3, 5, 5, 0);
             s_buffer = new byte[0x10000];
-            // The array is one longer than the invalid file name set so that its last slot can
+            // The array is one longer than the invalid file name set so that its first slot can
             // hold '%'. Escaping '%' itself (to "%25") lets a literal percent in an item id
-            // survive the Uri.UnescapeDataString call in UnescapeZipEntryName.
+            // survive the Uri.UnescapeDataString call in UnescapeZipEntryName; it goes first so
+            // that the escapes of the other characters are not escaped again.
             s_escapeChars = new char[Path.GetInvalidFileNameChars().Length + 1];
-            s_escapeChars[s_escapeChars.Length - 1] = '%';
+            s_escapeChars[0] = '%';
+            Path.GetInvalidFileNameChars().CopyTo(s_escapeChars, 1);
         }
 
         public DialogResult SelectArchiveContentsToSave(IWin32Window owner, int nProjectHandle, Guid persistenceGuid, out bool bIncludeProjectFile, out IEnumerable<IProjectArchiveItem> items, out IEnumerable<string> additionalFiles, out string stComment, out string stArchiveFileName, out bool bSendMail)
@@ -508,7 +510,7 @@ namespace PELTELOR.ElreVia.ProjectArchive
                 ZipEntry nameEntry = new ZipEntry(stEntryName);
                 // The Unicode flag tells readers that the name bytes are UTF-8 rather than a code
                 // page.
-                nameEntry.BitFlags |= GeneralBitFlags.UnicodeText;
+                nameEntry.IsUnicodeText = true;
                 return nameEntry;
             }
             else
@@ -829,10 +831,11 @@ namespace PELTELOR.ElreVia.ProjectArchive
                             if (stOriginalName.Contains("..\\"))
                                 continue;
 
-                            String stSelectedFile;
+                            String stSelectedFile = null;
                             // Missing keys leave stSelectedFile null, so files that were not
                             // selected are skipped without counting progress.
-                            additionalFiles.TryGetValue(stOriginalName, out stSelectedFile);
+                            if (additionalFiles != null)
+                                additionalFiles.TryGetValue(stOriginalName, out stSelectedFile);
 
                             if (stSelectedFile != null)
                             {
@@ -926,7 +929,7 @@ namespace PELTELOR.ElreVia.ProjectArchive
                             bool bItemWasSelected = false;
                             // Selection is matched by the category's runtime type and the exact,
                             // case-sensitive id.
-                            foreach (IProjectArchiveItem selectedItem in items)
+                            foreach (IProjectArchiveItem selectedItem in items ?? new IProjectArchiveItem[0])
                             {
                                 if (selectedItem.Category.GetType() == category.GetType() && selectedItem.Id == stId)
                                 {
@@ -1084,9 +1087,10 @@ namespace PELTELOR.ElreVia.ProjectArchive
             foreach (ZipEntry entry in zipFile)
             {
                 // Names without a backslash give -1 here, so the whole name is compared as the id.
-                Int32 separatorPos = entry.Name.IndexOf('\\');
+                String stName = entry.Name.Replace('/', '\\');
+                Int32 separatorPos = stName.IndexOf('\\');
 
-                if (UnescapeZipEntryName(entry.Name.Substring(separatorPos + 1)).Equals(item.Id, StringComparison.OrdinalIgnoreCase))
+                if (UnescapeZipEntryName(stName.Substring(separatorPos + 1)).Equals(item.Id, StringComparison.OrdinalIgnoreCase))
                 {
                     dataStream = zipFile.GetInputStream(entry);
                     return;

@@ -12,14 +12,26 @@ namespace PELTELOR.ElreVia.VarDeclObject
     {
         string TextDocument { get; set; }
         string GetDeclarationSnippet();
+        /// <summary>Adds the variable at the end of the first section of its scope, or in a new section at the end.</summary>
+        void AddDeclaration(IVarDeclaration4 declaration);
     }
 
     [TypeGuid("{3A5C7E9B-1D2F-4B6A-8C0E-5F7A9B1C3D24}")]
-    public class TextVarDeclObject : GenericObject2, ITextVarDeclObject
+    public class TextVarDeclObject : GenericObject2, ITextVarDeclObject, IVarDeclObject, PELTELOR.ElreVia.Core.LanguageModel.ILanguageModelSnippetProvider
     {
+        public IObject OwnerObject { get; set; }
+        public string GetImplementationSnippet() => null;
+        /// <summary>Positions are line indexes of the declaration text.</summary>
+        public string GetPositionText(long nPosition) => $"Line {nPosition + 1}";
+        public string GetContentString(ref long nPosition, ref int nLength, bool bWord)
+        {
+            var lines = _stText.Replace("\r\n", "\n").Split('\n');
+            return nPosition >= 0 && nPosition < lines.Length ? lines[nPosition] : null;
+        }
         [DefaultSerialization("TextDocument")] [DefaultDuplication(DuplicationMethod.Copy)] string _stText = string.Empty;
         public string TextDocument { get => _stText; set => _stText = value ?? string.Empty; }
         public string GetDeclarationSnippet() => _stText;
+        public void AddDeclaration(IVarDeclaration4 declaration) => _stText = VarDeclarationText.Add(_stText, declaration);
     }
 }
 

@@ -7,3 +7,9 @@ PELTELOR.ElreVia.PropertyObject
 PELTELOR.ElreVia.PlugIns
 PELTELOR.ElreVia.MessageView
 PELTELOR.ElreVia.OnlineHelp
+PELTELOR.ElreVia.StaticAnalysisManager
+PELTELOR.ElreVia.AutoDeclare
+PELTELOR.ElreVia.ProjectArchive
+PELTELOR.ElreVia.DeviceRepository
+PELTELOR.ElreVia.LibManObject
+PELTELOR.ElreVia.GVLObject

@@ -29,6 +29,7 @@ namespace PELTELOR.ElreVia.Core
         public IResourceManager ResourceManager { get; } = new HostResourceManager();
         public Desktop.IEditorManager EditorManager { get; } = new Desktop.HostEditorManager();
         public IProjectManager Projects { get; } = new HostProjectManager();
+        public ICommandManager CommandManager => new HostCommandManager(() => Commands);
         int _nLengthyOperations;
         public bool LengthyOperationIsActive => _nLengthyOperations > 0;
         public Objects.IProgressCallback StartLengthyOperation() { _nLengthyOperations++; return new HostProgressCallback(this); }
@@ -78,6 +79,9 @@ namespace PELTELOR.ElreVia.Core
                 throw new ArgumentException($"Unknown command: {stCommandLine}");
             command.ExecuteBatch(words.Skip(command.BatchCommand.Length).ToArray());
         }
+
+        /// <summary>This host has no compiler that keeps language models: nothing is recompiled.</summary>
+        public void UpdateLanguageModel(int nProjectHandle, Guid objectGuid) { }
 
         public void Shutdown()
         {

@@ -16,6 +16,7 @@ namespace PELTELOR.ElreVia.Core
         IResourceManager ResourceManager { get; }
         Desktop.IEditorManager EditorManager { get; }
         IProjectManager Projects { get; }
+        ICommandManager CommandManager { get; }
         Objects.IProgressCallback StartLengthyOperation();
         bool LengthyOperationIsActive { get; }
         void Initialize();
@@ -49,5 +50,7 @@ namespace PELTELOR.ElreVia.Core
 
     public interface IEngine11 : IEngine9
     {
+        /// <summary>Tells the language model that the object's language model changed.</summary>
+        void UpdateLanguageModel(int nProjectHandle, Guid objectGuid);
     }
 }

@@ -42,19 +42,107 @@ namespace PELTELOR.ElreVia.Core
     public interface IProject
     {
         int Handle { get; }
-        string Path { get; }
+        string Path { get; set; }
+        string Name { get; }
+        void Save();
+        void GetProfile(ref Components.Profile profile, ref string stProfileName);
+        /// <summary>The library id of a library project (set by the library loader).</summary>
+        string Id { get; set; }
+        bool Library { get; }
+        void Close();
+        bool HasAttribute(ProjectAttributes attribute);
+        ProjectAttributes[] Attributes { get; }
     }
 
     public interface IProjectManager
     {
         IProject PrimaryProject { get; }
+        IProject[] Projects { get; }
         IProject GetProjectByHandle(int nProjectHandle);
+        IProject CreateProject(string stDirectory, string stFileName, ProjectAttributes[] attributes);
+        /// <summary>Loads the project file; a project (not a library) opened while none is primary becomes the primary project.</summary>
+        IProject OpenProject(string stPath, Guid[] plugInGuids);
+        event PrimaryProjectSwitchedEventHandler PrimaryProjectSwitched;
     }
 
-    /// <summary>The projects opened through the engine; this host opens none itself (plug-ins open them through the object manager).</summary>
+    public delegate void PrimaryProjectSwitchedEventHandler(IProject oldProject, IProject newProject);
+
+    /// <summary>The projects opened through the engine; each is a project of the object manager saved to its path.</summary>
     class HostProjectManager : IProjectManager
     {
-        public IProject PrimaryProject => null;
-        public IProject GetProjectByHandle(int nProjectHandle) => null;
+        readonly System.Collections.Generic.List<IProject> _projects = new System.Collections.Generic.List<IProject>();
+        IProject _primaryProject;
+        public IProject PrimaryProject
+        {
+            get => _primaryProject;
+            private set { var old = _primaryProject; _primaryProject = value; if (old != value) PrimaryProjectSwitched?.Invoke(old, value); }
+        }
+        public event PrimaryProjectSwitchedEventHandler PrimaryProjectSwitched;
+        public IProject[] Projects => _projects.ToArray();
+        public IProject GetProjectByHandle(int nProjectHandle) => _projects.Find(p => p.Handle == nProjectHandle);
+
+        public IProject CreateProject(string stDirectory, string stFileName, ProjectAttributes[] attributes)
+        {
+            var stWorkingFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ELREVIA", Guid.NewGuid().ToString());
+            var project = new HostProject(SystemInstances.ObjectManager.NewProject(stWorkingFolder), System.IO.Path.Combine(stDirectory, stFileName)) { Attributes = attributes };
+            _projects.Add(project);
+            if (Array.IndexOf(attributes, ProjectAttributes.Primary) >= 0)
+                PrimaryProject = project;
+            return project;
+        }
+
+        public IProject OpenProject(string stPath, Guid[] plugInGuids)
+        {
+            var stWorkingFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ELREVIA", Guid.NewGuid().ToString());
+            int nHandle;
+            using (var stream = System.IO.File.OpenRead(stPath))
+                nHandle = SystemInstances.ObjectManager.LoadProject(stream, stPath, stWorkingFolder);
+            var project = new HostProject(nHandle, stPath);
+            _projects.Add(project);
+            if (PrimaryProject == null && !project.Library)
+            {
+                project.Attributes = new[] { ProjectAttributes.Primary, ProjectAttributes.ProvidesLanguageModel };
+                PrimaryProject = project;
+            }
+            return project;
+        }
+
+        internal void Close(IProject project)
+        {
+            SystemInstances.ObjectManager.CloseProject(project.Handle);
+            _projects.Remove(project);
+            if (PrimaryProject == project)
+                PrimaryProject = null;
+        }
+    }
+
+    class HostProject : IProject
+    {
+        internal HostProject(int nHandle, string stPath) { Handle = nHandle; Path = stPath; }
+        public int Handle { get; }
+        public string Path { get; set; }
+        public string Name => System.IO.Path.GetFileNameWithoutExtension(Path);
+        public string Id { get; set; }
+        public bool Library => System.IO.Path.GetExtension(Path).IndexOf("library", StringComparison.OrdinalIgnoreCase) >= 0;
+        public void Close() => ((HostProjectManager)SystemInstances.Engine.Projects).Close(this);
+        public ProjectAttributes[] Attributes { get; internal set; } = new ProjectAttributes[0];
+        public bool HasAttribute(ProjectAttributes attribute) => Array.IndexOf(Attributes, attribute) >= 0;
+
+        public void Save()
+        {
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path));
+            using (var stream = System.IO.File.Create(Path))
+                SystemInstances.ObjectManager.SaveProject(Handle, stream, Path);
+        }
+
+        /// <summary>The project's own profile, or the active one for a project that has none yet.</summary>
+        public void GetProfile(ref Components.Profile profile, ref string stProfileName)
+        {
+            if (!SystemInstances.ObjectManager.GetProfile(Handle, out profile, out stProfileName))
+            {
+                profile = Components.ComponentManager.Singleton.ActiveProfile;
+                stProfileName = Components.ComponentManager.Singleton.ActiveProfileName;
+            }
+        }
     }
 }

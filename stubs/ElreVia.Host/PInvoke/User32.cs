@@ -3,7 +3,7 @@ using System.Threading;
 
 namespace PELTELOR.ElreVia.PInvoke
 {
-    public static class User32
+    public static partial class User32
     {
         /// <summary>Waits a short while for window messages; the caller then pumps them.</summary>
         public static void WaitMessage() => Thread.Sleep(10);

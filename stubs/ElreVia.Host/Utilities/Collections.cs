@@ -17,6 +17,11 @@ namespace PELTELOR.ElreVia.Utilities
     {
         public LDictionary() { }
         public LDictionary(IEqualityComparer<TKey> comparer) : base(comparer) { }
+        public void AddRange(IEnumerable<KeyValuePair<TKey, TValue>> items) { foreach (var item in items) this[item.Key] = item.Value; }
+    }
+
+    public class LSortedList<TKey, TValue> : SortedList<TKey, TValue>
+    {
     }
 
     public class LHashSet<T> : HashSet<T>

@@ -10,16 +10,40 @@ namespace PELTELOR.ElreVia.Utilities
         public static string ReadAllText(string stPath, System.Text.Encoding encoding) => File.ReadAllText(stPath, encoding);
         public static void WriteAllText(string stPath, string stContents) => File.WriteAllText(stPath, stContents);
         public static void SetAttributes(string stPath, FileAttributes attributes) => File.SetAttributes(stPath, attributes);
-        public static FileStream OpenRead(string stPath) => File.OpenRead(stPath);
+        public static AuthFileStream OpenRead(string stPath) => new AuthFileStream(stPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+        public static AuthFileStream Open(string stPath, FileMode mode, FileAccess access, FileShare share) => new AuthFileStream(stPath, mode, access, share);
+        public static FileAttributes GetAttributes(string stPath) => File.GetAttributes(stPath);
+        public static void WriteAllLines(string stPath, System.Collections.Generic.IEnumerable<string> lines) => File.WriteAllLines(stPath, lines);
+        public static System.DateTime GetCreationTimeUtc(string stPath) => File.GetCreationTimeUtc(stPath);
+        public static System.DateTime GetLastAccessTimeUtc(string stPath) => File.GetLastAccessTimeUtc(stPath);
+        public static System.DateTime GetLastWriteTimeUtc(string stPath) => File.GetLastWriteTimeUtc(stPath);
+        public static void SetCreationTimeUtc(string stPath, System.DateTime time) => File.SetCreationTimeUtc(stPath, time);
+        public static void SetLastAccessTimeUtc(string stPath, System.DateTime time) => File.SetLastAccessTimeUtc(stPath, time);
+        public static void SetLastWriteTimeUtc(string stPath, System.DateTime time) => File.SetLastWriteTimeUtc(stPath, time);
+        public static AuthFileStream OpenWrite(string stPath) => new AuthFileStream(stPath, FileMode.Create);
         public static bool Exists(string stPath) => File.Exists(stPath);
         public static void Delete(string stPath) => File.Delete(stPath);
         public static void Copy(string stSource, string stDest, bool bOverwrite) => File.Copy(stSource, stDest, bOverwrite);
         public static string GetSignatureFileName(string stPath) => stPath + ".signature";
+        public static byte[] ReadAllBytes(string stPath) => File.ReadAllBytes(stPath);
+        public static void SetCreationTime(string stPath, System.DateTime time) => File.SetCreationTime(stPath, time);
+        public static void SetLastWriteTime(string stPath, System.DateTime time) => File.SetLastWriteTime(stPath, time);
+        public static void SetLastAccessTime(string stPath, System.DateTime time) => File.SetLastAccessTime(stPath, time);
+
+        /// <summary>Writes (or overwrites) a zip file holding each file under the entry name of the same index.</summary>
+        public static void PackIntoZip(string stZipFile, string[] astFiles, string[] astEntryNames)
+        {
+            using (var zip = new System.IO.Compression.ZipArchive(File.Create(stZipFile), System.IO.Compression.ZipArchiveMode.Create))
+                for (int i = 0; i < astFiles.Length; i++)
+                    System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(zip, astFiles[i], astEntryNames[i]);
+        }
     }
 
     public static class LongPath
     {
         public static string GetExtension(string stPath) => Path.GetExtension(stPath);
+        public static string GetFileName(string stPath) => Path.GetFileName(stPath);
+        public static string Combine(string stPath1, string stPath2) => Path.Combine(stPath1, stPath2);
     }
 
     /// <summary>A memory stream for large contents.</summary>

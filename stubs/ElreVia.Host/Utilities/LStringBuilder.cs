@@ -3,7 +3,11 @@ namespace PELTELOR.ElreVia.Utilities
 {
     public class LStringBuilder
     {
-        readonly System.Text.StringBuilder _sb = new System.Text.StringBuilder();
+        readonly System.Text.StringBuilder _sb;
+
+        public LStringBuilder() : this(16) { }
+        public LStringBuilder(int capacity) { _sb = new System.Text.StringBuilder(capacity); }
+        public LStringBuilder Append(char ch) { _sb.Append(ch); return this; }
 
         public LStringBuilder AppendFormat(string stFormat, params object[] args) { _sb.AppendFormat(stFormat, args); return this; }
 

@@ -30,7 +30,7 @@ namespace PELTELOR.ElreVia.Utilities
         }
 
         /// <summary>Calls the handlers whose targets are still alive; the others are dropped.</summary>
-        public void Invoke(object[] args)
+        public void Invoke(params object[] args)
         {
             _handlers.RemoveAll(p => !p.Value.IsStatic && !p.Key.IsAlive);
             foreach (var p in _handlers.ToList())

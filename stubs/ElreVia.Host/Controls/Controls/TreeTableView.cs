@@ -9,16 +9,17 @@ using System.Windows.Forms;
 namespace PELTELOR.ElreVia.Controls.Controls
 {
     [Flags]
-    public enum CellBoundsPortion { TextCell = 1, Margin = 2 }
+    public enum CellBoundsPortion { TextCell = 1, Margin = 2, EntireCell = TextCell | Margin }
 
-    public class TreeTableView : Control
+    public partial class TreeTableView : ListView
     {
         public List<int> ColumnWidths { get; } = new List<int>();
         public List<TreeTableViewNode> Nodes { get; } = new List<TreeTableViewNode>();
         internal int RowHeight => Font.Height + 4;
+        public ITreeTableNode GetModelNode(TreeTableViewNode node) => node.ModelNode;
     }
 
-    public class TreeTableViewNode
+    public partial class TreeTableViewNode
     {
         public TreeTableViewNode(TreeTableView view, params object[] cellValues)
         {
@@ -29,10 +30,14 @@ namespace PELTELOR.ElreVia.Controls.Controls
 
         public TreeTableView View { get; }
         public object[] CellValues { get; }
+        /// <summary>The model node this row shows, if any.</summary>
+        public ITreeTableNode ModelNode { get; set; }
 
         /// <summary>The cell's rectangle in the view: its column's span in its row; the margin is the 2 pixels to the left of the text.</summary>
         public Rectangle GetBounds(int nColumnIndex, CellBoundsPortion portion)
         {
+            if (Item != null)
+                return ItemBounds(nColumnIndex, portion);
             int x = View.ColumnWidths.Take(nColumnIndex).Sum(), w = nColumnIndex < View.ColumnWidths.Count ? View.ColumnWidths[nColumnIndex] : 0;
             var rect = new Rectangle(x, View.Nodes.IndexOf(this) * View.RowHeight, w, View.RowHeight);
             if ((portion & CellBoundsPortion.Margin) == 0)
@@ -55,6 +60,8 @@ namespace PELTELOR.ElreVia.Controls.Controls
                 TextRenderer.DrawText(g, ConvertToString(node.CellValues[nColumnIndex]), font, rect, node.View.ForeColor, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
         }
 
+        protected virtual StringFormat GetStringFormat(TreeTableView view, int nColumnIndex) =>
+            new StringFormat(StringFormatFlags.NoWrap) { LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter };
         protected virtual string ConvertToString(object value) => value?.ToString() ?? string.Empty;
         protected virtual Brush GetBackColorBrush(TreeTableViewNode node, int nColumnIndex) => new SolidBrush(node.View.BackColor);
         protected virtual Brush GetForeColorBrush(TreeTableViewNode node, int nColumnIndex) => new SolidBrush(node.View.ForeColor);

@@ -87,6 +87,8 @@ namespace PELTELOR.ElreVia.Core.Components
                 callback?.Invoke(types[i].Name, TypeGuidAttribute.FromType(types[i].Type)?.Guid ?? Guid.Empty, i, types.Count);
                 SystemInstances.Register(types[i].Interface, Activator.CreateInstance(types[i].Type, true));
             }
+            foreach (var instance in types.Select(t => SystemInstances.Get(t.Interface)).OfType<ISystemInstanceRequiresInitialization>().Distinct().ToList())
+                instance.OnAllSystemInstancesAvailable();
         }
 
         public object CreateInstance(Guid typeGuid)

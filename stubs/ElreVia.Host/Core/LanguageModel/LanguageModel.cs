@@ -15,11 +15,19 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
     public interface ISignature
     {
         string Name { get; }
+        /// <summary>The name as written in the declaration.</summary>
+        string OrgName { get; }
+        /// <summary>The object the signature was compiled from.</summary>
+        Guid ObjectGuid { get; }
+        /// <summary>The library the signature comes from; null for the project's own POUs.</summary>
+        string LibraryPath { get; }
         Operator POUType { get; }
         bool HasAttribute(string stAttribute);
+        /// <summary>The declared variables.</summary>
+        IVariable[] All { get; }
     }
 
-    public enum TypeClass { Bool, Byte, Word, DWord, LWord, SInt, Int, DInt, LInt, USInt, UInt, UDInt, ULInt, Real, LReal, String, WString, Time, Date, DateAndTime, TimeOfDay, Pointer, Reference, Userdef }
+    public enum TypeClass { Bool, Byte, Word, DWord, LWord, SInt, Int, DInt, LInt, USInt, UInt, UDInt, ULInt, Real, LReal, String, WString, Time, Date, DateAndTime, TimeOfDay, Pointer, Reference, Userdef, Array }
 
     public interface ICompiledType
     {
@@ -83,6 +91,14 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
 
     public interface ILMPreCompileService
     {
+        /// <summary>The signatures of the POUs in the project holding that application (or object); null when no open project holds it.</summary>
+        ILMPreCompileSet GetPreCompileSet(Guid applicationGuid);
+        ISignature2 GetSignatureForPrecompileID(int nPrecompileId);
+        IEnumerable<ISignature2> GetAllInterfaces(ISignature2 signature);
+        IEnumerable<ISignature2> GetAllMethods(ISignature2 signature);
+        ISignature2 GetBaseSignature(ISignature2 signature);
+        /// <summary>The signatures of the pre-compiled POUs of the primary project.</summary>
+        ISignature2[] AllPrecompiledSignatures(bool bIncludeLibraries, bool bIncludeHidden);
     }
 
     public interface ILMPreCompileService3 : ILMPreCompileService
@@ -108,7 +124,7 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
 
     [TypeGuid("{1F5E3D2A-4B6C-4D7E-9F80-1A2B3C4D5E68}")]
     [SystemInterface("PELTELOR.ElreVia.Core.LanguageModel.ILMServiceProvider")]
-    class HostLMServiceProvider : ILMServiceProvider, ILMCreatorService, ILMPreCompileService3
+    partial class HostLMServiceProvider : ILMServiceProvider, ILMCreatorService, ILMPreCompileService3
     {
         public ILMCreatorService CreatorService => this;
         public ILMPreCompileService PreCompileService => this;

@@ -17,6 +17,8 @@ namespace PELTELOR.ElreVia.Core.Messages
     {
         string Prefix { get; }
         int? Number { get; }
+        /// <summary>The column in the line that Position names.</summary>
+        int PositionOffset { get; }
     }
 
     public interface IMessageCategory

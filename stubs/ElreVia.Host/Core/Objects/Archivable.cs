@@ -21,7 +21,7 @@ namespace PELTELOR.ElreVia.Core.Objects
         public Version Version { get; }
     }
 
-    public enum DuplicationMethod { Copy, Clone }
+    public enum DuplicationMethod { Copy, Clone, Never, Reference }
 
     [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
     public sealed class DefaultDuplicationAttribute : Attribute
@@ -110,6 +110,21 @@ namespace PELTELOR.ElreVia.Core.Objects
                 return value;
             if (type.IsEnum)
                 return Enum.ToObject(type, value);
+            if (!type.IsArray && value is Array items && typeof(System.Collections.IDictionary).IsAssignableFrom(type))
+            {
+                var dict = (System.Collections.IDictionary)Activator.CreateInstance(type);
+                var args = type.GetGenericArguments();
+                foreach (object[] pair in items)
+                    dict[ConvertTo(pair[0], args[0])] = ConvertTo(pair[1], args[1]);
+                return dict;
+            }
+            if (!type.IsArray && value is Array elements && typeof(System.Collections.IList).IsAssignableFrom(type))
+            {
+                var list = (System.Collections.IList)Activator.CreateInstance(type);
+                foreach (var item in elements)
+                    list.Add(ConvertTo(item, type.GetGenericArguments()[0]));
+                return list;
+            }
             if (type.IsArray && value is Array source)
             {
                 var target = Array.CreateInstance(type.GetElementType(), source.Length);
@@ -128,6 +143,26 @@ namespace PELTELOR.ElreVia.Core.Objects
         {
         }
 
+        /// <summary>A clone of a cloneable value; a list or dictionary is copied with its elements cloned.</summary>
+        static object CloneValue(object value)
+        {
+            if (value is ICloneable cloneable)
+                return cloneable.Clone();
+            if (value is System.Collections.IDictionary dict)
+            {
+                var copy = (System.Collections.IDictionary)Activator.CreateInstance(value.GetType());
+                foreach (System.Collections.DictionaryEntry e in dict) copy[e.Key] = CloneValue(e.Value);
+                return copy;
+            }
+            if (value is System.Collections.IList list)
+            {
+                var copy = (System.Collections.IList)Activator.CreateInstance(value.GetType());
+                foreach (var item in list) copy.Add(CloneValue(item));
+                return copy;
+            }
+            return value;
+        }
+
         /// <summary>A new instance that gets the members marked [DefaultDuplication]: copied, or cloned when the value is cloneable.</summary>
         public virtual object Clone()
         {
@@ -135,10 +170,10 @@ namespace PELTELOR.ElreVia.Core.Objects
             foreach (var member in Members(GetType()))
             {
                 var dup = member.GetCustomAttribute<DefaultDuplicationAttribute>();
-                if (dup == null) continue;
+                if (dup == null || dup.Method == DuplicationMethod.Never) continue;
                 var value = Get(member);
-                if (dup.Method == DuplicationMethod.Clone && value is ICloneable cloneable)
-                    value = cloneable.Clone();
+                if (dup.Method == DuplicationMethod.Clone)
+                    value = CloneValue(value);
                 clone.Set(member, value);
             }
             clone.AfterClone();

@@ -178,6 +178,13 @@ namespace PELTELOR.ElreVia.Core.Objects
                     _w.Write(array.Length);
                     foreach (var item in array) Write(item, reporter);
                     break;
+                case System.Collections.IDictionary dict:
+                    // collections saved as non-generic: a dictionary as an array of key/value pairs, a list as an array
+                    Write(dict.Keys.Cast<object>().Select(k => (object)new[] { k, dict[k] }).ToArray(), reporter);
+                    break;
+                case System.Collections.IList list:
+                    Write(list.Cast<object>().ToArray(), reporter);
+                    break;
                 case IArchivable archivable:
                     var typeGuid = TypeGuidAttribute.FromObject(archivable)?.Guid ?? throw new TypeNotSerializableException(Guid.Empty);
                     _sds?.AddType(typeGuid);

@@ -3,5 +3,7 @@ namespace PELTELOR.ElreVia.Core.Objects
 {
     public interface IObjectManager6 : IObjectManager
     {
+        /// <summary>Saves the project as it would be saved for that profile (a copy: the project stays unsaved).</summary>
+        void SaveProject(int nProjectHandle, System.IO.Stream stream, string stStreamName, Components.Profile profile, string stProfileName, IArchiveReporter reporter);
     }
 }

@@ -43,7 +43,7 @@ namespace PELTELOR.ElreVia.Core.Objects
         void PasteFromStream(Stream stream, Guid archiveReaderGuid, EventHandler<PSPasteEventArgs> progressHandler, EventHandler<PSPasteConflictEventArgs> conflictHandler, EventHandler<PSPasteSkipEventArgs> skipHandler, PasteFolderHandling pasteFolderHandling);
     }
 
-    public enum PSChangeAction { Add, Remove, Move, Rename, Modify, OpenNodeEditor = Modify }
+    public enum PSChangeAction { Add, Remove, Move, Rename, Modify, OpenNodeEditor = Modify, Removing, RemoveObject = Remove }
 
     public interface IPSChange
     {

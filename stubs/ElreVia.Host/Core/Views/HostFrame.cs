@@ -9,7 +9,7 @@ using PELTELOR.ElreVia.Core.Components;
 namespace PELTELOR.ElreVia.Core.Views
 {
     [TypeGuid("{F9E83065-701C-4cb4-90D4-DDC4C1FB8EB6}")]
-    class HostFrame : IFrame
+    class HostFrame : IFrame4
     {
         readonly TabControl _tabs = new TabControl { Dock = DockStyle.Fill };
         readonly List<KeyValuePair<Guid, IView>> _views = new List<KeyValuePair<Guid, IView>>();
@@ -41,6 +41,8 @@ namespace PELTELOR.ElreVia.Core.Views
 
         public Form Form { get; }
 
+        public IEditorView[] GetEditorViews(int nProjectHandle, Guid objectGuid) =>
+            _views.Select(v => v.Value).OfType<IEditorView>().Where(v => v.ProjectHandle == nProjectHandle && v.ObjectGuid == objectGuid).ToArray();
         public IView[] GetViews(Guid viewFactoryGuid) => _views.Where(v => v.Key == viewFactoryGuid).Select(v => v.Value).ToArray();
 
         public IView OpenView(Guid viewFactoryGuid, string stParameters)
@@ -76,6 +78,25 @@ namespace PELTELOR.ElreVia.Core.Views
             ActiveView = view;
             return view;
         }
+
+        public IView OpenEditorView(Objects.IMetaObjectStub metaObjectStub, Guid viewFactoryGuid, string stParameters) =>
+            OpenEditorView(metaObjectStub.ProjectHandle, metaObjectStub.ObjectGuid, 0);
+
+        public event ViewCancelEventHandler ViewClosing;
+
+        /// <summary>Asks the ViewClosing handlers, then removes the view's tab.</summary>
+        public void CloseView(IView view)
+        {
+            var e = new ViewCancelEventArgs(view);
+            ViewClosing?.Invoke(this, e);
+            if (e.Cancel) return;
+            _views.RemoveAll(v => v.Value == view);
+            var page = view.Control.Parent as TabPage;
+            page?.Controls.Remove(view.Control);
+            if (page != null) _tabs.TabPages.Remove(page);
+        }
+
+        public IViewFactoryManager ViewFactoryManager { get; } = new HostViewFactoryManager();
 
         void Add(Guid viewFactoryGuid, IView view)
         {

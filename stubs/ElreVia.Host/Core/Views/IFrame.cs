@@ -14,5 +14,11 @@ namespace PELTELOR.ElreVia.Core.Views
         IView ActiveView { get; set; }
         /// <summary>Opens the editor of that object at that position; null when the object does not exist.</summary>
         IView OpenEditorView(int nProjectHandle, Guid objectGuid, long nPosition);
+        /// <summary>The open editor views of that object.</summary>
+        IEditorView[] GetEditorViews(int nProjectHandle, Guid objectGuid);
+        /// <summary>Opens the editor of that object made by that view factory (Guid.Empty: the host's own).</summary>
+        IView OpenEditorView(Objects.IMetaObjectStub metaObjectStub, Guid viewFactoryGuid, string stParameters);
+        void CloseView(IView view);
+        IViewFactoryManager ViewFactoryManager { get; }
     }
 }

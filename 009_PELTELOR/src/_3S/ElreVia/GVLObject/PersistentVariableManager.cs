@@ -1,16 +1,16 @@
-using _3S.ElreVia.ApplicationObject;
-using _3S.ElreVia.Core;
-using _3S.ElreVia.Core.LanguageModel;
-using _3S.ElreVia.Core.Messages;
-using _3S.ElreVia.Core.Objects;
-using _3S.ElreVia.Utilities;
+using PELTELOR.ElreVia.ApplicationObject;
+using PELTELOR.ElreVia.Core;
+using PELTELOR.ElreVia.Core.LanguageModel;
+using PELTELOR.ElreVia.Core.Messages;
+using PELTELOR.ElreVia.Core.Objects;
+using PELTELOR.ElreVia.Utilities;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
 
-namespace _3S.ElreVia.GVLObject
+namespace PELTELOR.ElreVia.GVLObject
 {
     /// <summary>
     /// Keeps per-object ordered lists of retained variables, loaded from and saved to the project's
@@ -19,7 +19,7 @@ namespace _3S.ElreVia.GVLObject
     public class PersistentVariableManager
     {
         private static PersistentVariableManager s_singleton;
-        private _3S.ElreVia.GVLObject.PersistentVariableTable _persvartable;
+        private PELTELOR.ElreVia.GVLObject.PersistentVariableTable _persvartable;
 
         internal class MMessage : IMessage
         {
@@ -106,8 +106,8 @@ namespace _3S.ElreVia.GVLObject
 
         private void AttachToObjectMgr()
         {
-            APEnvironment.ObjectMgr.ProjectSaving += OnProjectSaving;
-            APEnvironment.ObjectMgr.ProjectClosing += OnProjectClosing;
+            APEnvironment.ObjectMgr.ProjectSaving += (s, e) => OnProjectSaving(s, new ProjectSavingEventArgs(e.ProjectHandle));
+            APEnvironment.ObjectMgr.ProjectClosing += (s, e) => OnProjectClosing(s, new ProjectClosingEventArgs(e.ProjectHandle));
         }
 
         private void AttachToLMM()

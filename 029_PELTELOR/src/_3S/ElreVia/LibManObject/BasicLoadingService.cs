@@ -1,9 +1,9 @@
-namespace _3S.ElreVia.LibManObject {
-	using _3S.ElreVia.Core;
-	using _3S.ElreVia.Core.Device;
-	using _3S.ElreVia.Core.LanguageModel;
-	using _3S.ElreVia.Core.Objects;
-	using _3S.ElreVia.Utilities;
+namespace PELTELOR.ElreVia.LibManObject {
+	using PELTELOR.ElreVia.Core;
+	using PELTELOR.ElreVia.Core.Device;
+	using PELTELOR.ElreVia.Core.LanguageModel;
+	using PELTELOR.ElreVia.Core.Objects;
+	using PELTELOR.ElreVia.Utilities;
 	using System;
 	using System.Collections.Generic;
 	using System.Diagnostics.CodeAnalysis;
@@ -85,12 +85,12 @@ namespace _3S.ElreVia.LibManObject {
 					System.Diagnostics.Debug.Assert(progressCb != null);
 					progressCb.Abortable = false;
 
-					progressCb.NextTask(APEnvironment.Engine.ResourceManager.GetString(typeof(_3S.ElreVia.LibManObject.Strings), "SearchingDependencies"), -1, string.Empty);
+					progressCb.NextTask(APEnvironment.Engine.ResourceManager.GetString(typeof(PELTELOR.ElreVia.LibManObject.Strings), "SearchingDependencies"), -1, string.Empty);
 					// The dependency count only sizes the progress bar, so it is fetched only when
 					// progress is shown.
 					IEnumerable<string> stLibraryNames = ManagedLibraryDependency.GetCachedDependencies(ctx, nProjectHandle);
 					System.Diagnostics.Debug.Assert(stLibraryNames != null);
-					progressCb.NextTask(APEnvironment.Engine.ResourceManager.GetString(typeof(_3S.ElreVia.LibManObject.Strings), "LoadingLibraries"), stLibraryNames.Count(), string.Empty);
+					progressCb.NextTask(APEnvironment.Engine.ResourceManager.GetString(typeof(PELTELOR.ElreVia.LibManObject.Strings), "LoadingLibraries"), stLibraryNames.Count(), string.Empty);
 				}
 
 				LibraryLoadingContext llContext = new LibraryLoadingContext(ctx, libsLoaded, unavailableLibraries, (bShowProgress ? progressCb : null));

@@ -1,10 +1,10 @@
-namespace _3S.ElreVia.LibManObject {
-	using _3S.ElreVia.Core;
-	using _3S.ElreVia.Core.Device;
-	using _3S.ElreVia.Core.Objects;
-	using _3S.ElreVia.Core.TargetSettings;
-	using _3S.ElreVia.DeviceObject;
-	using _3S.ElreVia.Utilities;
+namespace PELTELOR.ElreVia.LibManObject {
+	using PELTELOR.ElreVia.Core;
+	using PELTELOR.ElreVia.Core.Device;
+	using PELTELOR.ElreVia.Core.Objects;
+	using PELTELOR.ElreVia.Core.TargetSettings;
+	using PELTELOR.ElreVia.DeviceObject;
+	using PELTELOR.ElreVia.Utilities;
 	using System;
 	using System.Collections.Generic;
 	using System.Linq;

@@ -1,0 +1,110 @@
+using System;
+using System.IO;
+using System.Linq;
+using PELTELOR.ElreVia.Core;
+using PELTELOR.ElreVia.Core.Components;
+using PELTELOR.ElreVia.Core.Messages;
+using PELTELOR.ElreVia.Core.Objects;
+using PELTELOR.ElreVia.LibManObject;
+using PELTELOR.ElreVia.ProjectInfoObject;
+using Xunit;
+
+// One host serves all tests; it is used from one thread at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public class LibManTests
+{
+    static readonly Lazy<bool> s_host = new Lazy<bool>(() =>
+    {
+        var cm = new ComponentManager5();
+        cm.InitializePlugInCache(AppDomain.CurrentDomain.BaseDirectory, null, out _);
+        cm.ActiveProfileName = "LibManTests";
+        cm.CreateSystemInstances(null);
+        return true;
+    });
+
+    static T Get<T>() => Get<T>(typeof(T));
+    static T Get<T>(Type itf) { _ = s_host.Value; return (T)SystemInstances.Get(itf.FullName); }
+    internal static IObjectManager OM => Get<IObjectManager>();
+    internal static IEngine Engine { get { _ = s_host.Value; return SystemInstances.Engine; } }
+    static IManagedLibraryRepository2 Repository => (IManagedLibraryRepository2)Get<IManagedLibraryManager>().GetRepository(0);
+    static readonly string s_stDir = Path.Combine(Path.GetTempPath(), "libman-tests", Guid.NewGuid().ToString());
+
+    /// <summary>A library project file with its project information.</summary>
+    static string WriteLibrary(string stTitle, string stVersion, string stFileName = null, bool bCompiled = false)
+    {
+        var project = Engine.Projects.CreateProject(s_stDir, stFileName ?? $"{stTitle}-{stVersion}.library", new ProjectAttributes[0]);
+        var info = new ProjectInfoObject();
+        info.PutValue("Title", stTitle);
+        info.PutValue("Version", new ExactVersion(new Version(stVersion)));
+        info.PutValue("Company", "Acme");
+        OM.AddObject(project.Handle, Guid.Empty, new Guid("{085AFE48-C5D8-4ea5-AB0D-2C6A6C07C7B4}"), info, "Project Information");
+        if (bCompiled)
+            OM.PutAuxiliaryFileEntry(project.Handle, "__languagemodel", new MemoryStream(new byte[] { 1 }));
+        project.Save();
+        project.Close();
+        return project.Path;
+    }
+
+    [Fact]
+    public void HostCreatesTheLibraryServices()
+    {
+        Assert.IsType<LibraryLoader>(Get<ILibraryLoader>());
+        Assert.IsType<UnboundPlaceholderService>(Get<IUnboundPlaceholderService>());
+        Assert.IsType<ManagedLibraryManager>(Get<IManagedLibraryManager>());
+    }
+
+    [Fact]
+    public void InstallListCheckAndUninstallALibrary()
+    {
+        var repository = Repository;
+        var library = repository.InstallLibrary(WriteLibrary("Util", "1.2.0.0"), () => false);
+        Assert.Equal("Util, 1.2.0.0 (Acme)", library.DisplayName);
+        Assert.True(File.Exists(repository.GetFilePath(library)));
+        Assert.Contains(repository.GetAllLibraries(), l => l.DisplayName == library.DisplayName);
+        Assert.True(repository.CheckAvailability(false));
+        Assert.Equal(EConsistencyResult.Consistent, repository.CheckConsistency(out var messages));
+        Assert.Empty(messages);
+        Assert.Null(repository.InstallLibrary(WriteLibrary("Util", "1.2.0.0"), () => false));
+        repository.UninstallLibrary(library);
+        Assert.DoesNotContain(repository.GetAllLibraries(), l => l.DisplayName == library.DisplayName);
+    }
+
+    [Fact]
+    public void AnUnsignedCompiledLibraryIsRefused() =>
+        Assert.Throws<ManagedLibraryNotVerifiedException>(() => Repository.InstallLibrary(WriteLibrary("Secret", "1.0.0.0", "Secret.compiled-library", true), () => true));
+
+    [Fact]
+    public void LibraryManagerResolvesPlaceholdersAndReportsAnUnavailableLibrary()
+    {
+        foreach (var stVersion in new[] { "1.0.0.0", "1.1.0.0" })
+            Repository.InstallLibrary(WriteLibrary("Timers", stVersion), () => true);
+        var basePath = Repository.GetFilePath(Repository.InstallLibrary(WriteLibrary("Base", "2.0.0.0"), () => true));
+        var loader = Get<LibraryLoader>(typeof(ILibraryLoader));
+        var project = Engine.Projects.CreateProject(s_stDir, "App.project", new[] { ProjectAttributes.Primary });
+        int h = project.Handle;
+
+        loader.LoadLibrary("Base, 2.0.0.0 (Acme)", h, Guid.Empty, false);
+        Assert.Equal("Timers, 1.0.0.0 (Acme)", loader.LoadPlaceholderLibrary("Timers", "Timers, 1.0.0.0 (Acme)", h, Guid.Empty, loader.DefaultPlaceholderResolverTypeGuid, false));
+        var libManGuid = OM.GetAllObjects(h).Single(g => OM.GetMetaObjectStub(h, g).ObjectType == typeof(LibManObject));
+        var libMan = (ILibManObject5)OM.GetObjectToRead(h, libManGuid).Object;
+        // the unbound placeholder is redirected to the newest candidate
+        Assert.Equal("Timers, 1.1.0.0 (Acme)", libMan.PlaceholderRedirection.GetRedirectedPlaceholderResolution("Timers"));
+        Assert.Equal("Timers, 1.1.0.0 (Acme)", libMan.GetAllLibraries(false).OfType<IPlaceholderLibManItem>().Single().EffectiveResolution.DisplayName);
+
+        var mo = OM.GetObjectToModify(h, libManGuid);
+        ((ILibManObject)mo.Object).Add(((ILibManObject2)mo.Object).CreateManagedLibManItem("Missing, 1.0.0.0 (Acme)", -1));
+        OM.SetObject(mo, true, null);
+        project.Save();
+        project.Close();
+
+        // reopened as primary project: all its libraries are loaded, the missing one is reported
+        var reopened = Engine.Projects.OpenProject(project.Path, new Guid[0]);
+        Assert.Same(reopened, Engine.Projects.PrimaryProject);
+        Assert.True(loader.GetProjectHandle(basePath) >= 0);
+        var messages = ((IMessageStorage3)SystemInstances.MessageStorage).GetMessages(LibManObjectMessageCategory.Singleton);
+        Assert.Contains(messages, m => m.Severity == Severity.Error && m.Text.Contains("Missing, 1.0.0.0 (Acme)"));
+        Assert.DoesNotContain(messages, m => m.Text.Contains("Base"));
+        reopened.Close();
+    }
+}
