@@ -66,13 +66,16 @@ public class ElreViaStartTests
     [Fact]
     public void FrameWindowOpensAndClosesCleanly()
     {
-        using (var p = Start("--profile=ELREVIA"))
+        // A profile of its own gives the frame a title that no other test process on the display shows.
+        var stProfiles = Path.Combine(Path.GetDirectoryName(s_exe), "Profiles");
+        File.Copy(Path.Combine(stProfiles, "ELREVIA.profile"), Path.Combine(stProfiles, "WindowTest.profile"), true);
+        using (var p = Start("--profile=WindowTest"))
         {
             var display = XOpenDisplay(null);
             Assert.NotEqual(IntPtr.Zero, display);
             IntPtr window = IntPtr.Zero;
             for (int i = 0; i < 300 && window == IntPtr.Zero && !p.HasExited; i++, Thread.Sleep(100))
-                window = FindWindow(display, XDefaultRootWindow(display), "ELREVIA - ELREVIA");
+                window = FindWindow(display, XDefaultRootWindow(display), "ELREVIA - WindowTest");
             Assert.NotEqual(IntPtr.Zero, window);
             var e = new XClientMessageEvent { type = 33, window = window, format = 32,
                 message_type = XInternAtom(display, "WM_PROTOCOLS", false), l0 = XInternAtom(display, "WM_DELETE_WINDOW", false) };

@@ -794,5 +794,356 @@ namespace ValreFen.CLI {
                 return ResourceManager.GetString("Updating", resourceCulture);
             }
         }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Lists the setup versions that suit the given product and tells whether an installation can be created (exit code 0) or not (1)..
+        /// </summary>
+        internal static string OperationMessage_CanCreateInstallation {
+            get {
+                return ResourceManager.GetString("OperationMessage_CanCreateInstallation", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Creates an installation pinned to a setup version or a channel, with the given add-ons..
+        /// </summary>
+        internal static string OperationMessage_CreateFixedInstallation {
+            get {
+                return ResourceManager.GetString("OperationMessage_CreateFixedInstallation", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Lists newer versions of the add-ons of an installation..
+        /// </summary>
+        internal static string OperationMessage_DiscoverAddOnUpdates {
+            get {
+                return ResourceManager.GetString("OperationMessage_DiscoverAddOnUpdates", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Lists newer setup generations for an installation..
+        /// </summary>
+        internal static string OperationMessage_DiscoverSetupUpdates {
+            get {
+                return ResourceManager.GetString("OperationMessage_DiscoverSetupUpdates", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Writes the installations found in the known folders as JSON..
+        /// </summary>
+        internal static string OperationMessage_GetInstallations {
+            get {
+                return ResourceManager.GetString("OperationMessage_GetInstallations", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Product id of the setup to install..
+        /// </summary>
+        internal static string SharedCommandLine_Description_OptionProductId {
+            get {
+                return ResourceManager.GetString("SharedCommandLine_Description_OptionProductId", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Folder of the new installation..
+        /// </summary>
+        internal static string SharedCommandLine_Description_OptionDestination {
+            get {
+                return ResourceManager.GetString("SharedCommandLine_Description_OptionDestination", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Name of the installation..
+        /// </summary>
+        internal static string SharedCommandLine_Description_OptionInstallationName {
+            get {
+                return ResourceManager.GetString("SharedCommandLine_Description_OptionInstallationName", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Arguments passed to the installation when it starts..
+        /// </summary>
+        internal static string SharedCommandLine_Description_OptionStartArgs {
+            get {
+                return ResourceManager.GetString("SharedCommandLine_Description_OptionStartArgs", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Folder of the installation..
+        /// </summary>
+        internal static string SharedCommandLine_Description_OptionLocation {
+            get {
+                return ResourceManager.GetString("SharedCommandLine_Description_OptionLocation", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to File that holds the update channel..
+        /// </summary>
+        internal static string SharedCommandLine_Description_OptionChannelFile {
+            get {
+                return ResourceManager.GetString("SharedCommandLine_Description_OptionChannelFile", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Update channel..
+        /// </summary>
+        internal static string SharedCommandLine_Description_OptionChannel {
+            get {
+                return ResourceManager.GetString("SharedCommandLine_Description_OptionChannel", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Setup version to install, e.g. 3.5.19.0.0 (generation.patch.hotfix.build)..
+        /// </summary>
+        internal static string CreateFixed_Description_OptionVersion {
+            get {
+                return ResourceManager.GetString("CreateFixed_Description_OptionVersion", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Install the newest setup of this channel..
+        /// </summary>
+        internal static string CreateFixed_Description_OptionChannel {
+            get {
+                return ResourceManager.GetString("CreateFixed_Description_OptionChannel", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to File that holds the channel to install from..
+        /// </summary>
+        internal static string CreateFixed_Description_OptionChannelFile {
+            get {
+                return ResourceManager.GetString("CreateFixed_Description_OptionChannelFile", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Numbers of the add-ons to install, separated by commas..
+        /// </summary>
+        internal static string CreateFixed_Description_OptionPlugins {
+            get {
+                return ResourceManager.GetString("CreateFixed_Description_OptionPlugins", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to File with the numbers of the add-ons to install, one a line..
+        /// </summary>
+        internal static string CreateFixed_Description_OptionPluginFile {
+            get {
+                return ResourceManager.GetString("CreateFixed_Description_OptionPluginFile", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Target platform: 32 or 64..
+        /// </summary>
+        internal static string CreateFixed_Description_OptionBitness {
+            get {
+                return ResourceManager.GetString("CreateFixed_Description_OptionBitness", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Ask for the target platform..
+        /// </summary>
+        internal static string CreateFixed_Description_OptionInteractive {
+            get {
+                return ResourceManager.GetString("CreateFixed_Description_OptionInteractive", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Give one of --productId, --version, --channel, --channelFile, --plugins or --pluginFile..
+        /// </summary>
+        internal static string CreateFixed_Error_NotEnoughArgs {
+            get {
+                return ResourceManager.GetString("CreateFixed_Error_NotEnoughArgs", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Give only one of --productId, --version, --channel, --channelFile, --plugins or --pluginFile..
+        /// </summary>
+        internal static string CreateFixed_Error_RedundantArgs {
+            get {
+                return ResourceManager.GetString("CreateFixed_Error_RedundantArgs", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to --bit must be 32 or 64..
+        /// </summary>
+        internal static string FixedCommandLine_errorbit {
+            get {
+                return ResourceManager.GetString("FixedCommandLine_errorbit", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to File that holds the add-on channel..
+        /// </summary>
+        internal static string DiscoverAddOn_Description_OptionChannelFile {
+            get {
+                return ResourceManager.GetString("DiscoverAddOn_Description_OptionChannelFile", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Add-on channel; by default the installation's channel..
+        /// </summary>
+        internal static string DiscoverAddOn_Description_OptionChannel {
+            get {
+                return ResourceManager.GetString("DiscoverAddOn_Description_OptionChannel", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Folder of the installation..
+        /// </summary>
+        internal static string DiscoverAddOn_Description_OptionLocation {
+            get {
+                return ResourceManager.GetString("DiscoverAddOn_Description_OptionLocation", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to File to write the result to; by default the console..
+        /// </summary>
+        internal static string DiscoverAddOn_Description_OptionOutputFile {
+            get {
+                return ResourceManager.GetString("DiscoverAddOn_Description_OptionOutputFile", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to File to write the result to; by default the console..
+        /// </summary>
+        internal static string DiscoverSetup_Description_OptionOutputFile {
+            get {
+                return ResourceManager.GetString("DiscoverSetup_Description_OptionOutputFile", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Leave out the add-ons..
+        /// </summary>
+        internal static string GetInstallations_Description_OptionMinimal {
+            get {
+                return ResourceManager.GetString("GetInstallations_Description_OptionMinimal", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to File to write the JSON to; by default the console..
+        /// </summary>
+        internal static string GetInstallations_Description_OptionOutputFile {
+            get {
+                return ResourceManager.GetString("GetInstallations_Description_OptionOutputFile", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Option {0} cannot be combined with the other options of {1}..
+        /// </summary>
+        internal static string CommandLine_Error_OneOfSeveral {
+            get {
+                return ResourceManager.GetString("CommandLine_Error_OneOfSeveral", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Update channel.
+        /// </summary>
+        internal static string SharedApp_UpdateChannel {
+            get {
+                return ResourceManager.GetString("SharedApp_UpdateChannel", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Product name (default ELREVIA)..
+        /// </summary>
+        internal static string ProductIdBuilder_Description_OptionProduct {
+            get {
+                return ResourceManager.GetString("ProductIdBuilder_Description_OptionProduct", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Product generation, e.g. 3.5..
+        /// </summary>
+        internal static string ProductIdBuilder_Description_OptionGeneration {
+            get {
+                return ResourceManager.GetString("ProductIdBuilder_Description_OptionGeneration", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Patch number..
+        /// </summary>
+        internal static string ProductIdBuilder_Description_OptionPatch {
+            get {
+                return ResourceManager.GetString("ProductIdBuilder_Description_OptionPatch", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Hotfix number (needs --patch)..
+        /// </summary>
+        internal static string ProductIdBuilder_Description_OptionHotfix {
+            get {
+                return ResourceManager.GetString("ProductIdBuilder_Description_OptionHotfix", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Build number (needs --hotfix)..
+        /// </summary>
+        internal static string ProductIdBuilder_Description_OptionBuild {
+            get {
+                return ResourceManager.GetString("ProductIdBuilder_Description_OptionBuild", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Customization of the setup..
+        /// </summary>
+        internal static string ProductIdBuilder_Description_OptionCustomization {
+            get {
+                return ResourceManager.GetString("ProductIdBuilder_Description_OptionCustomization", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to Target platform: 32 or 64..
+        /// </summary>
+        internal static string ProductIdBuilder_Description_OptionBit {
+            get {
+                return ResourceManager.GetString("ProductIdBuilder_Description_OptionBit", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to List every suitable setup version, not only the newest of each product line..
+        /// </summary>
+        internal static string ProductIdBuilder_Description_OptionComplete {
+            get {
+                return ResourceManager.GetString("ProductIdBuilder_Description_OptionComplete", resourceCulture);
+            }
+        }
     }
 }

@@ -77,30 +77,30 @@ namespace ELREVIA.ValreFen.CLI
             {
                 int count = 0;
                 var result = commandResult.FindResultFor(productIdOption);
-                if (result.ErrorMessage == null && result.GetValueOrDefault() != null)
+                if (result.ErrorMessage == null && result.GetValueOrDefault<object?>() != null)
                     count += 1;
                 result = commandResult.FindResultFor(versionOption);
-                if (result.ErrorMessage == null && result.GetValueOrDefault() != null)
+                if (result.ErrorMessage == null && result.GetValueOrDefault<object?>() != null)
                     count += 1;
                 result = commandResult.FindResultFor(channelOption);
-                if (result.ErrorMessage == null && result.GetValueOrDefault() != null)
+                if (result.ErrorMessage == null && result.GetValueOrDefault<object?>() != null)
                     count += 1;
                 result = commandResult.FindResultFor(channelFileOption);
-                if (result.ErrorMessage == null && result.GetValueOrDefault() != null)
+                if (result.ErrorMessage == null && result.GetValueOrDefault<object?>() != null)
                     count += 1;
                 result = commandResult.FindResultFor(pluginsOption);
-                if (result.ErrorMessage == null && result.GetValueOrDefault() != null)
+                if (result.ErrorMessage == null && result.GetValueOrDefault<object?>() != null)
                     count += 1;
                 result = commandResult.FindResultFor(pluginFileOption);
-                if (result.ErrorMessage == null && result.GetValueOrDefault() != null)
+                if (result.ErrorMessage == null && result.GetValueOrDefault<object?>() != null)
                     count += 1;
 
                 if (count == 0)
-                    return Resources.CreateFixed_Error_NotEnoughArgs;
+                    { commandResult.ErrorMessage = Resources.CreateFixed_Error_NotEnoughArgs; return; }
                 if (count > 1)
-                    return Resources.CreateFixed_Error_RedundantArgs;
+                    { commandResult.ErrorMessage = Resources.CreateFixed_Error_RedundantArgs; return; }
 
-                return null;
+                return;
             });
             
             // --bit accepts only 32 or 64, or nothing at all. A value that cannot be parsed gets
@@ -109,13 +109,13 @@ namespace ELREVIA.ValreFen.CLI
             {
                 var result = v.FindResultFor(bitOption);
                 if (result.ErrorMessage != null)
-                    return Resources.FixedCommandLine_errorbit;
+                    { v.ErrorMessage = Resources.FixedCommandLine_errorbit; return; }
 
-                var value = result.GetValueOrDefault();
+                var value = result.GetValueOrDefault<int?>();
                 if (value is null or 32 or 64)
-                    return null;
+                    return;
 
-                return Resources.FixedCommandLine_errorbit;
+                v.ErrorMessage = Resources.FixedCommandLine_errorbit;
             });
             #endregion
             
@@ -147,7 +147,7 @@ namespace ELREVIA.ValreFen.CLI
                     }
                     else
                     {
-                        var channel = new ChannelId(args.Channel);
+                        var channel = new ChannelId(args.Channel ?? args.ChannelFile?.ReadAllText().Result);
                         if (args.Bit.HasValue)
                             return channel.On(args.Bit.Value);
 

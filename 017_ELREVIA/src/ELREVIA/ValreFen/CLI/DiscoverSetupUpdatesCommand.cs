@@ -41,16 +41,16 @@ namespace ELREVIA.ValreFen.CLI
                 var filter = commandResult.BoolWithinCollection(channelFileOption, channelOption);
 
                 var result = commandResult.FindResultFor(channelFileOption);
-                if (result.ErrorMessage == null && result.GetValueOrDefault() != null && filter.HasFlag(Flags.A))
-                    return string.Format(Resources.CommandLine_Error_OneOfSeveral, Constants.ChannelFileOption,
-                        new[] {Constants.ChannelFileOption, Constants.ChannelOption});
+                if (result.ErrorMessage == null && result.GetValueOrDefault<object?>() != null && filter.HasFlag(Flags.A))
+                    { commandResult.ErrorMessage = string.Format(Resources.CommandLine_Error_OneOfSeveral, Constants.ChannelFileOption,
+                        string.Join(", ", Constants.ChannelFileOption, Constants.ChannelOption)); return; }
 
                 result = commandResult.FindResultFor(channelOption);
-                if (result.ErrorMessage == null && result.GetValueOrDefault() != null && filter.HasFlag(Flags.B))
-                    return string.Format(Resources.CommandLine_Error_OneOfSeveral, Constants.ChannelOption,
-                        new[] {Constants.ChannelFileOption, Constants.ChannelOption});
+                if (result.ErrorMessage == null && result.GetValueOrDefault<object?>() != null && filter.HasFlag(Flags.B))
+                    { commandResult.ErrorMessage = string.Format(Resources.CommandLine_Error_OneOfSeveral, Constants.ChannelOption,
+                        string.Join(", ", Constants.ChannelFileOption, Constants.ChannelOption)); return; }
 
-                return null;
+                return;
             });
 
             AddOption(channelFileOption);

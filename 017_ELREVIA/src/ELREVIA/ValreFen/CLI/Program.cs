@@ -36,11 +36,12 @@ namespace ELREVIA.ValreFen.CLI
             var root = CreateRootCommand(host);
             
             var parser = new CommandLineBuilder(root)
-                .UseSimpleConsole()
+                .UseHelp()
+                .UseParseErrorReporting()
                 .UseExceptionHandler((ex, context) =>
                 {
                     Console.Error.WriteLine(ex.Message);
-                    context.ResultCode = 1;
+                    context.ExitCode = 1;
                 })
                 .Build();
 

@@ -6,7 +6,7 @@ namespace ValreFen.CLI.Data
 	/// <summary>
 	/// The add-on meta-data displayed as JSON in the command-line-interface.
 	/// </summary>
-	[JsonObject(MemberSerialization.OptIn)]
+	[JsonObject(MemberSerialization.OptIn, ItemNullValueHandling = NullValueHandling.Ignore)]
 	public sealed class AddOnData
 	{
 		/// <summary>
@@ -19,13 +19,13 @@ namespace ValreFen.CLI.Data
 		/// Gets the name of the add-on.
 		/// </summary>
 		[JsonProperty(nameof(Name))]
-		public string Name { get; }
+		public string Name { get; set; }
 
 		/// <summary>
 		/// Gets the vendor of the add-on.
 		/// </summary>
 		[JsonProperty(nameof(Vendor))]
-		public string Vendor { get; }
+		public string Vendor { get; set; }
 
 		/// <summary>
 		/// Gets the description of the add-on.
@@ -62,5 +62,35 @@ namespace ValreFen.CLI.Data
 		/// </summary>
 		[JsonProperty(nameof(References))]
 		public List<PackageReferenceData> References { get; }
+
+		/// <summary>
+		/// Gets or sets the id of the add-on.
+		/// </summary>
+		[JsonProperty(nameof(Id))]
+		public string Id { get; set; }
+
+		/// <summary>
+		/// Gets or sets the version of the add-on.
+		/// </summary>
+		[JsonProperty(nameof(Version))]
+		public string Version { get; set; }
+
+		/// <summary>
+		/// Gets or sets the category of the add-on.
+		/// </summary>
+		[JsonProperty(nameof(Category))]
+		public string Category { get; set; }
+
+		/// <summary>
+		/// Gets or sets the hash of the add-on package.
+		/// </summary>
+		[JsonProperty(nameof(Hash))]
+		public string Hash { get; set; }
+
+		/// <summary>
+		/// Gets or sets a value indicating whether a newer version of the add-on is available.
+		/// </summary>
+		[JsonProperty(nameof(IsOutdated))]
+		public bool IsOutdated { get; set; }
 	}
 }

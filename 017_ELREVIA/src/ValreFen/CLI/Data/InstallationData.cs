@@ -10,7 +10,7 @@ namespace ValreFen.CLI.Data
 	/// <summary>
 	/// Represents information about a ELREVIA installation for display in JSON format.
 	/// </summary>
-	[JsonObject(MemberSerialization.OptIn)]
+	[JsonObject(MemberSerialization.OptIn, ItemNullValueHandling = NullValueHandling.Ignore)]
 	[DebuggerDisplay("Installation: {Setup.Key} - {Setup.Version} - '{Name}')")]
 	public sealed class InstallationData : IInstallationInfo
 	{
@@ -42,7 +42,7 @@ namespace ValreFen.CLI.Data
 		/// Gets the location of the installation parent directory for display.
 		/// </summary>
 		[JsonProperty(nameof(Location))]
-		public string Location { get; }
+		public string Location { get; set; }
 
 		/// <summary>
 		/// Gets the folders containing the profiles, plugins, executable and configuration files.
@@ -120,7 +120,37 @@ namespace ValreFen.CLI.Data
 		/// Gets or sets the list of add-ons installed in the installation.
 		/// </summary>
 		[JsonProperty(nameof(AddOns))]
-		public List<AddOnData> AddOns { get; set; }
+		public IEnumerable<AddOnData> AddOns { get; set; }
+
+		/// <summary>
+		/// Gets or sets why the installation could not be read, if it could not.
+		/// </summary>
+		[JsonProperty(nameof(Error))]
+		public string Error { get; set; }
+
+		/// <summary>
+		/// Gets or sets a value indicating whether the installation runs on this system.
+		/// </summary>
+		[JsonProperty(nameof(IsCompatible))]
+		public bool IsCompatible { get; set; }
+
+		/// <summary>
+		/// Gets or sets the product id of the installation and the repository it came from.
+		/// </summary>
+		[JsonProperty(nameof(Product))]
+		public UniqueIdData Product { get; set; }
+
+		/// <summary>
+		/// Gets or sets the uninstaller of the installation.
+		/// </summary>
+		[JsonProperty(nameof(Uninstaller))]
+		public UninstallerData Uninstaller { get; set; }
+
+		/// <summary>
+		/// Gets or sets the setup version of the installation.
+		/// </summary>
+		[JsonProperty(nameof(Version))]
+		public object Version { get; set; }
 
 		/// <summary>
 		/// Duplicating is not supported for the display data.

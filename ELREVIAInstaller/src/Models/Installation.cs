@@ -1,0 +1,109 @@
+using System.Diagnostics;
+using Deployment.Repository.Versioning;
+using ELREVIA.Installer.Services;
+using Newtonsoft.Json;
+
+namespace ELREVIA.Installer.Models;
+
+public sealed record InstallationId(string Location);
+public sealed record InstallationVersion(string Value, string Product, string? Variant, string? DownloadDirectory, string? RemoteTarget);
+public sealed record UninstallerInfo(string FilePath, string FileName, string? FileDescription, string FileType, string? LegalCopyright, string? ProductVersion, string? ProductName);
+
+public sealed record AddOnKey(int Id, string Value);
+public sealed record AddOnVersion(SemanticVersion Value);
+public sealed record AddOnName(string Value);
+public sealed record AddOnVendor(string Value);
+
+/// <summary>An add-on installed in an installation.</summary>
+public sealed class AddOn(AddOnKey key, AddOnVersion version, AddOnName name, AddOnVendor vendor, string category, string hash, Func<bool> isOutdated)
+{
+    private readonly Lazy<bool> _isOutdated = new(isOutdated);
+    public AddOnKey AddOnKey { get; } = key;
+    public AddOnVersion AddOnVersion { get; } = version;
+    public AddOnName AddOnName { get; } = name;
+    public AddOnVendor AddOnVendor { get; } = vendor;
+    public string AddOnCategory { get; } = category;
+    public string AddOnHash { get; } = hash;
+    /// <summary>A newer version of the add-on is in a repository of the installation's channel.</summary>
+    public bool IsOutdated => _isOutdated.Value;
+}
+
+/// <summary>The file "installation.json" that describes an installation folder.</summary>
+internal sealed class InstallationDescription
+{
+    public const string FileName = "installation.json";
+    public string Name { get; set; } = "";
+    public Priority Priority { get; set; }
+    public string ProductName { get; set; } = "";
+    public string Generation { get; set; } = "";
+    public string Variant { get; set; } = "";
+    public string Version { get; set; } = "";
+    public string? Channel { get; set; }
+    public string Repository { get; set; } = "";
+    public string? SetupDirectory { get; set; }
+    public int GenerationCount { get; set; }
+    public string? StartArgs { get; set; }
+    public List<AddOnDescription> AddOns { get; set; } = new();
+}
+
+internal sealed class AddOnDescription
+{
+    public int Id { get; set; }
+    public string Key { get; set; } = "";
+    public string Version { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Vendor { get; set; } = "";
+    public string Category { get; set; } = "";
+    public string Hash { get; set; } = "";
+    public string File { get; set; } = "";
+}
+
+/// <summary>An installation: a folder with an "installation.json" naming its product, setup version, channel and add-ons.</summary>
+public sealed class Installation
+{
+    private readonly InstallationFactory _factory;
+
+    internal Installation(InstallationFactory factory, string directory)
+    {
+        _factory = factory;
+        Id = new InstallationId(directory);
+        try
+        {
+            Description = JsonConvert.DeserializeObject<InstallationDescription>(File.ReadAllText(Path.Combine(directory, InstallationDescription.FileName)))
+                          ?? throw new InvalidDataException("The description is empty.");
+        }
+        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException or InvalidDataException)
+        {
+            Error = $"{InstallationDescription.FileName}: {ex.Message}";
+            Description = new InstallationDescription();
+        }
+        var variant = Description.Variant.Split('-', 2);
+        ProductId = new ProductId(Description.ProductName, Description.Generation, int.TryParse(variant[0], out var bit) ? bit : null, variant.Length > 1 ? variant[1] : null);
+        Version = new InstallationVersion($"{Description.Generation}.{Description.Version}", Description.ProductName, Description.Variant, Description.SetupDirectory, Description.Channel);
+        AddOns = Description.AddOns.Select(a => new AddOn(new AddOnKey(a.Id, a.Key), new AddOnVersion(SemanticVersion.Parse(a.Version)), new AddOnName(a.Name), new AddOnVendor(a.Vendor), a.Category, a.Hash,
+            () => factory.Context.Packages().Any(p => p.Id == a.Id && p.Version > SemanticVersion.Parse(a.Version) && p.Fits(Channel, NumericId)))).ToList();
+        var uninstaller = Path.Combine(directory, "Uninstall.exe");
+        if (File.Exists(uninstaller))
+        {
+            var info = FileVersionInfo.GetVersionInfo(uninstaller);
+            Uninstaller = new UninstallerInfo(uninstaller, Path.GetFileName(uninstaller), info.FileDescription, "Executable", info.LegalCopyright, info.ProductVersion, info.ProductName);
+        }
+    }
+
+    internal InstallationDescription Description { get; }
+    public InstallationId Id { get; }
+    public string? Error { get; }
+    public string Name => Description.Name;
+    public string? Channel => Description.Channel;
+    public ProductId ProductId { get; }
+    public string RepositoryId => Description.Repository;
+    public InstallationVersion Version { get; }
+    public UninstallerInfo? Uninstaller { get; }
+    public IReadOnlyList<AddOn> AddOns { get; }
+    public int NumericId => ProductId.NumericId;
+    /// <summary>How many setup generations (hotfix 0) of the product line were known up to the installed one.</summary>
+    public int GenerationCount => Description.GenerationCount;
+    public bool IsCompatible => Error is null && (ProductId.Bit is 32 || ProductId.Bit is 64 && Environment.Is64BitOperatingSystem);
+
+    public AddOnSupport GetAddOnSupport(OperatingSystem system) => new(this, _factory.Context);
+}

@@ -1,0 +1,33 @@
+using Deployment.Repository.Package;
+using Deployment.Repository.Setup;
+using ELREVIA.Installer.Services.Repositories;
+using Microsoft.Extensions.Configuration;
+
+namespace ELREVIA.Installer.Services;
+
+public interface ISetupRepositoryProvider
+{
+    void Configure(IConfiguration configuration);
+    IReadOnlyList<ChannelRepository<ISetupRepository>> GetReadOnlyService();
+}
+
+public interface IPackageRepositoryProvider
+{
+    void Configure(IConfiguration configuration);
+    IReadOnlyList<ChannelRepository<IPackageRepository>> GetReadOnlyService();
+}
+
+/// <summary>Configures the wrapped provider once, on first use, so one set of repositories serves the whole run.</summary>
+public sealed class SetupRepositoryProviderWrapper(ISetupRepositoryProvider inner) : ISetupRepositoryProvider
+{
+    private int _configured;
+    public void Configure(IConfiguration configuration) { if (Interlocked.Exchange(ref _configured, 1) == 0) inner.Configure(configuration); }
+    public IReadOnlyList<ChannelRepository<ISetupRepository>> GetReadOnlyService() => inner.GetReadOnlyService();
+}
+
+public sealed class PackageRepositoryProviderWrapper(IPackageRepositoryProvider inner) : IPackageRepositoryProvider
+{
+    private int _configured;
+    public void Configure(IConfiguration configuration) { if (Interlocked.Exchange(ref _configured, 1) == 0) inner.Configure(configuration); }
+    public IReadOnlyList<ChannelRepository<IPackageRepository>> GetReadOnlyService() => inner.GetReadOnlyService();
+}
