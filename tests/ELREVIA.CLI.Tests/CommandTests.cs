@@ -22,6 +22,15 @@ public class CommandTests
         finally { Console.SetOut(oldOut); Console.SetError(oldError); }
     }
 
+    private static string Data(params string[] parts) => Path.Combine([AppContext.BaseDirectory, "data", "example", .. parts]);
+
+    private static string Copy(string from, string to)
+    {
+        foreach (var f in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            File.Copy(f, Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(to, Path.GetRelativePath(from, f)))!).FullName + "/" + Path.GetFileName(f), true);
+        return to;
+    }
+
     private static string TempPath() => Path.Combine(Path.GetTempPath(), "elrevia-cli-" + Guid.NewGuid().ToString("N"));
 
     [Fact]
@@ -88,4 +97,118 @@ public class CommandTests
         Assert.NotEqual(0, (await Run("--createFixedInstallation", "--version", "3.5.19.0.0", "--bit", "16")).Code);
         Assert.NotEqual(0, (await Run("--getInstallations", "--bogus")).Code);
     }
+
+    [Fact]
+    public async Task GetInstallationWritesItsInformationOrFailsWithoutOne()
+    {
+        var file = TempPath();
+        Assert.Equal(0, (await Run("--getInstallation", "--location", Example, "--outputfile", file)).Code);
+        Assert.Equal("3.5.19.0.0", (string?)JObject.Parse(File.ReadAllText(file))["Version"]);
+        var (code, _, error) = await Run("--getInstallation", "--location", TempPath());
+        Assert.Equal((1, true), (code, error.Contains("There is no installation")));
+    }
+
+    [Fact]
+    public async Task GetAddOnsListsTheInstalledAddOns()
+    {
+        var file = TempPath();
+        Assert.Equal(0, (await Run("--getAddOns", "--location", Example, "--outputfile", file)).Code);
+        Assert.Equal("1.0.0", (string?)JArray.Parse(File.ReadAllText(file)).Single(a => (string?)a["Id"] == "1001")["Version"]);
+    }
+
+    [Fact]
+    public async Task GetAddOnWritesTheInstalledAddOnsId()
+    {
+        var file = TempPath();
+        Assert.Equal(0, (await Run("--getAddOn", "--location", Example, "--id", "1001/1.0.0", "--outputfile", file)).Code);
+        Assert.Equal("1001/1.0.0", File.ReadAllText(file));
+    }
+
+    [Fact]
+    public async Task DiscoverAddOnsSearchesTheRepositories()
+    {
+        var file = TempPath();
+        Assert.Equal(0, (await Run("--discoverAddOns", "--searchCriteria", "[{\"tag\":\"IO\"}]", "--complete", "--outputfile", file)).Code);
+        var addOn = JArray.Parse(File.ReadAllText(file)).Single();
+        Assert.Equal(("1002", "2.0.0", "IO"), ((string?)addOn["Id"], (string?)addOn["Version"], (string?)addOn["Tags"]![0]));
+    }
+
+    [Fact]
+    public async Task InstallAddOnInstallsTheNewestVersionOfTheChannel()
+    {
+        var dir = Copy(Example, TempPath());
+        Assert.Equal(0, (await Run("--installAddOn", "--location", dir, "--id", "1001")).Code);
+        Assert.Equal(["1001.1.2.0.package"], Directory.GetFiles(Path.Combine(dir, "AddOns")).Select(Path.GetFileName));
+        Assert.Equal(1, (await Run("--installAddOn", "--location", dir, "--id", "9999")).Code);
+    }
+
+    [Fact]
+    public async Task InstallAddOnFromFileAndUninstallIt()
+    {
+        var dir = Copy(Example, TempPath());
+        Assert.Equal(0, (await Run("--installAddOnFromFile", "--location", dir, "--sourcefile", Data("addons", "1002", "2.0.0", "1002.package"))).Code);
+        Assert.Contains("\"2.0.0\"", File.ReadAllText(Path.Combine(dir, "installation.json")));
+        Assert.Equal(0, (await Run("--uninstallAddOn", "--location", dir, "--id", "1002/2.0.0")).Code);
+        Assert.False(File.Exists(Path.Combine(dir, "AddOns", "1002.2.0.0.package")));
+        Assert.Equal(1, (await Run("--uninstallAddOn", "--location", dir, "--id", "1002/2.0.0")).Code);
+    }
+
+    [Fact]
+    public async Task SearchInstallationFindsTheInstallationsProvidingTheTypes()
+    {
+        var file = TempPath();
+        Assert.Equal(0, (await Run("--searchInstallation", "--outputfile", file)).Code);
+        Assert.Contains(Example, JArray.Parse(File.ReadAllText(file)).Select(l => (string?)l));
+        Assert.Equal(0, (await Run("--searchInstallation", "--types", Guid.NewGuid().ToString(), "--outputfile", file)).Code);
+        Assert.Empty(JArray.Parse(File.ReadAllText(file)));
+    }
+
+    [Fact]
+    public async Task StartInstallationRunsTheInstallationsProgram()
+    {
+        var dir = Copy(Example, TempPath());
+        File.WriteAllText(Path.Combine(dir, "ElreVia"), "#!/bin/sh\necho \"$@\" > started.txt\n");
+        File.SetUnixFileMode(Path.Combine(dir, "ElreVia"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        Assert.Equal(0, (await Run("--startInstallation", "--location", dir, "--startArgs", "--profile=ELREVIA")).Code);
+        for (var i = 0; i < 50 && !File.Exists(Path.Combine(dir, "started.txt")); i++) await Task.Delay(100);
+        Assert.Equal("--profile=ELREVIA\n", File.ReadAllText(Path.Combine(dir, "started.txt")));
+    }
+
+    [Fact]
+    public async Task RemoveInstallationDeletesItsFolder()
+    {
+        var dir = Copy(Example, TempPath());
+        Assert.Equal(0, (await Run("--removeInstallation", "--location", dir)).Code);
+        Assert.False(Directory.Exists(dir));
+        Assert.Equal(1, (await Run("--removeInstallation", "--location", dir)).Code);
+    }
+
+    [Fact]
+    public async Task RemoveAllInstallationsEmptiesTheKnownFolders()
+    {
+        var (home, backup) = (TempPath(), Copy(Example, TempPath()));
+        var user = Copy(Example, Path.Combine(home, "ELREVIA", "Installations", "Mine"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        try
+        {
+            Assert.Equal(0, (await Run("--removeAllInstallations")).Code);
+            Assert.False(Directory.Exists(user) || Directory.Exists(Example));
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", null); Copy(backup, Example); }
+    }
+
+    [Fact]
+    public async Task CreateSuitableInstallationCreatesTheNewestSetup()
+    {
+        var created = Data("installations", "ELREVIA 3.5.20.0.0 64bit");
+        try
+        {
+            Assert.Equal(0, (await Run("--createSuitableInstallation")).Code);
+            Assert.Contains("\"20.0.0\"", File.ReadAllText(Path.Combine(created, "installation.json")));
+        }
+        finally { Directory.Delete(created, true); }
+    }
+
+    [Fact]
+    public async Task UpdateIndexesThePackageRepositories() => Assert.Equal(0, (await Run("--update")).Code);
 }

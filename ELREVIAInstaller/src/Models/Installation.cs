@@ -59,7 +59,7 @@ internal sealed class AddOnDescription
 }
 
 /// <summary>An installation: a folder with an "installation.json" naming its product, setup version, channel and add-ons.</summary>
-public sealed class Installation
+public sealed partial class Installation
 {
     private readonly InstallationFactory _factory;
 

@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using Deployment.Repository.Versioning;
 using ELREVIA.Installer.Models;
 using Newtonsoft.Json;
@@ -46,17 +45,9 @@ public sealed class InstallationFactory(InstallerContext context)
                           ?? throw new InvalidOperationException($"Add-on {number} is not in a package repository of channel '{setup.Repository.Channel}'.");
             using var download = await package.Repository.Repository.GetContentAsync(package.Key, package.Version).ConfigureAwait(false)
                                  ?? throw new InvalidOperationException($"Add-on {number} {package.Version} could not be read.");
-            var manifest = package.Repository.Repository.PackageHandler.GetPackageManifest(download);
-            var tags = package.Repository.Repository.PackageHandler.GetTags(download);
-            using var ms = new MemoryStream();
-            using (var stream = download.OpenStream()) await stream.CopyToAsync(ms).ConfigureAwait(false);
-            var file = Path.Combine("AddOns", $"{number}.{package.Version}.package");
-            files.Add((file, ms.ToArray()));
-            description.AddOns.Add(new AddOnDescription
-            {
-                Id = number, Key = package.Key.ToString(), Version = package.Version.ToString(), Name = manifest.Name?.Neutral ?? package.Key.ToString(),
-                Vendor = manifest.Vendor?.Neutral ?? "", Category = tags.FirstOrDefault() ?? "", Hash = Convert.ToHexString(SHA256.HashData(ms.ToArray())), File = file
-            });
+            var (addOn, content) = Installation.ReadAddOn(package.Repository.Repository.PackageHandler, download);
+            files.Add((addOn.File, content));
+            description.AddOns.Add(addOn);
         }
         return new PendingInstallation(location.Resolve(options.Name), description, files);
     }

@@ -65,5 +65,6 @@ namespace ValreFen.CLI
         public const string SelfUpdateSwitch = "--selfUpdate";
         public const string StartInstallationSwitch = "--startInstallation";
         public const string UninstallAddOnSwitch = "--uninstallAddOn";
+        public const string UpdateSwitch = "--update";
     }
 }

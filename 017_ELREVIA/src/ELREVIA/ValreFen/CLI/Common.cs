@@ -48,9 +48,7 @@ public static  class Common
       using var sr = new StreamReader(typeFile.FullName);
       types = await sr.ReadToEndAsync();
     }
-    // Splits on '\n' only, so with CRLF input each entry keeps a trailing '\r' in front of the
-    // '='.
-    return types.Split('\n').Select(a =>
+    return (types ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(a =>
     {
       var parts = a.Split('=');
       return new GuidAndVersion(parts[0]);
@@ -68,7 +66,7 @@ public static  class Common
       plugins = await sr.ReadToEndAsync();
     }
     // Entries are trimmed and empty ones removed, so CRLF input and blank lines are tolerated.
-    return plugins.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(a =>
+    return (plugins ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(a =>
     {
       var parts = a.Split('=');
       return new GuidAndVersion(parts[0], parts[1]);
@@ -114,7 +112,7 @@ public static  class Common
     // name in the container's directory, so the name given in a bare file name is not used.
     var myOutputFileName = outputfile == null ? ServiceContainer.OutputFileName : outputfile.ToString();
     if (outputfile == null || outputfile.DirectoryName == string.Empty)
-      myOutputFileName = $"{ServiceContainer.Dir.FullName}\\{ServiceContainer.OutputFileName}";
+      myOutputFileName = Path.Combine(ServiceContainer.Dir.FullName, ServiceContainer.OutputFileName);
 
     // An existing file is overwritten.
     using var sw = new StreamWriter(myOutputFileName);
@@ -131,7 +129,7 @@ public static  class Common
   {
     var myOutputFileName = outputfile == null ? ServiceContainer.OutputFileName : outputfile.ToString();
     if (outputfile == null || outputfile.DirectoryName == string.Empty)
-      myOutputFileName = $"{ServiceContainer.Dir.FullName}\\{ServiceContainer.OutputFileName}";
+      myOutputFileName = Path.Combine(ServiceContainer.Dir.FullName, ServiceContainer.OutputFileName);
 
     using var sw = new StreamWriter(myOutputFileName);
     await sw.WriteAsync(outputData);
@@ -143,5 +141,5 @@ public static  class Common
   /// loaded and its Value is read directly.
   /// </summary>
   public static Installation GetInstallation(IInstallationTarget? installationTarget, DirectoryInfo installationDir, System.CommandLine.IConsole console)
-    => installationDir == null ? installationTarget!.FindInstallation(console) : installationTarget!.GetInstallation(installationDir.FullName).Value;
+    => installationDir == null ? installationTarget!.FindInstallation() : installationTarget!.GetInstallation(installationDir.FullName).Value;
 }

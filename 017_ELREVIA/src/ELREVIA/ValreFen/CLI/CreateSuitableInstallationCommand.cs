@@ -8,6 +8,7 @@ using ELREVIA.Installer.Customization;
 using ELREVIA.Installer.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
+using ValreFen.CLI;
 
 namespace ELREVIA.ValreFen.CLI;
 
@@ -17,6 +18,11 @@ namespace ELREVIA.ValreFen.CLI;
 /// </summary>
 public sealed class CreateSuitableInstallationCommand : Command
 {
+  public CreateSuitableInstallationCommand() : base(Constants.CreateSuitableInstallationSwitch, Resources.CreateSuitableInstallationSwitchDescription)
+  {
+    Handler = CommandHandler.Create(CreateSuitableInstallationAsync);
+  }
+
   /// <summary>Create a suitable installation.</summary>
   public async Task<int> CreateSuitableInstallationAsync(ParseResult parseResult, IConsole console)
   {

@@ -10,11 +10,23 @@ using Deployment.Repository.Package;
 using Deployment.Search.Package.SearchCriteria;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
+using ValreFen.CLI;
 
 namespace ELREVIA.ValreFen.CLI;
 
 public sealed class DiscoverAddOnsCommand : Command
 {
+  public DiscoverAddOnsCommand() : base(Constants.DiscoverAddOnsSwitch, Resources.DiscoverAddOnsSwitchDescription)
+  {
+    AddOption(new Option<string>(Constants.SearchCriteriaOption, Resources.SearchCriteriaOptionDescription));
+    AddOption(new Option<FileInfo>(Constants.SearchCriteriaFileOption, Resources.SearchCriteriaFileOptionDescription));
+    AddOption(new Option<string>(Constants.ChannelOption, Resources.ChannelOptionDescription));
+    AddOption(new Option<FileInfo>(Constants.ChannelFileOption, Resources.ChannelFileOptionDescription));
+    AddOption(new Option<FileInfo>(Constants.OutputFileOption, Resources.OutputFileOptionDescription));
+    AddOption(new Option<bool>(Constants.CompleteOption, Resources.CompleteOptionDescription));
+    Handler = CommandHandler.Create(DiscoverAddOnsAsync);
+  }
+
   /// <summary>
   /// Get ADDONS from repository.
   /// </summary>

@@ -8,11 +8,20 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 
 using Deployment.Repository.Package;
+using ValreFen.CLI;
 
 namespace ELREVIA.ValreFen.CLI;
 
 public sealed class GetAddOnCommand : Command
 {
+  public GetAddOnCommand() : base(Constants.GetAddOnSwitch, Resources.GetAddOnSwitchDescription)
+  {
+    AddOption(new Option<DirectoryInfo>(Constants.AdditionalFolderOption, Resources.AdditionalFolderOptionDescription));
+    AddOption(new Option<string>(Constants.AddOnIdOption, Resources.AddOnIdOptionDescription) { IsRequired = true });
+    AddOption(new Option<FileInfo>(Constants.OutputFileOption, Resources.OutputFileOptionDescription));
+    Handler = CommandHandler.Create(GetAddOnAsync);
+  }
+
   /// <summary>
   /// Get an installed ADDON.
   /// </summary>
@@ -26,7 +35,7 @@ public sealed class GetAddOnCommand : Command
     // The filter requires an exact version match, so MaxBy only picks among duplicates of that one
     // version; an id without a version matches only the minimum version.
     var addOn = installation.PackageLock.Packages
-        .Where(a => a.Id == packageKey!.Id && a.Version == packageKey!.Version)
+        .Where(a => a.Id == packageKey!.ToString() && a.Version == packageKey!.Version)
         .MaxBy(a => a.Version);
 
     // When nothing matches, an empty string is written rather than failing.

@@ -6,11 +6,19 @@ using ValreFen.CLI.Data;
 using ELREVIA.Installer.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
+using ValreFen.CLI;
 
 namespace ELREVIA.ValreFen.CLI;
 
 public sealed class GetAddOnsCommand : Command
 {
+  public GetAddOnsCommand() : base(Constants.GetAddOnsSwitch, Resources.GetAddOnsSwitchDescription)
+  {
+    AddOption(new Option<DirectoryInfo>(Constants.AdditionalFolderOption, Resources.AdditionalFolderOptionDescription));
+    AddOption(new Option<FileInfo>(Constants.OutputFileOption, Resources.OutputFileOptionDescription));
+    Handler = CommandHandler.Create(GetAddOnsAsync);
+  }
+
   /// <summary>
   /// Get all installed ADDONS.
   /// </summary>

@@ -3,11 +3,19 @@ using System.IO;
 using System.Threading.Tasks;
 using ELREVIA.Installer.Services;
 using Microsoft.Extensions.DependencyInjection;
+using ValreFen.CLI;
 
 namespace ELREVIA.ValreFen.CLI;
 
 public sealed class GetInstallationCommand : Command
 {
+  public GetInstallationCommand() : base(Constants.GetInstallationSwitch, Resources.GetInstallationSwitchDescription)
+  {
+    AddOption(new Option<DirectoryInfo>(Constants.AdditionalFolderOption, Resources.AdditionalFolderOptionDescription));
+    AddOption(new Option<FileInfo>(Constants.OutputFileOption, Resources.OutputFileOptionDescription));
+    Handler = CommandHandler.Create(GetInstallation);
+  }
+
   /// <summary>
   /// Get details for one installation
   /// </summary>

@@ -7,11 +7,23 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 
 using Deployment.Repository.Package;
+using ValreFen.CLI;
 
 namespace ELREVIA.ValreFen.CLI;
 
 public sealed class InstallAddOnCommand : Command
 {
+  public InstallAddOnCommand() : base(Constants.InstallAddOnSwitch, Resources.InstallAddOnSwitchDescription)
+  {
+    AddOption(new Option<DirectoryInfo>(Constants.AdditionalFolderOption, Resources.AdditionalFolderOptionDescription));
+    AddOption(new Option<string>(Constants.AddOnIdOption, Resources.AddOnIdOptionDescription) { IsRequired = true });
+    AddOption(new Option<string>(Constants.AddOnVersionOption, Resources.AddOnVersionOptionDescription));
+    AddOption(new Option<string>(Constants.ChannelOption, Resources.ChannelOptionDescription));
+    AddOption(new Option<FileInfo>(Constants.ChannelFileOption, Resources.ChannelFileOptionDescription));
+    AddOption(new Option<bool>(Constants.InteractiveOption, Resources.InteractiveOptionDescription));
+    Handler = CommandHandler.Create(InstallAddOnAsync);
+  }
+
   /// <summary>
   /// Install an Add-On to an existing installation.
   /// </summary>
@@ -29,7 +41,7 @@ public sealed class InstallAddOnCommand : Command
     version = version == null || version == string.Empty ? packageKey!.Version.ToString() : packageKey.Version + " - " + version;
     // The return value of InstallPackages decides the exit code; an exception is not turned into
     // Failed here.
-    if (await installation.InstallPackages(packageKey!.Id, version, interactive, channel))
+    if (await installation.InstallPackages(packageKey!.ToString(), version, interactive, channel))
       return ReturnValues.Success;
 
     return ReturnValues.Failed;

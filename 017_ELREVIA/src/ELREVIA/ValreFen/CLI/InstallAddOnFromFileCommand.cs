@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading.Tasks;
 using ELREVIA.Installer.Services;
 using Microsoft.Extensions.DependencyInjection;
+using ValreFen.CLI;
 
 namespace ELREVIA.ValreFen.CLI;
 
@@ -12,6 +13,14 @@ namespace ELREVIA.ValreFen.CLI;
 /// </summary>
 public sealed class InstallAddOnFromFileCommand : Command
 {
+  public InstallAddOnFromFileCommand() : base(Constants.InstallAddOnFromFileSwitch, Resources.InstallAddOnFromFileSwitchDescription)
+  {
+    AddOption(new Option<DirectoryInfo>(Constants.AdditionalFolderOption, Resources.AdditionalFolderOptionDescription));
+    AddOption(new Option<FileInfo>(Constants.SourceFileOption, Resources.AddOnSourceFileOptionDescription) { IsRequired = true });
+    AddOption(new Option<bool>(Constants.InteractiveOption, Resources.InteractiveOptionDescription));
+    Handler = CommandHandler.Create(InstallAddOnFromFileAsync);
+  }
+
   /// <summary>
   /// Install an Add-On from an *.aar file to an existing installation.
   /// </summary>

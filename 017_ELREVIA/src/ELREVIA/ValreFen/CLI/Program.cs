@@ -92,11 +92,13 @@ namespace ELREVIA.ValreFen.CLI
                         var originalProvider = new ELREVIA.Installer.Services.Repositories.PackageRepositoryProvider();
                         return new PackageRepositoryProviderWrapper(originalProvider);
                     });
+                    services.AddInstallerServices();
                 });
 
         internal static RootCommand CreateRootCommand(IHost host)
         {
             var rootCommand = new RootCommand();
+            ServiceContainer.ServiceProvider = host.Services;
 
             // The order here only sets the order in which the subcommands appear in help output.
             rootCommand.AddCommand(new CanCreateInstallationCommand(host.Services));
@@ -104,6 +106,19 @@ namespace ELREVIA.ValreFen.CLI
             rootCommand.AddCommand(new DiscoverAddOnUpdatesCommand(host.Services));
             rootCommand.AddCommand(new DiscoverSetupUpdatesCommand(host.Services));
             rootCommand.AddCommand(new GetInstallationsCommand(host.Services));
+            rootCommand.AddCommand(new CreateSuitableInstallationCommand());
+            rootCommand.AddCommand(new DiscoverAddOnsCommand());
+            rootCommand.AddCommand(new GetAddOnCommand());
+            rootCommand.AddCommand(new GetAddOnsCommand());
+            rootCommand.AddCommand(new GetInstallationCommand());
+            rootCommand.AddCommand(new InstallAddOnCommand());
+            rootCommand.AddCommand(new InstallAddOnFromFileCommand());
+            rootCommand.AddCommand(new UninstallAddOnCommand());
+            rootCommand.AddCommand(new RemoveAllInstallationsCommand());
+            rootCommand.AddCommand(new RemoveInstallationCommand());
+            rootCommand.AddCommand(new SearchInstallationCommand());
+            rootCommand.AddCommand(new StartInstallationCommand());
+            rootCommand.AddCommand(new UpdateCommand());
 
             return rootCommand;
         }

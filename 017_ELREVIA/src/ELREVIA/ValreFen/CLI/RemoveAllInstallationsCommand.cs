@@ -3,11 +3,18 @@ using System.Linq;
 using System.Threading.Tasks;
 using ELREVIA.Installer.Services;
 using Microsoft.Extensions.DependencyInjection;
+using ValreFen.CLI;
 
 namespace ELREVIA.ValreFen.CLI;
 
 public sealed class RemoveAllInstallationsCommand : Command
 {
+  public RemoveAllInstallationsCommand() : base(Constants.RemoveAllInstallationsSwitch, Resources.RemoveAllInstallationsSwitchDescription)
+  {
+    AddOption(new Option<bool>(Constants.InteractiveOption, Resources.InteractiveOptionDescription));
+    Handler = CommandHandler.Create(RemoveAllInstallationsAsync);
+  }
+
   /// <summary>
   /// Removes all installations from the configured target.
   /// </summary>

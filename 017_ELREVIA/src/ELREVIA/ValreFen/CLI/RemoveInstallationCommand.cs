@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading.Tasks;
 using ELREVIA.Installer.Services;
 using Microsoft.Extensions.DependencyInjection;
+using ValreFen.CLI;
 
 namespace ELREVIA.ValreFen.CLI;
 
@@ -11,6 +12,13 @@ namespace ELREVIA.ValreFen.CLI;
 /// </summary>
 public sealed class RemoveInstallationCommand : Command
 {
+  public RemoveInstallationCommand() : base(Constants.RemoveInstallationSwitch, Resources.RemoveInstallationSwitchDescription)
+  {
+    AddOption(new Option<DirectoryInfo>(Constants.AdditionalFolderOption, Resources.AdditionalFolderOptionDescription));
+    AddOption(new Option<bool>(Constants.InteractiveOption, Resources.InteractiveOptionDescription));
+    Handler = CommandHandler.Create(RemoveInstallationAsync);
+  }
+
   /// <summary>
   /// Removes a existing installation from the configured target.
   /// </summary>

@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading.Tasks;
 using ELREVIA.Installer.Services;
 using Microsoft.Extensions.DependencyInjection;
+using ValreFen.CLI;
 
 namespace ELREVIA.ValreFen.CLI;
 
@@ -11,6 +12,13 @@ namespace ELREVIA.ValreFen.CLI;
 /// </summary>
 public sealed class StartInstallationCommand : Command
 {
+  public StartInstallationCommand() : base(Constants.StartInstallationSwitch, Resources.StartInstallationSwitchDescription)
+  {
+    AddOption(new Option<DirectoryInfo>(Constants.AdditionalFolderOption, Resources.AdditionalFolderOptionDescription));
+    AddOption(new Option<string>(Constants.StartArgsOption, Resources.StartArgsOptionDescription));
+    Handler = CommandHandler.Create(StartInstallationAsync);
+  }
+
   /// <summary>
   /// Start the IDE.
   /// </summary>

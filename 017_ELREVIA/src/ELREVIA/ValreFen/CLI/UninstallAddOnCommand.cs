@@ -9,11 +9,20 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 
 using Deployment.Repository.Package;
+using ValreFen.CLI;
 
 namespace ELREVIA.ValreFen.CLI;
 
 public sealed class UninstallAddOnCommand : Command
 {
+  public UninstallAddOnCommand() : base(Constants.UninstallAddOnSwitch, Resources.UninstallAddOnSwitchDescription)
+  {
+    AddOption(new Option<DirectoryInfo>(Constants.AdditionalFolderOption, Resources.AdditionalFolderOptionDescription));
+    AddOption(new Option<string>(Constants.AddOnIdOption, Resources.AddOnIdOptionDescription) { IsRequired = true });
+    AddOption(new Option<bool>(Constants.InteractiveOption, Resources.InteractiveOptionDescription));
+    Handler = CommandHandler.Create(UninstallAddOnAsync);
+  }
+
   /// <summary>
   /// Uninstall an Add-On from an existing installation.
   /// </summary>
@@ -27,7 +36,7 @@ public sealed class UninstallAddOnCommand : Command
     // Installed entries are turned into "ID/VERSION" strings, and the first one whose version
     // satisfies the parsed version is uninstalled.
     var addOnId = installation.PackageLock.Packages
-        .Where(a => a.Id == packageKey.Id)
+        .Where(a => a.Id == packageKey.ToString())
         .Select(a => a.Id + "/" + a.Version.ToString())
         .FirstOrDefault(a => packageKey.Version.Satisfies(a!.Split('/')[1]));
 

@@ -6,11 +6,20 @@ using ELREVIA.Installer.Customization;
 using ELREVIA.Installer.Services;
 using Deployment.Repository;
 using Microsoft.Extensions.DependencyInjection;
+using ValreFen.CLI;
 
 namespace ELREVIA.ValreFen.CLI;
 
 public sealed class UpdateCommand : Command
 {
+  public UpdateCommand() : base(Constants.UpdateSwitch, Resources.Updating)
+  {
+    AddOption(new Option<string>(Constants.ThumbprintOption, Resources.ThumbprintOptionDescription));
+    AddOption(new Option<bool>(Constants.SkipCertValidationOption, Resources.SkipCertValidationOptionDescription));
+    AddOption(new Option<bool>(Constants.InteractiveOption, Resources.InteractiveOptionDescription));
+    Handler = CommandHandler.Create(Update);
+  }
+
   /// <summary>
   /// Updates the package repository.
   /// </summary>

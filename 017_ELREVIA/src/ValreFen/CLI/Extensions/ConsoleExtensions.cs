@@ -22,6 +22,10 @@ public static class ConsoleExtensions
         return await task;
     }
 
+    /// <summary>Writes a dot to stderr for each progress report, until output is suppressed.</summary>
+    public static IProgress<Deployment.Repository.RepositoryProgressInfo> RepositoryProgress(this IConsole console) =>
+        new Progress<Deployment.Repository.RepositoryProgressInfo>(p => { if (!Suppressed.TryGetValue(console, out _)) console.Error.Write("."); });
+
     /// <summary>Stops progress output, so that stdout holds only the result.</summary>
     public static void SuppressContinuousOutput(this IConsole console) => Suppressed.AddOrUpdate(console, true);
 

@@ -1,0 +1,14 @@
+using ELREVIA.Installer.Services;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ELREVIA.Installer;
+
+public static class ServiceCollectionExtensions
+{
+    /// <summary>Registers the engine's services over the registered repository providers.</summary>
+    public static IServiceCollection AddInstallerServices(this IServiceCollection services) => services
+        .AddSingleton<IInstallationProvider>(sp => new InstallationProvider(sp.GetInstallationFactory().Context))
+        .AddSingleton<IInstallationTarget>(sp => new InstallationTarget(sp.GetInstallationFactory(), sp.GetRequiredService<IInstallationProvider>()))
+        .AddSingleton<IAddOnInformationProvider>(sp => new AddOnInformationProvider(sp.GetInstallationFactory().Context))
+        .AddSingleton<IInstallationTargetProvider>(sp => new InstallationTargetProvider(sp.GetInstallationFactory()));
+}
