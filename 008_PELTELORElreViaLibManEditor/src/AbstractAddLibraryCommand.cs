@@ -5,6 +5,7 @@ namespace PELTELOR.ElreVia.LibManEditor
     using System.Diagnostics;
     using System.Drawing;
     using System.Linq;
+    using PELTELOR.ElreVia.Core;
     using PELTELOR.ElreVia.Core.Commands;
     using PELTELOR.ElreVia.Core.Objects;
     using PELTELOR.ElreVia.LibManEditor.AddManagedLibrary;

@@ -15,6 +15,7 @@ using System.IO;
 using System.Linq;
 using PELTELOR.ElreVia.Core;
 using PELTELOR.ElreVia.Core.Components;
+using PELTELOR.ElreVia.Core.Device;
 using PELTELOR.ElreVia.IniFiles;
 
 namespace PELTELOR.ElreVia.PackageManagement

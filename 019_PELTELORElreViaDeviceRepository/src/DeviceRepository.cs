@@ -71,6 +71,7 @@ namespace PELTELOR.ElreVia.DeviceRepository
 		internal RepositorySource(string stName, string stFolder) { RepositoryName = stName; LocationUrl = new Uri(Path.GetFullPath(stFolder)).AbsoluteUri; }
 		public string RepositoryName { get; }
 		public string LocationUrl { get; }
+		public bool Internal => true;
 	}
 
 	class DeviceCollection : IDeviceCollection

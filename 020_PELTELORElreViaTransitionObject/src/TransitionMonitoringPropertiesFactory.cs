@@ -11,7 +11,7 @@ namespace PELTELOR.ElreVia.TransitionObject
 	/// <p>Description: Creator for control in Properties Dialog.</p>
 	/// </summary>
 	[TypeGuid("{320FD8FA-2BC2-45DB-9A48-E71329940E23}")]
-	public class TransitionMonitoringPropertiesFactory : IPropertiesEditorViewFactory, IEditorViewFactory
+	public class TransitionMonitoringPropertiesFactory : IPropertiesEditorViewFactory
 	{		
 		#region IPropertiesEditorViewFactory Members
 		/// <summary>

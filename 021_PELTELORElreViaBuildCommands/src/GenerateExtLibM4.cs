@@ -191,9 +191,17 @@ namespace PELTELOR.ElreVia.BuildCommands
 			bool		bGenerateC				= false;
             bool        bUseCAAGuidelines       = false;
             bool        bUseOriginalTypeNames = false;
+            _bExportLibTypes = false;
             
 			if (arguments.Length != 0)
 				ParseBatchArguments(arguments, out stProjectDir, out stProjectName, out bGenerateM4, out bGenerateC, out bUseCAAGuidelines, out _bExportLibTypes, out bUseOriginalTypeNames);
+			if (stProjectDir == null || stProjectName == null)
+			{
+				APEnvironment.MessageService.Error(
+					APEnvironment.Engine.ResourceManager.GetString(typeof(Strings),"Err_MissingName"),
+					"Err_MissingName");
+				return;
+			}
 			// A project name starting with "CAA" turns CAA guidelines on even when the batch
 			// arguments set CAA=False.
 			if (stProjectName.StartsWith(ArgumentCAA))
@@ -426,7 +434,7 @@ namespace PELTELOR.ElreVia.BuildCommands
         {
             ICompiledType baseType = ptrtype.Base as ICompiledType;
             if (baseType.Class != TypeClass.POINTER)
-                return baseType;
+                return GetRealBaseType(baseType);
             return GetRealBaseType(baseType as IPointerType);
         }
         private static ICompiledType GetRealBaseType(IArrayType arrtype)

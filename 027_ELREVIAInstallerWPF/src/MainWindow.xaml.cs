@@ -11,7 +11,6 @@ using ELREVIA.Installer.Services;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using ELREVIA.Installer.Utils;
 
 namespace ELREVIA.Installer.WPF
 {

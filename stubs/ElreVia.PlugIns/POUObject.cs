@@ -9,8 +9,14 @@ using PELTELOR.ElreVia.VarDeclObject;
 
 namespace PELTELOR.ElreVia.POUObject
 {
+    public interface IPOUObject : IObject
+    {
+        /// <summary>The declaration.</summary>
+        IEmbeddedObject Interface { get; }
+    }
+
     [TypeGuid("{8E0A2C4D-5F71-4B93-A5C7-E9F1A3B5C7D8}")]
-    public class POUObject : GenericObject2, IObject, ILanguageModelTextProvider
+    public class POUObject : GenericObject2, IPOUObject, ILanguageModelTextProvider
     {
         [DefaultSerialization("Declaration")] [DefaultDuplication(DuplicationMethod.Clone)] TextVarDeclObject _declaration = new TextVarDeclObject();
         [DefaultSerialization("Implementation")] [DefaultDuplication(DuplicationMethod.Clone)] StructuredTextImplementationObject _implementation = new StructuredTextImplementationObject();
@@ -23,6 +29,7 @@ namespace PELTELOR.ElreVia.POUObject
         }
 
         public ITextVarDeclObject Declaration => _declaration;
+        public IEmbeddedObject Interface => _declaration;
         public IImplementationObject Implementation => _implementation;
         public string DeclarationText => _declaration.TextDocument;
         public string ImplementationText => _implementation.TextDocument;
@@ -31,7 +38,8 @@ namespace PELTELOR.ElreVia.POUObject
         public Guid Namespace => new Guid("{A7C9E1B3-D5F7-4193-8B5D-7F9B1D3F5A60}");
         public IEmbeddedObject[] EmbeddedObjects => new IEmbeddedObject[] { _declaration, _implementation };
         public bool CheckName(string stName) => System.Text.RegularExpressions.Regex.IsMatch(stName ?? "", @"^[A-Za-z_]\w*$");
-        public bool AcceptsChildObject(Type childObjectType) => typeof(POUObject).IsAssignableFrom(childObjectType);
+        /// <summary>POUs (methods, actions) and the objects of other plug-ins that name a POU as their parent (transitions).</summary>
+        public bool AcceptsChildObject(Type childObjectType) => typeof(POUObject).IsAssignableFrom(childObjectType) || !childObjectType.Assembly.Equals(GetType().Assembly);
         public bool AcceptsParentObject(IObject parentObject) => true;
         public int CheckRelationships(IObject parentObject, IObject[] childObjects) => 0;
     }

@@ -46,6 +46,17 @@ namespace PELTELOR.ElreVia.ImplementationObject
     public interface IImplementationObjectFactory
     {
         IImplementationObject Create();
+        string Name { get; }
+    }
+
+    public interface IImplementationObjectFactory2 : IImplementationObjectFactory
+    {
+        bool IsAvailable { get; }
+    }
+
+    public interface IImplementationObjectFactory3 : IImplementationObjectFactory
+    {
+        void ObjectCreated(int nProjectHandle, Guid objectGuid);
     }
 
     [TypeGuid("{5B7D9F1A-2C4E-4A6B-9D8F-0E2A4C6E8B35}")]
@@ -60,6 +71,7 @@ namespace PELTELOR.ElreVia.ImplementationObject
     public class StructuredTextImplementationObjectFactory : IImplementationObjectFactory
     {
         public IImplementationObject Create() => new StructuredTextImplementationObject();
+        public string Name => "Structured Text (ST)";
     }
 }
 
@@ -80,12 +92,33 @@ namespace PELTELOR.ElreVia.LanguageModelUtilities
     public interface ICrossReferenceService { }
 }
 
-namespace PELTELOR.ElreVia.ProjectCompare
-{
-    public interface IObjectComparer { }
-}
-
 namespace PELTELOR.ElreVia.ProjectLocalization
 {
-    public interface ILocalizationManager { }
+    public interface ILocalizationManager
+    {
+        ILocalizationHelper Helper { get; }
+    }
+
+    public interface ILocalizationHelper
+    {
+        System.Collections.Generic.IEnumerable<ILocalizableText> GetLocalizableTextsForEmbeddedObjects(LocalizationEventArgs args, IEmbeddedObject[] embeddedObjects);
+    }
+
+    /// <summary>A text of an object that the project localization translates.</summary>
+    public interface ILocalizableText
+    {
+        string Text { get; }
+    }
+
+    public class LocalizationEventArgs : EventArgs
+    {
+    }
+
+    /// <summary>Gives the localizable texts of the objects of the accepted types.</summary>
+    public interface ILocalizationFactory
+    {
+        string Name { get; }
+        System.Collections.Generic.IList<ILocalizableText> GetLocalizableTexts(IObject obj, LocalizationEventArgs args);
+        bool AcceptsObjectType(Type objectType);
+    }
 }

@@ -21,7 +21,8 @@ public class ElreViaStartTests
             var err = p.StandardError.ReadToEndAsync();
             var stdout = p.StandardOutput.ReadToEnd();
             Assert.True(p.WaitForExit(60000));
-            return (p.ExitCode, stdout, err.Result);
+            // Mono's X11 start-up may warn on stderr when the display's locale is unset; that is not the IDE's output.
+            return (p.ExitCode, stdout, err.Result.Replace("Could not set X locale modifiers\n", ""));
         }
     }
 

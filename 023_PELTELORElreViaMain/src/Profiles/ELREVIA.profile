@@ -7,9 +7,15 @@ PELTELOR.ElreVia.PropertyObject
 PELTELOR.ElreVia.PlugIns
 PELTELOR.ElreVia.MessageView
 PELTELOR.ElreVia.OnlineHelp
+PELTELOR.ElreVia.BuildCommands
 PELTELOR.ElreVia.StaticAnalysisManager
 PELTELOR.ElreVia.AutoDeclare
 PELTELOR.ElreVia.ProjectArchive
 PELTELOR.ElreVia.DeviceRepository
 PELTELOR.ElreVia.LibManObject
 PELTELOR.ElreVia.GVLObject
+PELTELOR.ElreVia.LibManEditor
+PELTELOR.ElreVia.PackageManagement
+PELTELOR.ElreVia.TransitionObject
+PELTELOR.ElreVia.ProjectCompare
+ELREVIA.InstallerIntegration

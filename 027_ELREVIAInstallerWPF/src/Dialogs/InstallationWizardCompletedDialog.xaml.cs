@@ -12,7 +12,7 @@ namespace ELREVIA.Installer.WPF.Dialogs
         /// The DataContext is set before InitializeComponent so bindings resolve against the view
         /// model the first time they are evaluated.
         /// </summary>
-        public InstallationWizardCompletedDialog(InstallationWizardCompletedViewModel viewModel)
+        public InstallationWizardCompletedDialog(AbstractInstallationCompletedViewModel viewModel)
         {
             DataContext = viewModel;
             InitializeComponent();

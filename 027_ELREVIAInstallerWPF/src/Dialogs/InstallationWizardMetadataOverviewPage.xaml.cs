@@ -9,7 +9,7 @@ namespace ELREVIA.Installer.WPF.Dialogs
     [ExcludeFromCodeCoverage]
     public partial class InstallationWizardMetadataOverviewPage : UserControl
     {
-        public InstallationWizardMetadataOverviewPage(InstallationWizardMetadataConfirmationViewModel viewModel)
+        public InstallationWizardMetadataOverviewPage(AbstractInstallationMetadataViewModel viewModel)
         {
             DataContext = viewModel;
             InitializeComponent();

@@ -19,24 +19,28 @@ namespace ELREVIA.Installer.WPF.Messages
         public Installation[] Installations { get; } = availableInstallations;
     }
 
-    public sealed class InstallerPlanMessage
+    public sealed class InstallerPlanMessage(InstallerPlan plan, Action<bool> onCompleted, bool isElevated = false)
     {
-        public InstallerPlan Plan { get; }
+        public InstallerPlan Plan { get; } = plan;
+
+        public InstallerPlanAction PlanAction => new(Plan);
+
+        public bool IsElevated { get; } = isElevated;
 
         /// <summary>
         /// Invoked with the plan's success flag.
         /// </summary>
-        public Action<bool> OnCompleted { get; }
+        public Action<bool> OnCompleted { get; } = onCompleted;
 
         public Action? OnHandled { get; init; }
 
-        public string? InfoHeader { get; }
+        public string? InfoHeader { get; init; }
 
-        public string? WarningHeader { get; }
+        public string? WarningHeader { get; init; }
 
-        public string? WarningText { get; }
+        public string? WarningText { get; init; }
 
-        public string? WarningConfirmationText { get; }
+        public string? WarningConfirmationText { get; init; }
     }
 
     public static class MessengerExtensions

@@ -1,10 +1,10 @@
 using ELREVIA.Installer.Models;
 using ELREVIA.Installer.WPF.Interfaces;
-using ELREVIA.Installer.WPF.Models;
 using ELREVIA.Installer.WPF.Utils;
 using ELREVIA.Installer.WPF.ViewModels;
 using ELREVIA.Installer.WPF.Views;
 using Microsoft.Win32;
+using Ookii.Dialogs.Wpf;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
@@ -86,17 +86,16 @@ namespace ELREVIA.Installer.WPF.Services
         public async Task<string?> GetChoiceAsync(IEnumerable<KeyValuePair<string, string>> choices, string title, string infoText)
         {
             // The title and info text are shown in upper case.
-            ChoiceViewModel viewModel = new(title.ToUpperInvariant());
-            foreach (var choice in choices)
+            ChoiceViewModel viewModel = new() { InfoText = infoText?.ToUpperInvariant()!, Choices = choices.ToArray() };
+            Window window = new()
             {
-                viewModel.AddChoice(new ItemViewModel(choice.Key, choice.Value));
-            }
-            viewModel.InfoText = infoText?.ToUpperInvariant();
-
-            WindowManager.Instance.ShowChoice(viewModel);
-
-            while (viewModel.Result is null) await Task.Delay(TimeSpan.FromSeconds(.5));
-            return viewModel.Result;
+                Title = title.ToUpperInvariant(),
+                Content = new Dialogs.ChoiceDialog { DataContext = viewModel },
+                SizeToContent = SizeToContent.WidthAndHeight,
+                Owner = Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive),
+            };
+            await Task.Yield();
+            return window.ShowDialog() == true ? viewModel.SelectedKey : null;
         }
 
         public async Task<bool> ConfirmInstallerPlanAsync(InstallerPlan plan, string? infoHeader = null, string? warningHeader = null, string? warningText = null, string? warningConfirmationText = null)

@@ -1,4 +1,3 @@
-using ELREVIA.Installer.WPF.Services.Implementation;
 using Microsoft.Extensions.Hosting;
 using System;
 using System.Threading.Tasks;
@@ -58,5 +57,30 @@ namespace ELREVIA.Installer.WPF.Services
         /// </summary>
         void SwitchToRunningInstance();
         void RefreshInstallations();
+
+        /// <summary>
+        /// The main window, whose frame shows the navigated pages.
+        /// </summary>
+        System.Windows.Window Window { get; }
+
+        /// <summary>
+        /// The current page's navigation parameter if it is a <typeparamref name="T"/>, else the next <typeparamref name="T"/> message; taken only once.
+        /// </summary>
+        Task<T> ConsumeLastXAsync<T>() where T : class;
+
+        /// <summary>
+        /// Ends the current step: closes the last opened dialog with success, or goes back.
+        /// </summary>
+        void Finish();
+
+        /// <summary>
+        /// The navigation history, the current page first.
+        /// </summary>
+        IReadOnlyList<KeyValuePair<string, object?>> History();
+
+        /// <summary>
+        /// Leaves the page of <paramref name="viewModel"/>: closes its dialog with success, or goes back to the previous entry of <paramref name="history"/>.
+        /// </summary>
+        Task ActivateAndConsumeAsync(IReadOnlyList<KeyValuePair<string, object?>> history, object viewModel);
     }
 }

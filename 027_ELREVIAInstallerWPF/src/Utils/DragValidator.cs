@@ -1,4 +1,3 @@
-using ELREVIA.Installer.WPF.UserInteraction;
 using System;
 using System.IO;
 using System.IO.Compression;

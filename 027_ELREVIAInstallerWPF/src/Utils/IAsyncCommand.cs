@@ -14,6 +14,7 @@ namespace ELREVIA.Installer.WPF.Utils
 
         bool CanExecute();
         void RaiseCanExecuteChanged();
+        void SetExecutableAction(Func<Task> execute);
     }
 
     /// <summary>

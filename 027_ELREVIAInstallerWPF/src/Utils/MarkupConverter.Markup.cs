@@ -15,7 +15,7 @@ public abstract partial class MarkupConverter<T> : MarkupExtension, IValueConver
     #region MarkupExtension
     // we want to use XAML statics as converters
     // here "singleton" implementation with lazy construction
-    private static T Instance => _instance ??= new T();
+    internal static T Instance => _instance ??= new T();
     /// <summary>
     /// The instance is shared by every XAML use of the same converter type, so derived converters
     /// must not keep per-binding state.

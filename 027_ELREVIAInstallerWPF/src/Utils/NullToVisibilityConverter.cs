@@ -1,4 +1,4 @@
-using ELREVIA.Installer.WPF.Resources;
+using static ELREVIA.Installer.WPF.Resources;
 using System;
 using System.Globalization;
 using System.Security.Policy;

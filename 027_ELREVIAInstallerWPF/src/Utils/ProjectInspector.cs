@@ -13,17 +13,16 @@ namespace ELREVIA.Installer.WPF.Utils;
 /// Reads the installation profiles from a project archive and finds the local installations that
 /// match them.
 /// </summary>
-public class ProjectInspector
+public class ProjectInspector(FileInfo project)
 {
     /// <summary>
     /// Returns null when the archive has no manifest or the manifest lists no installation types.
     /// </summary>
     public IEnumerable<Installation>? GetMatchingInstallations(IEnumerable<Installation> localInstallations)
     {
-        using var stream = File.Open(@"z:\users\jdoe\Documents\Visual Studio\Projects\ELREVIA_Tools\test\TestData\TestInstallation1.zip", FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
+        using var stream = File.Open(project.FullName, FileMode.Open, FileAccess.Read, FileShare.Read);
 
-        // The archive is opened in Update mode, which needs the ReadWrite access requested above.
-        var zipFile = new ZipArchive(stream, ZipArchiveMode.Update, true);
+        var zipFile = new ZipArchive(stream, ZipArchiveMode.Read, true);
         var manifest = zipFile.Entries.FirstOrDefault(entry => entry.FullName == "Setup/PackageManifest.xml");
         if (manifest is not null)
         {
@@ -113,9 +112,9 @@ public class ProjectInspector
     /// </summary>
     public string? GetProfile()
     {
-        using var stream = File.Open(@"z:\users\jdoe\Documents\Visual Studio\Projects\ELREVIA_Tools\test\TestData\TestInstallation1.zip", FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
+        using var stream = File.Open(project.FullName, FileMode.Open, FileAccess.Read, FileShare.Read);
 
-        var zipFile = new ZipArchive(stream, ZipArchiveMode.Update, true);
+        var zipFile = new ZipArchive(stream, ZipArchiveMode.Read, true);
         var manifest = zipFile.Entries.FirstOrDefault(entry => entry.FullName == "Setup/PackageManifest.xml");
         if (manifest is not null)
         {

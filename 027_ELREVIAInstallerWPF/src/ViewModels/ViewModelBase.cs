@@ -1,11 +1,20 @@
 using System;
 
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Messaging;
 
 namespace ELREVIA.Installer.WPF.ViewModels
 {
-    public abstract class ViewModelBase : ObservableObject, IDisposable
+    public abstract class ViewModelBase : ObservableObject, IDisposable, ICleanup
     {
+        public IMessenger Messenger { get; set; } = WeakReferenceMessenger.Default;
+
+        /// <summary>
+        /// Drops the view model's message registrations.
+        /// </summary>
+        public virtual void Cleanup() =>
+            Messenger.UnregisterAll(this);
+
         #region IDisposable Support
 
         private bool disposedValue = false;

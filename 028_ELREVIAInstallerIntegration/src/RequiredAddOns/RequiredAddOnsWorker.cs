@@ -6,8 +6,8 @@ using System.Threading.Tasks;
 using System.Threading;
 using ELREVIA.InstallerIntegration.InstallerAPI;
 using static ELREVIA.InstallerIntegration.RequiredAddOns.RequiredAddOnsAction;
-using _3S.ElreVia.Core.Messages;
-using _3S.ElreVia.Core.Objects;
+using PELTELOR.ElreVia.Core.Messages;
+using PELTELOR.ElreVia.Core.Objects;
 
 namespace ELREVIA.InstallerIntegration.RequiredAddOns
 {

@@ -67,24 +67,36 @@ public class ObservableTask : ObservableObject, IDisposable
     }
 
     /// <summary>Runs <paramref name="work"/> as this task: Busy while it runs, then Completed, Cancelled or Failed (after its undo steps); the completion gets the outcome.</summary>
-    public async Task ExecuteAsync(Func<Task> work)
+    public Task ExecuteAsync(Func<Task> work) => RunAsync(async () => { await work().ConfigureAwait(true); return true; }, rethrow: true);
+
+    /// <summary>Runs <paramref name="function"/> as a new task named <paramref name="name"/>; its result is the task's outcome.</summary>
+    public static Task<bool> Schedule(string name, Func<ObservableTask, Task<bool>> function)
+    {
+        var task = new ObservableTask(name);
+        return task.RunAsync(() => function(task), rethrow: false);
+    }
+
+    private async Task<bool> RunAsync(Func<Task<bool>> work, bool rethrow)
     {
         Running[Guid] = this;
         using var scope = CreateScope(Guid);
         State = TaskState.Busy;
         try
         {
-            await work().ConfigureAwait(true);
-            State = TaskState.Completed;
-            TaskCompletion.TrySetResult(true);
+            var result = await work().ConfigureAwait(true);
+            if (!result) await UndoAsync().ConfigureAwait(true);
+            State = result ? TaskState.Completed : TaskState.Failed;
+            TaskCompletion.TrySetResult(result);
+            return result;
         }
         catch (Exception ex)
         {
             State = ex is OperationCanceledException ? TaskState.Cancelled : TaskState.Failed;
             Description = ex.Message;
-            while (_undo.TryPop(out var undo)) await undo().ConfigureAwait(true);
+            await UndoAsync().ConfigureAwait(true);
             TaskCompletion.TrySetResult(false);
-            throw;
+            if (rethrow) throw;
+            return false;
         }
         finally
         {
@@ -92,15 +104,9 @@ public class ObservableTask : ObservableObject, IDisposable
         }
     }
 
-    /// <summary>Runs <paramref name="function"/> as a new task named <paramref name="name"/>; its result is the task's outcome.</summary>
-    public static async Task<bool> Schedule(string name, Func<ObservableTask, Task<bool>> function)
+    private async Task UndoAsync()
     {
-        var task = new ObservableTask(name);
-        var result = false;
-        try { await task.ExecuteAsync(async () => result = await function(task).ConfigureAwait(true)).ConfigureAwait(true); }
-        catch (Exception) when (task.State is TaskState.Failed or TaskState.Cancelled) { return false; }
-        if (!result) task.State = TaskState.Failed;
-        return result;
+        while (_undo.TryPop(out var undo)) await undo().ConfigureAwait(true);
     }
 
     /// <summary>Makes the task with <paramref name="guid"/> the current one for the code run until the scope is disposed.</summary>

@@ -52,6 +52,8 @@ namespace PELTELOR.ElreVia.Core
         void Close();
         bool HasAttribute(ProjectAttributes attribute);
         ProjectAttributes[] Attributes { get; }
+        /// <summary>The nodes selected in the project tree; null when none.</summary>
+        Objects.ISVNode[] SelectedSVNodes { get; }
     }
 
     public interface IProjectManager
@@ -127,6 +129,7 @@ namespace PELTELOR.ElreVia.Core
         public void Close() => ((HostProjectManager)SystemInstances.Engine.Projects).Close(this);
         public ProjectAttributes[] Attributes { get; internal set; } = new ProjectAttributes[0];
         public bool HasAttribute(ProjectAttributes attribute) => Array.IndexOf(Attributes, attribute) >= 0;
+        public Objects.ISVNode[] SelectedSVNodes { get; set; }
 
         public void Save()
         {

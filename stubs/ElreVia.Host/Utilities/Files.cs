@@ -26,6 +26,7 @@ namespace PELTELOR.ElreVia.Utilities
         public static void Copy(string stSource, string stDest, bool bOverwrite) => File.Copy(stSource, stDest, bOverwrite);
         public static string GetSignatureFileName(string stPath) => stPath + ".signature";
         public static byte[] ReadAllBytes(string stPath) => File.ReadAllBytes(stPath);
+        public static System.Security.AccessControl.FileSecurity GetAccessControl(string stPath) => File.GetAccessControl(stPath);
         public static void SetCreationTime(string stPath, System.DateTime time) => File.SetCreationTime(stPath, time);
         public static void SetLastWriteTime(string stPath, System.DateTime time) => File.SetLastWriteTime(stPath, time);
         public static void SetLastAccessTime(string stPath, System.DateTime time) => File.SetLastAccessTime(stPath, time);
@@ -44,6 +45,10 @@ namespace PELTELOR.ElreVia.Utilities
         public static string GetExtension(string stPath) => Path.GetExtension(stPath);
         public static string GetFileName(string stPath) => Path.GetFileName(stPath);
         public static string Combine(string stPath1, string stPath2) => Path.Combine(stPath1, stPath2);
+        public static string GetDirectoryName(string stPath) => Path.GetDirectoryName(stPath);
+        public static string GetFileNameWithoutExtension(string stPath) => Path.GetFileNameWithoutExtension(stPath);
+        public static string GetFullPath(string stPath) => Path.GetFullPath(stPath.Replace('\\', Path.DirectorySeparatorChar));
+        public static bool IsPathRooted(string stPath) => Path.IsPathRooted(stPath);
     }
 
     /// <summary>A memory stream for large contents.</summary>

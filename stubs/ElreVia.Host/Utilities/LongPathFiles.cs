@@ -7,6 +7,9 @@ namespace PELTELOR.ElreVia.Utilities
     public static class LongPathFile
     {
         public static bool Exists(string stPath) => File.Exists(stPath);
+        public static byte[] ReadAllBytes(string stPath) => File.ReadAllBytes(stPath);
+        public static string[] ReadAllLines(string stPath) => File.ReadAllLines(stPath);
+        public static FileStream Open(string stPath, FileMode mode, FileAccess access, FileShare share, int nBufferSize, FileOptions options) => new FileStream(stPath, mode, access, share, nBufferSize, options);
 
         /// <summary>Deletes the file; with bThrowOnError false a failure is ignored.</summary>
         public static void Delete(string stPath, bool bThrowOnError, bool bRemoveReadOnly)
@@ -26,6 +29,7 @@ namespace PELTELOR.ElreVia.Utilities
     {
         public static bool Exists(string stPath) => Directory.Exists(stPath);
         public static string[] GetFiles(string stPath, string stPattern, SearchOption option) => Directory.GetFiles(stPath, stPattern, option);
+        public static string[] GetDirectories(string stPath, string stPattern, SearchOption option) => Directory.GetDirectories(stPath, stPattern, option);
 
         /// <summary>Deletes the folder; with bThrowOnError false a failure is ignored.</summary>
         public static void Delete(string stPath, bool bRecursive, bool bThrowOnError, bool bRemoveReadOnly, bool bDeleteOnReboot)

@@ -17,6 +17,7 @@ namespace PELTELOR.ElreVia.Core.Commands
         }
 
         public string GetOption(string stOption) => _cmdLine.GetOptionValue(stOption);
+        public bool HasSwitch(string stSwitch) => _cmdLine.ContainsSwitch(stSwitch);
 
         public IList<string> CreateCommandLineInfoCache()
         {

@@ -10,5 +10,6 @@ namespace PELTELOR.ElreVia.Core.Commands
         IList<string> CreateCommandLineInfoCache();
         /// <summary>The value of that option on the command line, or null.</summary>
         string GetOption(string stOption);
+        bool HasSwitch(string stSwitch);
     }
 }

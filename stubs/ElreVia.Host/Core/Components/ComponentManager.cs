@@ -35,6 +35,11 @@ namespace PELTELOR.ElreVia.Core.Components
         /// <summary>The folder of the program and its helper programs.</summary>
         public string CommonFolder => RootFolder;
         public string ProfilesFolder => Path.Combine(RootFolder, "Profiles");
+        public string Common32Folder => RootFolder;
+        public string PlugInsFolder => RootFolder;
+        /// <summary>The plug-ins and profiles of the additional root folder; null when none is set.</summary>
+        public string AdditionalPlugInsFolder => s_stAdditionalRootFolder;
+        public string AdditionalProfilesFolder => s_stAdditionalRootFolder == null ? null : Path.Combine(s_stAdditionalRootFolder, "Profiles");
         public string DeferredInstallFolder => Path.Combine(RootFolder, "DeferredInstall");
         public bool ShadowCopyFiles => s_bShadowCopyFiles;
 

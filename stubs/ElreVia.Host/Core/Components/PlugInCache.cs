@@ -15,6 +15,10 @@ namespace PELTELOR.ElreVia.Core.Components
         public Assembly Assembly { get; internal set; }
         internal bool Active { get; set; }
 
+        /// <summary>The plug-in's classes that have a type GUID.</summary>
+        public TypeInformation[] TypeInfosFast =>
+            Types.Select(t => new { t, g = TypeGuidAttribute.FromType(t) }).Where(x => x.g != null).Select(x => new TypeInformation(x.t, x.g.Guid, new OwningPlugInComponent(this))).ToArray();
+
         internal IEnumerable<Type> Types
         {
             get
@@ -55,6 +59,12 @@ namespace PELTELOR.ElreVia.Core.Components
         internal IEnumerable<PlugInInformation> PlugIns => _plugIns;
 
         internal IEnumerable<PlugInInformation> ActivePlugIns => _plugIns.Where(p => p.Active);
+
+        /// <summary>The versions of the plug-ins with that GUID in the cache.</summary>
+        public Version[] GetPlugInVersionsFast(Guid plugInGuid) => _plugIns.Where(p => p.Name?.Guid == plugInGuid).Select(p => p.Name.Version).ToArray();
+
+        /// <summary>The type information of the active type with that type GUID, or null.</summary>
+        public TypeInformation TryGetTypeInformation(Guid typeGuid) => ActivePlugIns.SelectMany(p => p.TypeInfosFast).FirstOrDefault(t => t.TypeGuid == typeGuid);
 
         public PlugInInformation GetPlugInInformation(PlugInName name) => _plugIns.FirstOrDefault(p => Equals(p.Name, name));
 

@@ -11,6 +11,10 @@ namespace PELTELOR.ElreVia.Core.Components
         public string Name { get; private set; }
         public string[] PlugIns { get; private set; }
 
+        /// <summary>The GUIDs of the profile's plug-ins that are in the plug-in cache.</summary>
+        public Guid[] GetEntries() => (ComponentManager.Singleton?.PlugInCache?.PlugIns ?? Enumerable.Empty<PlugInInformation>())
+            .Where(p => p.Name != null && PlugIns.Contains(p.Assembly.GetName().Name, StringComparer.OrdinalIgnoreCase)).Select(p => p.Name.Guid).ToArray();
+
         /// <summary>The exact version of the active plug-in with that GUID when the profile holds it, otherwise null.</summary>
         public VersionConstraint GetVersionConstraint(Guid plugInGuid)
         {

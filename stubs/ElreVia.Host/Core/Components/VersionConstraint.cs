@@ -5,11 +5,14 @@ namespace PELTELOR.ElreVia.Core.Components
 {
     public abstract class VersionConstraint
     {
+        /// <summary>The version among these that the constraint chooses, or null.</summary>
+        public virtual Version FindVersionFast(Version[] versions) => null;
     }
 
     public class ExactVersionConstraint : VersionConstraint
     {
         public ExactVersionConstraint(Version version) { Version = version; }
         public Version Version { get; }
+        public override Version FindVersionFast(Version[] versions) => Array.Find(versions, v => v == Version);
     }
 }

@@ -7,6 +7,10 @@ namespace PELTELOR.ElreVia.Core
     {
         void Save(bool bCommit);
         void Reload();
+        Guid ObjectGuid { get; }
+        int ProjectHandle { get; }
+        Objects.IMetaObject GetObjectToModify();
+        Objects.IMetaObject GetObjectToRead();
     }
 }
 

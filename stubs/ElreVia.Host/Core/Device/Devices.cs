@@ -48,6 +48,8 @@ namespace PELTELOR.ElreVia.Core.Device
     {
         string RepositoryName { get; }
         string LocationUrl { get; }
+        /// <summary>True for the repository that the installation brings (the system repository).</summary>
+        bool Internal { get; }
     }
 
     public interface IDeviceRepository

@@ -13,7 +13,7 @@ using PELTELOR.ElreVia.Core.Messages;
 namespace PELTELOR.ElreVia.Core.LanguageModel
 {
     public enum VarFlag { Retain, Persistent, Constant }
-    public enum SignatureFlag { StandardProbe }
+    public enum SignatureFlag { StandardProbe, INTERFACE, LIBRARY_FUNCTION, FUNCTION_BLOCK, EXTENDS, COMPILER_INTERFACE, NOT_USED }
 
     public interface ISourcePosition { long Position { get; } short PositionOffset { get; } short Length { get; } }
     public interface IDataLocation { int Offset { get; } }
@@ -25,7 +25,10 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
         int Size(IScope scope);
     }
 
-    public interface IArrayType : IType { string[] Dimensions { get; } IType Base { get; } }
+    public interface IArrayType : ICompiledType { string[] Dimensions { get; } IType Base { get; } }
+    public interface IPointerType : ICompiledType { IType Base { get; } }
+    public interface IUserdefType : ICompiledType { int SignatureId { get; } }
+    public interface IEnumType2 : ICompiledType { int SignatureId { get; } }
 
     public interface IVariable
     {
@@ -33,7 +36,7 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
         string OrgName { get; }
         IType Type { get; }
         IType OriginalType { get; }
-        IType CompiledType { get; }
+        ICompiledType CompiledType { get; }
         IExpression Initial { get; }
         IExpression Address { get; }
         string Comment { get; }
@@ -52,7 +55,14 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
     public interface IScanner3 : IScanner { bool AllowMultipleUnderlines { get; set; } }
     public interface IParser3 : IParser { ISignature ParseGlobalVarlist(string stName); }
 
-    public interface ICompileContext { ISignature GetSignature(Guid objectGuid); IScope CreateGlobalIScope(); }
+    public interface ICompileContext
+    {
+        ISignature GetSignature(Guid objectGuid);
+        IScope CreateGlobalIScope();
+        ISignature[] AllSignatures { get; }
+        /// <summary>The scope seen from inside that signature (an IScope2).</summary>
+        IScope CreateIScope(int nSignatureId);
+    }
     public interface IPreCompileContext4 : IPreCompileContext { void CalculateVariableSizes(List<ISignature> signatures, List<IVariable> variables, ref List<int> sizes); }
 
     public class CompileEventArgs : EventArgs
@@ -87,7 +97,7 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
         public override string ToString() => _stText;
     }
 
-    class DeclaredType : IArrayType
+    class DeclaredType : IArrayType, IPointerType, IUserdefType, IEnumType2
     {
         static readonly Dictionary<string, int> s_sizes = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
         {
@@ -95,16 +105,21 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
             { "REAL", 4 }, { "TIME", 4 }, { "DATE", 4 }, { "DT", 4 }, { "DATE_AND_TIME", 4 }, { "TOD", 4 }, { "TIME_OF_DAY", 4 }, { "LWORD", 8 }, { "LINT", 8 }, { "ULINT", 8 }, { "LREAL", 8 },
         };
         readonly string _stText;
+        readonly Func<string, int> _signatureIdOf;
 
-        internal DeclaredType(string stText)
+        /// <summary>signatureIdOf gives the id of the signature that declares a user type (-1 if none).</summary>
+        internal DeclaredType(string stText, Func<string, int> signatureIdOf = null)
         {
+            _signatureIdOf = signatureIdOf;
             _stText = Regex.Replace(stText.Trim(), @"\s+", " ");
+            var p = Regex.Match(_stText, @"^(POINTER|REFERENCE)\s+TO\s+(.+)$", RegexOptions.IgnoreCase);
+            if (p.Success) Base = new DeclaredType(p.Groups[2].Value, signatureIdOf);
             var m = Regex.Match(_stText, @"^ARRAY\s*\[(.*?)\]\s*OF\s+(.+)$", RegexOptions.IgnoreCase);
             if (m.Success)
             {
                 Class = TypeClass.Array;
                 Dimensions = m.Groups[1].Value.Split(',').Select(d => d.Trim()).ToArray();
-                Base = new DeclaredType(m.Groups[2].Value);
+                Base = new DeclaredType(m.Groups[2].Value, signatureIdOf);
                 return;
             }
             var stName = Regex.Replace(_stText, @"\(.*$|\[.*$", "").Trim().ToUpperInvariant();
@@ -115,6 +130,8 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
         public TypeClass Class { get; }
         public string[] Dimensions { get; }
         public IType Base { get; }
+        public ICompiledType BaseType => Base as ICompiledType;
+        public int SignatureId => _signatureIdOf?.Invoke(_stText) ?? -1;
 
         public int Size(IScope scope)
         {
@@ -151,7 +168,7 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
         public string OrgName { get; internal set; }
         public IType Type { get; internal set; }
         public IType OriginalType => Type;
-        public IType CompiledType => Type;
+        public ICompiledType CompiledType => Type as ICompiledType;
         public IExpression Initial { get; internal set; }
         public IExpression Address { get; internal set; }
         public string Comment { get; internal set; }
@@ -179,6 +196,9 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
         public string LibraryPath => null;
         public Operator POUType => Operator.Program;
         public IVariable[] All => Variables.ToArray<IVariable>();
+        public int Id => -1;
+        public int BaseSignatureId => -1;
+        public int[] InterfaceIds => new int[0];
         public string[] Attributes => _attributes.Select(a => a.Key).ToArray();
         internal void AddAttribute(string stName, string stValue) => _attributes.Add(new KeyValuePair<string, string>(stName, stValue));
         public bool HasAttribute(string stAttribute) => _attributes.Any(a => string.Equals(a.Key, stAttribute, StringComparison.OrdinalIgnoreCase));
@@ -271,8 +291,14 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
     }
 
     /// <summary>The pre-compile context of an application: sizes of the variables as their types give them.</summary>
-    class PreCompileContext : IPreCompileContext4, ICompileContext
+    class PreCompileContext : IPreCompileContext4, ICompileContext, IScope2
     {
+        ISignature[] _signatures;
+        /// <summary>The pre-compiled signatures of the primary project's POUs, taken once per context so that their ids stay valid.</summary>
+        public ISignature[] AllSignatures => _signatures ?? (_signatures = ((ILMServiceProvider)SystemInstances.Get(typeof(ILMServiceProvider).FullName)).PreCompileService.AllPrecompiledSignatures(false, false));
+        public IScope CreateIScope(int nSignatureId) => this;
+        public ISignature this[int nSignatureId] => AllSignatures.FirstOrDefault(s => s.Id == nSignatureId);
+        public int ProjectHandle => SystemInstances.Engine?.Projects.PrimaryProject?.Handle ?? -1;
         public string LibraryPath => null;
         public void CalculateVariableSizes(List<ISignature> signatures, List<IVariable> variables, ref List<int> sizes) =>
             sizes = variables.Select(v => v.CompiledType?.Size(null) ?? 0).ToList();

@@ -10,7 +10,8 @@ using PELTELOR.ElreVia.Core.Messages;
 
 namespace PELTELOR.ElreVia.Core.LanguageModel
 {
-    public enum Operator { Program, FunctionBlock, Function, Method, Property, Action, Transition, Interface }
+    public enum Operator { Program, FunctionBlock, Function, Method, Property, Action, Transition, Interface, VarGlobalList,
+        OP_PROGRAM = Program, OP_FB = FunctionBlock, OP_FUNCTION = Function, OP_METHOD = Method, OP_SFC_ACTION = Action, OP_VAR_GLOBAL_LIST = VarGlobalList }
 
     public interface ISignature
     {
@@ -19,19 +20,24 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
         string OrgName { get; }
         /// <summary>The object the signature was compiled from.</summary>
         Guid ObjectGuid { get; }
-        /// <summary>The library the signature comes from; null for the project's own POUs.</summary>
+        /// <summary>The library the signature comes from; empty (or null) for the project's own POUs.</summary>
         string LibraryPath { get; }
         Operator POUType { get; }
         bool HasAttribute(string stAttribute);
         /// <summary>The declared variables.</summary>
         IVariable[] All { get; }
+        bool GetFlag(SignatureFlag flag);
+        /// <summary>The id of the signature in its compile context; BaseSignatureId is -1 without a base.</summary>
+        int Id { get; }
+        int BaseSignatureId { get; }
+        int[] InterfaceIds { get; }
     }
 
-    public enum TypeClass { Bool, Byte, Word, DWord, LWord, SInt, Int, DInt, LInt, USInt, UInt, UDInt, ULInt, Real, LReal, String, WString, Time, Date, DateAndTime, TimeOfDay, Pointer, Reference, Userdef, Array }
+    public enum TypeClass { Bool, Byte, Word, DWord, LWord, SInt, Int, DInt, LInt, USInt, UInt, UDInt, ULInt, Real, LReal, String, WString, Time, Date, DateAndTime, TimeOfDay, Pointer, Reference, Userdef, Array, Enum,
+        POINTER = Pointer, USERDEF = Userdef, ARRAY = Array, ENUM = Enum }
 
-    public interface ICompiledType
+    public interface ICompiledType : IType
     {
-        TypeClass Class { get; }
         ICompiledType BaseType { get; }
     }
 
@@ -56,6 +62,10 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
 
     public interface ILanguageModelManager22
     {
+        IScanner CreateScanner(string stText, bool bIncludeComments, bool bIncludeWhitespace, bool bIncludePragmas, bool bIgnoreErrors);
+        IPreCompileContext GetPrecompileContext(Guid applicationGuid);
+        ISignature6 GetSignatureForPrecompileID(int nPrecompileId);
+        IPreCompileContext GetPrecompileContextOfSignature(ISignature signature);
     }
 
     public interface IScanner
@@ -161,6 +171,7 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
             public CompiledType(string stText, TypeClass typeClass, ICompiledType baseType) { _stText = stText; Class = typeClass; BaseType = baseType; }
             public TypeClass Class { get; }
             public ICompiledType BaseType { get; }
+            public int Size(IScope scope) => new DeclaredType(_stText).Size(scope);
             public override string ToString() => _stText;
         }
 

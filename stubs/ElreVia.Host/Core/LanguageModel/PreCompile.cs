@@ -22,17 +22,24 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
         string[] Attributes { get; }
         string GetAttributeValue(string stAttribute);
         IMessage[] Messages { get; }
-        bool GetFlag(SignatureFlag flag);
     }
 
     public interface ISignature6 : ISignature2
     {
         int PrecompileParentId { get; }
+        int PrecompileBaseSignatureId { get; }
+        int[] PrecompileInterfaceSignatureIds { get; }
     }
 
     public interface IScope
     {
         int ProjectHandle { get; }
+    }
+
+    /// <summary>A scope of a compile context: its signatures by id (null for an unknown id).</summary>
+    public interface IScope2 : IScope
+    {
+        ISignature this[int nSignatureId] { get; }
     }
 
     public static class CompileAttributes
@@ -59,7 +66,7 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
         static readonly Dictionary<int, Signature> s_byId = new Dictionary<int, Signature>();
         static int s_nLastId;
         static readonly Regex s_comments = new Regex(@"\(\*.*?\*\)|//[^\n]*|'[^']*'", RegexOptions.Singleline);
-        static readonly Regex s_header = new Regex(@"^\s*(PROGRAM|FUNCTION_BLOCK|FUNCTION|METHOD|PROPERTY|ACTION|TRANSITION|INTERFACE)\b(\s+(PUBLIC|PRIVATE|PROTECTED|INTERNAL|ABSTRACT|FINAL))*\s+(\w+)(\s+EXTENDS\s+(\w+))?", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+        static readonly Regex s_header = new Regex(@"^\s*(PROGRAM|FUNCTION_BLOCK|FUNCTION|METHOD|PROPERTY|ACTION|TRANSITION|INTERFACE)\b(\s+(PUBLIC|PRIVATE|PROTECTED|INTERNAL|ABSTRACT|FINAL))*\s+(\w+)(\s+EXTENDS\s+(\w+))?(\s+IMPLEMENTS\s+(\w+(\s*,\s*\w+)*))?(\s*:\s*(\w+))?", RegexOptions.IgnoreCase | RegexOptions.Multiline);
         static readonly HashSet<string> s_keywords = new HashSet<string>(("IF THEN ELSE ELSIF END_IF CASE OF END_CASE FOR TO BY DO END_FOR WHILE END_WHILE REPEAT UNTIL END_REPEAT " +
             "RETURN EXIT CONTINUE JMP AND AND_THEN OR OR_ELSE XOR NOT MOD TRUE FALSE THIS SUPER REF ADR SIZEOF").Split(' ')
             .Concat(Enum.GetNames(typeof(TypeClass))), StringComparer.OrdinalIgnoreCase);
@@ -88,23 +95,35 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
             public string Name => OrgName;
             public string OrgName { get; set; }
             public Guid ObjectGuid { get; set; }
-            public string LibraryPath => null;
+            public string LibraryPath => string.Empty;
             public Operator POUType { get; set; }
             public int ProjectHandle { get; set; }
             public int PrecompileId { get; set; }
             public int PrecompileParentId { get; set; }
             public string BaseName { get; set; }
+            public string[] InterfaceNames { get; set; } = new string[0];
+            public int[] InterfaceIds { get; set; } = new int[0];
+            public int Id => PrecompileId;
+            public int BaseSignatureId => Base?.PrecompileId ?? -1;
+            public int PrecompileBaseSignatureId => BaseSignatureId;
+            public int[] PrecompileInterfaceSignatureIds => InterfaceIds;
+            public bool Library { get; set; }
+            /// <summary>The declared type text of each variable (and of a function's result).</summary>
+            public Dictionary<string, string> Types { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            internal Func<string, int> SignatureIdOf { get; set; }
             public HashSet<string> Attributes { get; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             public HashSet<string> Variables { get; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             public string Implementation { get; set; }
             public List<ISignature2> Methods { get; } = new List<ISignature2>();
             public Signature Base { get; set; }
             public bool HasAttribute(string stAttribute) => Attributes.Contains(stAttribute);
-            public IVariable[] All => Variables.Select(v => (IVariable)new DeclaredVariable(v)).ToArray();
+            public IVariable[] All => Variables.Where(Types.ContainsKey).Select(v => (IVariable)new DeclaredVariable(v) { Type = new DeclaredType(Types[v], SignatureIdOf) }).ToArray();
             string[] ISignature2.Attributes => Attributes.ToArray();
             public string GetAttributeValue(string stAttribute) => Attributes.Contains(stAttribute) ? string.Empty : null;
             public IMessage[] Messages => new IMessage[0];
-            public bool GetFlag(SignatureFlag flag) => false;
+            public bool GetFlag(SignatureFlag flag) =>
+                flag == SignatureFlag.INTERFACE ? POUType == Operator.Interface : flag == SignatureFlag.FUNCTION_BLOCK ? POUType == Operator.FunctionBlock
+                : flag == SignatureFlag.EXTENDS ? BaseName != null : flag == SignatureFlag.LIBRARY_FUNCTION && Library && (POUType == Operator.Function || POUType == Operator.Method);
             public override string ToString() => OrgName;
         }
 
@@ -143,6 +162,8 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
                         OrgName = header.Success ? header.Groups[4].Value : stub.Name,
                         POUType = header.Success ? (Operator)Enum.Parse(typeof(Operator), header.Groups[1].Value.Replace("_", ""), true) : Operator.Action,
                         BaseName = header.Groups[6].Success ? header.Groups[6].Value : null,
+                        InterfaceNames = header.Groups[8].Success ? header.Groups[8].Value.Split(',').Select(n => n.Trim()).ToArray() : new string[0],
+                        Library = SystemInstances.Engine?.Projects.GetProjectByHandle(nProjectHandle)?.Library ?? false,
                         Implementation = provider.ImplementationText ?? string.Empty,
                     };
                     foreach (Match m in Regex.Matches(provider.DeclarationText ?? string.Empty, @"\{attribute\s+'([^']+)'", RegexOptions.IgnoreCase)) sign.Attributes.Add(m.Groups[1].Value);
@@ -151,6 +172,10 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
                     foreach (Match block in Regex.Matches(stDecl, @"\bVAR\w*\b(.*?)\bEND_VAR\b", RegexOptions.Singleline | RegexOptions.IgnoreCase))
                         foreach (Match v in Regex.Matches(block.Groups[1].Value, @"([\w\s,]+?)\s*(AT\s+%\S+\s*)?:(?!=)"))
                             foreach (var stVar in v.Groups[1].Value.Split(',')) sign.Variables.Add(stVar.Trim());
+                    foreach (Match block in Regex.Matches(stDecl, @"\bVAR\w*\b(.*?)\bEND_VAR\b", RegexOptions.Singleline | RegexOptions.IgnoreCase))
+                        foreach (Match v in Regex.Matches(block.Groups[1].Value, @"([\w\s,]+?)\s*(?:AT\s+%\S+\s*)?:(?!=)\s*([^;]+?)\s*(?::=[^;]*)?;"))
+                            foreach (var stVar in v.Groups[1].Value.Split(',')) sign.Types[stVar.Trim()] = v.Groups[2].Value;
+                    if (header.Groups[11].Success) sign.Types[sign.OrgName] = header.Groups[11].Value;
                     if (sign.POUType == Operator.FunctionBlock || sign.POUType == Operator.Function || sign.POUType == Operator.Method) sign.Variables.Add(sign.OrgName);
                     lock (s_byId) { sign.PrecompileId = ++s_nLastId; s_byId[sign.PrecompileId] = sign; }
                     _signatures[guid] = sign;
@@ -164,11 +189,14 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
                         if (sign.POUType == Operator.Method) parent.Methods.Add(sign);
                     }
                     sign.Base = _signatures.Values.FirstOrDefault(s => sign.BaseName != null && string.Equals(s.OrgName, sign.BaseName, StringComparison.OrdinalIgnoreCase));
+                    sign.InterfaceIds = sign.InterfaceNames.Select(IdOf).Where(n => n >= 0).ToArray();
+                    sign.SignatureIdOf = IdOf;
                 }
                 ReportUndeclaredIdentifiers(nProjectHandle);
             }
 
             public ISignature[] AllSignatures => _signatures.Values.ToArray<ISignature>();
+            int IdOf(string stName) => _signatures.Values.Where(s => string.Equals(s.OrgName, stName, StringComparison.OrdinalIgnoreCase)).Select(s => s.PrecompileId).DefaultIfEmpty(-1).First();
             public ISignature GetSignature(Guid objectGuid) => _signatures.TryGetValue(objectGuid, out var s) ? s : null;
             public object GetCompiledPOU(Guid objectGuid) => _signatures.TryGetValue(objectGuid, out var s) ? s.Implementation : null;
 

@@ -8,6 +8,13 @@ namespace PELTELOR.ElreVia.Core.Objects
         IObject Create();
     }
 
+    /// <summary>A factory whose objects can also be made from batch arguments, under the parents it accepts.</summary>
+    public interface IObjectFactory2 : IObjectFactory
+    {
+        IObject Create(string[] batchArguments);
+        bool AcceptsParentObject(IObject parentObject);
+    }
+
     public interface IObjectFactoryManager
     {
         IObjectFactory GetFactory(Guid factoryGuid);

@@ -56,6 +56,12 @@ namespace PELTELOR.ElreVia.Core.Objects
 
     public interface IUniqueIdGenerator
     {
+        void Reset();
+        long GetNext(bool bMarkAsUsed);
+        void Use(long nId);
+        bool IsUsed(long nId);
+        void RestoreFromString(string st);
+        string StoreToString();
     }
 
     public interface ISVFoldersProperty : IObjectProperty

@@ -20,7 +20,6 @@ namespace PELTELOR.ElreVia.Core.Views
             var menu = new ToolStripMenuItem("&Commands");
             foreach (var command in ((HostEngine)SystemInstances.Engine).Commands)
             {
-                if (!command.IsVisible(false)) continue;
                 var item = new ToolStripMenuItem(command.Name) { ToolTipText = command.ToolTipText };
                 item.Click += (s, e) =>
                 {
@@ -28,7 +27,7 @@ namespace PELTELOR.ElreVia.Core.Views
                     catch (Exception ex) { SystemInstances.MessageService.Error(ex.Message, "CommandFailed"); }
                 };
                 // Asked when the menu opens: a command may look at the frame, which exists only then.
-                menu.DropDownOpening += (s, e) => item.Enabled = command.Enabled;
+                menu.DropDownOpening += (s, e) => { item.Visible = command.IsVisible(false); item.Enabled = command.Enabled; };
                 menu.DropDownItems.Add(item);
                 command.AddedToUI();
             }
@@ -69,11 +68,16 @@ namespace PELTELOR.ElreVia.Core.Views
             }
         }
 
+        public IEditorView EditorViewInFront => ActiveView as IEditorView ?? _views.Select(v => v.Value).OfType<IEditorView>().LastOrDefault();
+
         public IView OpenEditorView(int nProjectHandle, Guid objectGuid, long nPosition)
         {
             var objectManager = SystemInstances.ObjectManager;
             if (objectManager == null || !objectManager.ExistsObject(nProjectHandle, objectGuid)) return null;
-            var view = new EditorView(objectManager.GetFullName(nProjectHandle, objectGuid), nPosition);
+            var stub = objectManager.GetMetaObjectStub(nProjectHandle, objectGuid);
+            var factoryGuid = ViewFactoryManager.GetDefaultEditorViewFactory(stub.ObjectType, stub.EmbeddedObjectTypes);
+            var view = factoryGuid != Guid.Empty ? ComponentManager.Singleton.CreateInstance<IEditorViewFactory>(factoryGuid).Create(nProjectHandle, objectGuid)
+                : (IView)new EditorView(objectManager.GetFullName(nProjectHandle, objectGuid), nPosition);
             Add(Guid.Empty, view);
             ActiveView = view;
             return view;

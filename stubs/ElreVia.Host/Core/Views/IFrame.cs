@@ -12,6 +12,8 @@ namespace PELTELOR.ElreVia.Core.Views
         /// <summary>Shows the factory's open view, or creates and shows one.</summary>
         IView OpenView(Guid viewFactoryGuid, string stParameters);
         IView ActiveView { get; set; }
+        /// <summary>The editor view shown last of the open ones; null when none is open.</summary>
+        IEditorView EditorViewInFront { get; }
         /// <summary>Opens the editor of that object at that position; null when the object does not exist.</summary>
         IView OpenEditorView(int nProjectHandle, Guid objectGuid, long nPosition);
         /// <summary>The open editor views of that object.</summary>

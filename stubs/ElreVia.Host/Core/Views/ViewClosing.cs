@@ -1,7 +1,8 @@
 // Stand-in for the IDE host framework: docking positions, the frame's view-closing event and the view
-// factory manager (this host has no editor view factories of its own).
+// factory manager (this host has no editor view factories of its own: it finds the plug-ins').
 using System;
 using System.ComponentModel;
+using System.Linq;
 
 namespace PELTELOR.ElreVia.Core.Views
 {
@@ -29,6 +30,8 @@ namespace PELTELOR.ElreVia.Core.Views
 
     class HostViewFactoryManager : IViewFactoryManager
     {
-        public Guid GetDefaultEditorViewFactory(Type objectType, Type[] embeddedObjectTypes) => Guid.Empty;
+        public Guid GetDefaultEditorViewFactory(Type objectType, Type[] embeddedObjectTypes) =>
+            Components.ComponentManager.Singleton.PlugInCache.GetTypes(typeof(IEditorViewFactory).FullName)
+                .FirstOrDefault(g => objectType != null && Components.ComponentManager.Singleton.CreateInstance<IEditorViewFactory>(g).ObjectType.IsAssignableFrom(objectType));
     }
 }

@@ -66,7 +66,7 @@ namespace PELTELOR.ElreVia.GVLObject
 	}
 
 	/// <summary>Ids unique within one object.</summary>
-	public class LocalUniqueIdGenerator : IUniqueIdGenerator
+	public class LocalUniqueIdGenerator : DefaultUniqueIdGenerator, IUniqueIdGenerator
 	{
 		private long _nLastId;
 		public long GetNext() => ++_nLastId;

@@ -1,0 +1,6 @@
+namespace ELREVIA.Installer.WPF.Controls;
+
+public partial class AddOnList
+{
+    public AddOnList() => InitializeComponent();
+}

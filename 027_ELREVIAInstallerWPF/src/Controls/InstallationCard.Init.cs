@@ -1,0 +1,6 @@
+namespace ELREVIA.Installer.WPF.Controls;
+
+public partial class InstallationCard
+{
+    public InstallationCard() => InitializeComponent();
+}

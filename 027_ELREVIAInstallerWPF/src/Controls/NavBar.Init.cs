@@ -1,0 +1,6 @@
+namespace ELREVIA.Installer.WPF.Controls;
+
+public partial class NavBar
+{
+    public NavBar() => InitializeComponent();
+}

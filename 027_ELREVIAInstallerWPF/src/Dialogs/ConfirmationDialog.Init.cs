@@ -1,0 +1,6 @@
+namespace ELREVIA.Installer.WPF.Dialogs;
+
+public partial class ConfirmationDialog
+{
+    public ConfirmationDialog() => InitializeComponent();
+}

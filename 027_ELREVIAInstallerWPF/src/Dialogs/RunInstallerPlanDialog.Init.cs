@@ -1,0 +1,6 @@
+namespace ELREVIA.Installer.WPF.Dialogs;
+
+public partial class RunInstallerPlanDialog
+{
+    public RunInstallerPlanDialog() => InitializeComponent();
+}

@@ -1,0 +1,6 @@
+namespace ELREVIA.Installer.WPF.Dialogs;
+
+public partial class RunningTaskDialog
+{
+    public RunningTaskDialog() => InitializeComponent();
+}

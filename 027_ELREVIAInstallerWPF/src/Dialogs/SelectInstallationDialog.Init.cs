@@ -1,0 +1,6 @@
+namespace ELREVIA.Installer.WPF.Dialogs;
+
+public partial class SelectInstallationDialog
+{
+    public SelectInstallationDialog() => InitializeComponent();
+}
