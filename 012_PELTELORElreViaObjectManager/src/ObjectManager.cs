@@ -33,6 +33,7 @@ namespace PELTELOR.ElreVia.ObjectManager
 			Directory.CreateDirectory(stWorkingFolder);
 			int nHandle = ++_nLastProjectHandle;
 			_projects[nHandle] = new Project(nHandle, stWorkingFolder, true);
+			_projects[nHandle].SetObjectModificationRecording(true, null);
 			return nHandle;
 		}
 
@@ -45,6 +46,7 @@ namespace PELTELOR.ElreVia.ObjectManager
 			try
 			{
 				project.Load(stream, stStreamName);
+				project.SetObjectModificationRecording(true, null);
 			}
 			catch
 			{

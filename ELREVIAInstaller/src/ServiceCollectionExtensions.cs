@@ -10,5 +10,8 @@ public static class ServiceCollectionExtensions
         .AddSingleton<IInstallationProvider>(sp => new InstallationProvider(sp.GetInstallationFactory().Context))
         .AddSingleton<IInstallationTarget>(sp => new InstallationTarget(sp.GetInstallationFactory(), sp.GetRequiredService<IInstallationProvider>()))
         .AddSingleton<IAddOnInformationProvider>(sp => new AddOnInformationProvider(sp.GetInstallationFactory().Context))
-        .AddSingleton<IInstallationTargetProvider>(sp => new InstallationTargetProvider(sp.GetInstallationFactory()));
+        .AddSingleton<IInstallationTargetProvider>(sp => new InstallationTargetProvider(sp.GetInstallationFactory()))
+        .AddSingleton<InstallationManagerFactory>()
+        .AddSingleton<IShellService, ShellService>()
+        .AddSingleton<IRegistryService, RegistryService>();
 }

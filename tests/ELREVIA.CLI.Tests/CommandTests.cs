@@ -211,4 +211,19 @@ public class CommandTests
 
     [Fact]
     public async Task UpdateIndexesThePackageRepositories() => Assert.Equal(0, (await Run("--update")).Code);
+
+    [Fact]
+    public async Task CreateInstallationFromFileInstallsTheFilesSetupButTheLicenceStopsAnUncheckedRun()
+    {
+        var (file, target) = (Data("setups", "ELREVIA", "3.5", "32", "19.0.0", "ELREVIA.profile"), TempPath());
+        var refused = await Run("--createInstallationFromFile", "--sourcefile", file, "--destinationFolder", target);
+        Assert.Equal((-1, false), (refused.Code, Directory.Exists(target)));
+        Assert.Contains("licence", refused.Error);
+
+        Console.SetIn(new StringReader(""));
+        Assert.Equal(0, (await Run("--createInstallationFromFile", "--sourcefile", file, "--destinationFolder", target, "--interactive")).Code);
+        var description = JObject.Parse(File.ReadAllText(Path.Combine(target, "installation.json")));
+        Assert.Equal(("32", "19.0.0", Path.GetFileName(target)), ((string?)description["Variant"], (string?)description["Version"], (string?)description["Name"]));
+        Assert.True(File.Exists(Path.Combine(target, "ELREVIA.profile")));
+    }
 }

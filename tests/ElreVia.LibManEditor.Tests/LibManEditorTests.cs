@@ -102,6 +102,7 @@ public class LibManEditorTests
         Assert.Equal("", undo.NextUndoAction);
         undo.Undo();
         Assert.Equal("Add 'Library Manager'", undo.NextUndoAction);
+        Assert.Empty(Items(editor));
 
         // the old form: library names and "#placeholder=default resolution"
         editor = OpenLibraryManager();

@@ -1,10 +1,5 @@
-using ELREVIA.Installer.Container;
 using ELREVIA.Installer.Models;
-using ELREVIA.Installer.Processes.Implementation;
-using ELREVIA.Installer.Processes.Messages;
-using ELREVIA.Installer.Properties;
 using ELREVIA.Installer.Services;
-using ELREVIA.Installer.WPF.CommandLine;
 using ELREVIA.Installer.WPF.Services;
 using ELREVIA.Installer.WPF.Utils;
 using Deployment.Repository;

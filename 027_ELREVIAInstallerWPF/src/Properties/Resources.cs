@@ -3,8 +3,11 @@ namespace ELREVIA.Installer.WPF.Properties;
 /// <summary>The window program's user-visible strings.</summary>
 internal static class Resources
 {
+    public static string About => "About";
     public static string AddOnFileInstallationCanceled => "The installation of the add-on file was cancelled.";
+    public static string CopyrightTemplate => "Copyright © {0}, version {1}";
     public static string Error => "Error";
+    public static string LicenseFileName => "Licenses.txt";
     public static string ErrorInstallingAddOnFile => "The add-on file could not be installed.";
     public static string Information => "Information";
     public static string InstalledPackageInformation => "The package was installed.";

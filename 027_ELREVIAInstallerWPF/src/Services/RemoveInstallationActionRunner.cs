@@ -2,7 +2,6 @@ using System.Threading.Tasks;
 using ELREVIA.Installer.Models;
 using ELREVIA.Installer.Services;
 using CommunityToolkit.Mvvm.Messaging;
-using Deployment.Installation;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ELREVIA.Installer.WPF.Services;

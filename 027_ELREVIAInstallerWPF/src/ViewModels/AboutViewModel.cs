@@ -1,9 +1,8 @@
 using System.Threading.Tasks;
 using System.Windows.Input;
-using ValreFen.Properties;
+using ELREVIA.Installer.WPF.Utils;
 using ELREVIA.Installer.Services;
 using ELREVIA.Installer.WPF.Services;
-using Deployment.Utilities;
 using Microsoft.Extensions.Logging;
 
 namespace ELREVIA.Installer.WPF.ViewModels;
@@ -29,7 +28,7 @@ public sealed class AboutViewModel : ViewModelBase, IActivatable
     public ICommand ShowLicensesCommand => AsyncCommand.Create(() =>
     {
         using var _ = _logger.MethodScope();
-        _shellService.ShowInTextEditor(Resources.LicenseFileName);
+        _shellService.ShowInTextEditor(Properties.Resources.LicenseFileName);
     });
 
 

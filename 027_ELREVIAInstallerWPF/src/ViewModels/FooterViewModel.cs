@@ -1,11 +1,10 @@
-using Deployment.Utilities;
 using ELREVIA.Installer.WPF.Interfaces;
 using ELREVIA.Installer.WPF.Services;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using CommunityToolkit.Mvvm.Input;
-using ValreFen.Properties;
-using ValreFen;
+using ELREVIA.Installer.WPF.Utils;
+using ELREVIA.Installer.Customization;
 using ELREVIA.Installer.Services;
 
 namespace ELREVIA.Installer.WPF.ViewModels
@@ -19,9 +18,9 @@ namespace ELREVIA.Installer.WPF.ViewModels
         public ObservableTask BackgroundTask { get; }
         public FooterViewModel(INavigator navigator, IMessenger messenger, IShellService shellService, ICustomization customization)
         {
-            AboutCommand    = new AsyncRelayCommand(() => navigator.NavigateAboutDialog());
+            AboutCommand    = new AsyncRelayCommand(() => navigator.ShowDialogAsync(Navigation.About, Properties.Resources.About));
             RestartCommand  = new RelayCommand(Restart);
-            Copyright       = string.Format(Resources.CopyrightTemplate, "ELREVIA Development GmbH", Assembly.Version);
+            Copyright       = string.Format(Properties.Resources.CopyrightTemplate, "ELREVIA Development GmbH", Assembly.Version);
             IsElevated      = _registryService.IsElevated;
 
             BackgroundTask = new();

@@ -3,6 +3,8 @@ using ELREVIA.Installer.WPF.Services;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
+using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 
 namespace ELREVIA.Installer.WPF.ViewModels
 {
@@ -20,13 +22,13 @@ namespace ELREVIA.Installer.WPF.ViewModels
         {
             // The message is sent before navigating, so the installations page can refresh its
             // data when it activates.
-            CloseDialogCommand = new DelegatedCommand(() =>
+            CloseDialogCommand = new RelayCommand(() =>
             {
                 if (this.Messenger is not null)
                 { 
                     this.Messenger.Send(new ViewModels.Messages.UpdateCurrentInstallationInformationMessage());
                 }
-                navigator.ToPage(nameof(ELREVIA.Installer.WPF.ViewModels.InstallationsViewModel));
+                navigator.NavigateTo(Navigation.Installations);
             });
         }
 

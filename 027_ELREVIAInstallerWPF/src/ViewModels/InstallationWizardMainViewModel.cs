@@ -34,8 +34,8 @@ namespace ELREVIA.Installer.WPF.ViewModels
         {
             object page = pageKey switch
             {
-                nameof(InstallationProgressViewModel) => installationProgressViewModel,
-                nameof(InstallationMetadataViewModel) => installationMetadataViewModel,
+                "InstallationProgressViewModel" => installationProgressViewModel,
+                "InstallationMetadataViewModel" => installationMetadataViewModel,
                 nameof(InstallationCompletedViewModel) => installationCompletedViewModel,
                 _ => null
             };

@@ -1,13 +1,20 @@
 using System;
 
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.DependencyInjection;
 using CommunityToolkit.Mvvm.Messaging;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace ELREVIA.Installer.WPF.ViewModels
 {
     public abstract class ViewModelBase : ObservableObject, IDisposable, ICleanup
     {
         public IMessenger Messenger { get; set; } = WeakReferenceMessenger.Default;
+
+        private ILogger? _log;
+        /// <summary>Logger named after the view model's type, from the application's logger factory.</summary>
+        protected ILogger _logger => _log ??= Ioc.Default.GetService<ILoggerFactory>()?.CreateLogger(GetType()) ?? NullLogger.Instance;
 
         /// <summary>
         /// Drops the view model's message registrations.

@@ -28,6 +28,12 @@ public sealed class InstallationFactory(InstallerContext context)
         var candidates = context.Setups().Where(s => id.Matches(s.Key, s.Version.Value, s.Repository.Channel) && InstallerServices.Supports(system, s.ProductId.Bit)).ToList();
         var setup = candidates.OrderBy(s => s.SemanticVersion ?? SemanticVersion.MinSemanticVersion).LastOrDefault()
                     ?? throw new InvalidOperationException($"No setup in the configured repositories suits {id}.");
+        return await CreateAsync(setup, location, addOns, configure).ConfigureAwait(false);
+    }
+
+    /// <summary>An installation of the given setup with the newest version of each add-on in the setup's channel.</summary>
+    public async Task<PendingInstallation> CreateAsync(SetupArtifact setup, InstallationLocation location, IReadOnlyCollection<int> addOns, Action<InstallationOptions> configure)
+    {
         var options = new InstallationOptions();
         configure(options);
         var description = new InstallationDescription
@@ -35,7 +41,7 @@ public sealed class InstallationFactory(InstallerContext context)
             Name = options.Name, Priority = options.Priority, ProductName = setup.Key.ProductName, Generation = setup.Key.VersionString,
             Variant = setup.Key.Variant, Version = setup.Version.Value, Channel = setup.Repository.Channel, Repository = setup.Repository.Name,
             SetupDirectory = setup.Directory,
-            GenerationCount = context.Setups().Count(s => s.Repository == setup.Repository && s.Key.Equals(setup.Key) && s.SemanticVersion is { Minor: 0 } v && v <= setup.SemanticVersion!)
+            GenerationCount = InstallerContext.Setups(new[] { setup.Repository }).Count(s => s.Key.Equals(setup.Key) && s.SemanticVersion is { Minor: 0 } v && v <= setup.SemanticVersion!)
         };
         var files = new List<(string Name, byte[] Content)>();
         var packages = context.Packages().Where(p => p.Fits(setup.Repository.Channel, setup.ProductId.NumericId)).ToList();

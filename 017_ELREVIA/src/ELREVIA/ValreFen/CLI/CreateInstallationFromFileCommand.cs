@@ -6,10 +6,8 @@ namespace ELREVIA.ValreFen.CLI
 	using System.IO;
 	using System.Linq;
 	using System.Threading.Tasks;
-	using ELREVIA.ValreFen.CLI;
+	using global::ValreFen.CLI;
 	using Deployment.Repository;
-	using Deployment.Repository.IO;
-	using Deployment.Repository.Package.Download;
 	using Deployment.Repository.Setup;
 	using ELREVIA.Installer.Customization;
 	using ELREVIA.Installer.Services;
@@ -23,6 +21,15 @@ namespace ELREVIA.ValreFen.CLI
 	/// <seealso cref="Command"/>
 	public sealed class CreateInstallationFromFileCommand : Command
 	{
+		public CreateInstallationFromFileCommand() : base(Constants.CreateInstallationFromFileSwitch, Resources.CreateInstallationFromFileDescription)
+		{
+			AddOption(new Option<FileInfo>(Constants.SourceFileOption, Resources.SetupSourceFileOptionDescription) { IsRequired = true });
+			AddOption(new Option<DirectoryInfo>(Constants.DestinationFolderOption, Resources.DestinationFolderOptionDescription));
+			AddOption(new Option<bool>(Constants.InteractiveOption, Resources.InteractiveOptionDescription));
+			AddOption(new Option<bool>(Constants.NoAdditionalFolderOption, Resources.NoAdditionalFolderOptionDescription));
+			Handler = CommandHandler.Create(InstallFromFileAsync);
+		}
+
 		/// <summary>
 		/// Installs from file.
 		/// </summary>

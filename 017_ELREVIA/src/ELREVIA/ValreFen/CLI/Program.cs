@@ -119,6 +119,7 @@ namespace ELREVIA.ValreFen.CLI
             rootCommand.AddCommand(new SearchInstallationCommand());
             rootCommand.AddCommand(new StartInstallationCommand());
             rootCommand.AddCommand(new UpdateCommand());
+            rootCommand.AddCommand(new CreateInstallationFromFileCommand());
 
             return rootCommand;
         }

@@ -50,6 +50,13 @@ public static class ConsoleExtensions
         }
     }
 
+    /// <summary>Asks a yes/no question on stdout and reads the answer from stdin; only "y" or "yes" is yes.</summary>
+    public static bool PromptYesNo(this IConsole console, string message)
+    {
+        console.Out.Write($"{message} [y/N] ");
+        return Console.In.ReadLine()?.Trim().ToLowerInvariant() is "y" or "yes";
+    }
+
     /// <summary>Writes the text to the file (and names it on stdout), or to stdout without a file.</summary>
     public static async Task WriteAllText(this IConsole console, FileInfo? file, string text)
     {
