@@ -13,7 +13,13 @@ namespace PELTELOR.ElreVia.POUObject
     {
         /// <summary>The declaration.</summary>
         IEmbeddedObject Interface { get; }
+        /// <summary>The body; null for a POU without one.</summary>
+        IImplementationObject Implementation { get; }
     }
+
+    public enum CheckFunctionSelection { NoCheckFunction, CheckBounds, CheckDivInt, CheckDivLInt, CheckDivReal, CheckDivLReal, CheckPointer, CheckRange, CheckRangeUnsigned }
+    /// <summary>A POU that may be one of the implicit check functions.</summary>
+    public interface IPOUObject3 : IPOUObject { CheckFunctionSelection KindOfCheckFunction { get; } }
 
     [TypeGuid("{8E0A2C4D-5F71-4B93-A5C7-E9F1A3B5C7D8}")]
     public class POUObject : GenericObject2, IPOUObject, ILanguageModelTextProvider

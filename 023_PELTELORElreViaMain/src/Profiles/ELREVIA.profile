@@ -18,4 +18,5 @@ PELTELOR.ElreVia.LibManEditor
 PELTELOR.ElreVia.PackageManagement
 PELTELOR.ElreVia.TransitionObject
 PELTELOR.ElreVia.ProjectCompare
+PELTELOR.ElreVia.PLCopenXML
 ELREVIA.InstallerIntegration

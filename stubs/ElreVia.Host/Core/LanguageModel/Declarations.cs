@@ -205,6 +205,7 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
         public string GetAttributeValue(string stAttribute) => _attributes.Where(a => string.Equals(a.Key, stAttribute, StringComparison.OrdinalIgnoreCase)).Select(a => a.Value).FirstOrDefault();
         public IMessage[] Messages => MessageList.ToArray();
         public bool GetFlag(SignatureFlag flag) => false;
+        public IExpression BaseExpression => null;
         public uint Checksum => Crc32(string.Join(";", Variables.Select(v => $"{v.Name}:{v.Type}:{v.Initial}")));
         public uint ChecksumNoInit => Crc32(string.Join(";", Variables.Select(v => $"{v.Name}:{v.Type}")));
 
@@ -221,7 +222,7 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
     }
 
     /// <summary>Reads global variable lists; other statements are read by the host's plain parser.</summary>
-    class GlobalVarListParser : IParser3, IScanner3
+    partial class GlobalVarListParser : IParser3, IScanner3
     {
         static readonly Regex s_pragma = new Regex(@"^\{attribute\s+'([^']*)'(?:\s*:=\s*'([^']*)')?\s*\}$", RegexOptions.IgnoreCase);
         static readonly Regex s_var = new Regex(@"^(\w+)\s*(?:AT\s+(%\S+)\s*)?:\s*(.+?)\s*(?::=\s*(.+?))?\s*;\s*(?://(.*)|\(\*(.*)\*\))?\s*$", RegexOptions.IgnoreCase);

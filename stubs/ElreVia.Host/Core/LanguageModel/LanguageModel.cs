@@ -90,6 +90,8 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
         ISequenceStatement ParseStatement();
         /// <summary>Reads the text as a type, e.g. "INT" or "REFERENCE TO MyStruct".</summary>
         ICompiledType ParseType();
+        /// <summary>Reads the text as one operand; a literal gives an ILiteralExpression.</summary>
+        IExpression ParseOperand();
     }
 
     public interface ILMCreatorService
@@ -188,6 +190,7 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
             }
 
             public ICompiledType ParseType() => Parse(_stText.Trim());
+            public IExpression ParseOperand() => LiteralExpression.Operand(_stText);
 
             static ICompiledType Parse(string stType)
             {

@@ -22,6 +22,8 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
         string[] Attributes { get; }
         string GetAttributeValue(string stAttribute);
         IMessage[] Messages { get; }
+        /// <summary>The base type or POU named after EXTENDS; null without one.</summary>
+        IExpression BaseExpression { get; }
     }
 
     public interface ISignature6 : ISignature2
@@ -121,6 +123,7 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
             string[] ISignature2.Attributes => Attributes.ToArray();
             public string GetAttributeValue(string stAttribute) => Attributes.Contains(stAttribute) ? string.Empty : null;
             public IMessage[] Messages => new IMessage[0];
+            public IExpression BaseExpression => BaseName == null ? null : new Expression(BaseName);
             public bool GetFlag(SignatureFlag flag) =>
                 flag == SignatureFlag.INTERFACE ? POUType == Operator.Interface : flag == SignatureFlag.FUNCTION_BLOCK ? POUType == Operator.FunctionBlock
                 : flag == SignatureFlag.EXTENDS ? BaseName != null : flag == SignatureFlag.LIBRARY_FUNCTION && Library && (POUType == Operator.Function || POUType == Operator.Method);

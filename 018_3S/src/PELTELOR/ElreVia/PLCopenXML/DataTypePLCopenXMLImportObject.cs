@@ -178,7 +178,7 @@ namespace PELTELOR.ElreVia.PLCopenXML
 
 			// Создаем объект
 			IDUTObject newObj = APEnvironment.CreateDUTObject();
-			((ITextVarDeclObject)newObj.Interface).TextDocument.Text = interfaceText;
+			((ITextVarDeclObject)newObj.Interface).TextDocument = interfaceText;
 
 			// customerData
 			ReadCustomerAddData(RootElement["addData"], newObj, PLCopenXMLObjectType.DataType, reporter);

@@ -35,7 +35,7 @@ namespace PELTELOR.ElreVia.PLCopenXML
             s_objectFactory = APEnvironment.ObjectMgr.ObjectFactoryManager.GetFactory(new Guid("{0D8EDE18-D6B2-4ca1-B541-41D7623886A8}"));
             GUID_PLACEHOLDERRESOLUTION = new Guid("{b303f5ce-75ff-4668-a777-7da8debb449c}");
 
-            s_stName = s_objectFactory.Name;
+            s_stName = Properties.Resources.LibManObjectName;
 		}
 		
 		/// <summary>
@@ -263,7 +263,7 @@ namespace PELTELOR.ElreVia.PLCopenXML
 					string paramValue = parameterElement.GetAttribute("Value");
 					if (!string.IsNullOrEmpty(paramValue))
 					{
-						var scanner = APEnvironment.LanguageModelMgr.CreateScanner(paramValue, false, false, false);
+						var scanner = APEnvironment.LanguageModelMgr.CreateScanner(paramValue, false, false, false, false);
 						var parser = APEnvironment.LanguageModelMgr.CreateParser(scanner);
 						IExpression expression = parser.ParseOperand();
 

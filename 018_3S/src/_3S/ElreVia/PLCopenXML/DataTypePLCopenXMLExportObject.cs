@@ -3,13 +3,13 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Xml;
 
-using _3S.ElreVia.Core.LanguageModel;
-using _3S.ElreVia.Core.Objects;
-using _3S.ElreVia.DUTObject;
-using _3S.ElreVia.PLCopenXML.Properties;
-using _3S.ElreVia.Utilities;
+using PELTELOR.ElreVia.Core.LanguageModel;
+using PELTELOR.ElreVia.Core.Objects;
+using PELTELOR.ElreVia.DUTObject;
+using PELTELOR.ElreVia.PLCopenXML.Properties;
+using PELTELOR.ElreVia.Utilities;
 
-namespace _3S.ElreVia.PLCopenXML {
+namespace PELTELOR.ElreVia.PLCopenXML {
 	/// <summary>
 	/// Writes one data type as a PLCopenXML "dataType" element, with vendor extensions gathered in
 	/// a single shared "addData" block.
@@ -84,7 +84,7 @@ namespace _3S.ElreVia.PLCopenXML {
 				writer.WriteAttributeString("name", "http://www.3s-software.com/plcopenxml/datatypeinheritance");
 				writer.WriteAttributeString("handleUnknown", "implementation");
 				writer.WriteStartElement("Inheritance");
-				writer.WriteElementString("Extends", ((IExprement)((ISignature2)signature).BaseExpression).ToString());
+				writer.WriteElementString("Extends", ((IExpression)((ISignature2)signature).BaseExpression).ToString());
 				writer.WriteEndElement();
 				writer.WriteEndElement();
 			}

@@ -1,12 +1,12 @@
 using System;
 using System.Xml;
-using _3S.ElreVia.Core.LanguageModel;
-using _3S.ElreVia.Core.Objects;
-using _3S.ElreVia.InterfaceObject;
-using _3S.ElreVia.PLCopenXML.Properties;
-using _3S.ElreVia.Utilities;
+using PELTELOR.ElreVia.Core.LanguageModel;
+using PELTELOR.ElreVia.Core.Objects;
+using PELTELOR.ElreVia.InterfaceObject;
+using PELTELOR.ElreVia.PLCopenXML.Properties;
+using PELTELOR.ElreVia.Utilities;
 
-namespace _3S.ElreVia.PLCopenXML {
+namespace PELTELOR.ElreVia.PLCopenXML {
 	/// <summary>
 	/// Writes an interface object with its methods, properties, inheritance and attributes.
 	/// </summary>
@@ -57,7 +57,7 @@ namespace _3S.ElreVia.PLCopenXML {
 			// Inheritance is written as a plain child element here, not inside "addData".
 			if (signature is ISignature2 && ((ISignature2)signature).BaseExpression != null) {
 				writer.WriteStartElement("Inheritance");
-				writer.WriteElementString("Extends", ((IExprement)((ISignature2)signature).BaseExpression).ToString());
+				writer.WriteElementString("Extends", ((IExpression)((ISignature2)signature).BaseExpression).ToString());
 				writer.WriteEndElement();
 			}
 

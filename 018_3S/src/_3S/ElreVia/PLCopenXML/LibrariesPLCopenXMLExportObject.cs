@@ -3,13 +3,13 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Xml;
-using _3S.ElreVia.Core.LanguageModel;
-using _3S.ElreVia.Core.Objects;
-using _3S.ElreVia.LibManObject;
-using _3S.ElreVia.PLCopenXML.Properties;
-using _3S.ElreVia.Utilities;
+using PELTELOR.ElreVia.Core.LanguageModel;
+using PELTELOR.ElreVia.Core.Objects;
+using PELTELOR.ElreVia.LibManObject;
+using PELTELOR.ElreVia.PLCopenXML.Properties;
+using PELTELOR.ElreVia.Utilities;
 
-namespace _3S.ElreVia.PLCopenXML {
+namespace PELTELOR.ElreVia.PLCopenXML {
 	/// <summary>
 	/// Writes the project's library references, their attributes and parameter values into a
 	/// "Libraries" element.
@@ -58,7 +58,8 @@ namespace _3S.ElreVia.PLCopenXML {
 			// library manager unchanged.
 			foreach (ILibManItem libManItem in _libManObject.GetAllLibraries(false)) {
 				writer.WriteStartElement("Library");
-				writer.WriteAttributeString("Name", libManItem.Name);
+				// Placeholders are written as "#name", the form the import reads as a placeholder.
+				writer.WriteAttributeString("Name", (libManItem is IPlaceholderLibManItem ? "#" : string.Empty) + libManItem.Name);
 				writer.WriteAttributeString("Namespace", libManItem.Namespace);
 
 				// Each optional interface adds its attributes only when the item implements it, so

@@ -1,12 +1,12 @@
 using System;
 using System.Xml;
-using _3S.ElreVia.Core.LanguageModel;
-using _3S.ElreVia.Core.Objects;
-using _3S.ElreVia.POUObject;
-using _3S.ElreVia.PLCopenXML.Properties;
-using _3S.ElreVia.Utilities;
+using PELTELOR.ElreVia.Core.LanguageModel;
+using PELTELOR.ElreVia.Core.Objects;
+using PELTELOR.ElreVia.POUObject;
+using PELTELOR.ElreVia.PLCopenXML.Properties;
+using PELTELOR.ElreVia.Utilities;
 
-namespace _3S.ElreVia.PLCopenXML {
+namespace PELTELOR.ElreVia.PLCopenXML {
 	/// <summary>
 	/// Writes a program unit as a "pou" element, including its actions, transitions, body, methods
 	/// and properties.
@@ -91,7 +91,7 @@ namespace _3S.ElreVia.PLCopenXML {
 			}
 
 			// The check function kind is read only through the extended interface.
-			CheckFunctionSelection kindofcheckfunction = ((_pouObject as IPOUObject3)?.KindOfCheckFunction).Value;
+			CheckFunctionSelection kindofcheckfunction = (_pouObject as IPOUObject3)?.KindOfCheckFunction ?? CheckFunctionSelection.NoCheckFunction;
 			if (kindofcheckfunction != CheckFunctionSelection.NoCheckFunction) {
 				ExportCheckFunction(writer, kindofcheckfunction, ref bPPXAddDataWritten);
 			}

@@ -3,13 +3,13 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Xml;
 
-using _3S.ElreVia.Core.LanguageModel;
-using _3S.ElreVia.Core.Objects;
-using _3S.ElreVia.DUTObject;
-using _3S.ElreVia.PLCopenXML.Properties;
-using _3S.ElreVia.Utilities;
+using PELTELOR.ElreVia.Core.LanguageModel;
+using PELTELOR.ElreVia.Core.Objects;
+using PELTELOR.ElreVia.DUTObject;
+using PELTELOR.ElreVia.PLCopenXML.Properties;
+using PELTELOR.ElreVia.Utilities;
 
-namespace _3S.ElreVia.PLCopenXML {
+namespace PELTELOR.ElreVia.PLCopenXML {
 	/// <summary>
 	/// Writes a union as a PLCopenXML "union" element listing its members.
 	/// </summary>

@@ -1,22 +1,26 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using PELTELOR.ElreVia.Core.LanguageModel;
 using PELTELOR.ElreVia.Core.Objects;
 using PELTELOR.ElreVia.ProjectInfoObject;
 
 namespace PELTELOR.ElreVia.LibManObject
 {
-    public interface ILibManObject
+    public interface ILibManObject : IObject
     {
-        IMetaObject MetaObject { get; }
         ILibManItem CreateManagedLibManItem(IManagedLibrary managedLibrary);
         ILibManItem Find(long nItemId);
         ILibManItem[] GetAllLibraries(bool bRecurse);
         int Add(ILibManItem item);
         void Remove(ILibManItem item);
     }
-    public interface ILibManObject2 : ILibManObject { ILibManItem CreateManagedLibManItem(string stName, long nItemId); }
-    public interface ILibManObject3 : ILibManObject2 { ILibManItem CreatePlaceholderLibManItem(string stPlaceholderName, string stDefaultResolution, long nItemId); }
+    public interface ILibManObject2 : ILibManObject { ILibManItem CreateManagedLibManItem(string stName, long nItemId); ILibManItem CreateManagedLibManItem(string stName); }
+    public interface ILibManObject3 : ILibManObject2
+    {
+        ILibManItem CreatePlaceholderLibManItem(string stPlaceholderName, string stDefaultResolution, long nItemId);
+        ILibManItem CreatePlaceholderLibManItem(string stPlaceholderName, string stDefaultResolution);
+    }
     public interface ILibManObject4 : ILibManObject3 { }
     public interface ILibManObject5 : ILibManObject4 { IPlaceholderRedirection PlaceholderRedirection { get; } }
     public interface ILibManObject6 : ILibManObject5 { }
@@ -24,7 +28,12 @@ namespace PELTELOR.ElreVia.LibManObject
     public interface ILibManObject8 : ILibManObject7 { IEnumerable<ILibManItem> GetAllInheritedPoolLibraries(bool recurse); }
     public interface ILibManObject9 : ILibManObject8 { }
     public interface ILibManObject10 : ILibManObject9 { }
-    public interface ILibManObject11 : ILibManObject10 { }
+    public interface ILibManObject11 : ILibManObject10
+    {
+        /// <summary>The parameter values of the item; never null, filled in place.</summary>
+        Dictionary<string, IExpression> GetParameterValues(string itemName);
+        IEnumerable<string> GetAllLibrariesWithParameterValues();
+    }
     public interface ILibManObjectSupportsLibraryDownload { }
     public interface IPlaceholderRedirection
     {
@@ -36,7 +45,7 @@ namespace PELTELOR.ElreVia.LibManObject
     {
         long Id { get; }
         string Name { get; }
-        string Namespace { get; }
+        string Namespace { get; set; }
         bool SystemLibrary { get; }
         IFileReference FileReference { get; }
         void Load();
@@ -65,8 +74,9 @@ namespace PELTELOR.ElreVia.LibManObject
     public interface IPlaceholderLibManItem5 : IPlaceholderLibManItem4 { IDictionary<Guid, string> GetDeviceResolutions(ILibraryResolutionContext ctx); }
     public interface IManagedLibManItem : ILibManItem { IManagedLibrary ManagedLibrary { get; } }
     public interface IManagedLibManItem2 : IManagedLibManItem { IManagedLibrary GetManagedLibrary(ILibraryResolutionContext ctx); }
-    public interface IExtendedLibManItemAttributes { bool PublishSymbolsInContainer { get; } }
+    public interface IExtendedLibManItemAttributes { bool PublishSymbolsInContainer { get; set; } bool HideWhenReferencedAsDependency { get; set; } }
     public interface IExtendedLibManItemAttributes2 : IExtendedLibManItemAttributes { bool SystemLibrary { get; set; } }
+    public interface IExtendedLibManItemAttributes3 : IExtendedLibManItemAttributes2 { bool LinkAllContent { get; set; } }
     public interface ILibManNode { ILibManItem Item { get; } IEnumerable<ILibManNode> ChildNodes { get; } }
 
     public interface ILibraryLoader { }

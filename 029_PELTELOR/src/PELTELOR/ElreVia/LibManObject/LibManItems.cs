@@ -8,13 +8,15 @@ using PELTELOR.ElreVia.Core.Objects;
 namespace PELTELOR.ElreVia.LibManObject
 {
 	/// <summary>A library manager entry: its id, name, flags and the library project it is loaded from.</summary>
-	public abstract class AbstractLibManItem : GenericObject2, ILibManItem5, IExtendedLibManItemAttributes2
+	public abstract class AbstractLibManItem : GenericObject2, ILibManItem5, IExtendedLibManItemAttributes3
 	{
 		[DefaultSerialization("Id")] [DefaultDuplication(DuplicationMethod.Copy)] private long _nId;
 		[DefaultSerialization("Name")] [DefaultDuplication(DuplicationMethod.Copy)] protected string _stName;
 		[DefaultSerialization("SystemLibrary")] [DefaultDuplication(DuplicationMethod.Copy)] private bool _bSystemLibrary;
 		[DefaultSerialization("LinkAllContent")] [DefaultDuplication(DuplicationMethod.Copy)] private bool _bLinkAllContent;
 		[DefaultSerialization("PublishSymbolsInContainer")] [DefaultDuplication(DuplicationMethod.Copy)] private bool _bPublishSymbolsInContainer;
+		[DefaultSerialization("Namespace")] [DefaultDuplication(DuplicationMethod.Copy)] private string _stNamespace;
+		[DefaultSerialization("HideWhenReferencedAsDependency")] [DefaultDuplication(DuplicationMethod.Copy)] private bool _bHideWhenReferencedAsDependency;
 		[DefaultSerialization("Optional")] [DefaultDuplication(DuplicationMethod.Copy)] private bool _bOptional;
 		[DefaultSerialization("QualifiedOnly")] [DefaultDuplication(DuplicationMethod.Copy)] private bool _bQualifiedOnly;
 
@@ -23,7 +25,9 @@ namespace PELTELOR.ElreVia.LibManObject
 
 		public long Id => _nId;
 		public string Name => _stName;
-		public virtual string Namespace => GetDefaultNamespace();
+		/// <summary>The namespace set for the item, otherwise the library's default namespace.</summary>
+		public virtual string Namespace { get => _stNamespace ?? GetDefaultNamespace(); set => _stNamespace = value; }
+		public bool HideWhenReferencedAsDependency { get => _bHideWhenReferencedAsDependency; set => _bHideWhenReferencedAsDependency = value; }
 		public bool SystemLibrary { get => _bSystemLibrary; set => _bSystemLibrary = value; }
 		public bool LinkAllContent { get => _bLinkAllContent; set => _bLinkAllContent = value; }
 		public bool PublishSymbolsInContainer { get => _bPublishSymbolsInContainer; set => _bPublishSymbolsInContainer = value; }

@@ -208,6 +208,10 @@ namespace PELTELOR.ElreVia.LibManObject
 		/// <param name="stDefaultResolution">Title of default resolution.</param>
 		/// <param name="nItemId">Item id or -1 to generate new one.</param>
 		/// <returns>New placeholder LibMan item.</returns>
+        public ILibManItem CreateManagedLibManItem(string stName) => CreateManagedLibManItem(stName, -1);
+
+        public ILibManItem CreatePlaceholderLibManItem(string stPlaceholderName, string stDefaultResolution) => CreatePlaceholderLibManItem(stPlaceholderName, stDefaultResolution, -1);
+
         public ILibManItem CreatePlaceholderLibManItem(string stPlaceholderName, string stDefaultResolution, long nItemId)
         {
 			if(nItemId == -1)

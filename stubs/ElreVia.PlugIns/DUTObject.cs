@@ -1,0 +1,46 @@
+// Stand-in for the IDE's DUT plug-in (DUTObject): a data type (structure, union, enumeration or alias) whose
+// "TYPE ... END_TYPE" declaration is a plain text object embedded in it; and the interface of the interface
+// plug-in (InterfaceObject).
+using System;
+using PELTELOR.ElreVia.Core.Components;
+using PELTELOR.ElreVia.Core.Objects;
+using PELTELOR.ElreVia.VarDeclObject;
+
+namespace PELTELOR.ElreVia.DUTObject
+{
+    public interface IDUTObject : IObject
+    {
+        /// <summary>The declaration.</summary>
+        IEmbeddedObject Interface { get; }
+    }
+
+    [TypeGuid("{2DB7A4E1-6C35-4F80-9B1D-E3A5C7F9B1D2}")]
+    public class DUTObject : GenericObject2, IDUTObject
+    {
+        [DefaultSerialization("Declaration")] [DefaultDuplication(DuplicationMethod.Clone)] TextVarDeclObject _declaration = new TextVarDeclObject();
+
+        public IEmbeddedObject Interface => _declaration;
+        public IMetaObject MetaObject { get; set; }
+        public Guid Namespace => new Guid("{A7C9E1B3-D5F7-4193-8B5D-7F9B1D3F5A60}");
+        public IEmbeddedObject[] EmbeddedObjects => new IEmbeddedObject[] { _declaration };
+        public bool CheckName(string stName) => System.Text.RegularExpressions.Regex.IsMatch(stName ?? "", @"^[A-Za-z_]\w*$");
+        public bool AcceptsChildObject(Type childObjectType) => false;
+        public bool AcceptsParentObject(IObject parentObject) => true;
+        public int CheckRelationships(IObject parentObject, IObject[] childObjects) => 0;
+    }
+
+    [TypeGuid("{661FEE33-9787-4975-9672-A21A5E4D3FB2}")]
+    public class DUTObjectFactory : IObjectFactory
+    {
+        public IObject Create() => new DUTObject();
+    }
+}
+
+namespace PELTELOR.ElreVia.InterfaceObject
+{
+    public interface IInterfaceObject : IObject
+    {
+        /// <summary>The declaration.</summary>
+        IEmbeddedObject Interface { get; }
+    }
+}
