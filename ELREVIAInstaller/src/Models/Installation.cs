@@ -44,6 +44,8 @@ internal sealed class InstallationDescription
     public int GenerationCount { get; set; }
     public string? StartArgs { get; set; }
     public List<AddOnDescription> AddOns { get; set; } = new();
+
+    public void Save(string directory) => File.WriteAllText(Path.Combine(directory, FileName), JsonConvert.SerializeObject(this, Formatting.Indented));
 }
 
 internal sealed class AddOnDescription
@@ -77,8 +79,7 @@ public sealed partial class Installation
             Error = $"{InstallationDescription.FileName}: {ex.Message}";
             Description = new InstallationDescription();
         }
-        var variant = Description.Variant.Split('-', 2);
-        ProductId = new ProductId(Description.ProductName, Description.Generation, int.TryParse(variant[0], out var bit) ? bit : null, variant.Length > 1 ? variant[1] : null);
+        ProductId = ProductId.FromVariant(Description.ProductName, Description.Generation, Description.Variant);
         Version = new InstallationVersion($"{Description.Generation}.{Description.Version}", Description.ProductName, Description.Variant, Description.SetupDirectory, Description.Channel);
         AddOns = Description.AddOns.Select(a => new AddOn(new AddOnKey(a.Id, a.Key), new AddOnVersion(SemanticVersion.Parse(a.Version)), new AddOnName(a.Name), new AddOnVendor(a.Vendor), a.Category, a.Hash,
             () => factory.Context.Packages().Any(p => p.Id == a.Id && p.Version > SemanticVersion.Parse(a.Version) && p.Fits(Channel, NumericId)))).ToList();

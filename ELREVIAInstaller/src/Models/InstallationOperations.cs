@@ -7,7 +7,6 @@ using Deployment.Repository.Package;
 using Deployment.Repository.Versioning;
 using ELREVIA.Installer.Services;
 using ELREVIA.Installer.Services.Repositories;
-using Newtonsoft.Json;
 
 namespace ELREVIA.Installer.Models;
 
@@ -86,11 +85,12 @@ public sealed partial class Installation
         var number = int.TryParse(manifest.Key?.Id2, out var n) ? n : throw new InvalidDataException($"The package {manifest.Key} is no add-on (its Id2 is no number).");
         using var ms = new MemoryStream();
         using (var package = handler.OpenPackage(download)) package.Stream.CopyTo(ms);
+        var content = ms.ToArray();
         return (new AddOnDescription
         {
             Id = number, Key = manifest.Key!.ToString(), Version = manifest.Version.ToString(), Name = manifest.Name?.Neutral ?? manifest.Key.ToString(), Vendor = manifest.Vendor?.Neutral ?? "",
-            Category = handler.GetTags(download).FirstOrDefault() ?? "", Hash = Convert.ToHexString(SHA256.HashData(ms.ToArray())), File = Path.Combine("AddOns", $"{number}.{manifest.Version}.package")
-        }, ms.ToArray());
+            Category = handler.GetTags(download).FirstOrDefault() ?? "", Hash = Convert.ToHexString(SHA256.HashData(content)), File = Path.Combine("AddOns", $"{number}.{manifest.Version}.package")
+        }, content);
     }
 
     private void Add(PackageHandler handler, RepositoryContentDownload download)
@@ -109,7 +109,7 @@ public sealed partial class Installation
         Description.AddOns.Remove(addOn);
     }
 
-    private void Save() => File.WriteAllText(Path.Combine(Id.Location, InstallationDescription.FileName), JsonConvert.SerializeObject(Description, Formatting.Indented));
+    private void Save() => Description.Save(Id.Location);
 
     private static bool Confirm(string question)
     {

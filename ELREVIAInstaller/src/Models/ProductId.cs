@@ -23,6 +23,13 @@ public record ProductId(string ProductName, string? Generation = null, int? Bit 
     public ProductId On(OperatingSystem system) => On(Environment.Is64BitOperatingSystem ? 64 : 32);
     public ProductId Resolve(OperatingSystem system) => Bit is null ? On(system) : this;
 
+    /// <summary>The product line of a setup key or installation, whose variant is "bits" or "bits-customization".</summary>
+    public static ProductId FromVariant(string productName, string? generation, string variant)
+    {
+        var parts = variant.Split('-', 2);
+        return new(productName, generation, int.TryParse(parts[0], out var bit) ? bit : null, parts.Length > 1 ? parts[1] : null);
+    }
+
     public static int GenerationNumber(string? generation) =>
         int.TryParse(new string((generation ?? "").Where(char.IsDigit).ToArray()), out var n) ? n : 0;
 

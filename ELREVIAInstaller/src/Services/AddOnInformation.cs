@@ -27,7 +27,7 @@ public sealed class AddOnInformationProvider(InstallerContext context) : IAddOnI
 {
     public async Task<IAddOnInformation> GetInformation(PackageKey key, string channel, bool complete)
     {
-        var package = context.PackageRepositories.Where(r => r.Channel is null || string.Equals(r.Channel, channel, StringComparison.OrdinalIgnoreCase))
+        var package = context.PackageRepositories.Where(r => r.Serves(channel))
             .SelectMany(r => r.Repository.EnumerateVersions(key).ToEnumerable().Select(v => (r.Repository, v.Version))).MaxBy(p => p.Version);
         if (package.Repository is null) throw new KeyNotFoundException($"Add-on {key} is in no repository of channel '{channel}'.");
         using var download = await package.Repository.GetContentAsync(key, package.Version).ConfigureAwait(false)

@@ -1,6 +1,5 @@
 using Deployment.Repository.Versioning;
 using ELREVIA.Installer.Models;
-using Newtonsoft.Json;
 
 namespace ELREVIA.Installer.Services;
 
@@ -93,6 +92,6 @@ public sealed class PendingInstallation
             File.WriteAllBytes(Path.Combine(Directory, name), content);
         }
         _description.StartArgs = startArgs;
-        File.WriteAllText(Path.Combine(Directory, InstallationDescription.FileName), JsonConvert.SerializeObject(_description, Formatting.Indented));
+        _description.Save(Directory);
     }
 }

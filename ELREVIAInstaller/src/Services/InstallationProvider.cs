@@ -66,7 +66,7 @@ public sealed class ChannelPackageRepository
     internal ChannelPackageRepository(IEnumerable<ChannelRepository<IPackageRepository>> all, string channel)
     {
         var collection = new Collection();
-        _repositories = all.Where(r => r.Channel is null || string.Equals(r.Channel, channel, StringComparison.OrdinalIgnoreCase)).Select(r => r.Repository).ToList();
+        _repositories = all.Where(r => r.Serves(channel)).Select(r => r.Repository).ToList();
         foreach (var r in _repositories) collection.List.Add(r);
         var name = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(AppContext.BaseDirectory + "|" + channel + "|" + string.Join('|', _repositories.Select(r => r.Name)))))[..16];
         var db = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ELREVIA", "search")).FullName, name + ".db");

@@ -10,8 +10,7 @@ namespace ELREVIA.Installer.Services;
 /// <summary>A setup version in a configured setup repository.</summary>
 public sealed record SetupArtifact(ChannelRepository<ISetupRepository> Repository, SetupKey Key, SetupVersion Version)
 {
-    public ProductId ProductId { get; } = new(Key.ProductName, Key.VersionString,
-        int.TryParse(Key.Variant.Split('-')[0], out var bit) ? bit : null, Key.Variant.Contains('-') ? Key.Variant.Split('-', 2)[1] : null);
+    public ProductId ProductId { get; } = ProductId.FromVariant(Key.ProductName, Key.VersionString, Key.Variant);
     public PatchId PatchId => new PatchId($"{Key.VersionString}.{Version.Value}") with { ProductName = Key.ProductName, Bit = ProductId.Bit, Customization = ProductId.Customization };
     public SemanticVersion? SemanticVersion => SemanticVersion.TryParse(Version.Value, out var v) ? v : null;
     public string Directory => ((LocalSetupRepository)Repository.Repository).GetDirectory(Key, Version);
@@ -22,7 +21,7 @@ public sealed record PackageArtifact(ChannelRepository<IPackageRepository> Repos
 {
     /// <summary>Serves the channel and the product generation (numeric id); a repository without them serves all.</summary>
     public bool Fits(string? channel, int numericId) =>
-        (Repository.Channel is null || string.Equals(Repository.Channel, channel, StringComparison.OrdinalIgnoreCase))
+        Repository.Serves(channel)
         && (Repository.Product is null || ProductId.GenerationNumber(Repository.Product) == numericId);
 }
 

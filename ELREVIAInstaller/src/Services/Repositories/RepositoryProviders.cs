@@ -8,7 +8,11 @@ using Microsoft.Extensions.Configuration;
 namespace ELREVIA.Installer.Services.Repositories;
 
 /// <summary>One configured repository, the channel it serves and (add-ons) the product generation it is for.</summary>
-public sealed record ChannelRepository<TRepository>(TRepository Repository, string Name, bool IsPublic, string? Channel, string? Product);
+public sealed record ChannelRepository<TRepository>(TRepository Repository, string Name, bool IsPublic, string? Channel, string? Product)
+{
+    /// <summary>Serves the channel; a repository without a channel serves all.</summary>
+    public bool Serves(string? channel) => Channel is null || string.Equals(Channel, channel, StringComparison.OrdinalIgnoreCase);
+}
 
 /// <summary>Settings of one repository in the section "Installer:SetupRepositories" or "Installer:PackageRepositories".</summary>
 public sealed class RepositorySettings
