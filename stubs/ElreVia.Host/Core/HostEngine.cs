@@ -37,10 +37,7 @@ namespace PELTELOR.ElreVia.Core
         internal IMessageService MessageService { get; private set; } = new MessageBoxMessageService();
         public ICommandLineManager CommandLineManager { get; private set; }
 
-        internal IEnumerable<IStandardCommand> Commands => _commands ?? (_commands = CreateAll<IStandardCommand>().ToList());
-
-        static IEnumerable<T> CreateAll<T>() =>
-            ComponentManager.Singleton.PlugInCache.GetTypes(typeof(T).FullName).Select(g => ComponentManager.Singleton.CreateInstance<T>(g));
+        internal IEnumerable<IStandardCommand> Commands => _commands ?? (_commands = ComponentManager.Singleton.CreateInstances<IStandardCommand>().ToList());
 
         public void Initialize() => Initialize(null, null, null);
 
@@ -49,7 +46,7 @@ namespace PELTELOR.ElreVia.Core
             _primaryThread = Thread.CurrentThread;
             _primaryContext = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
             _cmdLine = args == null ? new CommandLine() : new CommandLine(args);
-            CommandLineManager = new HostCommandLineManager(_cmdLine, (options ?? new ICommandLineOptionDescription[0]).Concat(CreateAll<ICommandLineOptionDescription>()));
+            CommandLineManager = new HostCommandLineManager(_cmdLine, (options ?? new ICommandLineOptionDescription[0]).Concat(ComponentManager.Singleton.CreateInstances<ICommandLineOptionDescription>()));
         }
 
         public void SetMessageService(IMessageService messageService) => MessageService = messageService;

@@ -83,10 +83,12 @@ namespace PELTELOR.ElreVia.Core
         public IProject[] Projects => _projects.ToArray();
         public IProject GetProjectByHandle(int nProjectHandle) => _projects.Find(p => p.Handle == nProjectHandle);
 
+        /// <summary>A new folder name under the temp folder for the object manager's files of one project.</summary>
+        static string NewWorkingFolder() => System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ELREVIA", Guid.NewGuid().ToString());
+
         public IProject CreateProject(string stDirectory, string stFileName, ProjectAttributes[] attributes)
         {
-            var stWorkingFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ELREVIA", Guid.NewGuid().ToString());
-            var project = new HostProject(SystemInstances.ObjectManager.NewProject(stWorkingFolder), System.IO.Path.Combine(stDirectory, stFileName)) { Attributes = attributes };
+            var project = new HostProject(SystemInstances.ObjectManager.NewProject(NewWorkingFolder()), System.IO.Path.Combine(stDirectory, stFileName)) { Attributes = attributes };
             _projects.Add(project);
             if (Array.IndexOf(attributes, ProjectAttributes.Primary) >= 0)
                 PrimaryProject = project;
@@ -95,10 +97,9 @@ namespace PELTELOR.ElreVia.Core
 
         public IProject OpenProject(string stPath, Guid[] plugInGuids)
         {
-            var stWorkingFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ELREVIA", Guid.NewGuid().ToString());
             int nHandle;
             using (var stream = System.IO.File.OpenRead(stPath))
-                nHandle = SystemInstances.ObjectManager.LoadProject(stream, stPath, stWorkingFolder);
+                nHandle = SystemInstances.ObjectManager.LoadProject(stream, stPath, NewWorkingFolder());
             var project = new HostProject(nHandle, stPath);
             _projects.Add(project);
             if (PrimaryProject == null && !project.Library)

@@ -98,9 +98,8 @@ namespace PELTELOR.ElreVia.Core.ComponentModel
         /// <summary>New instances of the active classes that implement T (the first one, or all of them).</summary>
         class CreatingProvider<T> : ISingleInstanceProvider<T>, IMultipleInstancesProvider<T>
         {
-            IEnumerable<T> CreateAll() => ComponentManager.Singleton.PlugInCache.GetTypes(typeof(T).FullName).Select(g => ComponentManager.Singleton.CreateInstance<T>(g));
-            T ISingleInstanceProvider<T>.Create() => CreateAll().FirstOrDefault();
-            IEnumerable<T> IMultipleInstancesProvider<T>.Create() => CreateAll().ToList();
+            T ISingleInstanceProvider<T>.Create() => ComponentManager.Singleton.CreateInstances<T>().FirstOrDefault();
+            IEnumerable<T> IMultipleInstancesProvider<T>.Create() => ComponentManager.Singleton.CreateInstances<T>().ToList();
         }
 
         class AnyInstanceProvider<T> : IAnyInstanceProvider<T>

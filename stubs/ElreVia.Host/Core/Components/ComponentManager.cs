@@ -13,14 +13,14 @@ namespace PELTELOR.ElreVia.Core.Components
 {
     public class ComponentManager
     {
-        static bool s_bShadowCopyFiles;
         static string s_stAdditionalRootFolder;
         ILicensingInitializationReporter _licReporter;
         Profile _profile;
 
         public static ComponentManager Singleton { get; private set; }
 
-        public static void SetSetShadowCopyFiles(bool bShadowCopy) => s_bShadowCopyFiles = bShadowCopy;
+        /// <summary>This host loads the plug-ins without shadow copies, so the setting has no effect.</summary>
+        public static void SetSetShadowCopyFiles(bool bShadowCopy) { }
 
         public static void SetAdditionalRootFolder(string stFolder) => s_stAdditionalRootFolder = stFolder;
 
@@ -41,7 +41,6 @@ namespace PELTELOR.ElreVia.Core.Components
         public string AdditionalPlugInsFolder => s_stAdditionalRootFolder;
         public string AdditionalProfilesFolder => s_stAdditionalRootFolder == null ? null : Path.Combine(s_stAdditionalRootFolder, "Profiles");
         public string DeferredInstallFolder => Path.Combine(RootFolder, "DeferredInstall");
-        public bool ShadowCopyFiles => s_bShadowCopyFiles;
 
         public PlugInCache PlugInCache { get; private set; }
 
@@ -98,13 +97,16 @@ namespace PELTELOR.ElreVia.Core.Components
 
         public object CreateInstance(Guid typeGuid)
         {
-            var type = ActiveTypes.FirstOrDefault(t => TypeGuidAttribute.FromType(t)?.Guid == typeGuid);
+            var type = GetType(typeGuid);
             if (type == null)
                 throw new ArgumentException($"No type with the GUID {typeGuid} in the active profile.");
             return Activator.CreateInstance(type, true);
         }
 
         public T CreateInstance<T>(Guid typeGuid) => (T)CreateInstance(typeGuid);
+
+        /// <summary>New instances of all active classes that implement T.</summary>
+        internal IEnumerable<T> CreateInstances<T>() => PlugInCache.GetTypes(typeof(T).FullName).Select(CreateInstance<T>);
 
         /// <summary>The active type with that type GUID, or null.</summary>
         public Type GetType(Guid typeGuid) => ActiveTypes.FirstOrDefault(t => TypeGuidAttribute.FromType(t)?.Guid == typeGuid);

@@ -51,29 +51,12 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
         internal static IExpression Operand(string stText) => s_literal.IsMatch(stText.Trim()) ? new LiteralExpression(stText.Trim()) : new Expression(stText.Trim());
     }
 
-    class DataTypeSignature : IDataTypeSignature
+    class DataTypeSignature : DeclaredSignature, IDataTypeSignature
     {
-        readonly List<KeyValuePair<string, string>> _attributes = new List<KeyValuePair<string, string>>();
-        internal readonly List<DeclaredVariable> Variables = new List<DeclaredVariable>();
-        internal DataTypeSignature(string stName) { OrgName = stName; }
-        public string Name => OrgName;
-        public string OrgName { get; }
-        public Guid ObjectGuid => Guid.Empty;
-        public string LibraryPath => null;
-        public Operator POUType => Operator.Program;
+        internal DataTypeSignature(string stName) : base(stName) { }
         public DataTypeKind Kind { get; internal set; }
         public string Comment { get; internal set; }
-        public IExpression BaseExpression { get; internal set; }
-        public IVariable[] All => Variables.ToArray<IVariable>();
-        public int Id => -1;
-        public int BaseSignatureId => -1;
-        public int[] InterfaceIds => new int[0];
-        public string[] Attributes => _attributes.Select(a => a.Key).ToArray();
-        internal void AddAttribute(string stName, string stValue) => _attributes.Add(new KeyValuePair<string, string>(stName, stValue));
-        public bool HasAttribute(string stAttribute) => _attributes.Any(a => string.Equals(a.Key, stAttribute, StringComparison.OrdinalIgnoreCase));
-        public string GetAttributeValue(string stAttribute) => _attributes.Where(a => string.Equals(a.Key, stAttribute, StringComparison.OrdinalIgnoreCase)).Select(a => a.Value).FirstOrDefault();
-        public IMessage[] Messages => new IMessage[0];
-        public bool GetFlag(SignatureFlag flag) => flag == SignatureFlag.EXTENDS && BaseExpression != null;
+        public override bool GetFlag(SignatureFlag flag) => flag == SignatureFlag.EXTENDS && BaseExpression != null;
         public override string ToString() => OrgName;
     }
 

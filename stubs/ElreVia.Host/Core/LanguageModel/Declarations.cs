@@ -183,13 +183,13 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
         public IDataLocation DataLocation => null;
     }
 
-    /// <summary>The signature of one global variable list as read from its declaration text.</summary>
-    class GlobalVarListSignature : ISignature4
+    /// <summary>A signature read from declaration text (a global variable list or a data type): its name, variables and attributes.</summary>
+    abstract class DeclaredSignature : ISignature2
     {
         readonly List<KeyValuePair<string, string>> _attributes = new List<KeyValuePair<string, string>>();
         internal readonly List<DeclaredVariable> Variables = new List<DeclaredVariable>();
         internal readonly List<IMessage> MessageList = new List<IMessage>();
-        internal GlobalVarListSignature(string stName) { OrgName = stName; }
+        protected DeclaredSignature(string stName) { OrgName = stName; }
         public string Name => OrgName;
         public string OrgName { get; }
         public Guid ObjectGuid => Guid.Empty;
@@ -204,8 +204,14 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
         public bool HasAttribute(string stAttribute) => _attributes.Any(a => string.Equals(a.Key, stAttribute, StringComparison.OrdinalIgnoreCase));
         public string GetAttributeValue(string stAttribute) => _attributes.Where(a => string.Equals(a.Key, stAttribute, StringComparison.OrdinalIgnoreCase)).Select(a => a.Value).FirstOrDefault();
         public IMessage[] Messages => MessageList.ToArray();
-        public bool GetFlag(SignatureFlag flag) => false;
-        public IExpression BaseExpression => null;
+        public IExpression BaseExpression { get; internal set; }
+        public virtual bool GetFlag(SignatureFlag flag) => false;
+    }
+
+    /// <summary>The signature of one global variable list as read from its declaration text.</summary>
+    class GlobalVarListSignature : DeclaredSignature, ISignature4
+    {
+        internal GlobalVarListSignature(string stName) : base(stName) { }
         public uint Checksum => Crc32(string.Join(";", Variables.Select(v => $"{v.Name}:{v.Type}:{v.Initial}")));
         public uint ChecksumNoInit => Crc32(string.Join(";", Variables.Select(v => $"{v.Name}:{v.Type}")));
 
@@ -279,16 +285,17 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
             }
             return sign;
         }
+    }
 
-        class ParseMessage : IMessage
-        {
-            public ParseMessage(string stText, long nLine) { Text = stText; Position = nLine; }
-            public string Text { get; }
-            public Severity Severity => Severity.Error;
-            public int ProjectHandle => -1;
-            public Guid ObjectGuid => Guid.Empty;
-            public long Position { get; }
-        }
+    /// <summary>An error found while reading declaration or statement text, at that line (or position).</summary>
+    class ParseMessage : IMessage
+    {
+        public ParseMessage(string stText, long nLine) { Text = stText; Position = nLine; }
+        public string Text { get; }
+        public Severity Severity => Severity.Error;
+        public int ProjectHandle => -1;
+        public Guid ObjectGuid => Guid.Empty;
+        public long Position { get; }
     }
 
     /// <summary>The pre-compile context of an application: sizes of the variables as their types give them.</summary>

@@ -146,7 +146,7 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
         public IParser CreateParser(string stText) => new Parser(stText ?? string.Empty);
 
         public IEnumerable<IMessage> GetExprementMessages(ISequenceStatement statement) =>
-            statement.Statements.Where(s => s.IsExpression).Select(s => (IMessage)new Message($"'{s.Text}' is an expression, not a statement.")).ToList();
+            statement.Statements.Where(s => s.IsExpression).Select(s => (IMessage)new ParseMessage($"'{s.Text}' is an expression, not a statement.", 0)).ToList();
 
         class Scanner : IScanner
         {
@@ -201,16 +201,6 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
                 var typeClass = Enum.GetValues(typeof(TypeClass)).Cast<TypeClass>().Where(c => c != TypeClass.Userdef && c.ToString().ToUpperInvariant() == stName).DefaultIfEmpty(TypeClass.Userdef).First();
                 return new CompiledType(stType, typeClass, null);
             }
-        }
-
-        class Message : IMessage
-        {
-            public Message(string stText) { Text = stText; }
-            public string Text { get; }
-            public Severity Severity => Severity.Error;
-            public int ProjectHandle => -1;
-            public Guid ObjectGuid => Guid.Empty;
-            public long Position => 0;
         }
     }
 }
