@@ -34,11 +34,7 @@ namespace PELTELOR.ElreVia.MessageView {
 			_list.Columns.Add(APEnvironment.Engine.ResourceManager.GetString(typeof(Strings), "MessageView_Column_Position"), 100);
 			_list.DoubleClick += (s, e) => GotoSourcePosition();
 			Controls.Add(_list);
-			foreach (IMessageCategory category in APEnvironment.MessageStorage.GetMessageCategories()) {
-				foreach (IMessage message in APEnvironment.MessageStorage.GetMessages(category)) {
-					Add(message);
-				}
-			}
+			AddAll();
 			APEnvironment.MessageStorage.MessageAdded += OnMessageAdded;
 			APEnvironment.MessageStorage.MessagesCleared += OnMessagesCleared;
 		}
@@ -57,6 +53,17 @@ namespace PELTELOR.ElreVia.MessageView {
 
 		public string Caption {
 			get { return APEnvironment.Engine.ResourceManager.GetString(typeof(Strings), "MessageView_Caption"); }
+		}
+
+		/// <summary>
+		/// Lists every message of every category of the message storage.
+		/// </summary>
+		private void AddAll() {
+			foreach (IMessageCategory category in APEnvironment.MessageStorage.GetMessageCategories()) {
+				foreach (IMessage message in APEnvironment.MessageStorage.GetMessages(category)) {
+					Add(message);
+				}
+			}
 		}
 
 		private void Add(IMessage message) {
@@ -79,11 +86,7 @@ namespace PELTELOR.ElreVia.MessageView {
 				return;
 			}
 			_list.Items.Clear();
-			foreach (IMessageCategory other in APEnvironment.MessageStorage.GetMessageCategories()) {
-				foreach (IMessage message in APEnvironment.MessageStorage.GetMessages(other)) {
-					Add(message);
-				}
-			}
+			AddAll();
 		}
 
 		private int SelectedIndex {

@@ -84,7 +84,10 @@ namespace PELTELOR.ElreVia.StaticAnalysisManager
         {
             // Each ";" ends a statement; IF, CASE and the loops count once more for the whole statement.
             new StandardMetric("{1E3A5C7E-9B1D-4F3A-8C5E-7A9C1E3B5D01}", Strings.MetricStatements, "NOS", 0, 100, (d, i) =>
-                Code(i).Count(c => c == ';') + Regex.Matches(Code(i), @"\b(IF|CASE|FOR|WHILE|REPEAT)\b", RegexOptions.IgnoreCase).Count),
+            {
+                var stCode = Code(i);
+                return stCode.Count(c => c == ';') + Regex.Matches(stCode, @"\b(IF|CASE|FOR|WHILE|REPEAT)\b", RegexOptions.IgnoreCase).Count;
+            }),
             new StandardMetric("{2F4B6D8F-0C2E-4A4B-9D6F-8B0D2F4C6E02}", Strings.MetricComments, "COM%", 10, 100, (d, i) =>
             {
                 var stAll = d + i;

@@ -20,7 +20,6 @@ namespace PELTELOR.ElreVia.ObjectManager
 		private readonly LDictionary<int, Project> _projects = new LDictionary<int, Project>();
 		private int _nLastProjectHandle;
 		private int _nEventIndex;
-		private LDictionary<Guid, object> _objectsToBeDeleted;
 
 		public IObjectRelationshipChecker ObjectRelationshipChecker { get; } = new ObjectRelationshipChecker();
 
@@ -395,11 +394,11 @@ namespace PELTELOR.ElreVia.ObjectManager
 		}
 
 		/// <summary>
-		/// The objects a running removal is about to delete; null when no removal runs.
+		/// Called by the removal actions with the objects a running removal is about to delete (null
+		/// when it ends); nothing in this object manager consults that set.
 		/// </summary>
 		internal void SetObjectsToBeDeleted(LDictionary<Guid, object> objectsToBeDeleted)
 		{
-			_objectsToBeDeleted = objectsToBeDeleted;
 		}
 
 		#endregion

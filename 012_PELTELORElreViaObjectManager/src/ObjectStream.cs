@@ -55,7 +55,6 @@ namespace PELTELOR.ElreVia.ObjectManager
 	{
 		private readonly LList<ObjectStreamEntry> _entries = new LList<ObjectStreamEntry>();
 		private readonly Profile _profile;
-		private readonly string _stProfileName;
 
 		internal ObjectStream()
 		{
@@ -64,7 +63,6 @@ namespace PELTELOR.ElreVia.ObjectManager
 		internal ObjectStream(Profile profile, string stProfileName)
 		{
 			_profile = profile;
-			_stProfileName = stProfileName;
 		}
 
 		internal int EntryCount => _entries.Count;

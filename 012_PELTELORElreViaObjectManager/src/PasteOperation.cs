@@ -19,7 +19,6 @@ namespace PELTELOR.ElreVia.ObjectManager
 		private readonly StructuredViewPasteNodeEventHandler _nodeHandler;
 		private readonly StructuredViewPasteConflictEventHandler _conflictHandler;
 		private readonly StructuredViewPasteSkipEventHandler _skipHandler;
-		private readonly PasteFolderHandling _folderHandling;
 
 		internal PasteOperation(StructuredView view, ObjectStream stream, ISVNode parentNode, StructuredViewPasteNodeEventHandler nodeHandler,
 			StructuredViewPasteConflictEventHandler conflictHandler, StructuredViewPasteSkipEventHandler skipHandler, PasteFolderHandling folderHandling)
@@ -30,7 +29,6 @@ namespace PELTELOR.ElreVia.ObjectManager
 			_nodeHandler = nodeHandler;
 			_conflictHandler = conflictHandler;
 			_skipHandler = skipHandler;
-			_folderHandling = folderHandling;
 		}
 
 		internal void Execute()
