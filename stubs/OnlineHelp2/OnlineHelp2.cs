@@ -23,6 +23,9 @@ static class OnlineHelp2
         int nPid = int.Parse(Get("pid"));
         string stRootChm = Get("rootchm"), stSyncFile = Get("syncfile");
         s_stLogFile = Get("logfile");
+        // Logged before the window exists: its handle may be created early, and the sync file it then
+        // removes tells the IDE that the viewer has started.
+        Log($"start {stRootChm}");
         var form = new Form { Text = "Online Help", Width = 600, Height = 400 };
         var label = new Label { Dock = DockStyle.Fill, Text = stRootChm };
         form.Controls.Add(label);
@@ -39,7 +42,6 @@ static class OnlineHelp2
         var timer = new System.Windows.Forms.Timer { Interval = 1000 };
         timer.Tick += (s, e) => { try { Process.GetProcessById(nPid); } catch (ArgumentException) { form.Close(); } };
         timer.Start();
-        Log($"start {stRootChm}");
         Application.Run(form);
         return 0;
     }
