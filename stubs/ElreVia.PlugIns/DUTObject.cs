@@ -1,6 +1,7 @@
 // Stand-in for the IDE's DUT plug-in (DUTObject): a data type (structure, union, enumeration or alias) whose
-// "TYPE ... END_TYPE" declaration is a plain text object embedded in it; and the interface of the interface
-// plug-in (InterfaceObject).
+// "TYPE ... END_TYPE" declaration is a plain text object embedded in it; and the interface plug-in's object
+// (InterfaceObject): an "INTERFACE ... [EXTENDS ...]" declaration, likewise a plain text object, that the
+// language model pre-compiles like a POU's.
 using System;
 using PELTELOR.ElreVia.Core.Components;
 using PELTELOR.ElreVia.Core.Objects;
@@ -42,5 +43,22 @@ namespace PELTELOR.ElreVia.InterfaceObject
     {
         /// <summary>The declaration.</summary>
         IEmbeddedObject Interface { get; }
+    }
+
+    [TypeGuid("{F45A92CB-E207-4660-8C52-A7EE81473B46}")]
+    public class InterfaceObject : GenericObject2, IInterfaceObject, Core.LanguageModel.ILanguageModelTextProvider
+    {
+        [DefaultSerialization("Declaration")] [DefaultDuplication(DuplicationMethod.Clone)] TextVarDeclObject _declaration = new TextVarDeclObject();
+
+        public IEmbeddedObject Interface => _declaration;
+        public string DeclarationText => _declaration.TextDocument;
+        public string ImplementationText => null;
+        public IMetaObject MetaObject { get; set; }
+        public Guid Namespace => new Guid("{A7C9E1B3-D5F7-4193-8B5D-7F9B1D3F5A60}");
+        public IEmbeddedObject[] EmbeddedObjects => new IEmbeddedObject[] { _declaration };
+        public bool CheckName(string stName) => System.Text.RegularExpressions.Regex.IsMatch(stName ?? "", @"^[A-Za-z_]\w*$");
+        public bool AcceptsChildObject(Type childObjectType) => false;
+        public bool AcceptsParentObject(IObject parentObject) => true;
+        public int CheckRelationships(IObject parentObject, IObject[] childObjects) => 0;
     }
 }

@@ -43,9 +43,11 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
         public string CompilerDefines { get => _stCompilerDefines; set => _stCompilerDefines = value ?? string.Empty; }
     }
 
+    [TypeGuid("{C7C38CD2-6BA1-4337-A63F-C45AB0177AD4}")]
     class LiteralExpression : Expression, ILiteralExpression
     {
         static readonly Regex s_literal = new Regex(@"^(TRUE|FALSE|[+-]?\d[\d_]*(\.[\d_]+)?([eE][+-]?\d+)?|(2|8|16)#[0-9A-Fa-f_]+|'[^']*'|""[^""]*""|\w+#[^\s]+)$", RegexOptions.IgnoreCase);
+        LiteralExpression() { }
         LiteralExpression(string stText) : base(stText) { }
         /// <summary>A literal for literal text, otherwise a plain expression.</summary>
         internal static IExpression Operand(string stText) => s_literal.IsMatch(stText.Trim()) ? new LiteralExpression(stText.Trim()) : new Expression(stText.Trim());

@@ -90,9 +90,12 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
         public override string ToString() => Position.ToString(CultureInfo.InvariantCulture);
     }
 
-    class Expression : IExpression
+    /// <summary>An expression as its text; archived and duplicated as that text (e.g. a library parameter value in its manager).</summary>
+    [Components.TypeGuid("{37D4AE56-1FC6-467B-A20A-F592DF824630}")]
+    class Expression : Objects.GenericObject2, IExpression
     {
-        readonly string _stText;
+        [Objects.DefaultSerialization("Text")] [Objects.DefaultDuplication(Objects.DuplicationMethod.Copy)] string _stText;
+        protected Expression() { }
         public Expression(string stText) { _stText = stText; }
         public override string ToString() => _stText;
     }
@@ -248,7 +251,8 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
             var lines = Text.Replace("\r\n", "\n").Split('\n');
             for (int nLine = 0; nLine < lines.Length; nLine++)
             {
-                var stLine = lines[nLine].Trim();
+                // Pragmas other than attributes in front of a declaration ({messageguid ...}, {p 3}, {allowpaths}, ...) are skipped.
+                var stLine = Regex.Replace(lines[nLine].Trim(), @"^(\{(?!attribute\b)[^}]*\}\s*)+", "");
                 if (stLine.Length == 0 || stLine.StartsWith("//") || (stLine.StartsWith("(*") && stLine.EndsWith("*)"))) continue;
                 var p = s_pragma.Match(stLine);
                 if (p.Success) { pending.Add(new KeyValuePair<string, string>(p.Groups[1].Value, p.Groups[2].Success ? p.Groups[2].Value : string.Empty)); continue; }

@@ -71,7 +71,10 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
         /// <summary>Raised by the compiler around a build; this host does not compile, so they are not raised.</summary>
         event EventHandler<CompileEventArgs> BeforeCompile;
         event EventHandler<CompileEventArgs> AfterLocation;
+        /// <summary>Raised by "Clean all" before the compile results of the projects are dropped.</summary>
         event EventHandler BeforeClearAll;
+        /// <summary>"Clean all": raises BeforeClearAll; this host keeps no compile results, so nothing else is dropped.</summary>
+        void ClearAll();
     }
 
     [TypeGuid("{5C3E8A71-2B9D-4F60-8E14-7A2D9C0B3F58}")]
@@ -92,6 +95,7 @@ namespace PELTELOR.ElreVia.Core.LanguageModel
         public void RemoveLanguageModelOfObject(int nProjectHandle, Guid objectGuid) { }
         public event EventHandler<CompileEventArgs> BeforeCompile { add { } remove { } }
         public event EventHandler<CompileEventArgs> AfterLocation { add { } remove { } }
-        public event EventHandler BeforeClearAll { add { } remove { } }
+        public event EventHandler BeforeClearAll;
+        public void ClearAll() => BeforeClearAll?.Invoke(this, EventArgs.Empty);
     }
 }

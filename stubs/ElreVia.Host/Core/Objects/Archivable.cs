@@ -163,14 +163,14 @@ namespace PELTELOR.ElreVia.Core.Objects
             return value;
         }
 
-        /// <summary>A new instance that gets the members marked [DefaultDuplication]: copied, or cloned when the value is cloneable.</summary>
+        /// <summary>A new instance that gets the members marked [DefaultDuplication]: cloned (Clone) or else the value itself (Copy, Reference; Never: a value that is never duplicated, e.g. a name).</summary>
         public virtual object Clone()
         {
             var clone = (GenericObject2)Activator.CreateInstance(GetType(), true);
             foreach (var member in Members(GetType()))
             {
                 var dup = member.GetCustomAttribute<DefaultDuplicationAttribute>();
-                if (dup == null || dup.Method == DuplicationMethod.Never) continue;
+                if (dup == null) continue;
                 var value = Get(member);
                 if (dup.Method == DuplicationMethod.Clone)
                     value = CloneValue(value);

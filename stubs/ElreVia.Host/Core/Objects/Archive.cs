@@ -166,6 +166,7 @@ namespace PELTELOR.ElreVia.Core.Objects
                 case int n: _w.Write((byte)Tag.Int); _w.Write(n); break;
                 case Enum e: _w.Write((byte)Tag.Long); _w.Write(Convert.ToInt64(e)); break;
                 case long n: _w.Write((byte)Tag.Long); _w.Write(n); break;
+                case uint n: _w.Write((byte)Tag.Long); _w.Write((long)n); break;
                 case double d: _w.Write((byte)Tag.Double); _w.Write(d); break;
                 case string s: _w.Write((byte)Tag.String); WriteString(s); break;
                 case Guid g: _w.Write((byte)Tag.Guid); _w.Write(g.ToByteArray()); break;

@@ -1,9 +1,11 @@
 using System;
 using PELTELOR.ElreVia.Core;
 using PELTELOR.ElreVia.Core.Components;
+using PELTELOR.ElreVia.Core.Device;
 using PELTELOR.ElreVia.Core.LanguageModel;
 using PELTELOR.ElreVia.Core.Messages;
 using PELTELOR.ElreVia.Core.Objects;
+using PELTELOR.ElreVia.Core.TargetSettings;
 using PELTELOR.ElreVia.VarDeclObject;
 
 [assembly: PlugInGuid("{8C4E2A17-9B3D-4F65-A0C8-1D7E5B3F9A42}")]
@@ -27,6 +29,8 @@ namespace PELTELOR.ElreVia.GVLObject
 		public static ICompilerVersionManager6 CompilerVersionMgr => Get<ICompilerVersionManager6>();
 		public static ILanguageModelManager LanguageModelMgr => Get<ILanguageModelManager>();
 		public static ILMServiceProvider LMServiceProvider => Get<ILMServiceProvider>();
+		public static IDeviceManager DeviceMgr => Get<IDeviceManager>();
+		public static ITargetSettingsManager TargetSettingsMgr => Get<ITargetSettingsManager>();
 		/// <summary>The storage of the values of persistent variables; no plug-in of this IDE provides one.</summary>
 		public static IVarPersistentValueStorage VarPersistentValueStorageOrNull => Get<IVarPersistentValueStorage>();
 

@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using PELTELOR.ElreVia.Core.Components;
+using PELTELOR.ElreVia.Core.Device;
 using PELTELOR.ElreVia.Core.LanguageModel;
 using PELTELOR.ElreVia.Core.Messages;
 using PELTELOR.ElreVia.Core.Objects;
+using PELTELOR.ElreVia.Core.TargetSettings;
 using PELTELOR.ElreVia.Refactoring;
 using PELTELOR.ElreVia.Utilities;
 
@@ -111,17 +114,34 @@ namespace PELTELOR.ElreVia.GVLObject
 		internal static int CheckRelationships(IObject parentObject, IObject[] childObjects) =>
 			(VarPersistentObjectFactory.CheckAcceptsParentObject(parentObject) ? 0 : 1) + (childObjects?.Length ?? 0);
 
-		/// <summary>The target settings of the device of the application; this IDE has no device descriptions.</summary>
-		internal static LocalTargetSettings GetTargetSettings(int nProjectHandle, Guid applicationGuid) => null;
+		/// <summary>The target settings of the PLC device above the application; null without a device or settings.</summary>
+		internal static LocalTargetSettings GetTargetSettings(int nProjectHandle, Guid applicationGuid)
+		{
+			var device = APEnvironment.DeviceMgr?.GetPlcDevice(nProjectHandle, applicationGuid);
+			var ident = device == null ? null : (APEnvironment.ObjectMgr.GetObjectToRead(nProjectHandle, device.ObjectGuid).Object as IDeviceObject)?.DeviceIdentification;
+			var settings = ident == null ? null : APEnvironment.TargetSettingsMgr?.Settings.GetTargetSettingsById(ident);
+			return settings == null ? null : new LocalTargetSettings(null, settings);
+		}
 	}
 
-	/// <summary>The target settings the list reads (by path).</summary>
+	/// <summary>The target settings of a device, read by path ("section\\setting"); the paths the list reads are named here.</summary>
 	internal class LocalTargetSettings
 	{
-		internal static readonly LocalTargetSettings ExtendedPersistentVariables = new LocalTargetSettings("memory-layout\\extended-persistent-variables");
-		private LocalTargetSettings(string stPath) { Path = stPath; }
+		internal static readonly LocalTargetSettings ExtendedPersistentVariables = new LocalTargetSettings("memory-layout\\extended-persistent-variables", null);
+		private readonly ITargetSettingsSet _settings;
+		internal LocalTargetSettings(string stPath, ITargetSettingsSet settings) { Path = stPath; _settings = settings; }
 		internal string Path { get; }
-		internal bool GetBoolValue(string stPath, bool bDefault) => bDefault;
+
+		/// <summary>The device's value of the setting at that path; bDefault where the device does not set it.</summary>
+		internal bool GetBoolValue(string stPath, bool bDefault)
+		{
+			var names = stPath.Split('\\');
+			var section = _settings?.Sections?[names[0]];
+			for (int i = 1; i < names.Length - 1 && section != null; i++)
+				section = section.SubSections?[names[i]];
+			var value = section?.Settings?.Cast<ITargetSetting>().FirstOrDefault(s => s.Name == names[names.Length - 1])?.DefaultValue;
+			return value == null ? bDefault : Convert.ToBoolean(value, CultureInfo.InvariantCulture);
+		}
 	}
 
 	/// <summary>Where a persistent variable list may be added: below an application only.</summary>

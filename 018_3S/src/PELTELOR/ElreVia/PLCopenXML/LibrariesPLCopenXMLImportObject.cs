@@ -381,10 +381,9 @@ namespace PELTELOR.ElreVia.PLCopenXML
 							throw new NotSupportedException("Link all requires at least IExtendedLibManAttributes3.");
 						}
 
-						// Parameter values come from the manager read earlier for the duplicate
-						// check, keyed by the new item's name, and are filled before the item is
-						// added.
-						Dictionary<string, IExpression> libParams = (libMan as ILibManObject11)?.GetParameterValues(plcHldObj.Name);
+						// Parameter values go into the manager being modified, keyed by the new
+						// item's name, and are filled before the item is added.
+						Dictionary<string, IExpression> libParams = (extLibMan as ILibManObject11)?.GetParameterValues(plcHldObj.Name);
 						if (libParams != null && parameters != null)
 						{
 							foreach (var param in parameters)
@@ -474,7 +473,7 @@ namespace PELTELOR.ElreVia.PLCopenXML
 						throw new NotSupportedException("Link all requires at least IExtendedLibManAttributes3.");
 					}
 
-					Dictionary<string, IExpression> libParams = (libMan as ILibManObject11)?.GetParameterValues(plcHldObj.Name);
+					Dictionary<string, IExpression> libParams = (extLibMan as ILibManObject11)?.GetParameterValues(plcHldObj.Name);
 					if (libParams != null && parameters != null)
 					{
 						foreach (var param in parameters)
