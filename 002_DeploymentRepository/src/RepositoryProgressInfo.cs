@@ -27,5 +27,8 @@ namespace Deployment.Repository
         public Int64? Total { get; }
 
         public RepositoryProgressUnit Unit { get; }
+
+        /// <summary>Percent received, 0 while the total is unknown.</summary>
+        public Int32 PercentDone => Total is > 0 ? (Int32)(Received * 100 / Total.Value) : 0;
     }
 }

@@ -90,7 +90,6 @@ namespace ELREVIA.Installer.WPF
             await UpdateCheck(updater, messenger);
 
             INavigator navigator = sp.GetRequiredService<INavigator>();
-            navigator.UpdateMainPage("CustomPage");
 
             MainWindow = navigator.Window;
             MainWindow.Show();
@@ -185,7 +184,7 @@ namespace ELREVIA.Installer.WPF
 
             // Disposal of the provider and the single-instance handle only happens when the
             // provider is an IHost.
-            if(AppServices.ServiceProvider is IHost host)
+            if(AppServices.AppHost is IHost host)
             {
                 await host.StopAsync(TimeSpan.FromSeconds(2));
                 if (AppServices.ServiceProvider is IDisposable disposable)

@@ -6,7 +6,6 @@ using System.Windows;
 
 using ELREVIA.Installer.Configuration;
 using ELREVIA.Installer.Customization;
-using ELREVIA.Installer.Process;
 using ELREVIA.Installer.Services;
 using ELREVIA.Installer.WPF.Exceptions;
 using ELREVIA.Installer.WPF.Interfaces;
@@ -25,13 +24,11 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 
-using InstallerSetup = ELREVIA.Installer.WPF.Views.InstallerSetup;
-
 using IO = System.IO.Path;
 
 namespace ELREVIA.Installer.WPF;
 
-internal sealed class AppServices : IServiceProvider
+internal sealed partial class AppServices : IServiceProvider
 {
     public static bool ShowNavBar { get; } = AppOptions.GetShowNavBar();
 
@@ -105,17 +102,7 @@ internal sealed class AppServices : IServiceProvider
 
                     .AddSingleton(provider => GetInstallerPlanRunner(provider))
 
-                    .AddSingleton<IInstallationDetailViewModel>(p =>
-                    {
-                        var viewModel = new InstallPackagesDetailViewModel(
-                                p.GetRequiredService<INavigator>(),
-                                p.GetRequiredService<ILoggerFactory>(),
-                                p.GetRequiredService<IServiceProvider>()
-                        );
-                        return viewModel;
-                    })
-
-                    .AddSingleton<INavigator, Navigator>(serviceProvider =>
+                    .AddSingleton<INavigator, NavigatorService>(serviceProvider =>
                     {
                         // In fullscreen mode the window has no border and is maximized. Otherwise
                         // a default MainWindow is used.
@@ -137,9 +124,12 @@ internal sealed class AppServices : IServiceProvider
 
                     .AddSingleton(provider => new Lazy<INavigator>(() => provider.GetRequiredService<INavigator>()))
                 ;
+
+                AddInstallationDetailViewModel(services);
             })
             .Build();
 
+        AppHost = host;
         ServiceProvider = host.Services;
         // Ioc.Default can only be configured once, so StartAsync must not run twice in one
         // process.
@@ -150,7 +140,7 @@ internal sealed class AppServices : IServiceProvider
 
     public async Task StopAsync()
     {
-        if (ServiceProvider is IHost host)
+        if (AppHost is IHost host)
         {
             await host.StopAsync(TimeSpan.FromSeconds(2));
 

@@ -1,6 +1,6 @@
 namespace Deployment.Repository.Setup;
 
-public class SetupVersion : IEquatable<SetupVersion>
+public class SetupVersion : IEquatable<SetupVersion>, IComparable<SetupVersion>
 {
     public SetupVersion(string value)
     {
@@ -14,6 +14,9 @@ public class SetupVersion : IEquatable<SetupVersion>
     public override bool Equals(object? obj) => Equals(obj as SetupVersion);
 
     public override int GetHashCode() => Value.GetHashCode();
+
+    /// <summary>Part by part, numerically where both parts are numbers (the setup handler's order).</summary>
+    public int CompareTo(SetupVersion? other) => SetupHandler.Bare.VersionComparer.Compare(this, other);
 
     public override string ToString() => Value;
 }

@@ -13,5 +13,15 @@ public static class ServiceCollectionExtensions
         .AddSingleton<IInstallationTargetProvider>(sp => new InstallationTargetProvider(sp.GetInstallationFactory()))
         .AddSingleton<InstallationManagerFactory>()
         .AddSingleton<IShellService, ShellService>()
-        .AddSingleton<IRegistryService, RegistryService>();
+        .AddSingleton<IRegistryService, RegistryService>()
+        .AddSingleton<ISettingsProvider, SettingsProvider>()
+        .AddSingleton<ITime, SystemTime>()
+        .AddSingleton<IServiceConfiguration, ServiceConfiguration>()
+        .AddSingleton<IPackageDBContext, PackageDBContext>()
+        .AddSingleton<IPackageHandler, PackageArchiveHandler>()
+        .AddSingleton<ICertificateService, CertificateService>()
+        .AddSingleton<IPackageManagerService, PackageManagerService>()
+        .AddSingleton<IPackageManagerSelfUpdater, PackageManagerSelfUpdater>()
+        .AddSingleton<ICancellationController, CancellationController>()
+        .AddSingleton<IInstallationPartModel, InstallationPartModel>();
 }

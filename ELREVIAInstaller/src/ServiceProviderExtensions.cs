@@ -34,5 +34,5 @@ public static class ServiceProviderExtensions
     public static ProductSearchProvider GetProductSearchProvider(this IServiceProvider services) => new(services.GetInstallerContext());
 
     private static InstallerContext GetInstallerContext(this IServiceProvider services) =>
-        new(services.GetSetupRepositoryProvider(), services.GetPackageRepositoryProvider());
+        InstallerContext.Current = new(services.GetSetupRepositoryProvider(), services.GetPackageRepositoryProvider());
 }

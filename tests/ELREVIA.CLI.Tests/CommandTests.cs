@@ -213,6 +213,18 @@ public class CommandTests
     public async Task UpdateIndexesThePackageRepositories() => Assert.Equal(0, (await Run("--update")).Code);
 
     [Fact]
+    public async Task CreateInstallationInstallsTheProductsSetupThenAddOnsIntoIt()
+    {
+        var target = TempPath();
+        Assert.Equal(0, (await Run("--createInstallation", "--targetDirectory", target, "--productId", "3.5.19.1.0")).Code);
+        Assert.Equal("19.1.0", (string?)JObject.Parse(File.ReadAllText(Path.Combine(target, "installation.json")))["Version"]);
+        Assert.Equal(0, (await Run("--createInstallation", "--targetDirectory", target, "--installAddOns", "--id", "1002")).Code);
+        Assert.True(File.Exists(Path.Combine(target, "AddOns", "1002.2.0.0.package")));
+        var (code, output, _) = await Run("--createInstallation", "--targetDirectory", TempPath(), "--productId", "9.9");
+        Assert.Equal((-1, true), (code, output.Contains("No setup in the configured repositories suits ELREVIA 9.9.")));
+    }
+
+    [Fact]
     public async Task CreateInstallationFromFileInstallsTheFilesSetupButTheLicenceStopsAnUncheckedRun()
     {
         var (file, target) = (Data("setups", "ELREVIA", "3.5", "32", "19.0.0", "ELREVIA.profile"), TempPath());

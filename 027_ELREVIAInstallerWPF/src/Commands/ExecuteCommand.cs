@@ -15,6 +15,13 @@ namespace ELREVIA.Installer.WPF.Commands
 {
     internal sealed class ExecuteCommand : GUICommand
     {
+        public ExecuteCommand() : base(CommandNames.Execute, "Opens a project with an installation the user selects (as open).")
+        {
+            var project = new Option<string>(OptionNames.Project, "The project file.") { IsRequired = true };
+            AddOption(project);
+            this.SetHandler(async context => context.ExitCode = await OpenProjectAsync(context.ParseResult.GetValueForOption(project)!, context.Console));
+        }
+
         /// <summary>
         /// Wraps the path in a FileInfo and reuses the open-project flow, so both commands behave
         /// the same way.

@@ -14,6 +14,10 @@ namespace ELREVIA.Installer.WPF.Commands
 {
     internal abstract class GUICommand : Command
     {
+        protected GUICommand(string name, string? description = null) : base(name, description)
+        {
+        }
+
         /// <summary>
         /// Fail with the specified reason.
         /// </summary>
@@ -30,7 +34,7 @@ namespace ELREVIA.Installer.WPF.Commands
             {
                 // Shows the reason in a dialog with the instance name as its title before writing
                 // it to the console, so it is visible even without a console.
-                new WPF.Services.DialogService(App.Dispatcher).ShowMessage(reason, App.Instance.Name);
+                App.Current.Dispatcher.Invoke(() => new WPF.Services.DialogService().ShowMessage(reason, App.Instance.Name));
 
                 if (console is not null)
                 {

@@ -1,6 +1,7 @@
 using System;
 using System.CommandLine;
 using System.CommandLine.Binding;
+using System.IO;
 using System.Runtime.Versioning;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -15,16 +16,28 @@ namespace ELREVIA.Installer.WPF.Commands
 {
     internal sealed class InstallPackageFileCommand : GUICommand
     {
+        public InstallPackageFileCommand() : base(CommandNames.InstallPackageFile, "Installs an add-on package file into an installation the user selects.")
+        {
+            var packageFilePath = new Option<FileInfo>(OptionNames.PackageFilePath, "The add-on package file.") { IsRequired = true };
+            AddOption(packageFilePath);
+            this.SetHandler(async context =>
+            {
+                var navigator = App.Services.GetRequiredService<INavigator>();
+                var delegated = await navigator.ShowDialogAsync(Navigation.SelectInstallation, Properties.Resources.InstallPackageFileSelectInstallation, CreateDialogFunctions(context.ParseResult.GetValueForOption(packageFilePath)!.FullName)) ?? false;
+                context.ExitCode = delegated ? 0 : App.Current.PerformPotentialRestart();
+            });
+        }
+
         public SelectInstallationViewModelParameter CreateDialogFunctions(string packageFilePath)
         {
             // The first function checks the chosen installation before continuing, and the second
-            // one installs the package file.
-            return new(
+            // one installs the package file; the dialog lists the usable installations and applies both.
+            Func<Installation, Task<bool>> check =
                 async selectedItem =>
                 {
                     // Runs on the UI thread because it shows dialogs; returns false to stop when
                     // the package is already present.
-                    return await App.Dispatcher.InvokeAsync(() =>
+                    return await App.Current.Dispatcher.InvokeAsync(() =>
                     {
                         var messageService = App.Current.Host.Services.GetRequiredService<IDialogService>();
 
@@ -60,13 +73,13 @@ namespace ELREVIA.Installer.WPF.Commands
 
                         return true;
                     });
-                },
-                async () => await Task.Run(() =>
+                };
+            Func<Task> install = () => Task.Run(() =>
                 {
                     var messageService = App.Current.Host.Services.GetRequiredService<IDialogService>();
                     var packageHandler = App.Current.Host.Services.GetRequiredService<ILocalPackageHandler>();
-                    // Dependencies are resolved against the shared installation rather than the
-                    // selected item, and the package is identified only by its file path.
+                    // Dependencies are resolved against the shared installation (the selected one),
+                    // and the package is identified only by its file path.
                     var location = App.Current.Host.Services.GetRequiredService<IInstallationTaskProvider>().ResolveAllDependencies(App.Current.SharedInstallation, new[] { new PackageInfo() { FilePath = new(packageFilePath) } }, packageHandler);
 
                     try
@@ -91,11 +104,17 @@ namespace ELREVIA.Installer.WPF.Commands
                     {
                         messageService.ShowMessage(Properties.Resources.ErrorInstallingAddOnFile + e.Message, Properties.Resources.Error, image: System.Windows.MessageBoxImage.Error);
                     }
-
-                    // The caller has to tolerate a null result from this function.
-                    return default(SelectInstallationViewValues)!;
-                })
-            );
+                });
+            return new(
+                async selectedItem =>
+                {
+                    if (!await check(selectedItem))
+                        return false;
+                    App.Current.SharedInstallation = selectedItem;
+                    await install();
+                    return true;
+                },
+                () => OpenProjectCommand.ListUsableInstallationsAsync(Properties.Resources.InstallPackageFileSelectInstallation));
         }
     }
 }

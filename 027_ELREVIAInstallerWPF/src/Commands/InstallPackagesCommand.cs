@@ -14,7 +14,7 @@ namespace ELREVIA.Installer.WPF.Commands
         private async Task<int> InstallPackagesCommandActionAsync(FileInfo? packageFile, string? packages, FileInfo packageFilePath, IConsole console, string? channel, DirectoryInfo? location, string? startArgs)
         {
             // Runs on the UI thread because it reads the main window and its view model.
-            var installationTask = App.Dispatcher.InvokeAsync(async () =>
+            var installationTask = App.Current.Dispatcher.InvokeAsync(async () =>
             {
                 if (App.Current.MainWindow is MainWindow mainWindow)
                 {

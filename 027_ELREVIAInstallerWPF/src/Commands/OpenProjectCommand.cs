@@ -43,7 +43,7 @@ namespace ELREVIA.Installer.WPF.Commands
             var navigator = App.Current.Host.Services.GetRequiredService<INavigator>();
             var title = Properties.Resources.OpenProjectManagedInstallationnstallationPageSelectInstallation;
             // A null dialog result counts as not delegated, so a restart may be performed.
-            var delegated = await navigator.ShowDialogAsync(PageKeys.Default, title, createDialogFunctions) ?? false;
+            var delegated = await navigator.ShowDialogAsync(Navigation.SelectInstallation, title, createDialogFunctions) ?? false;
 
             return delegated
                 ? 0 // task was delegated
@@ -57,7 +57,7 @@ namespace ELREVIA.Installer.WPF.Commands
         public SelectInstallationViewModelParameter CreateDialogActions(string projectFile)
         {
             return new(
-                async selectedItem => await CheckForProjectIntegrityAsync(selectedItem),
+                async selectedItem => await CheckForProjectIntegrityAsync(selectedItem, projectFile),
                 () => CheckLastUsedInstallationIntegrityAsync(),
                 projectFile, "open");
         }

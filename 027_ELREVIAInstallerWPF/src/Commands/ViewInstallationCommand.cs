@@ -1,3 +1,4 @@
+using ELREVIA.Installer.Services;
 using Microsoft.Extensions.DependencyInjection;
 using System.CommandLine;
 using System.IO;
@@ -8,18 +9,27 @@ namespace ELREVIA.Installer.WPF.Commands
 {
     internal sealed class ViewInstallationCommand : GUICommand
     {
+        public ViewInstallationCommand() : base(CommandNames.ViewInstallation, "Shows the installation in the given folder.")
+        {
+            var location = new Option<DirectoryInfo>(OptionNames.Location, "The installation's folder.") { IsRequired = true };
+            var perspective = new Option<string>(OptionNames.Perspective, () => Services.Navigation.Perspectives.Installed, "installed, browse or updates.");
+            AddOption(location);
+            AddOption(perspective);
+            this.SetHandler(async context => context.ExitCode = await ViewInstallationAsync(context.ParseResult.GetValueForOption(location)!, context.ParseResult.GetValueForOption(perspective)!, context.Console));
+        }
+
         private async Task<int> ViewInstallationAsync(DirectoryInfo location, string perspective, IConsole console)
         {
             var delegated = false;
             // Paths must match exactly as full-path strings, so a difference in case or a trailing
             // separator means no match.
-            var installation = Installations.Instance.FirstOrDefault(i => i.Path != null && i.Path.FullName == location.FullName);
+            var installation = App.Services.GetRequiredService<IInstallationTarget>().GetInstallations().FirstOrDefault(i => i.Id.Location == location.FullName);
             if (installation != null)
             {
-                // The installation stored under this key is what lets the behavior switch to it.
-                App.Current.InstallationManager[WPF.UI.Utils.InstallPackageBehavior.OpenInstallationKey] = installation; // to enable the behavior to switch to this installation.
+                // From now on this copy works on that installation.
+                App.Current.SharedInstallation = installation;
                 // The perspective is lower-cased, so callers can pass it in any case.
-                App.Current.MainWindow.View.PreselectInstallationPerspective(perspective.ToLower());
+                App.Services.GetRequiredService<INavigator>().NavigateTo(Services.Navigation.InstallationDetail, perspective.ToLower());
                 App.Instance.MarkRunningInstance(true);
                 delegated = true;
             }

@@ -1,18 +1,20 @@
-using ELREVIA.Installer.Models;
+using System.Windows.Media;
 
 using Deployment.Repository.Package;
 
 namespace ELREVIA.Installer.WPF.Interfaces;
 
 /// <summary>
-/// Display row for one package signature; only StateDescription can change after construction.
+/// Display row for one package signature: its text and colour; only StateDescription can change after construction.
 /// </summary>
-public sealed class CertificateDisplayResult(
-    PackageSignature packageSignature, SignatureVerificationStates signatureVerificationStates, string stateDescription, string imageIndex, string toolTipText)
+public sealed record CertificateDisplayResult(string SignatureInfo, Color InfoColor)
 {
-    public string ImageIndex { get; } = imageIndex;
-    public string ToolTipText { get; } = toolTipText;
-    public PackageSignature PackageSignature { get; } = packageSignature;
-    public SignatureVerificationStates SignatureVerificationStates { get; } = signatureVerificationStates;
-    public string StateDescription { get; set; } = stateDescription;
+    private string? _stateDescription;
+
+    public string ImageIndex { get; init; } = Properties.Resources.ic_signing_status_unknown;
+    public string ToolTipText => SignatureInfo;
+    public SignatureVerificationStates SignatureVerificationStates { get; init; }
+    public string StateDescription { get => _stateDescription ?? SignatureInfo; set => _stateDescription = value; }
+    public string SignatureToolTip => ToolTipText;
+    public string Icon => ImageIndex;
 }

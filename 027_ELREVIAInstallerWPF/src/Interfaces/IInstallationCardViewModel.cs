@@ -49,6 +49,26 @@ namespace ELREVIA.Installer.WPF.Interfaces
         Installation? Installation { get; }
 
         /// <summary>
+        /// Gets the installation as the settings page lists it.
+        /// </summary>
+        IInstallationInfo Model { get; }
+
+        /// <summary>
+        /// Gets the folder of the installation, by which its card is shown.
+        /// </summary>
+        string? InstallationPath { get; }
+
+        /// <summary>
+        /// Gets or sets whether the card offers its installation's actions (while it is in the list).
+        /// </summary>
+        bool InstallAction { get; set; }
+
+        /// <summary>
+        /// Gets whether the card's checks (setup update) are done.
+        /// </summary>
+        bool IsCheckDone { get; }
+
+        /// <summary>
         /// Gets the setup update.
         /// </summary>
         Deployment.Repository.ArtifactId<SetupKey, SetupVersion>? SetupUpdate { get; }

@@ -10,7 +10,7 @@ namespace ELREVIA.Installer.WPF.Interfaces
     /// A UI-bound collection that is fed by an observable source; changes should be made through
     /// the Dispatcher.
     /// </summary>
-    public interface IViewModelCollection<TModel> : IObserver<TModel>, ICleanup
+    public interface IViewModelCollection<TModel> : IObserver<TModel>, ICleanup, IEnumerable<TModel>
     {
         /// <summary>
         /// Gets the number of items in the collection.
@@ -86,5 +86,10 @@ namespace ELREVIA.Installer.WPF.Interfaces
         /// an action triggered on <see cref="SelectedItem"/> changed
         /// </summary>
         event Action<PropertyChangedMessage<TModel>> SelectedItemChanged;
+
+        /// <summary>
+        /// Raised when items are added, removed, replaced or cleared.
+        /// </summary>
+        event System.Collections.Specialized.NotifyCollectionChangedEventHandler? ItemsChanged;
     }
 }

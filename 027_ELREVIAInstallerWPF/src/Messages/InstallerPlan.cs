@@ -41,6 +41,12 @@ namespace ELREVIA.Installer.WPF.Messages
         public string? WarningText { get; init; }
 
         public string? WarningConfirmationText { get; init; }
+
+        /// <summary>How the plan's signature warnings are put to the user.</summary>
+        public IInstallerPlanFeedback FeedbackInterface { get; init; } = new InstallerPlanFeedback(null);
+
+        /// <summary>The task the plan was requested from, whose progress is shown meanwhile.</summary>
+        public ObservableTask? BackgroundTask { get; init; }
     }
 
     public static class MessengerExtensions

@@ -8,11 +8,12 @@ internal static class Resources
     public static string CopyrightTemplate => "Copyright © {0}, version {1}";
     public static string Error => "Error";
     public static string LicenseFileName => "Licenses.txt";
-    public static string ErrorInstallingAddOnFile => "The add-on file could not be installed.";
+    public static string ErrorInstallingAddOnFile => "The add-on file could not be installed: ";
     public static string Information => "Information";
-    public static string InstalledPackageInformation => "The package was installed.";
+    public static string InstalledPackageInformation => "The add-on {0} is installed already.";
+    public static string InstallPackageFileSelectInstallation => "Select the installation to install the add-on file into.";
     public static string OpenProjectManagedInstallationnstallationPageSelectInstallation => "Select the installation to open the project with.";
-    public static string PackageVersionConflict => "Another version of this package is already selected.";
+    public static string PackageVersionConflict => "Another version of this add-on, {0}, is installed in {1}.";
     public static string add_on_configuration_filename => "AddOnConfiguration.xml";
     public static string add_on_installation_confirmation => "Install the following add-ons?";
     public static string add_on_no_signature => "The add-on {0} has no signature.";

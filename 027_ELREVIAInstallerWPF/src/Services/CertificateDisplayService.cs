@@ -39,6 +39,7 @@ public sealed class CertificateDisplayService : ICertificateDisplayService
         return result with { SignatureInfo = info, InfoColor = color.GetValueOrDefault() };
     }
     public CertificateDisplayResult GetDisplayResult(
-        AcceptedPackageSignature acceptedSignature)
-    => new(VerifiedPackageSignature, acceptedSignature.InfoColor);
+        AcceptedPackageSignature? acceptedSignature)
+    => acceptedSignature is { } accepted ? new(VerifiedPackageSignature, accepted.InfoColor)
+        : new(UnverifiedPackageSignature, (Color)ColorConverter.ConvertFromString("#adac1c"));
 }

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using ELREVIA.Installer.Models;
 using ELREVIA.Installer.Services;
 using CommunityToolkit.Mvvm.Messaging;
-using Deployment.Installation;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ELREVIA.Installer.WPF.Services;
@@ -34,7 +33,7 @@ public sealed class ForwardingInstallerPlanRunner : IInstallerPlanRunner
    public Task<bool> RunAsync(InstallerPlan plan, CancellationToken cancellationToken) => Task("Starte Installation", async observable =>
    {
       var actionRunner = App.Services.GetRequiredService<IMessenger>()
-         .Send(new RequestActionRunnerMessage(CreationOptions.AttachedToParent));
+         .Send(new RequestActionRunnerMessage(TaskCreationOptions.AttachedToParent)) is { HasReceivedResponse: true } request ? request.Response : null;
       // No runner answered the request, so the plan counts as failed.
       if (actionRunner is null)
          return false;

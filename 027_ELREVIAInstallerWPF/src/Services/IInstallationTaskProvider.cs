@@ -12,6 +12,11 @@ namespace ELREVIA.Installer.WPF.Services
     public interface IInstallationTaskProvider
     {
         /// <summary>
+        /// The task the installation progress page shows.
+        /// </summary>
+        ObservableTask? Current { get; set; }
+
+        /// <summary>
         /// Creates a task to download packages.
         /// </summary>
         ObservableTask DownloadPackages(string channel, PackageInfo[] packages, string targetFolder);

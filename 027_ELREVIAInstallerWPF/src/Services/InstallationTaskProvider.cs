@@ -1,4 +1,3 @@
-using ELREVIA.Installer.Extensions;
 using ELREVIA.Installer.Models;
 using ELREVIA.Installer.Services;
 using Deployment.Repository;
@@ -47,7 +46,7 @@ public sealed partial class InstallationTaskProvider : IInstallationTaskProvider
 
                     // Each target profile that the installation supports replaces AssignedProfile,
                     // so the last supported one in the list wins.
-                    if (installation is not IFakeInstallation)
+                    if (installation.Error is null)
                         foreach (string profile in targetProfiles)
                             installation.AssignedProfile = installation.SetupProfiles?.Contains(profile) ?? false ? profile : installation.AssignedProfile;
                 }
@@ -61,7 +60,7 @@ public sealed partial class InstallationTaskProvider : IInstallationTaskProvider
     /// Download and installation are chained, and the two semaphores cap how many of each run at
     /// once across calls.
     /// </summary>
-    public (ObservableTask DownloadTask, ObservableTask InstallationTask) DownloadAndInstallPackage(string channel, PackageInfo packageInfo, Installation targetInstallation, IEnumerable<string> targetProfiles, SemaphoreSlim downloadSemaphore, SemaphoreSlim installSemaphore)
+    public (ObservableTask DownloadPackages, ObservableTask InstallPackages) DownloadAndInstallPackage(string channel, PackageInfo packageInfo, Installation targetInstallation, IEnumerable<string> targetProfiles, SemaphoreSlim downloadSemaphore, SemaphoreSlim installSemaphore)
     {
         var downloadTask = new ObservableTask(descriptionWhenEnqueued: $"queued for download", false);
         var installationTask = new ObservableTask(descriptionWhenEnqueued: $"queued for installation", false);
@@ -110,7 +109,7 @@ public sealed partial class InstallationTaskProvider : IInstallationTaskProvider
                 await targetInstallation.InstallPackage(localPath).ConfigureAwait(false);
                 installationTask.Update(new { Description = "installed" });
 
-                if (targetInstallation is not IFakeInstallation)
+                if (targetInstallation.Error is null)
                 {
                     foreach (var profile in targetProfiles)
                         targetInstallation.AssignedProfile = targetInstallation.SetupProfiles?.Contains(profile) ?? false ? profile : targetInstallation.AssignedProfile;

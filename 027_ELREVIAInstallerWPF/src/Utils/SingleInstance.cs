@@ -11,9 +11,18 @@ internal sealed class SingleInstance : IDisposable
     /// <summary>
     /// The mutex is named, so every process in the same session shares it.
     /// </summary>
-    private readonly Mutex _mutex = new(false, "ValreFen.GUI.SingleInstance");
+    private readonly Mutex _mutex;
 
-    public bool IsAlreadyRunning { get; } = false;
+    /// <summary>Copies started with the same <paramref name="name"/> share one mutex; the first one owns it.</summary>
+    public SingleInstance(string? name)
+    {
+        _mutex = new(true, name ?? "ValreFen.GUI.SingleInstance", out bool createdNew);
+        IsAlreadyRunning = !createdNew;
+    }
+
+    public bool IsAlreadyRunning { get; }
+
+    public bool IsFirstInstance => !IsAlreadyRunning;
 
     /// <summary>
     /// WaitOne without a timeout blocks until the mutex is owned and returns only true, so the loop

@@ -3,7 +3,6 @@ using ELREVIA.Installer.WPF.Services;
 using ELREVIA.Installer.Models;
 using ELREVIA.Installer.WPF.Messages;
 using ELREVIA.Installer.WPF.Utils;
-using Deployment.Utilities;
 using ELREVIA.Installer.WPF.Interfaces;
 using Deployment.Repository;
 using Deployment.Repository.Package;
@@ -65,7 +64,7 @@ public sealed partial class InstallationCardViewModel : ViewModelBase, IInstalla
         // Try to find a setup update
         if (installationTarget.CheckForUpdate(installation, out var setupMetadata) && installation.Channel is not null)
         {
-            SetupUpdate = _setupRepositoryProvider.GetArtifactsAsync(new SearchCriteria((ProductId)setupMetadata.Product!, setupMetadata.Version!, installation.Channel), new())
+            SetupUpdate = _setupRepositoryProvider.GetArtifactsAsync(new SetupSearchCriteria((ProductId)setupMetadata.Product!, setupMetadata.Version!, installation.Channel), new())
                                                       .Result.OrderByDescending(id => id.ArtifactId.Version)
                                                       .FirstOrDefault()?.ArtifactId;
         }
@@ -106,7 +105,7 @@ public sealed partial class InstallationCardViewModel : ViewModelBase, IInstalla
             using var _ = _logger.MethodScope();
 
             // A null parameter becomes an empty command, which then takes the repair path.
-            var command = p is not null ? p.Value.Item1 : string.Empty;
+            var command = p?.Project ?? string.Empty;
 
             // Any command ending in "remove", ignoring case, goes to uninstall; everything else
             // goes to repair, using this card's installation rather than the parameter.

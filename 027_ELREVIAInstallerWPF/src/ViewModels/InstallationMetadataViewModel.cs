@@ -15,7 +15,6 @@ using Deployment.Repository.Package;
 using Deployment.Repository.Versioning;
 using ELREVIA.Installer.Specialized.Utils;
 using ELREVIA.Installer.Implementations;
-using Version = ELREVIA.Installer.Models.Version;
 
 namespace ELREVIA.Installer.WPF.ViewModels
 {
@@ -58,7 +57,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
             this.packageManager = packageManager;
 
             ContinueCommand = new AsyncCommand(async _ => await Task.Run(() => MainModel.SwitchContent(nameof(InstallationProgressViewModel), packagesToInstall)), _ => ContinueEnabled);
-            CancelCommand = new AsyncCommand(async _ => await Task.Run(() => MainModel.SwitchContent(nameof(InstallationsViewModel), null)));
+            CancelCommand = new AsyncCommand(async _ => await Task.Run(() => MainModel.SwitchContent("InstallationsViewModel", null)));
         }
 
         /// <summary>
@@ -239,8 +238,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
         {
             // A package that is already installed under the same winner key is skipped rather than
             // resolved again.
-            if (installationTarget.Installations.Any(target =>
-                target is ProductInstallation {WinnerArtifactKey: var k} && k == packageId.Key))
+            if (installationTarget.Installations.Any(target => target.Packages.Any(p => p.PackageKey.Equals(packageId.Key))))
             {
                 return;
             }

@@ -124,9 +124,9 @@ namespace ELREVIA.Installer.WPF.ViewModels
         internal void OnPackageInstallationProgress(TaskProgress progress)
         {
             CurrentInstallationOverviewProgress =
-                progress.InstallationTaskInfo.InstallationPercentage;
+                (int)progress.InstallationTaskInfo.InstallationPercentage;
             CurrentInstallationProgress =
-                progress.InstallationTaskInfo.PackageInstallationPercentage;
+                (int)progress.InstallationTaskInfo.PackageInstallationPercentage;
         }
 
         internal void OnPackageInstallationError(Exception exception)
@@ -138,7 +138,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
 
         private async Task CancelInstallation(string reason)
         {
-            await Application.Current.Dispatcher.InvokeAsync(() => dialogService.Messages.ShowInfo("Installation_0_cancelled", reason));
+            await Application.Current.Dispatcher.InvokeAsync(() => dialogService.ShowMessage(LocalizableString.MakeFormat("Installation_0_cancelled", reason), Properties.Resources.Information, image: MessageBoxImage.Information));
             // Cancelling ends the whole process with the cancelled exit code.
             Environment.Exit((int)ValreFen.Installation.ErrorCodes.CANCELED);
         }

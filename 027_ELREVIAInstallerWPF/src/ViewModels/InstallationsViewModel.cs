@@ -154,7 +154,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
                 // The with expression copies the record, so the existing card's Installation is
                 // left as it was.
                 if (newInstallationProductId is not null)
-                    yield return installation.Installation with { Status = InstallationStatus.UpgradeAvailable, NewInstallationProductId = newInstallationProductId };
+                    yield return installation.Installation.With(InstallationStatus.UpgradeAvailable, newInstallationProductId);
                 else
                     yield return installation.Installation;
             }
@@ -179,8 +179,8 @@ namespace ELREVIA.Installer.WPF.ViewModels
                     }
                 }
 
-                if (noUpdatesAvailable && installation.IsCompatible())
-                    yield return installation with { Status = InstallationStatus.UpToDate };
+                if (noUpdatesAvailable && installation.IsCompatible)
+                    yield return installation.With(InstallationStatus.UpToDate);
                 else
                     yield return installation;
             }
@@ -219,7 +219,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
                     // Zip pairs required and available packs by position and stops at the shorter
                     // list, so an empty list on either side reports nothing missing.
                     var missingSolutionPacks = requiredSolutionPacks.Zip(availableSetupIds,
-                        (required, available) => !required.MetadataKey.Equals(available.MetadataKey)).Any(missing => missing);
+                        (required, available) => !required.Equals(available.MetadataKey)).Any(missing => missing);
 
                     if (missingSolutionPacks)
                     {

@@ -28,6 +28,8 @@ namespace ELREVIA.Installer.WPF.ViewModels
             _messenger = messenger;
             // Each snackbar message stays visible for 10 seconds.
             MessageQueue = new SnackbarMessageQueue(TimeSpan.FromSeconds(10));
+            // The confirmations below are asked through the dialog service.
+            MessageBoxMessage.RegisterAnswers(WeakReferenceMessenger.Default, dialogService);
 
             messenger.Register<MainViewModel, InstallationResultMessage>(this, (_, msg) =>
             {
@@ -63,7 +65,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
         /// </summary>
         private async void Retry(InstallerPlan plan)
         {
-            await ExecutePlanAsync(new(new[] { plan }));
+            await ExecutePlanAsync(new(plan, _ => { }));
         }
 
         public ObservableTask RunningTask

@@ -1,4 +1,7 @@
 using System.Collections.Generic;
+using Deployment.Repository;
+using Deployment.Repository.Package;
+using Deployment.Repository.Versioning;
 using ELREVIA.Installer.Models;
 
 namespace ELREVIA.Installer.WPF.ViewModels
@@ -16,5 +19,8 @@ namespace ELREVIA.Installer.WPF.ViewModels
         /// When true, only the listed packages are used and their dependencies are not resolved.
         /// </summary>
         public bool SkipDependencyResolution { get; set; } = false;
+        /// <summary>The repository the packages are taken from, and the packages asked for.</summary>
+        public IPackageRepository PackageRepository { get; set; } = null!;
+        public IEnumerable<ArtifactId<PackageKey, SemanticVersion>> PackageIds { get; set; } = [];
     }
 }

@@ -26,8 +26,8 @@ namespace ELREVIA.Installer.WPF.ViewModels
         public ICommand CheckForUpdatesCommand { get; }
         public bool ServicesOk => _serviceConfiguration.IsReady;
 
-        public string CurrentPageTitle => _navigator.CurrentView.Title;
-        public bool AllowBrowseBack => _navigator.CanGoBack;
+        public string CurrentPageTitle => _navigator.CurrentPageKey ?? "";
+        public bool AllowBrowseBack => _navigator.History().Count > 1;
 
         public ArtifactId<SetupKey, SetupVersion> AvailableUpdate { get => _availableUpdate; private set => SetProperty(ref _availableUpdate, value); }
 
@@ -45,11 +45,11 @@ namespace ELREVIA.Installer.WPF.ViewModels
             _logger = logger;
 
             NavigateToInstallationsCommand =
-                new RelayCommand(() => _navigator.TryNavigateTo(ViewType.InstalledVersions));
+                new RelayCommand(() => _navigator.NavigateTo(Navigation.Installations));
             NavigateToSettingsCommand =
-                new RelayCommand(() => _navigator.TryNavigateTo(ViewType.ApplicationSettings));
+                new RelayCommand(() => _navigator.NavigateTo(Navigation.Settings));
             AddInstallationCommand =
-                new RelayCommand(() => _navigator.TryNavigateTo(ViewType.NewInstallation));
+                new RelayCommand(() => _navigator.NavigateTo(Navigation.NewInstallation));
 
             // The check is started from the constructor without being awaited; errors are logged
             // inside it.
@@ -105,11 +105,11 @@ namespace ELREVIA.Installer.WPF.ViewModels
 
                     // Ordinal order picks the highest newer version; null means no update is
                     // available.
-                    var latest = versions.OrderByDescending(x => x, VersionComparer.Ordinal).FirstOrDefault();
+                    var latest = versions.OrderByDescending(x => x, Deployment.Repository.Versioning.VersionComparer.Instance).FirstOrDefault();
 
                     if (latest is not null)
                     {
-                        AvailableUpdate = new ArtifactId<SetupKey, SetupVersion>(new SetupKey(setup.Variant, setup.VersionString, "ELREVIA Control Win (x86)", Channel), new SetupVersion(latest));
+                        AvailableUpdate = new ArtifactId<SetupKey, SetupVersion>(new SetupKey(setup.Variant, setup.VersionString, "ELREVIA Control Win (x86)", Channel), new SetupVersion(latest.ToString()));
                     }
                 }
                 else

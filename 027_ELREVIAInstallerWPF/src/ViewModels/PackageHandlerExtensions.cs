@@ -99,19 +99,17 @@ namespace ELREVIA.Installer.WPF.ViewModels
         }
 
         /// <summary>
-        /// The download must be initialised against the repository before its artifact file or
-        /// stream is read.
+        /// The package's local file, read into a download held in the repository's file system.
         /// </summary>
         public static async Task<RepositoryMetadataDownload> GetMetadataDownload(this ILocalPackageHandler packageHandler, PackageInfo package,  IPackageRepository packageRepository)
         {
             var packageFile = packageHandler.GetLocalPackagePath(package);
-            var result = new RepositoryMetadataDownload(packageFile);
-            await result.InitAsync(packageRepository).ConfigureAwait(false);
-            return result;
+            await using var stream = File.OpenRead(packageFile);
+            return await RepositoryMetadataDownload.CreateFromStreamAsync(stream, null, packageRepository.Environment.FileSystem, new Deployment.Repository.Internal.AsyncContext(null, default)).ConfigureAwait(false);
         }
 
         public static string GetLicenseAgreementHtml(this IPackageHandler packageHandler, RepositoryMetadataDownload metadataDownload) =>
-            packageHandler.GetLicenseAgreementHtml(new PackageFile(metadataDownload.ArtifactFile));
+            packageHandler.GetLicenseAgreementHtml(new PackageFile(metadataDownload));
 
         /// <summary>
         /// Returns null when the archive has no entry ending in "release-notes.html"; the match
@@ -121,12 +119,12 @@ namespace ELREVIA.Installer.WPF.ViewModels
         {
             // Disposing the archive also disposes the artifact stream, so the stream cannot be
             // read again after this call.
-            using var zip = new ZipArchive(metadataDownload.ArtifactStream, ZipArchiveMode.Read);
+            using var zip = new ZipArchive(metadataDownload.OpenStream(), ZipArchiveMode.Read);
             var notes = zip.Entries.FirstOrDefault(e => e.Name.EndsWith("release-notes.html", StringComparison.OrdinalIgnoreCase));
             if (notes is null)
                 return null;
 
-            return packageHandler.ExtractResourceHtmlById(new PackageFile(metadataDownload.ArtifactFile),  notes.Name);
+            return packageHandler.ExtractResourceHtmlById(new PackageFile(metadataDownload),  notes.Name);
         }
 
 
@@ -146,6 +144,6 @@ namespace ELREVIA.Installer.WPF.ViewModels
         }
 
         public static string ExtractThirdPartyLicensesHtml(this IPackageHandler packageHandler, RepositoryMetadataDownload metadataDownload) =>
-            packageHandler.ExtractResourceHtmlById(new PackageFile(metadataDownload.ArtifactFile),PackageData.ThirdPartyLicenses.ResourceId);
+            packageHandler.ExtractResourceHtmlById(new PackageFile(metadataDownload),PackageData.ThirdPartyLicenses.ResourceId);
     }
 }

@@ -7,7 +7,19 @@ namespace ELREVIA.Installer.WPF.ViewModels
 {
     public sealed class PackageMetaInfoViewModel
     {
+        public PackageMetaInfoViewModel(PackageInfo package)
+        {
+            Package = package;
+            PackageName = package.Name;
+        }
+
         public PackageInfo Package { get; }
+        public Deployment.Repository.ArtifactId<Deployment.Repository.Package.PackageKey, Deployment.Repository.Versioning.SemanticVersion> Id => Package.Id;
+        public string? ProductId => Package.ProductId;
+        /// <summary>The add-on shown below this package.</summary>
+        public PackageMetaInfoViewModel? Addon { get; set; }
+        public string? StatusImage { get; set; }
+        public bool AreSignaturesMissing { get; set; }
         public void SetDisplayData(CertificateDisplayResult certificateDisplayResult)
         {
             SignatureToolTipText = certificateDisplayResult.SignatureToolTip;

@@ -10,5 +10,16 @@ public class SelectInstallationViewModelParameter
 {
     public Func<Installation, Task<bool>> ApplySelection { get; }
     public Func<Task<SelectInstallationViewValues>> GetInstallationsInformation { get; } 
+    /// <summary>The file the command line named and its verb (e.g. a project and "open").</summary>
+    public string? File { get; }
+    public string? Verb { get; }
+
+    public SelectInstallationViewModelParameter(Func<Installation, Task<bool>> applySelection, Func<Task<SelectInstallationViewValues>> getInstallationsInformation, string? file = null, string? verb = null)
+    {
+        ApplySelection = applySelection;
+        GetInstallationsInformation = getInstallationsInformation;
+        File = file;
+        Verb = verb;
+    }
 
 }

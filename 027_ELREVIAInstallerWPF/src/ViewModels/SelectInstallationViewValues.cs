@@ -12,4 +12,12 @@ public class SelectInstallationViewValues
     public IEnumerable<Installation> Installations { get; }
     public string Error { get; }
     public bool Autostart { get; }
+
+    public SelectInstallationViewValues(string explanation, IEnumerable<Installation> installations, string? error, bool autostart)
+    {
+        Explanation = explanation;
+        Installations = installations;
+        Error = error!;
+        Autostart = autostart;
+    }
 }

@@ -12,6 +12,10 @@ namespace ELREVIA.Installer.WPF.ViewModels
     {
         public IMessenger Messenger { get; set; } = WeakReferenceMessenger.Default;
 
+        protected ViewModelBase() { }
+
+        protected ViewModelBase(IMessenger messenger) => Messenger = messenger;
+
         private ILogger? _log;
         /// <summary>Logger named after the view model's type, from the application's logger factory.</summary>
         protected ILogger _logger => _log ??= Ioc.Default.GetService<ILoggerFactory>()?.CreateLogger(GetType()) ?? NullLogger.Instance;

@@ -23,6 +23,11 @@ public sealed class PackageManager
 
     public CustomProvider FromName(string settingsFolder) =>
         Custom.Provider.Providers.FirstOrDefault(p => p.SettingsFolder == settingsFolder) ?? throw new KeyNotFoundException($"No provider keeps its settings in '{settingsFolder}'.");
+
+    /// <summary>The plug-in (or type) definitions in the file: one "GUID" or "GUID=VERSION" a line.</summary>
+    public IReadOnlyList<Services.GuidAndVersion> DeserializePlugins(string file) =>
+        File.ReadAllLines(file).Select(l => l.Split('=', StringSplitOptions.TrimEntries)).Where(p => p[0].Length > 0)
+            .Select(p => p.Length > 1 ? new Services.GuidAndVersion(p[0], p[1]) : new Services.GuidAndVersion(p[0])).ToList();
 }
 
 public sealed class DownloadSettings

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using Deployment.Repository;
+using Deployment.Repository.Package;
 using Deployment.Repository.Versioning;
 using ELREVIA.Installer.Services;
 using Newtonsoft.Json;
@@ -26,6 +28,12 @@ public sealed class AddOn(AddOnKey key, AddOnVersion version, AddOnName name, Ad
     public string AddOnHash { get; } = hash;
     /// <summary>A newer version of the add-on is in a repository of the installation's channel.</summary>
     public bool IsOutdated => _isOutdated.Value;
+    /// <summary>The add-on's package id.</summary>
+    public ArtifactId<PackageKey, SemanticVersion> ArtifactId => new(Installation.ParseKey(AddOnKey.Value), AddOnVersion.Value);
+    /// <summary>Copies the add-on's package (and those it references) from the channel's repositories into <paramref name="folder"/>.</summary>
+    public Task<string> InstallDownloadInSetup(string folder, string channel) => new PackageInfo(ArtifactId).DownloadPackageWithDependencies(channel, new RepositoryProgress(), folder);
+    /// <summary>The add-on's package file in the installation.</summary>
+    public string? Path { get; init; }
 }
 
 /// <summary>The file "installation.json" that describes an installation folder.</summary>
@@ -44,6 +52,8 @@ internal sealed class InstallationDescription
     public int GenerationCount { get; set; }
     public string? StartArgs { get; set; }
     public List<AddOnDescription> AddOns { get; set; } = new();
+    [JsonProperty(NullValueHandling = NullValueHandling.Ignore)] public Customization.Settings? Settings { get; set; }
+    public string? Profile { get; set; }
 
     public void Save(string directory) => File.WriteAllText(Path.Combine(directory, FileName), JsonConvert.SerializeObject(this, Formatting.Indented));
 }
@@ -82,7 +92,7 @@ public sealed partial class Installation
         ProductId = ProductId.FromVariant(Description.ProductName, Description.Generation, Description.Variant);
         Version = new InstallationVersion($"{Description.Generation}.{Description.Version}", Description.ProductName, Description.Variant, Description.SetupDirectory, Description.Channel);
         AddOns = Description.AddOns.Select(a => new AddOn(new AddOnKey(a.Id, a.Key), new AddOnVersion(SemanticVersion.Parse(a.Version)), new AddOnName(a.Name), new AddOnVendor(a.Vendor), a.Category, a.Hash,
-            () => factory.Context.Packages().Any(p => p.Id == a.Id && p.Version > SemanticVersion.Parse(a.Version) && p.Fits(Channel, NumericId)))).ToList();
+            () => factory.Context.Packages().Any(p => p.Id == a.Id && p.Version > SemanticVersion.Parse(a.Version) && p.Fits(Channel, NumericId))) { Path = Path.Combine(directory, a.File) }).ToList();
         var uninstaller = Path.Combine(directory, "Uninstall.exe");
         if (File.Exists(uninstaller))
         {

@@ -16,7 +16,7 @@ public enum InstallationOrigin { None, Local, Repository }
 public sealed record UnsignedPackage(string Name, InstallationOrigin InstalledOrigin, InstallationOrigin AvailableOrigin);
 
 /// <summary>What one installer run changes: add-ons to add, remove and update, setups to install and uninstall, and the actions that do it.</summary>
-public sealed record InstallerPlan(string Name, string Description) : IInstallerAction
+public record InstallerPlan(string Name, string Description) : IInstallerAction
 {
     public string? Header { get; init; }
     public IReadOnlyList<ArtifactId<PackageKey, SemanticVersion>> AddOnsToAdd { get; init; } = [];

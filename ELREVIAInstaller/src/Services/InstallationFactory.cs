@@ -22,12 +22,15 @@ public sealed class InstallationFactory(InstallerContext context)
 
     /// <summary>Picks the newest setup that fits the id and the system and the newest version of each add-on in the setup's channel.</summary>
     public async Task<PendingInstallation> CreateAsync(ProductId id, InstallationLocation location, IReadOnlyCollection<int> addOns, Action<InstallationOptions> configure)
+        => await CreateAsync(FindSetup(id), location, addOns, configure).ConfigureAwait(false);
+
+    /// <summary>The newest setup that fits the id and the system; an error when none does.</summary>
+    public SetupArtifact FindSetup(ProductId id)
     {
         var system = Environment.OSVersion;
         var candidates = context.Setups().Where(s => id.Matches(s.Key, s.Version.Value, s.Repository.Channel) && InstallerServices.Supports(system, s.ProductId.Bit)).ToList();
-        var setup = candidates.OrderBy(s => s.SemanticVersion ?? SemanticVersion.MinSemanticVersion).LastOrDefault()
-                    ?? throw new InvalidOperationException($"No setup in the configured repositories suits {id}.");
-        return await CreateAsync(setup, location, addOns, configure).ConfigureAwait(false);
+        return candidates.OrderBy(s => s.SemanticVersion ?? SemanticVersion.MinSemanticVersion).LastOrDefault()
+               ?? throw new InvalidOperationException($"No setup in the configured repositories suits {id}.");
     }
 
     /// <summary>An installation of the given setup with the newest version of each add-on in the setup's channel.</summary>

@@ -29,8 +29,7 @@ public sealed class InstallationTarget(InstallationFactory factory, IInstallatio
     /// <summary>Asks 024's search of the installation's channel which packages hold the types and plug-ins (a plug-in version other than 0.0 must match).</summary>
     public IEnumerable<string> SearchInstallation(IEnumerable<GuidAndVersion> types, IEnumerable<GuidAndVersion> plugIns)
     {
-        var criteria = types.Select(t => new PackageSearchPlugIn { Types = [new PackageSearchType { Guid = t.Guid }] })
-            .Concat(plugIns.Select(p => new PackageSearchPlugIn { Guid = p.Guid, Version = p.Version == new Version() ? null : p.Version })).ToList();
+        var criteria = PlugInCriteria(types, plugIns);
         return GetInstallations().Where(i => i.Error is null && criteria.All(c =>
         {
             var found = provider.GetOrCreate(i.Id.Location, i.Channel ?? PackageRepository.OnlineChannel, new Progress<RepositoryProgressInfo>(), 0)
@@ -38,4 +37,9 @@ public sealed class InstallationTarget(InstallationFactory factory, IInstallatio
             return i.PackageLock.Packages.Any(p => found.Any(f => f.Key.ToString() == p.Id && f.Version == p.Version));
         })).Select(i => i.Id.Location).ToList();
     }
+
+    /// <summary>One search criterion for each type and plug-in (a plug-in version other than 0.0 must match).</summary>
+    internal static List<PackageSearchPlugIn> PlugInCriteria(IEnumerable<GuidAndVersion> types, IEnumerable<GuidAndVersion> plugIns) =>
+        types.Select(t => new PackageSearchPlugIn { Types = [new PackageSearchType { Guid = t.Guid }] })
+            .Concat(plugIns.Select(p => new PackageSearchPlugIn { Guid = p.Guid, Version = p.Version == new Version() ? null : p.Version })).ToList();
 }

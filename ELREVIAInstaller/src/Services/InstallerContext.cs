@@ -28,6 +28,9 @@ public sealed record PackageArtifact(ChannelRepository<IPackageRepository> Repos
 /// <summary>The configured repositories, as the engine's services see them.</summary>
 public sealed class InstallerContext(ISetupRepositoryProvider setups, IPackageRepositoryProvider packages)
 {
+    /// <summary>The context made last from the host's services: the configured repositories of this run.</summary>
+    public static InstallerContext? Current { get; internal set; }
+
     public IReadOnlyList<ChannelRepository<ISetupRepository>> SetupRepositories => setups.GetReadOnlyService();
     public IReadOnlyList<ChannelRepository<IPackageRepository>> PackageRepositories => packages.GetReadOnlyService();
 

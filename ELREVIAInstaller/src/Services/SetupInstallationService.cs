@@ -78,7 +78,7 @@ public static class SetupInstallationService
     }
 
     /// <summary>The setup in its folder, as an artifact of a setup repository over the folder's root.</summary>
-    private static SetupArtifact FromDirectory(DirectoryInfo directory)
+    internal static SetupArtifact FromDirectory(DirectoryInfo directory)
     {
         var parts = new List<string>();
         for (var d = directory; d is not null && parts.Count < 4; d = d.Parent) parts.Add(d.Name);

@@ -22,13 +22,16 @@ public class ObservableTask : ObservableObject, IDisposable
 
     public ObservableTask() : this("", false) { }
 
+    /// <summary>A task named <paramref name="name"/> that starts with <paramref name="description"/>.</summary>
+    public ObservableTask(string description, string name) : this(description) => Name = name;
+
     public ObservableTask(string descriptionWhenEnqueued, bool isStarted = false)
     {
         Name = _description = descriptionWhenEnqueued;
         _state = isStarted ? TaskState.Busy : TaskState.Queued;
     }
 
-    public string Name { get; init; }
+    public string Name { get; set; }
     public Guid Guid { get; } = Guid.NewGuid();
     /// <summary>Anything the task is about (e.g. the installation being repaired).</summary>
     public object? value;
@@ -118,6 +121,17 @@ public class ObservableTask : ObservableObject, IDisposable
     }
 
     public static ObservableTask<T> Create<T>(Func<Task<T>> work) => new(work);
+
+    /// <summary>A task that is reported on while it runs (Busy from the start) and ended by <see cref="EndStage"/>.</summary>
+    public static ObservableTask CreateTask(string name) => new(name, isStarted: true);
+
+    /// <summary>Ends the task's work as done.</summary>
+    public void EndStage()
+    {
+        ReportProgress(100);
+        State = TaskState.Completed;
+        TaskCompletion.TrySetResult(true);
+    }
 
     public void Dispose()
     {

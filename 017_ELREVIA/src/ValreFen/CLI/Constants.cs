@@ -43,6 +43,10 @@ namespace ValreFen.CLI
         public const string ThumbprintOption = "--thumbprint";
         public const string TypeFileOption = "--typeFile";
         public const string TypesOption = "--types";
+        public const string TargetDirectoryOption = "--targetDirectory";
+        public const string InstallAddOnsOption = "--installAddOns";
+        public const string AdvancedOption = "--advanced";
+        public const string SkipMinimalOption = "--skipMinimal";
         
         // Switches
         public const string CanCreateInstallationSwitch = "--canCreateInstallation";

@@ -14,7 +14,7 @@ namespace ELREVIA.Installer.Services.Repositories;
 /// Setup repository over a folder: one folder per setup, &lt;root&gt;/&lt;product&gt;/&lt;generation&gt;/&lt;variant&gt;/&lt;version&gt;/,
 /// holding the files an installation is made of.
 /// </summary>
-public sealed class LocalSetupRepository : ISetupRepository
+public sealed class LocalSetupRepository : ISetupRepository, Files.FileRepository
 {
     private readonly string _root;
 
@@ -27,6 +27,7 @@ public sealed class LocalSetupRepository : ISetupRepository
     }
 
     public string Name { get; }
+    string Files.FileRepository.Path => _root;
     public bool IsPublic { get; }
     public IEnvironment Environment { get; }
     public IArtifactHandler<SetupKey, SetupVersion> ArtifactHandler => SetupHandler.Bare;

@@ -13,7 +13,6 @@ namespace ELREVIA.ValreFen.CLI
 	using Deployment.Repository.Package.Download;
 	using Deployment.Repository.Setup;
 	using ELREVIA.Installer;
-	using ELREVIA.Installer.AddOn;
 	using ELREVIA.Installer.Customization;
 	using ELREVIA.Installer.Infastructure;
 	using ELREVIA.Installer.Infastructure.Errors;

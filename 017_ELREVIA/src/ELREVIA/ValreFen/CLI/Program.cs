@@ -120,6 +120,7 @@ namespace ELREVIA.ValreFen.CLI
             rootCommand.AddCommand(new StartInstallationCommand());
             rootCommand.AddCommand(new UpdateCommand());
             rootCommand.AddCommand(new CreateInstallationFromFileCommand());
+            rootCommand.AddCommand(new CreateInstallationCommand(host.Services));
 
             return rootCommand;
         }
