@@ -93,6 +93,9 @@ namespace ELREVIA.Installer.WPF
 
             MainWindow = navigator.Window;
             MainWindow.Show();
+            // Without a verb the program opens on the installations list.
+            if (e.Args.Length == 0)
+                navigator.NavigateTo(Navigation.Installations);
         }
         
         internal static async Task RunSelfUpdate(

@@ -4,6 +4,7 @@ using ELREVIA.Installer.Services;
 using ELREVIA.Installer.Update;
 using ELREVIA.Installer.WPF.Services;
 using ELREVIA.Installer.WPF.Utils;
+using ELREVIA.Installer.WPF.ViewModels;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.Configuration;
@@ -21,6 +22,7 @@ public static class AppServiceCollectionExtensions
         .Configure<AppOptions>(configuration.GetSection(AppOptions.Section))
         .AddLogging(builder => builder.AddProvider(new FileLoggerProvider(configuration[$"{AppOptions.Section}:{nameof(AppOptions.LogDirectory)}"] ?? AppOptions.DefaultLogDirectory)))
         .AddInstallerServices()
+        .AddScreens()
         .AddSingleton<IMessenger>(WeakReferenceMessenger.Default)
         .AddSingleton<IFileSystem, FileSystem>()
         .AddSingleton<IDispatcher, ApplicationDispatcher>()
@@ -30,7 +32,10 @@ public static class AppServiceCollectionExtensions
         .AddHostedService<LaunchForwarder>()
         .AddSingleton<IInstallationTaskProvider, InstallationTaskProvider>()
         .AddSingleton<ILocalPackageHandler, LocalPackageHandler>()
+        .AddSingleton<IInstallerActionRunner, CreateInstallationActionRunner>()
         .AddSingleton<IInstallerActionRunner, RemoveInstallationActionRunner>()
+        .AddSingleton<IInstallerActionRunner, InstallPackagesActionRunner>()
+        .AddSingleton<IInstallerActionRunner, UninstallPackagesActionRunner>()
         .AddSingleton<IInstallerActionRunner, SetControlWinServiceActionRunner>()
         .AddSingleton<IInstallerActionRunner, SetDefaultGatewayServiceActionRunner>()
         .AddSingleton<AboutViewModel>()

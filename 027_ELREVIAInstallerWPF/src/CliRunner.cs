@@ -14,6 +14,7 @@ public sealed class CliRunner
             return Task.FromResult(0);
         var root = new RootCommand
         {
+            new InstallPackagesCommand(),
             new ViewInstallationCommand(),
             new InstallPackageFileCommand(),
             new OpenProjectCommand(),

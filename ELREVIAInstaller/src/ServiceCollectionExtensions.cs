@@ -18,6 +18,7 @@ public static class ServiceCollectionExtensions
         .AddSingleton<ITime, SystemTime>()
         .AddSingleton<IServiceConfiguration, ServiceConfiguration>()
         .AddSingleton<IPackageDBContext, PackageDBContext>()
+        .AddSingleton<IInstallationImportExport, InstallationImportExport>()
         .AddSingleton<IPackageHandler, PackageArchiveHandler>()
         .AddSingleton<ICertificateService, CertificateService>()
         .AddSingleton<IPackageManagerService, PackageManagerService>()

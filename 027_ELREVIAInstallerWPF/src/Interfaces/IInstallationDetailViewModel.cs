@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using ELREVIA.Installer.Container;
 using ELREVIA.Installer.Models;
 using ELREVIA.Installer.WPF.Services;
 using ELREVIA.Installer.WPF.ViewModels;

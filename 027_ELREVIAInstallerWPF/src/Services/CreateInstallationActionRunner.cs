@@ -6,7 +6,6 @@ using ELREVIA.Installer.Customization;
 using ELREVIA.Installer.Models;
 using ELREVIA.Installer.Services;
 using CommunityToolkit.Mvvm.Messaging;
-using Deployment.Installation;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ELREVIA.Installer.WPF.Services;
@@ -64,12 +63,12 @@ internal sealed class CreateInstallationActionRunner : InstallationActionRunnerB
       var imf = App.Services.GetService<InstallationManagerFactory>();
       // Yields null when the settings are not of type Settings.
       IInstallationProvider GetProvider(Installation i) => (i.Settings as Settings)?.InstallationProvider;
-      // Project installations use package constraints when a system version for the project is
-      // set, otherwise a custom project id; other installations use the chosen product id.
+      // Project installations use the system version the project asks for when it names one,
+      // otherwise the one it was saved with; other installations use the chosen product id.
       IProductId targetProductId() => cia.model.CreateInstallationInitModel.IsProjectInstallation
-            ? ((cia.model.CreateInstallationInitModel.SysVersionForProject != null) ? ProductId.NewPackageConstraintsProductId()
-               : new ProductId(ProductFamilyId.Custom, cia.model.CreateInstallationInitModel.ProjectSysVersion, CustomProductId.Project))
-            : cia.model.CreateInstallationInitModel.ProductId;
+            ? ((cia.model.CreateInstallationInitModel.SysVersionForProject != null) ? new PatchId(cia.model.CreateInstallationInitModel.SysVersionForProject)
+               : new PatchId(cia.model.CreateInstallationInitModel.ProjectSysVersion!))
+            : cia.model.CreateInstallationInitModel.ProductId!;
       Installation? targetInstallation;
       // An existing name is only accepted when the action carries that installation as its target.
       if ((imf?.Installations.Any(i => i.Name == cia.model.CreateInstallationInitModel.InstallationName)) ?? false)
@@ -92,12 +91,12 @@ internal sealed class CreateInstallationActionRunner : InstallationActionRunnerB
             targetInstallation = (await imf.CreateInstallation(cia.model.CreateInstallationInitModel.InstallationName, productId, 
                settings: settings => settings.ComPort != 0 || !IPAddress.TryParse(settings.Address, out var _) || settings.Port != 0, 
                allowEmptyAddressPort: allowEmptyAddressPort,
-               useAsGatewaySelector: i => (existingInstallation is not null && i.Name == existingInstallation.Name) || (cia.model.CreateInstallationInitModel.UseAsGateway && i.ProductId == productId.ToString()), 
+               useAsGatewaySelector: i => (existingInstallation is not null && i.Name == existingInstallation.Name) || (cia.model.CreateInstallationInitModel.UseAsGateway && i.ProductId.ToString() == productId.ToString()), 
                customizeFilesCode: (ii) =>
                {
                   if (!cia.Simulate && ii.Settings is Settings settings)
                      settings.InstallationProvider = cia.InstallationProvider;
-               }, cancellationToken: observable.TokenSource.Token));
+               }, cancellationToken: observable.TokenSource.Token, addOns: cia.model.CreateInstallationInitModel.AddOns));
 
             if (existingInstallation != null)
             {

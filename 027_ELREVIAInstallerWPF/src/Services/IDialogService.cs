@@ -54,5 +54,20 @@ namespace ELREVIA.Installer.WPF.Services
         /// Completes with false when the plan is declined; the warning texts appear only if given.
         /// </summary>
         Task<bool> ConfirmInstallerPlanAsync(InstallerPlan plan, string? infoHeader = null, string? warningHeader = null, string? warningText = null, string? warningConfirmationText = null);
+
+        /// <summary>
+        /// The dialogs shown modally over the active window: this service.
+        /// </summary>
+        IDialogService ModalDefault => this;
+
+        /// <summary>
+        /// Shows an error message.
+        /// </summary>
+        void ShowError(string message, string title) => ShowMessage(message, title, image: MessageBoxImage.Error);
+
+        /// <summary>
+        /// A file selection dialog for the caller to set up and show.
+        /// </summary>
+        Microsoft.Win32.OpenFileDialog CreateOpenFileDialog() => new();
     }
 }

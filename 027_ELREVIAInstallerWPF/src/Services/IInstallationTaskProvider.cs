@@ -37,5 +37,15 @@ namespace ELREVIA.Installer.WPF.Services
         /// channels are used.
         /// </summary>
         ObservableTask ResolveAllDependencies(Installation? target, IList<PackageInfo> packages, ILocalPackageHandler packageHandler, string? channel = null);
+
+        /// <summary>
+        /// Creates a task that makes a new installation of the setup version with the add-ons (by number), named <paramref name="name"/>.
+        /// </summary>
+        ObservableTask CreateInstall(IProductKey setup, IProductId version, int[] addOns, string name);
+
+        /// <summary>
+        /// A failed task that reports <paramref name="exception"/>.
+        /// </summary>
+        ObservableTask CreateFailure(string name, Exception exception);
     }
 }

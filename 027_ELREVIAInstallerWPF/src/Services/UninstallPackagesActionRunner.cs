@@ -2,9 +2,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using ELREVIA.Installer.Models;
 using ELREVIA.Installer.Services;
-using ELREVIA.Installer.WPF.ViewModels;
 using CommunityToolkit.Mvvm.Messaging;
-using Deployment.Installation;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ELREVIA.Installer.WPF.Services;
@@ -24,18 +22,9 @@ internal sealed class UninstallPackagesActionRunner : InstallationActionRunnerBa
          {
             var id = action.Packages[i];
             var addon = action.TargetInstallation.FindAddOn(a => a.ProductFamilyId == id.ProductFamilyId && a.ProductId == id.ProductId);
-            if (addon is not null)
-            {
-               var installationPackages = action.TargetInstallation.FindAllProductInPackage(id.ProductFamilyId, id.ProductId);
-               // Uninstalls only when a compatible package of the product is among the installed
-               // components.
-               if (installationPackages.Any(p => action.TargetInstallation.InstalledComponents.Any(c => c.ProductFamilyId == p.ProductFamilyId && c.ProductId == p.ProductId) && action.Plugin.IsCompatibleWithDataContext(new AddonDisplayDataViewModel() { PackageInfo = p, CurrentPackage = new() { PackageInfo = p } })))
-               {
-                  // A failed uninstall stops the remaining packages without a failure message.
-                  if (!await _messenger.SendPackageUninstallationMessageAsync(new InstallationDisplayDataViewModel(action.TargetInstallation), id.ProductFamilyId, id.ProductId, id.SysVersion, true))
-                     return false;
-               }
-            }
+            // A failed uninstall stops the remaining packages without a failure message.
+            if (addon is not null && !await action.TargetInstallation.UninstallPackages($"{addon.AddOnKey.Value}/{addon.AddOnVersion.Value}", false))
+               return false;
          }
       }
       return true;

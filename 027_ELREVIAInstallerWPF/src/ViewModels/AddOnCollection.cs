@@ -1,10 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ELREVIA.Installer.Models;
 using ELREVIA.Installer.WPF.Messages;
 using ELREVIA.Installer.WPF.Services;
 using CommunityToolkit.Mvvm.Messaging;
-using Deployment.Utilities;
+using Deployment.Repository.Package;
 using Microsoft.Extensions.Logging;
 
 namespace ELREVIA.Installer.WPF.ViewModels;
@@ -12,6 +13,38 @@ namespace ELREVIA.Installer.WPF.ViewModels;
 public sealed class AddOnCollection : ViewModelCollection<AddOnDetailViewModel>
 {
     public bool ShowLoadIndicator { get; internal set; }
+
+    /// <summary>The filter hides entries of the source.</summary>
+    public bool IsFiltered => SourceCollection is not null && SourceCollection.Count != Count;
+
+    public void BeginLoad() => ShowLoadIndicator = true;
+
+    public void EndLoad() => ShowLoadIndicator = false;
+
+    /// <summary>Ends a load that failed: the list shows the error.</summary>
+    public void EndLoad(Exception? error)
+    {
+        EndLoad();
+        OnError(error ?? new InvalidOperationException("Loading the add-ons failed."));
+    }
+
+    /// <summary>Adds the add-ons found in <paramref name="repository"/>; an entry with the same key is replaced.</summary>
+    public void AddOrUpdate(IPackageRepository? repository, IEnumerable<AddOnDetailViewModel> addOns)
+    {
+        foreach (var addOn in addOns) AddOrUpdate(repository, addOn);
+    }
+
+    public void AddOrUpdate(IPackageRepository? repository, AddOnDetailViewModel addOn)
+    {
+        var old = this.FirstOrDefault(a => a.Key.Equals(addOn.Key));
+        if (old is null) Add(addOn);
+        else if (old != addOn) Replace(old, addOn);
+    }
+
+    public void RemoveAll(Func<AddOnDetailViewModel, bool> match)
+    {
+        foreach (var addOn in this.Where(match).ToList()) Remove(addOn);
+    }
 
 
     /// <summary>
@@ -34,7 +67,7 @@ public sealed class AddOnCollection : ViewModelCollection<AddOnDetailViewModel>
                         : entries;
 
         ShowLoadIndicator = true;
-        base.Initialize(source, new() {
+        base.Initialize(source, new SourceOptions {
             onCompleted = () => ShowLoadIndicator = false,
             timeout = timeout,
             filter = filterAddOnForNewestVersion
@@ -93,12 +126,13 @@ public sealed class AddOnCollection : ViewModelCollection<AddOnDetailViewModel>
         // through the property store.
         if (_knownKeys.Contains(value.Key))
         {
-            _properties.UpdateProperty(nameof(ShowLoadIndicator), false);
+            ShowLoadIndicator = false;
             return;
         }
 
         // Carries the selection over from any existing entry with the same name, ignoring case, so
         // a changed version stays selected.
+        _knownKeys.Add(value.Key);
         value.IsSelected = SourceCollection?.Any(av => string.Compare(av.Key.Name, value.Key.Name, StringComparison.InvariantCultureIgnoreCase) == 0 && av.IsSelected) ?? false;
 
         base.OnNext(value);
@@ -110,16 +144,16 @@ public sealed class AddOnCollection : ViewModelCollection<AddOnDetailViewModel>
         using var _ = _logger.MethodScope();
         // Entries stop receiving messages once loading ends; the refresh request goes out only
         // after the base has finished.
-        SourceCollection?.ForEach(av => _messenger.UnregisterAll(av));
+        SourceCollection?.ForEach(av => Messenger.UnregisterAll(av));
         base.OnCompleted();
-        _messenger.Send(new RequestRefreshMessage());
+        Messenger.Send(new RequestRefreshMessage());
     }
 
 
     public override void OnError(Exception error)
     {
         using var _ = _logger.MethodScope();
-        SourceCollection?.ForEach(av => _messenger.UnregisterAll(av));
+        SourceCollection?.ForEach(av => Messenger.UnregisterAll(av));
         base.OnError(error);
     }
 

@@ -14,7 +14,6 @@ using Deployment.Repository;
 using Deployment.Repository.Package;
 using Deployment.Repository.Package.Metadata;
 using Deployment.Repository.Versioning;
-using Deployment.Utilities;
 using Microsoft.Extensions.Logging;
 
 namespace ELREVIA.Installer.WPF.ViewModels;
@@ -25,16 +24,19 @@ public sealed class AddOnDetailViewModel : ViewModelBase, IActivatable
     private readonly IPackageRepositoryProvider _packageRepositoryProvider;
     private readonly IInstallationDetailViewModel _installationDetailViewModel;
     private readonly IDispatcher _currentDispatcherWrapper;
+    private readonly IMessenger _messenger;
     private AddOn? _addOn;
     private bool _isSelected;
 
     public PackageKey Key { get; }
+    /// <summary>The channel the add-on was found in; null for an installed add-on.</summary>
+    public string? Channel { get; }
     public AddOn? AddOn
     {
         get => _addOn;
         set => SetProperty(ref _addOn, value);
     }
-    public IViewModelCollection<SemanticVersion> Versions { get; }
+    public PackageVersionCollection Versions { get; }
     public ICollection<PackageReference> Dependencies { get; }
     public bool IsLocal { get; }
     public bool IsUpdate { get; }
@@ -59,14 +61,12 @@ public sealed class AddOnDetailViewModel : ViewModelBase, IActivatable
                           IDispatcher currentDispatcherWrapper,
                           IMessenger messenger) : this(addOn.PackageKey, null, false, installationDetailViewModel, packageRepositoryProvider, packageDBContext, logger, currentDispatcherWrapper, messenger)
     {
-        // Local add-on: the selection comes from the installation. During an update, it is
-        // selected unless marked for explicit removal; otherwise it is selected only if the
-        // installation lists its key, and false when that list is null.
+        // Local add-on: selected when the installation lists its key.
         AddOn = addOn;
         IsLocal = true;
 
         Dependencies = addOn.Dependencies;
-        IsSelected = installation.IsUpdate ? !addOn.Update.HasFlag(Update.ExplicitRemoval) : installation.Addons?.Contains(addOn.PackageKey) ?? false;
+        IsSelected = installation.FindAddOn(a => a.PackageKey.Equals(addOn.PackageKey)) is not null;
         InitialVersion = addOn.Version;
 
         // Selects the installed version so the version picker opens on it.
@@ -88,6 +88,7 @@ public sealed class AddOnDetailViewModel : ViewModelBase, IActivatable
         using var _ = _logger.MethodScope();
 
         Key = key;
+        Channel = channel;
         IsUpdate = isUpdate;
 
         _packageDBContext = packageDBContext;
@@ -98,6 +99,10 @@ public sealed class AddOnDetailViewModel : ViewModelBase, IActivatable
 
         Versions = new PackageVersionCollection();
 
+        // Install and uninstall run as installer plans through the main view model; the installed list is read again afterwards.
+        InstallCommand = new AsyncCommand(() => RunPlanAsync(new InstallPackagesAction(_installationDetailViewModel.Installation, [new PackageInfo(new(Key, Versions.SelectedItem ?? Key.Version)) { Source = channel }])));
+        UninstallCommand = new AsyncCommand(() => RunPlanAsync(new UninstallPackagesAction(_installationDetailViewModel.Installation, [new PackageInfo(new(Key, InitialVersion ?? Key.Version))])));
+
         // When a version change arrives, updates the selection on the dispatcher because Versions
         // is bound to the view. Only then does it load the add-on for that exact version, and only
         // if none is loaded yet.
@@ -105,7 +110,7 @@ public sealed class AddOnDetailViewModel : ViewModelBase, IActivatable
         {
             using var _ = _logger.MethodScope();
 
-            await _currentDispatcherWrapper.BeginInvokeAsync(() =>
+            await _currentDispatcherWrapper.InvokeAsync(() =>
             {
                 recipient.InitialVersion = msg.NewValue;
                 recipient.Versions.SelectedItem = msg.NewValue;
@@ -131,7 +136,7 @@ public sealed class AddOnDetailViewModel : ViewModelBase, IActivatable
         IsUpdate = isUpdate;
         // Offers only browse versions with the same major and minor as the key, newest first, with
         // duplicates removed.
-        Versions.Initialize(browseData.Select(d => d.ArtifactId.Version).Distinct().OrderByDescending(v => v), new()
+        Versions.Initialize(browseData.Collection!.Select(d => d.Version).Distinct().OrderByDescending(v => v), new()
         {
             onCompleted = new((o, s, c) => s.Refresh()),
             filter = (ver) => ver.Major == Key.Version.Major && ver.Minor == Key.Version.Minor
@@ -156,7 +161,7 @@ public sealed class AddOnDetailViewModel : ViewModelBase, IActivatable
 
         // During an update, preselects the add-on only when it is installed and its installed
         // version differs from the one chosen here.
-        IsSelected = isUpdate && (_installationDetailViewModel.Installation.AddOns?.TryGet(Key.Name, out var mapping) ?? false) && mapping.Item2.Version != Versions.SelectedItem;
+        IsSelected = isUpdate && _installationDetailViewModel.Installation?.FindAddOn(a => a.PackageKey.Equals(Key)) is { } installed && installed.Version != Versions.SelectedItem;
     }
 
 
@@ -198,5 +203,17 @@ public sealed class AddOnDetailViewModel : ViewModelBase, IActivatable
 
 
     public void Standby() { }
+
+
+    private Task RunPlanAsync(IInstallerAction action)
+    {
+        var done = new TaskCompletionSource();
+        _messenger.Send(new InstallerPlanMessage(new InstallerPlan(Key.Name, Key.Name) { Actions = [action] }, _ =>
+        {
+            _installationDetailViewModel.UpdateInstalledAddOns();
+            done.TrySetResult();
+        }));
+        return done.Task;
+    }
 
 }

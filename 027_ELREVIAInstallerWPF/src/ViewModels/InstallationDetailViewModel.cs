@@ -10,13 +10,11 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 
-using ELREVIA.Installer.Abstractions;
-using ELREVIA.Installer.Abstractions.Management;
-using ELREVIA.Installer.LogicUtilities;
 using ELREVIA.Installer.Models;
 using ELREVIA.Installer.Services;
-using ELREVIA.Installer.Views;
+using ELREVIA.Installer.WPF.Dialogs;
 using ELREVIA.Installer.WPF.Interfaces;
+using ELREVIA.Installer.WPF.Properties;
 using ELREVIA.Installer.WPF.Messages;
 using ELREVIA.Installer.WPF.Services;
 using ELREVIA.Installer.WPF.Utils;
@@ -31,7 +29,6 @@ using Deployment.Repository.Package;
 using Deployment.Repository.Package.Metadata;
 using Deployment.Repository.Setup;
 using Deployment.Repository.Versioning;
-using Deployment.Search.Package.SearchCriteria;
 
 using Microsoft.Extensions.Logging;
 
@@ -45,7 +42,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
         public AddOnCollection InstalledAddOns { get; }
         public AddOnCollection AvailableAddOns { get; }
         public AddOnCollection AvailableUpdates { get; }
-        public ELREVIA.Installer.Models.Installation Installation { get; }
+        public ELREVIA.Installer.Models.Installation? Installation { get; private set; }
         public SemanticVersion InstallerVersion { get; }
 
         public string SearchText { get; set; } = string.Empty;
@@ -78,17 +75,15 @@ namespace ELREVIA.Installer.WPF.ViewModels
             _localPackageHandler = localPackageHandler ?? throw new ArgumentNullException(nameof(localPackageHandler));
             _messenger = messenger ?? throw new ArgumentNullException(nameof(messenger));
             _selfUpdater = selfUpdater ?? throw new ArgumentNullException(nameof(selfUpdater));
+            _repositoryProvider = addOnRepositories;
+            _importExport = importExport;
 
-            SetupChannels = new ViewModelCollection<ISetupRepository>(setupRepositories.Repositories, repository => repository.Metadata.Channel);
-            AddOnChannels = new ViewModelCollection<IPackageRepository>(addOnRepositories.Repositories, repository => repository.Metadata.Channel);
+            SetupChannels = new ViewModelCollection<ISetupRepository>(dispatcher, setupRepositories.LoadedRepositories);
+            AddOnChannels = new ViewModelCollection<IPackageRepository>(dispatcher, addOnRepositories.LoadedRepositories);
 
-            InstalledAddOns = new AddOnCollection(time);
-            AvailableAddOns = new AddOnCollection(time);
-            AvailableUpdates = new AddOnCollection(time);
-            // Reads the settings synchronously by blocking on the task. Later selection changes
-            // are copied into this same instance by ActivateAsync through Update, so bindings to
-            // Installation keep working.
-            Installation = settingsProvider.GetSettingsAsync().Result.LastSelectedInstallation;
+            InstalledAddOns = new AddOnCollection();
+            AvailableAddOns = new AddOnCollection();
+            AvailableUpdates = new AddOnCollection();
             InstallerVersion = new SemanticVersion(shellService.AssemblyInformation.Version);
 
             BrowseCommand = new RelayCommand(Browse);
@@ -126,31 +121,13 @@ namespace ELREVIA.Installer.WPF.ViewModels
 
         public async Task ActivateAsync(object parameter)
         {
-            var installation = (await _settingsProvider.GetSettingsAsync().ConfigureAwait(true)).LastSelectedInstallation;
-            // Reloads only when there is no installation yet, or when the selected installation's
-            // Path or PackageRepositoryPath differs from the current one. A null selection, or one
-            // without a package repository path, ends activation before any index is loaded.
-            if (Installation is null ||
-                (installation is not null && (Installation.Path != installation.Path || Installation.PackageRepositoryPath != installation.PackageRepositoryPath)))
+            // The installation card opens this page with its installation, the view verb with a perspective
+            // after it set the shared installation; otherwise the page keeps the installation shown last.
+            Installation = parameter as ELREVIA.Installer.Models.Installation ?? App.Current.SharedInstallation ?? Installation;
+            if (Installation is null)
             {
-                if (installation is null ||
-                    installation.PackageRepositoryPath is null)
-                {
-                    return;
-                }
-
-                Installation!.Update(installation);
+                return;
             }
-
-            // Disposes the handler before the three indexes are added again, so indexes from an
-            // earlier activation are not kept next to the new ones. Standby does the same.
-            _localPackageHandler.Dispose();
-
-            // Loads three indexes in turn: the installation's local repository, then the host's
-            // device repository, then the host's add-on repository.
-            _localPackageHandler.ExtractOrLoadAndAddPackageIndex(new FileInfo(Installation!.LocalRepositoryPackageIndexPath), new DirectoryInfo(Installation!.LocalRepositoryPath));
-            _localPackageHandler.ExtractOrLoadAndAddPackageIndex(new FileInfo(Installation!.Host.DeviceRepositoryPackageIndexPath), new DirectoryInfo(Installation!.Host.DeviceRepositoryPath));
-            _localPackageHandler.ExtractOrLoadAndAddPackageIndex(new FileInfo(Installation!.Host.AddOnRepositoryPackageIndexPath), new DirectoryInfo(Installation!.Host.AddOnRepositoryPath));
 
             // Not awaited. It runs alongside the steps below, fills AvailableUpdates and caches
             // the available package manager version used by IsPackageManagerUpdateValid.
@@ -163,7 +140,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
                 var enableAddOnChannels = await IsAnyChannelEnabled(addOnChannels, _enableAllAddOnChannels).ConfigureAwait(true);
                 (SearchCommand as IRelayCommand)?.NotifyCanExecuteChanged();
 
-                InstallAddOnsCommand.NotifyCanExecuteChanged();
+                InstallAddOnsCommand.RaiseCanExecuteChanged();
 
                 if (enableAddOnChannels is true)
                 {
@@ -185,7 +162,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
                 }
                 else
                 {
-                    AvailableAddOns.Reset();
+                    AvailableAddOns.Clear();
                     _autoCheckForUpdatesTriggered = true;
                 }
             }
@@ -212,7 +189,6 @@ namespace ELREVIA.Installer.WPF.ViewModels
 
         public void Standby()
         {
-            _localPackageHandler.Dispose();
         }
 
         private void AddOnChannel_Adding(object recipient, AddingEventArgs<IPackageRepository> e)
@@ -239,19 +215,19 @@ namespace ELREVIA.Installer.WPF.ViewModels
         /// Removes every available add-on that came from the removed channel.
         /// </summary>
         private void AddOnChannel_Removed(object recipient, RemovedEventArgs<IPackageRepository> e) =>
-            AvailableAddOns.RemoveFromChannel(e.Value.Metadata.Channel);
+            AvailableAddOns.RemoveAll(a => a.Channel == e.Value.Metadata.Channel);
 
         private async void AddOnChannel_PropertyChanged(InstallationDetailViewModel recipient, PropertyChangedMessage<IPackageRepository> message)
         {
-            if (message.PropertyName != nameof(IPackageRepository.IsEnabled))
+            if (message.PropertyName != Metadata.Channel.IsEnabledKey)
             {
                 return;
             }
 
             (SearchCommand as IRelayCommand)?.NotifyCanExecuteChanged();
             (CheckForUpdatesCommand as IRelayCommand)?.NotifyCanExecuteChanged();
-            InstallAddOnsCommand.NotifyCanExecuteChanged();
-            InstallUpdatesCommand.NotifyCanExecuteChanged();
+            InstallAddOnsCommand.RaiseCanExecuteChanged();
+            InstallUpdatesCommand.RaiseCanExecuteChanged();
 
             // Re-enabling a channel searches only that channel and then checks only that channel
             // for updates.
@@ -275,16 +251,12 @@ namespace ELREVIA.Installer.WPF.ViewModels
                 {
                     // Compares ordinally with the add-on's source, so channel names that differ
                     // only in case are treated as different channels.
-                    if (!message.NewValue.Metadata.Channel.Equals(addOn.Package.Metadata.Source, StringComparison.Ordinal))
+                    if (!message.NewValue.Metadata.Channel.Equals(addOn.Channel, StringComparison.Ordinal))
                     {
                         continue;
                     }
 
-                    // Clears the package reference first; RemoveIfDisposable then decides whether
-                    // the entry can leave the available list.
-                    addOn.SetPackageReference(PackageReference.Null);
-
-                    AvailableAddOns.RemoveIfDisposable(addOn);
+                    AvailableAddOns.Remove(addOn);
                 }
             }
         }
@@ -307,11 +279,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
                 async Task MessageBoxAction() => await _dialogService.ShowMessageDialogAsync("Local Repository", $"The file '{file.FullName}' does not contain any supported Add-Ons", MessageDialogType.Information).ConfigureAwait(true);
 
                 // Necessary as the scan dialog does not seem to have been closed properly yet
-                await _dispatcher.InvokeAsync(async () => await MessageBoxAction().ConfigureAwait(true), DispatcherPriority.ApplicationIdle).ConfigureAwait(true);
-
-                // A file with no supported add-ons is removed from the local package handler, so
-                // it does not stay registered.
-                _localPackageHandler.Remove(file.FullName);
+                await await _dispatcher.InvokeAsync(MessageBoxAction).ConfigureAwait(true);
 
                 return;
             }
@@ -321,7 +289,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
             await InstallPackagesAsync(packages).ConfigureAwait(true);
 
             // Necessary as the scan dialog does not seem to have been closed properly yet
-            await _dispatcher.InvokeAsync(async () => await InstallResultMessageAction(Installer_Strings.Local_Repository.SuccessfullyLoadedPackages(packages)).ConfigureAwait(true), DispatcherPriority.ApplicationIdle).ConfigureAwait(true);
+            await await _dispatcher.InvokeAsync(() => InstallResultMessageAction(Installer_Strings.Local_Repository.SuccessfullyLoadedPackages(packages))).ConfigureAwait(true);
         }
 
         public Task InstallPackagesAsync(IList<PackageInfo> packages) => InstallPackagesAsync(packages, false);
@@ -335,28 +303,19 @@ namespace ELREVIA.Installer.WPF.ViewModels
                 return;
             }
 
-            if (resetLocalPackageHandler)
-            {
-                _localPackageHandler.Dispose();
-                _localPackageHandler.ExtractAndAddPackageIndex(new FileInfo(Installation.LocalRepositoryPackageIndexPath), new DirectoryInfo(Installation.LocalRepositoryPath));
-            }
-
             UpdateInstalledAddOns();
         }
 
         public void UpdateInstalledAddOns()
         {
-            InstalledAddOns.Reset();
+            InstalledAddOns.Clear();
 
-            // Blocks on the fetch and then rebuilds the installed list from scratch.
-            foreach (var package in _installationManager.FetchWithSameIdUpdate().Result!)
+            // Rebuilds the installed list from scratch, from the installation's add-ons as the engine reads them now.
+            var installation = Installation is null ? null : _installationTarget.GetInstallation(Installation.Id.Location).Value;
+            foreach (var addOn in installation?.AddOns ?? [])
             {
-                InstalledAddOns.AddOrAppendLast(new InstalledAddOnDetailViewModel(package, new RelayCommand(PackageSelectionChanged), PackageActionSelectionChanged, _time));
+                InstalledAddOns.Add(new AddOnDetailViewModel(addOn, installation!, this, _repositoryProvider, _packageDBContext, AddOnLogger, _dispatcher, _messenger));
             }
-
-            // The selector passed here throws if the package manager is not among the installed
-            // add-ons when the notifier invokes it.
-            _installerAddOnUpdateNotifier.HasInstallerUpdate(() => AddOnIdentity.FromInstalledAddOns(InstalledAddOns).First(x => x.PackageKey == PackageKeys.ElreviaPackageManager));
         }
 
         private async Task<bool> CreateInstallationTaskAsync(IList<PackageInfo> packages, CancellationToken ct = default)
@@ -368,17 +327,10 @@ namespace ELREVIA.Installer.WPF.ViewModels
                 return false;
             }
 
-            if (!await _setupInstaller.InstallSetupIfNecessaryAsync(_shellService, Installation).ConfigureAwait(true))
-            {
-                return false;
-            }
-
-            // Cancellation is checked only after both dialogs, just before the task is created.
+            // Cancellation is checked only after the dialog, just before the plan runs.
             ct.ThrowIfCancellationRequested();
 
-            _installationManager.CreateInstallationTask(packages);
-
-            return true;
+            return await RunPlanAsync(new InstallPackagesAction(Installation, packages.ToList())).ConfigureAwait(true);
         }
 
         private async Task SearchAddOnsAsync(IEnumerable<IPackageRepository> channels, CancellationToken ct = default, Action<Exception>? onCatched = null, Action? onFinally = null)
@@ -387,17 +339,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
 
             async Task<bool> searchCore(IPackageRepository packageRepository)
             {
-                // Searches one channel for add-ons matching the trimmed search text. The filters
-                // are: add-on content type only, libraries excluded, and installed state left open
-                // (null).
-                var criteria = new[]
-                {
-                    PackageSearchCriteria.CreateByKeyword(SearchText.Trim()),
-                    PackageSearchCriteria.CreateFromSources(new [] { packageRepository.Metadata.Channel }, true),
-                    new PackageSearchCriteria.IsInstalled(null),
-                    PackageSearchCriteria.CreateContentTypeInclusionFilter(ContentType.ElreviaAddOn.Name),
-                    PackageSearchCriteria.CreateLibraryCategoryExclusion()
-                };
+                // Searches one channel for add-ons matching the trimmed search text.
 
                 var cts = new CancellationTokenSource();
 
@@ -408,7 +350,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
                 using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct, cts.Token);
 
                 // Takes only the first page, starting at 0 with at most 15 packages.
-                var searchResult = await packageRepository.SearchAsync(criteria, 0, 15, linkedCts.Token).ConfigureAwait(true);
+                var searchResult = await packageRepository.SearchAsync(SearchText.Trim(), 0, 15, linkedCts.Token).ConfigureAwait(true);
 
                 var packageKeyToAdd = new List<AddOnDetailViewModel>();
                 foreach (var item in searchResult.Packages)
@@ -417,10 +359,8 @@ namespace ELREVIA.Installer.WPF.ViewModels
 
                     // Reuses an existing view model with the same key so that its selection and
                     // state survive a new search.
-                    packageKeyToAdd.Add(AvailableAddOns.FirstOrDefault(p => p.PackageKey == key)
-                        ?? new AddOnDetailViewModel(new PackageReference(key, packageRepository.Metadata), _packageResolver, _packageDBContext,
-                            _installationManager, _installationTaskProvider, _dialogService, _dispatcher, _localPackageHandler, _installerAddOnUpdateNotifier, _time,
-                            AddOnActionSelectionChanged));
+                    packageKeyToAdd.Add(AvailableAddOns.FirstOrDefault(p => p.Key.Equals(key))
+                        ?? NewAddOn(key, item.Version, packageRepository));
                 }
 
                 AvailableAddOns.AddOrUpdate(packageRepository, packageKeyToAdd);
@@ -474,16 +414,16 @@ namespace ELREVIA.Installer.WPF.ViewModels
             HashSet<PackageKey>? keys = null;
 
             // A null argument means all add-on channels.
-            var repositories = new ViewModelCollection<IPackageRepository>(packageRepositories ?? AddOnChannels);
+            var repositories = new ViewModelCollection<IPackageRepository>(_dispatcher, packageRepositories ?? AddOnChannels);
 
-            async Task<(ArtifactId<PackageKey, SemanticVersion> Id, string Channel)> updateCore(IPackageRepository packageRepository)
+            async Task<(ArtifactId<PackageKey, SemanticVersion>? Id, string Channel)> updateCore(IPackageRepository packageRepository)
             {
                 // Resumes off the UI thread inside this helper. The caller awaits with
                 // ConfigureAwait(true), so collection updates happen back on the captured context.
                 var packageContent = await packageRepository.ListHighestVersionsAsync(ct).ConfigureAwait(false);
 
-                var id = packageContent.Packages.Select(p => new ArtifactId<PackageKey, SemanticVersion>(p.Key, p.SemanticVersion))
-                    .FirstOrDefault(p => p.ArtifactKey == PackageKeys.ElreviaPackageManager);
+                var id = packageContent.Packages.Select(p => new ArtifactId<PackageKey, SemanticVersion>(p.Key, p.Version))
+                    .FirstOrDefault(p => p.Key.Equals(PackageKeys.ElreviaPackageManager));
 
                 return (id, packageRepository.Metadata.Channel);
             }
@@ -495,19 +435,19 @@ namespace ELREVIA.Installer.WPF.ViewModels
                     var (id, channel) = await updateCore(repository).ConfigureAwait(true);
 
                     // Clears the available add-ons of this channel once it has answered.
-                    AvailableAddOns.RemoveAll(_ => _.Package.Metadata.Source == channel);
+                    AvailableAddOns.RemoveAll(_ => _.Channel == channel);
 
                     // A default id means this channel does not list the package manager, so
                     // nothing is added to the updates.
-                    if (id.IsWrappedDefault())
+                    if (id is null)
                     {
                         continue;
                     }
 
                     // Reuses an existing update entry for the same key instead of adding a
                     // duplicate.
-                    var addOn = AvailableUpdates.FirstOrDefault(_ => _.PackageKey == id.ArtifactKey)
-                        ?? new AddOnDetailViewModel(new PackageReference(ArtifactId.Create(id.ArtifactKey, PackageAttributes.Empty), repository.Metadata), _packageResolver, _packageDBContext, _installationManager, _installationTaskProvider, _dialogService, _dispatcher, _localPackageHandler, _installerAddOnUpdateNotifier, _time, AddOnActionSelectionChanged, AddOnSelectionChanged);
+                    var addOn = AvailableUpdates.FirstOrDefault(_ => _.Key.Equals(id.Key))
+                        ?? NewAddOn(id.Key, id.Version, repository);
 
                     AvailableUpdates.AddOrUpdate(repository, addOn);
                 }
@@ -556,7 +496,8 @@ namespace ELREVIA.Installer.WPF.ViewModels
             // path is taken as the chosen folder.
             var path = new FileInfo(dialog.FileName).DirectoryName;
 
-            Installation.Path = path;
+            Installation = _installationTarget.GetInstallations().FirstOrDefault(i => i.Id.Location == path) ?? Installation;
+            UpdateInstalledAddOns();
         }
 
         private async Task<bool> IsPackageManagerUpdateValid(PackageInfo package)
@@ -584,9 +525,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
 
                 if (selfUpdate)
                 {
-                    var url = _selfUpdater.FetchAssetDownloadUrl(availablePackageManagerVersion);
-
-                    _selfUpdater.DownloadNewVersion(url);
+                    _selfUpdater.TryPackageManagerUpdate();
 
                     // After starting the download of the new version, the installation is not
                     // continued.
@@ -634,20 +573,20 @@ Download new version?";
 
             // Reached only after a successful check. Still throws if no channel listed the package
             // manager.
-            var available = AvailableUpdates.First(x => x.PackageKey == PackageKeys.ElreviaPackageManager);
+            var available = AvailableUpdates.First(x => x.Key.Equals(PackageKeys.ElreviaPackageManager));
 
-            _availablePackageManagerVersion = SemanticVersion.Parse(available.Version);
+            _availablePackageManagerVersion = available.Versions.SelectedItem;
 
             return true;
         }
 
-        private async Task<bool> IsAnyChannelEnabled<TChannel>(IEnumerable<TChannel> channels, bool enableAll) where TChannel : IRepository, IViewModelWrapper
+        private async Task<bool> IsAnyChannelEnabled<TKey, TVersion>(IEnumerable<IRepository<TKey, TVersion>> channels, bool enableAll)
         {
             // The "missing channel" dialog is shown only for an empty ViewModelCollection. Other
             // empty sequences continue to the "not enabled" path.
-            if (!channels.Any() && channels is ViewModelCollection<TChannel> collection)
+            if (!channels.Any() && channels is ViewModelCollection<IRepository<TKey, TVersion>> collection)
             {
-                await ShowNoChannelMessageAsync(collection.Inner).ConfigureAwait(true);
+                await ShowNoChannelMessageAsync(collection).ConfigureAwait(true);
 
                 return false;
             }
@@ -674,9 +613,9 @@ Download new version?";
             return false;
         }
 
-        private async Task ShowNoChannelMessageAsync(IEnumerable<IRepository> channels)
+        private async Task ShowNoChannelMessageAsync(IEnumerable<object> channels)
         {
-            if (!_settingsProvider.GetSettingsAsync().Result.AllowAddOnChannelsChanges)
+            if (!_settingsProvider.AllowAddOnChannelsChanges)
             {
                 await _dialogService.ShowMessageDialogAsync("Missing Channel", Installer_Strings.Channel.NoChannelMessage, MessageDialogType.Warning).ConfigureAwait(true);
 
@@ -696,12 +635,14 @@ Download new version?";
                 }
 
                 var repository = _repositoryProvider.Add(new(new Uri(Installer_Strings.Channel.BelbemexUri), Installer_Strings.Channel.DefaultChannelName, DateTime.Now, DateTime.Now));
+                repository.SetValue(Metadata.Channel.IsEnabledKey, setAsDefault is true);
+                AddOnChannels.Add(repository);
 
                 if (setAsDefault is true)
                 {
-                    _settingsProvider.GetSettingsAsync().Result.AddOnChannelMetadata = repository.Metadata;
+                    _settingsProvider.Set("AddOnChannel", repository.Metadata.Channel);
 
-                    AvailableAddOns.Reset();
+                    AvailableAddOns.Clear();
                 }
             }
 
@@ -730,7 +671,7 @@ Download new version?";
         }
         private async Task ShowNoChannelEnabledMessageAsync(int channelCount)
         {
-            if (!_settingsProvider.GetSettingsAsync().Result.AllowAddOnChannelsChanges)
+            if (!_settingsProvider.AllowAddOnChannelsChanges)
             {
                 await _dialogService.ShowMessageDialogAsync("Inactive Channel", Installer_Strings.Channel.NoChannelEnabledMessage, MessageDialogType.Warning).ConfigureAwait(true);
 
@@ -754,7 +695,7 @@ Download new version?";
 
                     metadata.SetValue(Metadata.Channel.IsEnabledKey, true);
 
-                    _settingsProvider.GetSettingsAsync().Result.AddOnChannelMetadata = metadata;
+                    _settingsProvider.Set("AddOnChannel", metadata.Channel);
                 }
                 else if (channelCount > 1)
                 {

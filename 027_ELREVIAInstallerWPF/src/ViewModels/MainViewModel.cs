@@ -228,6 +228,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
             // The default of false means the plan is cancelled if ExecuteAsync never runs the
             // confirmation.
             Task<bool> confirmation = Task.FromResult(false);
+            var succeeded = false;
             try
             {
                 // The confirmation is started inside the observable task so its progress is shown,
@@ -245,7 +246,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
                 // plan runs.
                 cancellationController.CancelAll();
 
-                await observable.ExecuteAsync(async () => await _installerPlanRunner.ExecuteAsync(msg.Plan!, observable.CancellationToken));
+                await observable.ExecuteAsync(async () => succeeded = await _installerPlanRunner.ExecuteAsync(msg.Plan!, observable.CancellationToken));
             }
             catch (OperationCanceledException)
             {
@@ -259,6 +260,11 @@ namespace ELREVIA.Installer.WPF.ViewModels
                 var notification = Properties.Resources.repository_server_nonrecoverable_error;
 
                 MessageQueue.Enqueue(notification, "ok".ToUpper(), () => { });
+            }
+            finally
+            {
+                // The sender learns the outcome, also of a refused or failed plan.
+                msg.OnCompleted(succeeded);
             }
         }
 

@@ -19,15 +19,15 @@ using Microsoft.Win32;
 
 using ELREVIA.Installer.WPF.Services;
 using ELREVIA.Installer.Services;
-using ELREVIA.Installer.WPF.Logic;
 using CommunityToolkit.Mvvm.Messaging.Messages;
 using CommunityToolkit.Mvvm.Messaging;
 using ELREVIA.Installer.WPF.Messages;
 using static ELREVIA.Installer.WPF.Resources;
 
-using IInstallationTask = ELREVIA.Installer.WPF.Services.IInstallationTask;
+using IInstallationTask = ELREVIA.Installer.ObservableTask;
 using ELREVIA.Installer.WPF.Exceptions;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using CommunityToolkit.Mvvm.Input;
 
 namespace ELREVIA.Installer.WPF.ViewModels
@@ -77,7 +77,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
                 _installationName = value;
                 OnPropertyChanged(nameof(InstallationName));
                 OnPropertyChanged(nameof(Error));
-                InstallCommand.NotifyCanExecuteChanged();
+                InstallCommand.RaiseCanExecuteChanged();
             }
         }
 
@@ -89,7 +89,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
                 _addOnConfigurationFile = value;
                 OnPropertyChanged(nameof(AddOnConfigurationFile));
                 OnPropertyChanged(nameof(Error));
-                InstallCommand.NotifyCanExecuteChanged();
+                InstallCommand.RaiseCanExecuteChanged();
             }
         }
 
@@ -160,25 +160,19 @@ namespace ELREVIA.Installer.WPF.ViewModels
             ISettingsProvider settingsProvider,
             IInstallationTarget installationTarget,
             IInstallationTaskProvider installationTasks,
-            IInstallationImportExport importExport,
             INavigator navigator,
             IDialogService dialogService,
             IMessenger messenger,
             IDispatcher currentDispatcherWrapper)
         {
-            // The setup list is rebuilt from the add-on repository whenever either repository
-            // changes.
-            void CompleteSetups() => _setups.Add(_addOnRepository.Setups.Keys.Select(s => new SetupKey(s.Variant, s.DistributionVersion, s.ProductName)), x => x.VersionString);
-
-            _setupRepository = setupRepositoryProvider.SetupRepository;
-            _setupRepository.Updated += (_, __) => CompleteSetups();
-
-            _addOnRepository = addOnRepositoryProvider.PackageRepository;
-            _addOnRepository.PackagesChanged += (_, __) => CompleteSetups();
+            // The setup list is rebuilt from the setup repositories on each activation; the
+            // versions follow the selected setup.
+            _setupRepository = setupRepositoryProvider;
+            _addOnRepository = addOnRepositoryProvider;
+            _setups.SelectedItemChanged += _ => CompleteVersions();
 
             _settingsProvider = settingsProvider;
             _installationTarget = installationTarget;
-            _importExport = importExport;
             _navigator = navigator;
             _previousView = null!;
 
@@ -189,21 +183,18 @@ namespace ELREVIA.Installer.WPF.ViewModels
             _installationName = null!;
 
             _platforms.Add(Architecture.Windows, x => x.Name);
-            // First() throws if no installation has this exact name, so the view model cannot be
-            // created without one.
-            _sharedInstallation = installationTarget.Installations.First(inst => inst.Name == "ELREVIA Shared Installation");
+            // Null when no installation has this exact name: the screen works without one.
+            _sharedInstallation = installationTarget.Installations.FirstOrDefault(inst => inst.Name == "ELREVIA Shared Installation")!;
 
-            InstallCommand = new AsyncCommand(execute: async () =>
+            InstallCommand = new AsyncCommand(execute: async _ =>
             {
                 try
                 {
-                    var setup = (SetupKey)_setups.Selected;
+                    var setup = _setups.Selected;
                     var version = _versions.Selected;
-                    var uiElement = new DeploymentIdentifier("Elrevia", setup.VersionString, setup.Variant);
-                    var productVersionId = new ProductVersionId(setup.ProductName, version.VersionString);
                     // When the same product and version are already installed, the user must
                     // confirm that the installation will be changed.
-                    var existingInstallation = _installedProducts.FirstOrDefault(p => p.ProductId == productVersionId);
+                    var existingInstallation = _installedProducts.FirstOrDefault(p => p.ProductId.Key.KeyString == setup.KeyString && p.Setup.ProductId.VersionString == version.VersionString);
 
                     if (existingInstallation is not null)
                     {
@@ -218,11 +209,13 @@ namespace ELREVIA.Installer.WPF.ViewModels
                         }
                     }
 
-                    // Only add-ons that this setup depends on are installed, in installation
-                    // order.
-                    var packages = _platforms.Selected.AddOnsInInstallationOrder.Where(a => uiElement.HasDependencyTo(a.Data.Dependencies)).Select(a => a.Data.Id).ToArray();
+                    // Only add-ons that fit this setup version and are named in the configuration
+                    // file (add-on numbers, as the command line's plug-in file) are installed, in
+                    // installation order.
+                    var configured = AddOnConfigurationFile is null ? [] : await PluginSet.Parse(File.ReadAllText(new Uri(AddOnConfigurationFile).LocalPath)).ReadInfo(Environment.OSVersion);
+                    var packages = _addOnsInInstallationOrder.GetValueOrDefault(version, []).Where(configured.Contains).ToArray();
                     var task = installationTasks.CreateInstall(setup, version, packages, InstallationName).WithContinuation(
-                        action: _ => navigator.TryNavigateTo(ViewType.InstalledVersions),
+                        action: _ => navigator.NavigateTo(Navigation.Installations),
                         catcher: ex =>
                         {
                             _currentDispatcherWrapper.Invoke(() =>
@@ -244,7 +237,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
                     throw;
                 }
             },
-            canExecute: () => Error is null);
+            canExecute: _ => Error is null);
 
             SelectAddOnConfigurationCommand = new RelayCommand(execute: () =>
             {
@@ -282,18 +275,21 @@ namespace ELREVIA.Installer.WPF.ViewModels
         /// <param name="parameter">Activation parameters.</param>
         public async Task ActivateAsync(object? parameter)
         {
-            // The scope is disposed when activation ends, which ends the cancellation context
-            // created here.
-            using var context = ServiceLocator.CurrentLocator.CreateScopedLocatorContext<ICancellationController>(c=>c.PersistentCancellation());
-            var cancellationToken = context.GetRequiredService<ICancellationController>().AddCancellationTokenSource().Token;
-            // Activation expects a previous navigation entry; its first reference must be a view.
-            _previousView = (IView)_navigator.PreviousEntry.References[0];
+            // The source is disposed when activation ends; cancelling all installer work cancels
+            // the reading here too.
+            using var cancellation = ServiceLocator.CurrentLocator.GetRequiredService<ICancellationController>().AddCancellationTokenSource();
+            var cancellationToken = cancellation.Token;
+            // While this page activates, the navigator still shows the page it came from.
+            _previousView = _navigator.CurrentPageKey;
 
-            var service = (IPackageRepositoryProperties)_addOnRepository;
-            var addOns = service.FetchConfiguration().AddOns.Select(a => new PackageInfo(a, new PackageSource(_settingsProvider.SoftwareDir))).ToList();
-            var tasks = addOns.Select(a => a.ReadOriginAsync(_settingsProvider.SoftwareDir, cancellationToken)).ToArray();
-            // The origin of every add-on must be known before the dependency flags below are set.
-            await Task.WhenAll(tasks);
+            // The configured repositories (the providers are set up from the settings on first
+            // use) are read off the UI thread.
+            var context = new InstallerContext(ServiceLocator.CurrentLocator.GetSetupRepositoryProvider(), ServiceLocator.CurrentLocator.GetPackageRepositoryProvider());
+            var addOns = await Task.Run(() => context.Packages().ToList(), cancellationToken);
+            _setupArtifacts = await Task.Run(() => context.Setups().Where(s => s.SemanticVersion is not null).ToList(), cancellationToken);
+            foreach (var installation in _installationTarget.Installations)
+                _installations.Add(installation);
+            _setups.Add(_setupArtifacts.Select(s => (IProductKey)s.ProductId), x => x.KeyString);
 
             _setups.Clear(s =>
             {
@@ -312,13 +308,13 @@ namespace ELREVIA.Installer.WPF.ViewModels
                         }
 
                         // Bit b of the mask selects the b-th key of the collection.
-                        excludeList.Add(s.Keys.ToArray()[b]);
+                        excludeList.Add(s.Keys[b]);
                     }
 
                     // A mask is skipped when both the excluded and the remaining setups are all
                     // installed.
-                    if (excludeList.All(exclude => _installedProducts.Any(inst => inst.ProductId.ProductName == exclude.ProductName && inst.ProductId.VersionString == exclude.VersionString))
-                        && _setupRepository.Setups.Values.Select(x => x.Key).Where(exclude => !excludeList.Contains(exclude)).All(exclude => _installedProducts.Any(inst => inst.ProductId.ProductName == exclude.ProductName && inst.ProductId.VersionString == exclude.VersionString)))
+                    if (excludeList.All(exclude => _installedProducts.Any(inst => inst.ProductId.Key.KeyString == exclude.KeyString))
+                        && s.Keys.Where(exclude => !excludeList.Contains(exclude)).All(exclude => _installedProducts.Any(inst => inst.ProductId.Key.KeyString == exclude.KeyString)))
                     {
                         continue;
                     }
@@ -326,7 +322,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
                     // installation.
                     if (excludeList.Any(exclude =>
                     {
-                        return (_installedProducts.FirstOrDefault(inst => inst.ProductId.ProductName == exclude.ProductName && inst.ProductId.VersionString == exclude.VersionString)?.IsValid ?? false);
+                        return _installedProducts.FirstOrDefault(inst => inst.ProductId.Key.KeyString == exclude.KeyString) is { Error: null };
                     }))
                     {
                         continue;
@@ -340,10 +336,11 @@ namespace ELREVIA.Installer.WPF.ViewModels
             });
 
             {
-                var selector = IntersectSelectWith(_platforms);
-                if (_setups.TrySetSelected(selector))
+                // The installer serves Windows setups only: with that platform selected, the first
+                // setup is selected and its versions listed.
+                if (_setups.TrySetSelected(_ => _platforms.Selected == Architecture.Windows))
                 {
-                    _platforms.Select(_setupRepository.GetPlatformArchitectures);
+                    CompleteVersions();
                 }
             }
 
@@ -354,20 +351,12 @@ namespace ELREVIA.Installer.WPF.ViewModels
             try
             {
                 var packages = addOns.ToArray();
-                _versions.Select(v =>
+                // Each setup version gets the add-ons that fit its channel and product generation,
+                // by number, which is their installation order.
+                foreach (var setup in _setupArtifacts)
                 {
-                    if (v is not REFERENCE refVersion)
-                    {
-                        // Every version here must be a REFERENCE; any other type is treated as a
-                        // program error.
-                        throw new InvalidProgramException($"'Version {v} is not a REFERENCE'.");
-                    }
-                    // The value for each add-on is true when it is installed locally.
-                    refVersion.AddOnDependencies = packages.Where(p => refVersion.HasDependencyTo(p.Data.Dependencies)).ToDictionary(p => p.Data.Id, p => p.InstalledOrigin == InstallationOrigin.Local);
-
-                    return v;
-                });
-                _platforms.Selected.AddOnsInInstallationOrder = _setupRepository.GetInstallableAddOns(_platforms.Selected, packages, _setups.Selected).Select(a => a.Id).ToList();
+                    _addOnsInInstallationOrder[setup.PatchId] = packages.Where(p => p.Fits(setup.Repository.Channel, setup.ProductId.NumericId)).Select(p => p.Id).Distinct().Order().ToList();
+                }
                 _versions.Refresh();
                 _platforms.Refresh();
             }
@@ -375,11 +364,10 @@ namespace ELREVIA.Installer.WPF.ViewModels
             {
                 // On failure the dependencies and add-on order are emptied, so the view shows no
                 // add-ons instead of stale ones.
-                _versions.Select((IProductId v) => {
-                    v.AddOnDependencies = new Dictionary<PackageKey, bool>();
-                    return v;
-                });
-                _platforms.Selected.AddOnsInInstallationOrder = Enumerable.Empty<PackageKey?>();
+                foreach (var setup in _setupArtifacts)
+                {
+                    _addOnsInInstallationOrder[setup.PatchId] = [];
+                }
 
                 _logger.LogError(ex.Message);
 

@@ -13,6 +13,7 @@ public static class ScreenServiceCollectionExtensions
         .AddSingleton<NavBarViewModel>()
         .AddSingleton<IInstallationsViewModel, InstallationsViewModel>()
         .AddSingleton<SettingsViewModel>()
+        .AddSingleton<NewInstallationViewModel>()
         .AddSingleton<AbstractInstallationMetadataViewModel, InstallationMetadataViewModel>()
         .AddSingleton<AbstractInstallationProgressViewModel, InstallationProgressViewModel>()
         .AddSingleton<AbstractInstallationCompletedViewModel, InstallationCompletedViewModel>();

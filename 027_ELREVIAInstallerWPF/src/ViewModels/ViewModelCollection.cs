@@ -109,7 +109,9 @@ public partial class ViewModelCollection<TModel> : ViewModelBase, IViewModelColl
 
     public virtual void OnNext(TModel value)
     {
-        view.Add(value);
+        // A source given with options is kept whole and shown through its filter.
+        if (SourceCollection is not null) { SourceCollection.Add(value); RefreshSourceCollection(_filter); }
+        else view.Add(value);
         OnPropertyChanged(nameof(Count));
     }
 
@@ -127,5 +129,6 @@ public partial class ViewModelCollection<TModel> : ViewModelBase, IViewModelColl
         // Only the message is kept; the list keeps the items received before the error.
         Error = error.Message;
         OnPropertyChanged(nameof(Error));
+        _retry?.Invoke();
     }
 }

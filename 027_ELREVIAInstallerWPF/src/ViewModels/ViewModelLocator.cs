@@ -12,6 +12,7 @@ namespace ELREVIA.Installer.WPF.ViewModels;
 [ExcludeFromCodeCoverage]
 public sealed class ViewModelLocator
 {
+    public MainViewModel MainViewModel => App.ServiceProvider.GetService<MainViewModel>()!;
     public NavBarViewModel NavBarViewModel => App.ServiceProvider.GetService<NavBarViewModel>()!;
     public IInstallationsViewModel InstallationsViewModel => App.ServiceProvider.GetService<IInstallationsViewModel>()!;
     public SettingsViewModel SettingsViewModel => App.ServiceProvider.GetService<SettingsViewModel>()!;

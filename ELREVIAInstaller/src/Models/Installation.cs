@@ -30,6 +30,8 @@ public sealed class AddOn(AddOnKey key, AddOnVersion version, AddOnName name, Ad
     public bool IsOutdated => _isOutdated.Value;
     /// <summary>The add-on's package id.</summary>
     public ArtifactId<PackageKey, SemanticVersion> ArtifactId => new(Installation.ParseKey(AddOnKey.Value), AddOnVersion.Value);
+    public Guid? ProductFamilyId => ArtifactId.Key.Id;
+    public string? ProductId => ArtifactId.Key.Id2;
     /// <summary>Copies the add-on's package (and those it references) from the channel's repositories into <paramref name="folder"/>.</summary>
     public Task<string> InstallDownloadInSetup(string folder, string channel) => new PackageInfo(ArtifactId).DownloadPackageWithDependencies(channel, new RepositoryProgress(), folder);
     /// <summary>The add-on's package file in the installation.</summary>

@@ -125,7 +125,7 @@ public sealed class LocalPackageHandler : ILocalPackageHandler
         : package.DownloadPackageWithDependencies(package.Source ?? Channel, new RepositoryProgress(), _folder).GetAwaiter().GetResult();
 
     /// <summary>A package file as a content download (the form the package handler reads).</summary>
-    private static async Task<RepositoryContentDownload> OpenLocal(string path)
+    internal static async Task<RepositoryContentDownload> OpenLocal(string path)
     {
         var environment = new InstallerEnvironment();
         using var stream = new MemoryStream();

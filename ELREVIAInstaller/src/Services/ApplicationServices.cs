@@ -36,6 +36,8 @@ public interface ISettingsProvider
     string? Get(string key);
     /// <summary>Changes a value of the settings file loaded last and saves it.</summary>
     void Set(string key, string? value);
+    /// <summary>The user may add and switch add-on channels ("AllowAddOnChannelsChanges": true).</summary>
+    bool AllowAddOnChannelsChanges => bool.TryParse(Get(nameof(AllowAddOnChannelsChanges)), out var allow) && allow;
 }
 
 public sealed class SettingsProvider(IConfiguration configuration) : ISettingsProvider

@@ -26,6 +26,10 @@ public interface IInstallationProvider
     /// The certificate options concern server repositories: the configured ones are local folders.</summary>
     Task<bool> Update(IProgress<RepositoryProgressInfo> progress, int longProcessLines, string? thumbprint, bool skipCertValidation, bool interactive);
     PackageSession GetOrCreate(string name, string channel, IProgress<RepositoryProgressInfo> progress, uint longProcessLines);
+
+    /// <summary>Opens the package session of a new installation's channel, so that its add-ons can be listed at once.</summary>
+    Task<bool> AfterInstallationCreatedAsync(Models.Installation installation, CancellationToken cancellationToken) =>
+        Task.Run(() => GetOrCreate(installation.Id.Location, installation.Channel ?? PackageRepository.OnlineChannel, new Progress<RepositoryProgressInfo>(), 0) is not null, cancellationToken);
 }
 
 public sealed record PackageSession(string Name, ChannelPackageRepository PackageRepository);

@@ -15,7 +15,11 @@ public interface IPackageRepositoryProvider
 {
     void Configure(IConfiguration configuration);
     IReadOnlyList<ChannelRepository<IPackageRepository>> GetReadOnlyService();
+    /// <summary>Adds the package folder at <see cref="PackageRepositoryLocation.Location"/> as a repository of its channel.</summary>
+    IPackageRepository Add(PackageRepositoryLocation location);
 }
+
+public sealed record PackageRepositoryLocation(Uri Location, string Channel, DateTime Created, DateTime Modified);
 
 /// <summary>Configures the wrapped provider once, on first use, so one set of repositories serves the whole run.</summary>
 public sealed class SetupRepositoryProviderWrapper(ISetupRepositoryProvider inner) : ISetupRepositoryProvider
@@ -30,4 +34,5 @@ public sealed class PackageRepositoryProviderWrapper(IPackageRepositoryProvider 
     private int _configured;
     public void Configure(IConfiguration configuration) { if (Interlocked.Exchange(ref _configured, 1) == 0) inner.Configure(configuration); }
     public IReadOnlyList<ChannelRepository<IPackageRepository>> GetReadOnlyService() => inner.GetReadOnlyService();
+    public IPackageRepository Add(PackageRepositoryLocation location) => inner.Add(location);
 }

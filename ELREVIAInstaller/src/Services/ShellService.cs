@@ -7,6 +7,7 @@ public interface IShellService
 {
     void ShowInTextEditor(string filePath);
     string? GetDirectoryName(string path);
+    AssemblyInformation AssemblyInformation => AssemblyInformation.Entry;
 }
 
 public sealed class ShellService : IShellService

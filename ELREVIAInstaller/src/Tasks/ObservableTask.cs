@@ -63,6 +63,13 @@ public class ObservableTask : ObservableObject, IDisposable
     /// <summary>Registers a step that reverts what the task has done; run last-first when the task fails.</summary>
     public void AddUndo(Func<Task> undo) => _undo.Push(undo);
 
+    /// <summary>Registers an undo step that, while it runs, the task describes as "<paramref name="UndoWording"/> <paramref name="UndoReference"/>".</summary>
+    public Task AddUndo(Func<Task> undo, object UndoWording, string UndoReference)
+    {
+        AddUndo(() => { Description = $"{UndoWording} {UndoReference}"; return undo(); });
+        return Task.CompletedTask;
+    }
+
     public Task ShowMessageAsync(string text)
     {
         MessengerInstance.Send(new TaskMessage(Guid, text));

@@ -18,6 +18,8 @@ namespace ELREVIA.Installer.Implementations
             ["Installation"] = "Installation",
             ["Download"] = "Download",
             ["Ready"] = "Ready",
+            ["InstallationWizard.AskInstallationNameTitle"] = "Installation name",
+            ["InstallationWizard.AskInstallationNameQuestion"] = "An installation with this name exists already. Name of the new installation:",
         };
 
         public static LocalizableString Make(string key) => new(key);

@@ -65,4 +65,15 @@ public sealed class PackageRepositoryProvider : IPackageRepositoryProvider
     });
 
     public IReadOnlyList<ChannelRepository<IPackageRepository>> GetReadOnlyService() => _repositories.Value;
+
+    public IPackageRepository Add(PackageRepositoryLocation location)
+    {
+        var environment = new InstallerEnvironment();
+        var storage = new FileSystemStorage(new FileSystemStorageConfiguration { FileSystem = environment.FileSystem, RootDirectory = Directory.CreateDirectory(location.Location.LocalPath).FullName });
+        storage.InitializeAsync().GetAwaiter().GetResult();
+        IPackageRepository repository = new LocalPackageRepository(location.Channel, false, storage, new InMemoryStorage(), environment);
+        var repositories = _repositories.Value.Append(new ChannelRepository<IPackageRepository>(repository, location.Channel, false, location.Channel, null)).ToList();
+        _repositories = new(repositories);
+        return repository;
+    }
 }
