@@ -41,7 +41,8 @@ public static class AppServiceCollectionExtensions
         .AddSingleton<AboutViewModel>()
         .AddSingleton<IFooterViewModel, FooterViewModel>()
         .AddSingleton<IInstallationWizardMainViewModel, InstallationWizardMainViewModel>()
-        .AddSingleton<SelectInstallationViewModel>();
+        .AddSingleton<SelectInstallationViewModel>()
+        .AddSingleton<RunInstallerPlanViewModel>();
 
     /// <summary>The program's one HTTP client.</summary>
     public static HttpClient GetHttpClient(this IServiceCollection services) => HttpClient;

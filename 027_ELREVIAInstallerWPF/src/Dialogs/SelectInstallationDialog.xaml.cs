@@ -1,11 +1,12 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Windows;
+using System.Windows.Controls;
 
 
 
 namespace ELREVIA.Installer.WPF.Dialogs;
 
 [ExcludeFromCodeCoverage]
-public partial class SelectInstallationDialog : Window 
+public partial class SelectInstallationDialog : UserControl
 {
 }

@@ -7,12 +7,13 @@ namespace ELREVIA.Installer.WPF.Services
 {
     public sealed partial class NavigatorService
     {
-        /// <summary>A navigator over the given main window (AppServices sets it up full-screen or not), with the dialog the command-line verbs show and the pages the nav bar and the screens go to.</summary>
+        /// <summary>A navigator over the given main window (AppServices sets it up full-screen or not), with the dialogs the command-line verbs and the installation card show and the pages the nav bar and the screens go to.</summary>
         public NavigatorService(IServiceProvider serviceProvider, Window window)
             : this(serviceProvider, serviceProvider.GetRequiredService<IDispatcher>(), serviceProvider.GetRequiredService<IMessenger>())
         {
             _window = window;
             Configure(Navigation.SelectInstallation, typeof(Dialogs.SelectInstallationDialog));
+            Configure(Navigation.RunInstallerPlan, typeof(Dialogs.RunInstallerPlanDialog));
             Configure(Navigation.Installations, typeof(Views.InstallationsPage));
             Configure(Navigation.Settings, typeof(Views.SettingsPage));
             Configure(Navigation.NewInstallation, typeof(Dialogs.NewInstallationDialog));

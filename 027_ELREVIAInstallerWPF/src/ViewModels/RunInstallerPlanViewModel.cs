@@ -7,8 +7,8 @@ using ELREVIA.Installer.WPF.Services;
 namespace ELREVIA.Installer.WPF.ViewModels;
 
 /// <summary>
-/// Runs one installer plan and reports its progress; Result is set when a plan arrives by message,
-/// and Start runs the plan left in the navigator.
+/// Runs the installer plan its dialog is shown with (else the plan left in the navigator) and
+/// reports its progress.
 /// </summary>
 public sealed class RunInstallerPlanViewModel : ViewModelBase, IActivatable
 {
@@ -27,12 +27,15 @@ public sealed class RunInstallerPlanViewModel : ViewModelBase, IActivatable
         this.installerPlanRunner = installerPlanRunner;
         this.logger = logger;
         this.navigator = navigator;
-        RegisterViewProcessAction(messenger);
+        // Not RegisterViewProcessAction(messenger): MainViewModel runs the plans sent by message,
+        // a second registration here would run each of them twice.
     }
 
     public Task ActivateAsync(object? parameter)
     {
-        return Start();
+        // Not awaited: the dialog opens while the plan runs, so Finish can close it afterwards.
+        _ = Start(parameter as InstallerPlanMessage);
+        return Task.CompletedTask;
     }
 
     public void Standby()
@@ -54,6 +57,7 @@ public sealed class RunInstallerPlanViewModel : ViewModelBase, IActivatable
         // A fresh TaskProgress per run, so a previous run's completion or error state never
         // carries into the next one.
         this.TaskProgress = new TaskProgress();
+        OnPropertyChanged(nameof(TaskProgress));
 
         using (logger.BeginPluginScope(msg.PlanAction.Plan))
         {
@@ -68,11 +72,13 @@ public sealed class RunInstallerPlanViewModel : ViewModelBase, IActivatable
         }
     }
 
-    public async Task Start()
+    public async Task Start(InstallerPlanMessage? message = null)
     {
-        // The plan comes from the navigator's last queued InstallerPlanMessage; the navigator only
-        // finishes when the run ended without error, so a failed run stays on this view.
-        var result = await StartViewProcessDialogAsync(await navigator.ConsumeLastXAsync<InstallerPlanMessage>());
+        // The plan is the dialog's parameter, else the navigator's last queued InstallerPlanMessage;
+        // it runs once the dialog is open (yield). The navigator only finishes when the run ended
+        // without error, so a failed run stays on this view.
+        await Task.Yield();
+        var result = await StartViewProcessDialogAsync(message ?? await navigator.ConsumeLastXAsync<InstallerPlanMessage>());
 
         if (result) 
             navigator.Finish();

@@ -64,8 +64,7 @@ public sealed partial class SelectInstallationViewModel : ViewModelBase, IActiva
 
         Explanation = values.Explanation;
         installations.Import(values.Installations!);
-        // Written to the field, so no change notification is raised for ContinueEnabled here; an
-        // empty list keeps continue disabled.
+        // An empty list keeps continue disabled.
         continueEnabled = Installations.Any();
         Error = values.Error;
         // The first installation is preselected; with an empty list both selection fields become
@@ -74,6 +73,8 @@ public sealed partial class SelectInstallationViewModel : ViewModelBase, IActiva
         selectedItem = value;
         currentSelection = value;
         Autostart = values.Autostart;
+        // The fields above were written without notification: the cached dialog shows them now.
+        OnPropertyChanged(string.Empty);
         ContinueCommand.SetExecutableAction(async () =>
         {
             // The selection is applied only when the closing query returns false.

@@ -21,4 +21,5 @@ public sealed class ViewModelLocator
     public IFooterViewModel FooterViewModel => App.ServiceProvider.GetService<IFooterViewModel>()!;
     public AboutViewModel AboutViewModel => App.ServiceProvider.GetService<AboutViewModel>()!;
     public SelectInstallationViewModel SelectInstallationViewModel => App.ServiceProvider.GetService<SelectInstallationViewModel>()!;
+    public RunInstallerPlanViewModel RunInstallerPlanViewModel => App.ServiceProvider.GetService<RunInstallerPlanViewModel>()!;
 }

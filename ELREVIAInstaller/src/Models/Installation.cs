@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using Deployment.Repository;
 using Deployment.Repository.Package;
+using Deployment.Repository.Package.Metadata;
 using Deployment.Repository.Versioning;
 using ELREVIA.Installer.Services;
 using Newtonsoft.Json;
@@ -36,6 +37,11 @@ public sealed class AddOn(AddOnKey key, AddOnVersion version, AddOnName name, Ad
     public Task<string> InstallDownloadInSetup(string folder, string channel) => new PackageInfo(ArtifactId).DownloadPackageWithDependencies(channel, new RepositoryProgress(), folder);
     /// <summary>The add-on's package file in the installation.</summary>
     public string? Path { get; init; }
+    public PackageKey PackageKey => ArtifactId.Key;
+    public SemanticVersion Version => AddOnVersion.Value;
+    public AddOnStatus Status => Path is null || File.Exists(Path) ? AddOnStatus.Valid : AddOnStatus.Missing;
+    /// <summary>The packages the installed add-on's manifest references; none for an add-on that is not installed.</summary>
+    public ICollection<PackageReference> Dependencies => Path is { } file && File.Exists(file) ? LocalPackageHandler.ReadManifest(file).References ?? [] : [];
 }
 
 /// <summary>The file "installation.json" that describes an installation folder.</summary>

@@ -1,27 +1,16 @@
-using Deployment.Repository.Versioning;
 using ELREVIA.Installer.Customization;
 
 namespace ELREVIA.Installer.Models;
-
-/// <summary>A component installed in an installation: an add-on package, by the parts of its key.</summary>
-public sealed record InstalledComponent(Guid? ProductFamilyId, string? ProductId, SemanticVersion Version);
 
 public sealed record ProjectToolset(string Directory);
 
 /// <summary>A project kept in an installation's "Projects" folder, and the installation (toolset) it belongs to.</summary>
 public sealed record InstallationProject(string ProjectPath, ProjectToolset TargetToolset);
 
-/// <summary>An installation's components, connection settings and projects.</summary>
+/// <summary>An installation's connection settings and projects.</summary>
 public sealed partial class Installation
 {
     public const string ProjectsFolder = "Projects";
-
-    /// <summary>The installed add-ons; a key is "GUID;ID2", a GUID or an ID2.</summary>
-    public IReadOnlyList<InstalledComponent> InstalledComponents => Description.AddOns.Select(a =>
-    {
-        var key = ParseKey(a.Key);
-        return new InstalledComponent(key.Id, key.Id2, SemanticVersion.Parse(a.Version));
-    }).ToList();
 
     /// <summary>The connection settings (a <see cref="Customization.Settings"/>), kept in installation.json; a change is saved at once.</summary>
     public object Settings

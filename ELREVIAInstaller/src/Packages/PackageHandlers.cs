@@ -5,6 +5,7 @@ using System.Xml.Linq;
 using Deployment.Repository;
 using Deployment.Repository.Internal;
 using Deployment.Repository.Package;
+using Deployment.Repository.Package.Metadata;
 using Deployment.Repository.Versioning;
 using ELREVIA.Installer.Models;
 using ELREVIA.Installer.Services.Repositories;
@@ -64,10 +65,16 @@ public sealed class PackageArchiveHandler : IPackageHandler
     public string GetLicenseAgreementHtml(PackageFile file)
     {
         using var zip = Open(file);
-        using var manifest = (zip.GetEntry("package.manifest") ?? throw new InvalidDataException($"{file.Path} has no package.manifest.")).Open();
-        var agreements = XDocument.Load(manifest).Root!.Elements("LicenseAgreement").ToList();
+        var agreements = LicenseAgreements(zip, file.Path);
         var path = (agreements.FirstOrDefault(e => e.Attribute("Language") is null) ?? agreements.FirstOrDefault())?.Value;
         return path is null ? "" : Read(zip, path, file);
+    }
+
+    /// <summary>The licence agreements the package manifest of <paramref name="package"/> names.</summary>
+    internal static List<XElement> LicenseAgreements(ZipArchive zip, string package)
+    {
+        using var manifest = (zip.GetEntry("package.manifest") ?? throw new InvalidDataException($"{package} has no package.manifest.")).Open();
+        return XDocument.Load(manifest).Root!.Elements("LicenseAgreement").ToList();
     }
 
     public string ExtractResourceHtmlById(PackageFile file, string id)
@@ -103,16 +110,12 @@ public interface ILocalPackageHandler
 
 public sealed class LocalPackageHandler : ILocalPackageHandler
 {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "ELREVIA", "packages");
-
     public string Channel { get; set; } = PackageRepository.OnlineChannel;
 
     public IList<PackageInfo> GetDependencies(PackageInfo package, Installation? installation)
     {
-        var handler = new PackageHandler(new InstallerEnvironment());
-        using var download = OpenLocal(GetLocalPackagePath(package)).GetAwaiter().GetResult();
         var installed = installation?.PackageLock.Packages ?? [];
-        return (handler.GetPackageManifest(download).References ?? []).Where(r => !r.Optional
+        return (ReadManifest(GetLocalPackagePath(package)).References ?? []).Where(r => !r.Optional
                 && !installed.Any(p => p.Id == r.Key.ToString() && p.Version >= r.MinimumVersion && (r.MaximumVersion is null || p.Version <= r.MaximumVersion)))
             .Select(r => new PackageInfo(new ArtifactId<PackageKey, SemanticVersion>(r.Key, r.MinimumVersion)) { Source = package.Source ?? Channel }).ToList();
     }
@@ -122,7 +125,7 @@ public sealed class LocalPackageHandler : ILocalPackageHandler
 
     /// <summary>The package's own file, else its copy downloaded from the channel's repositories.</summary>
     public string GetLocalPackagePath(PackageInfo package) => package.FilePath is { } path ? GetLocalPackagePath(new PackageFile(path))
-        : package.DownloadPackageWithDependencies(package.Source ?? Channel, new RepositoryProgress(), _folder).GetAwaiter().GetResult();
+        : package.DownloadPackageWithDependencies(package.Source ?? Channel, new RepositoryProgress(), Infastructure.DownloadHelpers.NugetCacheFolder).GetAwaiter().GetResult();
 
     /// <summary>A package file as a content download (the form the package handler reads).</summary>
     internal static async Task<RepositoryContentDownload> OpenLocal(string path)
@@ -132,5 +135,12 @@ public sealed class LocalPackageHandler : ILocalPackageHandler
         using (var zip = new ZipArchive(stream, ZipArchiveMode.Create, true)) zip.CreateEntryFromFile(path, Path.ChangeExtension(Path.GetFileName(path), ".package"));
         stream.Position = 0;
         return await RepositoryContentDownload.CreateFromStreamAsync(stream, null, environment.FileSystem, new AsyncContext(null, default)).ConfigureAwait(false);
+    }
+
+    /// <summary>The manifest of a package file.</summary>
+    internal static PackageManifest ReadManifest(string path)
+    {
+        using var download = OpenLocal(path).GetAwaiter().GetResult();
+        return new PackageHandler(new InstallerEnvironment()).GetPackageManifest(download);
     }
 }

@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Reactive.Linq;
-using System.Xml.Linq;
 using Deployment.Repository;
 using Deployment.Repository.Package;
 using Deployment.Repository.Versioning;
@@ -60,7 +59,7 @@ namespace ELREVIA.Installer.Services
         {
             using var download = repository.GetContentAsync(id.Key, id.Version).GetAwaiter().GetResult()
                                  ?? throw new KeyNotFoundException($"Package {id} is not in repository {repository.Name}.");
-            var file = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ELREVIA", "packages")).FullName, $"{id.Key}.{id.Version}.package");
+            var file = Path.Combine(Directory.CreateDirectory(Infastructure.DownloadHelpers.NugetCacheFolder).FullName, $"{id.Key}.{id.Version}.package");
             using (var package = repository.PackageHandler.OpenPackage(download))
             using (var target = File.Create(file))
                 package.Stream.CopyTo(target);
@@ -74,8 +73,7 @@ namespace ELREVIA.Installer.Services
                 .SelectMany(k => repository.EnumerateVersions(k).ToEnumerable()).MaxBy(v => v.Version);
             if (id is null) return [];
             using var zip = ZipFile.OpenRead(repository.Download(id).FilePath.Location);
-            using var manifest = (zip.GetEntry("package.manifest") ?? throw new InvalidDataException($"Package {id} has no package.manifest.")).Open();
-            return XDocument.Load(manifest).Root!.Elements("LicenseAgreement").Select(e => e.Value).Distinct().Select(path =>
+            return PackageArchiveHandler.LicenseAgreements(zip, $"Package {id}").Select(e => e.Value).Distinct().Select(path =>
             {
                 var entry = zip.GetEntry(path);
                 using var reader = entry is null ? null : new StreamReader(entry.Open());

@@ -24,8 +24,6 @@ public interface ISettingsProvider
     void Load(string name);
     /// <summary>Where the user's files are opened from and saved to.</summary>
     string WorkingDir { get; }
-    /// <summary>The folder the installations are made in.</summary>
-    string SoftwareDir { get; }
     /// <summary>The installation the installer belongs to ("Installer:InstallationName").</summary>
     string? InstallationName { get; }
     /// <summary>The version of that installation ("Installer:Version").</summary>
@@ -56,8 +54,6 @@ public sealed class SettingsProvider(IConfiguration configuration) : ISettingsPr
     }
 
     public string WorkingDir => Get(nameof(WorkingDir)) ?? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-    public string SoftwareDir => Get(nameof(SoftwareDir))
-        ?? (InstallationPathResolver.TryResolve(SetupArtifactsPath.Settings, out var folder) || InstallationPathResolver.TryResolve(SetupArtifactsPath.Users, out folder) ? folder : AppContext.BaseDirectory);
     public string? InstallationName => Get(nameof(InstallationName));
     public string? ValreFenVersion => Get("Version");
     public string ManagerPackageKey => Get(nameof(ManagerPackageKey)) ?? "Elrevia.Package.Manager";
@@ -148,7 +144,7 @@ public sealed class PackageManagerService(IInstallationTarget target, ISettingsP
     {
         var installation = target.GetInstallations().FirstOrDefault(i => i.Name == settings.InstallationName) ?? target.FindInstallation();
         foreach (var package in packages)
-            if (!installation.InstallPackageFromFile(new FileInfo(localPackages.GetLocalPackagePath(package)), false).GetAwaiter().GetResult())
+            if (!installation.InstallPackage(localPackages.GetLocalPackagePath(package)).GetAwaiter().GetResult())
                 return InstallationResult.Failed;
         return InstallationResult.Success;
     }

@@ -1,9 +1,3 @@
-using System.IO.Compression;
-using Deployment.Repository;
-using Deployment.Repository.Internal;
-using Deployment.Repository.Package;
-using ELREVIA.Installer.Services.Repositories;
-
 namespace ELREVIA.Installer.Services;
 
 /// <summary>Questions about packages and the installations they go into.</summary>
@@ -18,12 +12,7 @@ public static class InstallationService
     /// <summary>Whether the add-on of the package file (its manifest names it) is in the installation already; null when it is not.</summary>
     public static QueryPackageResult? QueryPackage(Models.Installation installation, string packageFilePath)
     {
-        using var stream = new MemoryStream();
-        using (var zip = new ZipArchive(stream, ZipArchiveMode.Create, true)) zip.CreateEntryFromFile(packageFilePath, Path.ChangeExtension(Path.GetFileName(packageFilePath), ".package"));
-        stream.Position = 0;
-        var environment = new InstallerEnvironment();
-        using var download = RepositoryContentDownload.CreateFromStreamAsync(stream, null, environment.FileSystem, new AsyncContext(null, default)).GetAwaiter().GetResult();
-        var manifest = new PackageHandler(environment).GetPackageManifest(download);
+        var manifest = LocalPackageHandler.ReadManifest(packageFilePath);
         if (installation.AddOns.FirstOrDefault(a => a.AddOnKey.Value == manifest.Key?.ToString()) is not { } installed)
             return null;
         return installed.AddOnVersion.Value == manifest.Version ? new InstalledPackageFound(installed) : new VersionConflict(installed);

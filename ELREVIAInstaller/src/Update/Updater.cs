@@ -65,13 +65,7 @@ public sealed record UpdateApplicationMessage(Version Version)
 }
 
 /// <summary>The provider of installation updates; it has nothing to do without an <see cref="IUpdater"/>.</summary>
-public sealed class UpdateInstallationProvier(IInstallationProvider inner) : IInstallationProvider
-{
-    public Task<bool> Update(IProgress<Deployment.Repository.RepositoryProgressInfo> progress, int longProcessLines, string? thumbprint, bool skipCertValidation, bool interactive)
-        => inner.Update(progress, longProcessLines, thumbprint, skipCertValidation, interactive);
-    public PackageSession GetOrCreate(string name, string channel, IProgress<Deployment.Repository.RepositoryProgressInfo> progress, uint longProcessLines)
-        => inner.GetOrCreate(name, channel, progress, longProcessLines);
-}
+public sealed class UpdateInstallationProvier(IInstallationProvider inner) : InstallationProviderDecorator(inner);
 
 public static class UpdateExtensions
 {
