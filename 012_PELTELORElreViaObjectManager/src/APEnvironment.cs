@@ -31,7 +31,7 @@ namespace PELTELOR.ElreVia.ObjectManager
 		internal static string ProfileName => ComponentManager.Singleton.ActiveProfileName;
 
 		internal static IEnumerable<IObjectNameConflictChecker> ObjectNameConflictCheckers =>
-			ComponentManager.Singleton.PlugInCache.GetTypes(typeof(IObjectNameConflictChecker).FullName).Select(g => ComponentManager.Singleton.CreateInstance<IObjectNameConflictChecker>(g));
+			ComponentManager.Singleton.CreateInstances<IObjectNameConflictChecker>();
 
 		/// <summary>
 		/// The type with that type GUID; throws if no active plug-in has it.

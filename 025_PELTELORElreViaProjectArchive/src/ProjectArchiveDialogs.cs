@@ -80,11 +80,8 @@ namespace PELTELOR.ElreVia.ProjectArchive
 		/// <summary>Lists every archive category of the active plug-ins with the items it offers for the project.</summary>
 		internal void Initialize(int nProjectHandle, Guid persistenceGuid)
 		{
-			foreach (Guid typeGuid in ComponentManager.Singleton.PlugInCache.GetTypes(typeof(IProjectArchiveCategory).FullName))
-			{
-				IProjectArchiveCategory category = APEnvironment.CreateProjectArchiveCategory(typeGuid);
+			foreach (IProjectArchiveCategory category in ComponentManager.Singleton.CreateInstances<IProjectArchiveCategory>())
 				AddCategory(new ArchiveCategoryNode(category, true, category.GetArchiveItemIds(nProjectHandle), category.SelectByDefault));
-			}
 		}
 
 		internal bool IncludeProjectFile => _includeProject.Checked;

@@ -27,7 +27,7 @@ namespace ELREVIA.InstallerIntegration
 
 		/// <summary>The providers of the active plug-ins that name the type GUIDs a project needs.</summary>
 		internal static IEnumerable<IRequiredTypeGuidProvider> RequiredTypeGuidProviders =>
-			ComponentManager.Singleton.PlugInCache.GetTypes(typeof(IRequiredTypeGuidProvider).FullName).Select(g => ComponentManager.Singleton.CreateInstance<IRequiredTypeGuidProvider>(g)).ToList();
+			ComponentManager.Singleton.CreateInstances<IRequiredTypeGuidProvider>().ToList();
 
 		/// <summary>The type information of an active plug-in's type, or null when no loaded plug-in provides it.</summary>
 		internal static TypeInformation TryGetTypeInformation(Guid typeGuid) => ComponentManager.Singleton.PlugInCache.TryGetTypeInformation(typeGuid);

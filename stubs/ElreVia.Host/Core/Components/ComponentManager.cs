@@ -106,7 +106,7 @@ namespace PELTELOR.ElreVia.Core.Components
         public T CreateInstance<T>(Guid typeGuid) => (T)CreateInstance(typeGuid);
 
         /// <summary>New instances of all active classes that implement T.</summary>
-        internal IEnumerable<T> CreateInstances<T>() => PlugInCache.GetTypes(typeof(T).FullName).Select(CreateInstance<T>);
+        public IEnumerable<T> CreateInstances<T>() => PlugInCache.GetTypes(typeof(T).FullName).Select(CreateInstance<T>);
 
         /// <summary>The active type with that type GUID, or null.</summary>
         public Type GetType(Guid typeGuid) => ActiveTypes.FirstOrDefault(t => TypeGuidAttribute.FromType(t)?.Guid == typeGuid);

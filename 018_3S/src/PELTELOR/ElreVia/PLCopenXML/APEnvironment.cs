@@ -20,7 +20,7 @@ namespace PELTELOR.ElreVia.PLCopenXML
 
 		private static T Get<T>() where T : class => SystemInstances.Get(typeof(T).FullName) as T;
 		private static IEnumerable<T> All<T>() where T : class =>
-			ComponentManager.Singleton.PlugInCache.GetTypes(typeof(T).FullName).Select(g => ComponentManager.Singleton.CreateInstance<T>(g)).ToList();
+			ComponentManager.Singleton.CreateInstances<T>().ToList();
 
 		public static IObjectManager ObjectMgr => SystemInstances.ObjectManager;
 		public static ILanguageModelManager LanguageModelMgr => Get<ILanguageModelManager>();

@@ -48,7 +48,7 @@ namespace PELTELOR.ElreVia.LibManObject
 
 		/// <summary>The server providers of the active plug-ins.</summary>
 		public static IEnumerable<ISecureServerProvider> SecureServerProviders =>
-			ComponentManager.Singleton.PlugInCache.GetTypes(typeof(ISecureServerProvider).FullName).Select(g => ComponentManager.Singleton.CreateInstance<ISecureServerProvider>(g)).ToList();
+			ComponentManager.Singleton.CreateInstances<ISecureServerProvider>().ToList();
 
 		public static IArchiveWriter CreateBinaryArchiveWriter() => ComponentManager.Singleton.CreateInstance<IArchiveWriter>(GUID_BINARYARCHIVEWRITER);
 
