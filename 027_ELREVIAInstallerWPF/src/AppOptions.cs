@@ -19,7 +19,7 @@ public sealed class AppOptions
     public static bool GetShowNavBar()
     {
         var assembly = Assembly.GetExecutingAssembly();
-        using var stream = assembly.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith("app-settings.json")) is { } name ? assembly.GetManifestResourceStream(name) : null;
+        using var stream = AppServices.GetResourceAssemblies(assembly, "app-settings.json").FirstOrDefault() is { } name ? assembly.GetManifestResourceStream(name) : null;
         return stream is null || new ConfigurationBuilder().AddJsonStream(stream).Build().GetSection(Section).Get<AppOptions>()?.ShowNavBar != false;
     }
 }

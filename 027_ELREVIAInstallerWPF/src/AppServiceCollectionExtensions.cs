@@ -37,12 +37,7 @@ public static class AppServiceCollectionExtensions
         .AddSingleton<IInstallerActionRunner, InstallPackagesActionRunner>()
         .AddSingleton<IInstallerActionRunner, UninstallPackagesActionRunner>()
         .AddSingleton<IInstallerActionRunner, SetControlWinServiceActionRunner>()
-        .AddSingleton<IInstallerActionRunner, SetDefaultGatewayServiceActionRunner>()
-        .AddSingleton<AboutViewModel>()
-        .AddSingleton<IFooterViewModel, FooterViewModel>()
-        .AddSingleton<IInstallationWizardMainViewModel, InstallationWizardMainViewModel>()
-        .AddSingleton<SelectInstallationViewModel>()
-        .AddSingleton<RunInstallerPlanViewModel>();
+        .AddSingleton<IInstallerActionRunner, SetDefaultGatewayServiceActionRunner>();
 
     /// <summary>The program's one HTTP client.</summary>
     public static HttpClient GetHttpClient(this IServiceCollection services) => HttpClient;

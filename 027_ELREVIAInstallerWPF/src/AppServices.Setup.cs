@@ -14,11 +14,8 @@ internal sealed partial class AppServices
 {
     public static IHost? AppHost { get; private set; }
 
-    /// <summary>Registers the add-on manager's view model (AppServices.DetailViewModel.cs: compiled with InstallationDetailViewModel).</summary>
-    static partial void AddInstallationDetailViewModel(IServiceCollection services);
-
     /// <summary>The names of the embedded resources that end with <paramref name="suffix"/>.</summary>
-    private static IEnumerable<string> GetResourceAssemblies(Assembly assembly, string suffix)
+    internal static IEnumerable<string> GetResourceAssemblies(Assembly assembly, string suffix)
         => assembly.GetManifestResourceNames().Where(n => n.EndsWith(suffix, StringComparison.OrdinalIgnoreCase));
 
     // The configured repositories are local folders (see the engine's providers): they are read without the HTTP client, and log nothing.

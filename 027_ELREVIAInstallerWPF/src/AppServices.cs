@@ -124,8 +124,6 @@ internal sealed partial class AppServices : IServiceProvider
 
                     .AddSingleton(provider => new Lazy<INavigator>(() => provider.GetRequiredService<INavigator>()))
                 ;
-
-                AddInstallationDetailViewModel(services);
             })
             .Build();
 

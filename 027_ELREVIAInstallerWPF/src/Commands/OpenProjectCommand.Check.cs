@@ -19,7 +19,7 @@ namespace ELREVIA.Installer.WPF.Commands
         /// <summary>Starts the selected installation with the project; false when it is not usable or has not started.</summary>
         private static async Task<bool> CheckForProjectIntegrityAsync(Installation selectedItem, string projectFile)
         {
-            if (selectedItem.Error is not null || !selectedItem.IsCompatible || !File.Exists(projectFile))
+            if (!selectedItem.IsCompatible || !File.Exists(projectFile))
                 return false;
             return await selectedItem.StartInstallation($"\"{projectFile}\"");
         }
@@ -30,7 +30,7 @@ namespace ELREVIA.Installer.WPF.Commands
 
         internal static Task<SelectInstallationViewValues> ListUsableInstallationsAsync(string explanation)
         {
-            var installations = App.Services.GetRequiredService<IInstallationTarget>().GetInstallations().Where(i => i.Error is null && i.IsCompatible).ToList();
+            var installations = App.Services.GetRequiredService<IInstallationTarget>().GetInstallations().Where(i => i.IsCompatible).ToList();
             return Task.FromResult(new SelectInstallationViewValues(explanation, installations, installations.Count == 0 ? "No usable installation was found." : null, false));
         }
     }

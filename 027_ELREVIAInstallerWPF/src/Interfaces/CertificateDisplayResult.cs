@@ -1,7 +1,5 @@
 using System.Windows.Media;
 
-using Deployment.Repository.Package;
-
 namespace ELREVIA.Installer.WPF.Interfaces;
 
 /// <summary>
@@ -11,10 +9,7 @@ public sealed record CertificateDisplayResult(string SignatureInfo, Color InfoCo
 {
     private string? _stateDescription;
 
-    public string ImageIndex { get; init; } = Properties.Resources.ic_signing_status_unknown;
-    public string ToolTipText => SignatureInfo;
-    public SignatureVerificationStates SignatureVerificationStates { get; init; }
     public string StateDescription { get => _stateDescription ?? SignatureInfo; set => _stateDescription = value; }
-    public string SignatureToolTip => ToolTipText;
-    public string Icon => ImageIndex;
+    public string SignatureToolTip => SignatureInfo;
+    public string Icon { get; } = Properties.Resources.ic_signing_status_unknown;
 }

@@ -10,6 +10,17 @@ namespace ELREVIA.Installer.WPF.Messages
     /// <summary>The outcome of a plan run, for the snackbar (with Retry).</summary>
     public sealed record InstallationResultMessage(bool IsSuccessful, InstallerPlan Plan);
 
+    public static class InstallerPlanMessenger
+    {
+        /// <summary>Sends the action as a one-step plan named <paramref name="name"/> for the main view model to run; true when it succeeded.</summary>
+        public static Task<bool> RunPlanAsync(this IMessenger messenger, string name, IInstallerAction action)
+        {
+            var done = new TaskCompletionSource<bool>();
+            messenger.Send(new InstallerPlanMessage(new InstallerPlan(name, name) { Actions = [action] }, result => done.TrySetResult(result)));
+            return done.Task;
+        }
+    }
+
     /// <summary>A plan file that could not be read, and where it was saved for inspection (empty: nowhere).</summary>
     public sealed record InstallerError(Exception Exception, string? SaveFilePath);
 

@@ -50,6 +50,8 @@ public sealed class AddOnDetailViewModel : ViewModelBase, IActivatable
     public IAsyncCommand InstallCommand { get; }
     public IAsyncCommand UninstallCommand { get; }
     public SemanticVersion? InitialVersion { get; internal set; }
+    /// <summary>The add-on in its selected version, from its channel: what installing it installs.</summary>
+    public PackageInfo SelectedPackage => new(new(Key, Versions.SelectedItem ?? Key.Version)) { Source = Channel };
 
 
     public AddOnDetailViewModel(AddOn addOn,
@@ -100,7 +102,7 @@ public sealed class AddOnDetailViewModel : ViewModelBase, IActivatable
         Versions = new PackageVersionCollection();
 
         // Install and uninstall run as installer plans through the main view model; the installed list is read again afterwards.
-        InstallCommand = new AsyncCommand(() => RunPlanAsync(new InstallPackagesAction(_installationDetailViewModel.Installation, [new PackageInfo(new(Key, Versions.SelectedItem ?? Key.Version)) { Source = channel }])));
+        InstallCommand = new AsyncCommand(() => RunPlanAsync(new InstallPackagesAction(_installationDetailViewModel.Installation, [SelectedPackage])));
         UninstallCommand = new AsyncCommand(() => RunPlanAsync(new UninstallPackagesAction(_installationDetailViewModel.Installation, [new PackageInfo(new(Key, InitialVersion ?? Key.Version))])));
 
         // When a version change arrives, updates the selection on the dispatcher because Versions
@@ -205,15 +207,11 @@ public sealed class AddOnDetailViewModel : ViewModelBase, IActivatable
     public void Standby() { }
 
 
-    private Task RunPlanAsync(IInstallerAction action)
+    /// <summary>Runs the action as an installer plan through the main view model, then reads the installed add-ons again.</summary>
+    private async Task RunPlanAsync(IInstallerAction action)
     {
-        var done = new TaskCompletionSource();
-        _messenger.Send(new InstallerPlanMessage(new InstallerPlan(Key.Name, Key.Name) { Actions = [action] }, _ =>
-        {
-            _installationDetailViewModel.UpdateInstalledAddOns();
-            done.TrySetResult();
-        }));
-        return done.Task;
+        await _messenger.RunPlanAsync(Key.Name, action);
+        _installationDetailViewModel.UpdateInstalledAddOns();
     }
 
 }

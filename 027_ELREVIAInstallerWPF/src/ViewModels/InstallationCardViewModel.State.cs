@@ -55,7 +55,7 @@ public sealed partial class InstallationCardViewModel
         }
         catch (Exception ex)
         {
-            _dialogService.ShowMessage(ex.Message, Properties.Resources.installation_failed, image: System.Windows.MessageBoxImage.Error);
+            _dialogService.ShowError(ex.Message, Properties.Resources.installation_failed);
         }
         finally
         {

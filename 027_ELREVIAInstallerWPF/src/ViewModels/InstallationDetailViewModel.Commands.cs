@@ -56,14 +56,6 @@ public sealed partial class InstallationDetailViewModel
         return addOn;
     }
 
-    /// <summary>Runs the action as an installer plan through the main view model; true when it succeeded.</summary>
-    private Task<bool> RunPlanAsync(IInstallerAction action)
-    {
-        var done = new TaskCompletionSource<bool>();
-        _messenger.Send(new InstallerPlanMessage(new InstallerPlan(Installation?.Name ?? "", Installation?.Name ?? "") { Actions = [action] }, done.SetResult));
-        return done.Task;
-    }
-
     /// <summary>Forgets the installation shown, whose folder is gone.</summary>
     public Task DeleteAsync()
     {
@@ -80,7 +72,7 @@ public sealed partial class InstallationDetailViewModel
     private async Task InstallSelectedAsync(AddOnCollection addOns)
     {
         var packages = addOns.Where(a => a.IsSelected)
-            .Select(a => new PackageInfo(new ArtifactId<PackageKey, SemanticVersion>(a.Key, a.Versions.SelectedItem ?? a.Key.Version)) { Source = a.Channel }).ToList();
+            .Select(a => a.SelectedPackage).ToList();
         if (packages.Count > 0)
             await InstallPackagesAsync(packages).ConfigureAwait(true);
     }

@@ -330,7 +330,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
             // Cancellation is checked only after the dialog, just before the plan runs.
             ct.ThrowIfCancellationRequested();
 
-            return await RunPlanAsync(new InstallPackagesAction(Installation, packages.ToList())).ConfigureAwait(true);
+            return await _messenger.RunPlanAsync(Installation?.Name ?? "", new InstallPackagesAction(Installation, packages.ToList())).ConfigureAwait(true);
         }
 
         private async Task SearchAddOnsAsync(IEnumerable<IPackageRepository> channels, CancellationToken ct = default, Action<Exception>? onCatched = null, Action? onFinally = null)

@@ -13,8 +13,14 @@ public static class ScreenServiceCollectionExtensions
         .AddSingleton<NavBarViewModel>()
         .AddSingleton<IInstallationsViewModel, InstallationsViewModel>()
         .AddSingleton<SettingsViewModel>()
+        .AddSingleton<IInstallationDetailViewModel>(p => ActivatorUtilities.CreateInstance<InstallationDetailViewModel>(p))
         .AddSingleton<NewInstallationViewModel>()
         .AddSingleton<AbstractInstallationMetadataViewModel, InstallationMetadataViewModel>()
         .AddSingleton<AbstractInstallationProgressViewModel, InstallationProgressViewModel>()
-        .AddSingleton<AbstractInstallationCompletedViewModel, InstallationCompletedViewModel>();
+        .AddSingleton<AbstractInstallationCompletedViewModel, InstallationCompletedViewModel>()
+        .AddSingleton<AboutViewModel>()
+        .AddSingleton<IFooterViewModel, FooterViewModel>()
+        .AddSingleton<IInstallationWizardMainViewModel, InstallationWizardMainViewModel>()
+        .AddSingleton<SelectInstallationViewModel>()
+        .AddSingleton<RunInstallerPlanViewModel>();
 }

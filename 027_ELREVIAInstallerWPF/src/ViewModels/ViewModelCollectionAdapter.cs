@@ -32,7 +32,6 @@ public sealed class ViewModelCollectionAdapter<TCollection, TInterface, TImpl, T
 {
     private IEnumerable<TModel> _source = [];
     private Func<TModel, object?> _keyOf = model => model;
-    private readonly Dictionary<object, object?> _displayKeys = new();
 
     public void SetSource(IEnumerable<TModel> source, Func<TModel, object?> keyOf)
     {
@@ -59,8 +58,8 @@ public sealed class ViewModelCollectionAdapter<TCollection, TInterface, TImpl, T
 
     public void SortAndFilter(Func<TInterface, object?> sortKey) => inner.Comparison = (a, b) => Comparer.Default.Compare(sortKey(a), sortKey(b));
 
-    /// <summary>Keeps the key the item is shown by (e.g. its installation's folder).</summary>
-    public void UpdateDisplayedItem(TInterface item, Func<TInterface, object?> displayKey) => _displayKeys[item!] = displayKey(item);
+    /// <summary>The item shows its key (e.g. its installation's folder) itself: nothing is kept here.</summary>
+    public void UpdateDisplayedItem(TInterface item, Func<TInterface, object?> displayKey) { }
 
     public int Count => inner.Count;
     public ReadOnlyObservableCollection<TInterface> Items => inner.Items;
