@@ -103,8 +103,7 @@ namespace PELTELOR.ElreVia.LibManEditor
         {
             get
             {
-                // Unlike the other commands, this property reads Frame without a null check.
-                LibManControl libManControl = APEnvironment.Engine.Frame.EditorViewInFront as LibManControl;
+                LibManControl libManControl = APEnvironment.Engine.Frame?.EditorViewInFront as LibManControl;
                 bool result = true;
                 if (result)
                 {

@@ -322,14 +322,15 @@ namespace PELTELOR.ElreVia.ObjectManager
 
                     Debug.Assert(this._compoundAction != null);
                     // Closing the outermost level pushes the whole compound as one undo step and
-                    // clears the redo stack, even when no actions were added to it.
+                    // clears the redo stack; a compound to which no actions were added is no step.
                     if (this._nOpenCompoundActions == 1)
                     {
                          // end current action
                          CompoundUndoableAction action = this._compoundAction;
                          try
                          {
-                            this.InternalAddAction(action);
+                            if (action.NumberActionsInList > 0)
+                                this.InternalAddAction(action);
                             this.OnAfterEndCompoundAction(EventArgs.Empty);
                          }
                          finally

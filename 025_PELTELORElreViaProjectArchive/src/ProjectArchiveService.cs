@@ -783,6 +783,7 @@ namespace PELTELOR.ElreVia.ProjectArchive
                             try
                             {
                                 inputStream = zipFile.GetInputStream(entry);
+                                Directory.CreateDirectory(Path.GetDirectoryName(stProjectFilePath));
                                 outputStream = AuthFile.Create(stProjectFilePath);
 
                                 int nCount;

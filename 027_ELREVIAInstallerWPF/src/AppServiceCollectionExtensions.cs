@@ -1,7 +1,6 @@
 using System.IO.Abstractions;
 using System.Net.Http;
 using ELREVIA.Installer.Services;
-using ELREVIA.Installer.Update;
 using ELREVIA.Installer.WPF.Services;
 using ELREVIA.Installer.WPF.Utils;
 using ELREVIA.Installer.WPF.ViewModels;
@@ -27,7 +26,7 @@ public static class AppServiceCollectionExtensions
         .AddSingleton<IFileSystem, FileSystem>()
         .AddSingleton<IDispatcher, ApplicationDispatcher>()
         .AddSingleton<IDialogService, DialogService>()
-        .AddSingleton<IUpdater, Updater>()
+        .AddSingleton(_ => Customization.Current)
         .AddSingleton<CliRunner>()
         .AddHostedService<LaunchForwarder>()
         .AddSingleton<IInstallationTaskProvider, InstallationTaskProvider>()

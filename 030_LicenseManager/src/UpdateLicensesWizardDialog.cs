@@ -154,6 +154,8 @@ namespace LicenseManager
 			string stErrorMessage = string.Empty;
 
 			PELTELOR.ElreVia.ControlsContrib.Controls.WizardPage wp = GetSelectedPage();
+			// The next page follows the choice made on this page, so it is computed before it is tested.
+			this.UpdatePageSequence(false);
 
 			if ( wp == _activationPage )
 			{

@@ -53,7 +53,8 @@ public class PlugInAnalyzerTests
         Compile("Fwd", "[assembly: System.Runtime.CompilerServices.TypeForwardedTo(typeof(Itf.IFoo))]", false, itf);
         Compile("P.plugin", $"[assembly: {C}PlugInGuid(\"6f1d1a0e-5f0b-4a57-9d3c-1f2e3d4c5b6a\")] [assembly: System.Reflection.AssemblyCompany(\"ACME\")] " +
             $"namespace P {{ [{C}TypeGuid(\"2c9e8f3a-1b4d-4e5f-8a7b-6c5d4e3f2a1b\"), {C}SystemInterface(\"Itf.IFoo\"), {C}ReleasedClass] " +
-            "public class Foo : Gac.Base, Itf.IFoo { public Missing.M Dependency; public int Run(string s) => 0; } }", false, itf, gac, missing);
+            "public class Foo : Gac.Base, Itf.IFoo { public Missing.M Dependency; public int Run(string s) => 0; " +
+            $"[{C}TypeGuid(\"9b2f6e1c-4d3a-4b8e-a5f7-0c1d2e3f4a5b\")] public class Inner {{}} }} }}", false, itf, gac, missing);
     }
 
     [Fact]
@@ -64,7 +65,9 @@ public class PlugInAnalyzerTests
         var plugIn = Assert.Single(bundle.PlugInComponents);
         Assert.Equal(Guid.Parse("6f1d1a0e-5f0b-4a57-9d3c-1f2e3d4c5b6a"), plugIn.Guid);
         Assert.Equal("ACME", plugIn.Company);
-        var foo = Assert.Single(plugIn.TypeInfos);
+        // The nested type is reported once, as Outer+Inner.
+        Assert.Equal(["P.Foo", "P.Foo+Inner"], plugIn.TypeInfos.Select(t => t.TypeName).Order());
+        var foo = plugIn.TypeInfos.Single(t => t.TypeName == "P.Foo");
         Assert.Equal(("P.Foo", TypeKind.Class, Guid.Parse("2c9e8f3a-1b4d-4e5f-8a7b-6c5d4e3f2a1b"), "Itf.IFoo"), (foo.TypeName, foo.Kind, foo.TypeGuid, foo.SystemItf));
         Assert.Matches("^[0-9A-F]{8}$", foo.Checksum);
         // System.IDisposable is inherited from Gac.Base, found by the base type resolver.

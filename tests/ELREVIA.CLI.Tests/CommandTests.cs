@@ -73,6 +73,14 @@ public class CommandTests
     }
 
     [Fact]
+    public async Task CreateFixedInstallationInstallsTheSetupOfTheProductId()
+    {
+        var folder = TempPath();
+        Assert.Equal(0, (await Run("--createFixedInstallation", "--productId", "3.5.19.0.0", "--destinationFolder", folder)).Code);
+        Assert.Equal("19.0.0", (string?)JObject.Parse(File.ReadAllText(Path.Combine(folder, "installation.json")))["Version"]);
+    }
+
+    [Fact]
     public async Task DiscoverAddOnUpdatesReportsNewerVersionsOfBothRepositories()
     {
         var (code, output, _) = await Run("--discoverAddOnUpdates", "--location", Example);
@@ -146,7 +154,7 @@ public class CommandTests
     public async Task InstallAddOnFromFileAndUninstallIt()
     {
         var dir = Copy(Example, TempPath());
-        Assert.Equal(0, (await Run("--installAddOnFromFile", "--location", dir, "--sourcefile", Data("addons", "1002", "2.0.0", "1002.package"))).Code);
+        Assert.Equal(0, (await Run("--installAddOnFromFile", "--location", dir, "--sourcefile", Data("addons", "1002", "2.0.0", "1002.2.0.0.package"))).Code);
         Assert.Contains("\"2.0.0\"", File.ReadAllText(Path.Combine(dir, "installation.json")));
         Assert.Equal(0, (await Run("--uninstallAddOn", "--location", dir, "--id", "1002/2.0.0")).Code);
         Assert.False(File.Exists(Path.Combine(dir, "AddOns", "1002.2.0.0.package")));

@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Xunit;
@@ -11,12 +14,26 @@ public class ElreViaStartTests
     static readonly string s_exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..",
         "023_PELTELORElreViaMain", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48", "ElreVia.exe"));
 
-    static Process Start(string args) =>
-        Process.Start(new ProcessStartInfo("mono", $"\"{s_exe}\" {args}") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+    static readonly string s_stDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "elrevia-start-tests", Guid.NewGuid().ToString())).FullName;
+    static readonly string s_stSample = Path.Combine(Path.GetDirectoryName(s_exe), "..", "..", "..", "..", "examples", "ProjectWriter", "Sample");
+    // The programs' local data (the device repository's folder) is the tests' own.
+    static readonly string s_stData = Path.Combine(s_stDir, "data");
 
-    static (int code, string stdout, string stderr) Run(string args)
+    static Process Start(string args, string stExe = null) =>
+        Process.Start(new ProcessStartInfo("mono", $"\"{stExe ?? s_exe}\" {args}") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
+            EnvironmentVariables = { ["XDG_DATA_HOME"] = s_stData } });
+
+    /// <summary>A project written by the example from the sample files and options named.</summary>
+    static string WriteProject(string stName, params string[] files)
     {
-        using (var p = Start(args))
+        string stPath = Path.Combine(s_stDir, stName);
+        Assert.Equal((0, "", ""), Run($"--profile=ELREVIA {stPath} " + string.Join(" ", files.Select(f => f.StartsWith("--") ? f : Path.Combine(s_stSample, f))), Path.Combine(Path.GetDirectoryName(s_exe), "ProjectWriter.exe")));
+        return stPath;
+    }
+
+    static (int code, string stdout, string stderr) Run(string args, string stExe = null)
+    {
+        using (var p = Start(args, stExe))
         {
             var err = p.StandardError.ReadToEndAsync();
             var stdout = p.StandardOutput.ReadToEnd();
@@ -38,6 +55,50 @@ public class ElreViaStartTests
     [Fact]
     public void NoUIWithUnknownBatchCommandFails() =>
         Assert.Equal((1, "", "ELREVIA could not be run: Unknown command: no such\n"), Run("--noUI --profile=ELREVIA \"--executecommand=no such\""));
+
+    [Fact]
+    public void BatchCommandWorksOnTheProjectNamedOnTheCommandLine()
+    {
+        string stProject = WriteProject("Cell.project", "Counter.st", "Main.st", "ST_Motor.st"), stCsv = Path.Combine(s_stDir, "m.csv");
+        Assert.Equal((0, "", ""), Run($"--noUI --profile=ELREVIA {stProject} \"--executecommand=view standardmetrics {stCsv}\""));
+        var lines = File.ReadAllLines(stCsv);
+        Assert.True(lines.Length == 3 && lines[1].StartsWith("\"Counter\";2;") && lines[2].StartsWith("\"Main\";2;"));
+    }
+
+    [Fact]
+    public void ProjectChangedByTheBatchCommandIsSaved()
+    {
+        string stXml = Path.Combine(s_stDir, "Types.xml"), stCopy = WriteProject("Copy.project"), stCopyXml = Path.Combine(s_stDir, "Copy.xml");
+        Assert.Equal(0, Run($"--noUI --profile=ELREVIA {WriteProject("Types.project", "ST_Motor.st")} \"--executecommand=plcopenxml export {stXml}\"").code);
+        Assert.Equal(0, Run($"--noUI --profile=ELREVIA {stCopy} \"--executecommand=plcopenxml import {stXml}\"").code);
+        Assert.Equal(0, Run($"--noUI --profile=ELREVIA {stCopy} \"--executecommand=plcopenxml export {stCopyXml}\"").code);
+        Assert.Contains("<dataType name=\"ST_Motor\">", File.ReadAllText(stCopyXml));
+    }
+
+    [Fact]
+    public void ArchiveCarriesTheDeviceDescriptionAndTheSavedPersistentList()
+    {
+        // Where the device repository's import puts a description: the folder <type>/<id>/<version> below its own.
+        string stDescription = Directory.CreateDirectory(Path.Combine(s_stData, "ELREVIA", "Devices", "4096", "1234", "1.0.0.0")).FullName;
+        File.WriteAllText(Path.Combine(stDescription, "device.xml"), "<DeviceDescription><DeviceIdentification><Type>4096</Type><Id>1234</Id><Version>1.0.0.0</Version>"
+            + "</DeviceIdentification><DeviceInfo><Name>Ctrl</Name></DeviceInfo></DeviceDescription>");
+        string stArchive = Path.Combine(s_stDir, "Plant.projectarchive");
+        Assert.Equal((0, "", ""), Run($"--noUI --profile=ELREVIA {WriteProject("Plant.project", "--device=4096,1234,1.0.0.0", "--persistent")} \"--executecommand=file savearchive {stArchive}\""));
+        using (var archive = ZipFile.OpenRead(stArchive))
+        {
+            using (var device = new ZipArchive(archive.Entries.Single(e => e.FullName.StartsWith("{0c63867f-2b92-4c54-9f06-a94c6a675069}")).Open()))
+                Assert.Contains(device.Entries, e => e.Name == "device.xml");
+            // The project as ElreVia.exe opened and saved it still holds the list.
+            using (var project = new ZipArchive(archive.GetEntry("Plant.project").Open()))
+            using (var names = new StreamReader(project.GetEntry("__shared_data_storage_string_table__.auxiliary").Open(), Encoding.UTF8))
+                Assert.Contains("PersistentVars", names.ReadToEnd());
+        }
+    }
+
+    [Fact]
+    public void DisabledBatchCommandIsRefused() =>
+        Assert.Equal((1, "", "ELREVIA could not be run: The command 'plcopenxml export' is disabled.\n"),
+            Run($"--noUI --profile=ELREVIA \"--executecommand=plcopenxml export {s_stDir}/x.xml\""));
 
     [Fact]
     public void CultureSetsTheUICulture() => Assert.Equal((1, "", "Ungültiges Profil: 'Nope'.\n"), Run("--noUI --culture=de-DE --profile=Nope"));
@@ -70,13 +131,14 @@ public class ElreViaStartTests
         // A profile of its own gives the frame a title that no other test process on the display shows.
         var stProfiles = Path.Combine(Path.GetDirectoryName(s_exe), "Profiles");
         File.Copy(Path.Combine(stProfiles, "ELREVIA.profile"), Path.Combine(stProfiles, "WindowTest.profile"), true);
-        using (var p = Start("--profile=WindowTest"))
+        // The title names the primary project, the one named on the command line.
+        using (var p = Start("--profile=WindowTest " + WriteProject("Window.project")))
         {
             var display = XOpenDisplay(null);
             Assert.NotEqual(IntPtr.Zero, display);
             IntPtr window = IntPtr.Zero;
             for (int i = 0; i < 300 && window == IntPtr.Zero && !p.HasExited; i++, Thread.Sleep(100))
-                window = FindWindow(display, XDefaultRootWindow(display), "ELREVIA - WindowTest");
+                window = FindWindow(display, XDefaultRootWindow(display), "ELREVIA - WindowTest - Window");
             Assert.NotEqual(IntPtr.Zero, window);
             var e = new XClientMessageEvent { type = 33, window = window, format = 32,
                 message_type = XInternAtom(display, "WM_PROTOCOLS", false), l0 = XInternAtom(display, "WM_DELETE_WINDOW", false) };

@@ -8,24 +8,12 @@ using PELTELOR.ElreVia.Core.Components;
 using PELTELOR.ElreVia.Core.LanguageModel;
 using PELTELOR.ElreVia.Core.Messages;
 using PELTELOR.ElreVia.Core.Objects;
+using PELTELOR.ElreVia.DeviceObject;
 using PELTELOR.ElreVia.GVLObject;
 using PELTELOR.ElreVia.VarDeclObject;
 using Xunit;
 
 [assembly: PlugInGuid("{2F6A8C1E-4B3D-4E75-9A0C-7D5B1E3F6A28}")]
-
-// An application of these tests' plug-in: the parent a persistent variable list needs.
-[TypeGuid("{C4E1A7D3-5B2F-4968-8E0A-1F3D5B7C9E42}")]
-public class TestApplication : GenericObject2, IApplicationObject
-{
-    public IMetaObject MetaObject { get; set; }
-    public Guid Namespace => Guid.Empty;
-    public IEmbeddedObject[] EmbeddedObjects => null;
-    public bool CheckName(string stName) => true;
-    public bool AcceptsChildObject(Type childObjectType) => true;
-    public bool AcceptsParentObject(IObject parentObject) => true;
-    public int CheckRelationships(IObject parentObject, IObject[] childObjects) => 0;
-}
 
 public class GVLObjectTests
 {
@@ -46,11 +34,14 @@ public class GVLObjectTests
     static ILanguageModelManager LanguageModelMgr => (ILanguageModelManager)SystemInstances.Get(typeof(ILanguageModelManager).FullName);
     static string Declaration(string stVars) => "VAR_GLOBAL PERSISTENT RETAIN\r\n" + stVars + "END_VAR\r\n";
 
-    /// <summary>A new primary project with an application holding a persistent variable list (created by the host) of those variables.</summary>
+    static IObjectFactory Factory<T>() => OM.ObjectFactoryManager.GetFactory(TypeGuidAttribute.FromType(typeof(T)).Guid);
+
+    /// <summary>A new primary project with a device and its application holding a persistent variable list (created by the host) of those variables.</summary>
     static IProject NewProjectWithList(string stVars, out Guid guid)
     {
         var project = LibManTests.Engine.Projects.CreateProject(Path.Combine(Path.GetTempPath(), "gvl-tests", Guid.NewGuid().ToString()), "Gvl.project", new[] { ProjectAttributes.Primary });
-        var app = OM.AddObject(project.Handle, Guid.Empty, Guid.NewGuid(), new TestApplication(), "App");
+        var device = OM.AddObject(project.Handle, Guid.Empty, Guid.NewGuid(), Factory<DeviceObjectFactory>().Create(), "Device");
+        var app = OM.AddObject(project.Handle, device, Guid.NewGuid(), Factory<ApplicationObjectFactory>().Create(), "App");
         var list = ComponentManager.Singleton.CreateInstance<VarPersistentObject>(VarPersistentObject.TypeGuid);
         ((ITextVarDeclObject)list.Interface).TextDocument = Declaration(stVars);
         guid = OM.AddObject(project.Handle, app, Guid.NewGuid(), list, "PersistentVars");

@@ -101,6 +101,7 @@ public class LibManTests
         // reopened as primary project: all its libraries are loaded, the missing one is reported
         var reopened = Engine.Projects.OpenProject(project.Path, new Guid[0]);
         Assert.Same(reopened, Engine.Projects.PrimaryProject);
+        Assert.False(OM.GetUndoManager(reopened.Handle).CanUndo);
         Assert.True(loader.GetProjectHandle(basePath) >= 0);
         var messages = ((IMessageStorage3)SystemInstances.MessageStorage).GetMessages(LibManObjectMessageCategory.Singleton);
         Assert.Contains(messages, m => m.Severity == Severity.Error && m.Text.Contains("Missing, 1.0.0.0 (Acme)"));

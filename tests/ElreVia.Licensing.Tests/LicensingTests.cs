@@ -145,4 +145,26 @@ public class LicensingTests
             Assert.Equal(new[] { false, false, false, false, false }, control.WizardPages.Skip(1).Select(p => p.Visible));
         }
     }
+
+    [Fact]
+    public void UpdateLicensesWizardInstallsOnTheFirstContainerWhichRefusesTheFile()
+    {
+        var container = new DeviceLicenseContainer(new DongleItem(), new Device(new Version(3, 5, 19, 0), "1234567", true));
+        var (stFile, error, oldError) = (Path.GetTempFileName(), new StringWriter(), Console.Error);
+        using (var wizard = new UpdateLicensesWizardDialog())
+        {
+            wizard.Initialize(new Dictionary<ILicenseContainer, IEnumerable<ILicenseInfo>> { { container, new ILicenseInfo[0] } }, null, new uint[0], null);
+            wizard.Show();
+            Application.DoEvents();
+            Control Find(string stName) => wizard.Controls.Find(stName, true).Single();
+            Button Button(Control c, string stText) => c is Button b && b.Text == stText ? b : c.Controls.Cast<Control>().Select(x => Button(x, stText)).FirstOrDefault(x => x != null);
+            ((RadioButton)Find("_installLicenseRadioButton")).Checked = true;
+            Button(wizard, "Next >").PerformClick();
+            Find("_installLicenseTextBox").Text = stFile;
+            Console.SetError(error);
+            try { Button(wizard, "Finish").PerformClick(); }
+            finally { Console.SetError(oldError); File.Delete(stFile); }
+        }
+        Assert.StartsWith("Error: The license could not be installed on", error.ToString());
+    }
 }

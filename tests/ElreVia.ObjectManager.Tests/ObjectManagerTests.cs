@@ -97,6 +97,17 @@ public class ObjectManagerTests
     }
 
     [Fact]
+    public void ARefusedMoveLeavesNoUndoStep()
+    {
+        int h = NewProject();
+        var a = Add(h, Guid.Empty, "A");
+        var b = Add(h, a, "B");
+        Assert.Throws<ChildObjectIsAncestorException>(() => OM.MoveObject(h, a, b, -1));
+        Assert.Equal(2, ((IUndoManager2)OM.GetUndoManager(h)).UndoActions.Length);
+        OM.CloseProject(h);
+    }
+
+    [Fact]
     public void AddSeveralObjectsThroughTheProjectStructureAsOneUndoStep()
     {
         int h = NewProject();

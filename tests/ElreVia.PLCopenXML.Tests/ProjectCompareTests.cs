@@ -1,53 +1,62 @@
-using System.Collections.Generic;
+using System;
+using System.IO;
 using System.Linq;
+using PELTELOR.ElreVia.Controls.Controls;
+using PELTELOR.ElreVia.Core;
+using PELTELOR.ElreVia.Core.Commands;
+using PELTELOR.ElreVia.Core.Components;
+using PELTELOR.ElreVia.Core.Views;
+using PELTELOR.ElreVia.POUObject;
 using PELTELOR.ElreVia.ProjectCompare;
 using Xunit;
 
+// "project compare <file>" as the frame's menu runs it: the primary project against a saved project file.
 public class ProjectCompareTests
 {
-    class Line : IDiffGenericNode
-    {
-        readonly string _st;
-        public Line(string st) { _st = st; }
-        public IList<IDiffGenericNode> ChildNodes { get; } = new List<IDiffGenericNode>();
-        public bool EqualsFlat(IDiffGenericNode other) => other is Line l && l._st == _st;
-        public string GetString() => _st;
-    }
-
-    class Text : IDiffGenericListComparisonChildrenNode
-    {
-        public Text(string st) { ChildNodes = st.Split('\n').Select(l => (IDiffGenericNode)new Line(l)).ToList(); }
-        public IList<IDiffGenericNode> ChildNodes { get; }
-        public bool EqualsFlat(IDiffGenericNode other) => true;
-        public string GetString() => string.Empty;
-    }
-
-    class Provider : IDiffGenericContentProvider, IDiffGenericViewer
-    {
-        public string Left, Right;
-        public IDiffGenericNode GetLeftTree() => new Text(Left);
-        public IDiffGenericNode GetRightTree() => new Text(Right);
-        public IDiffGenericViewer ParentViewer => this;
-        public bool IgnoreWhitespace => false;
-        public bool IgnoreComments => false;
-    }
-
     static string Row(GenericDiffViewNode n) => n == null ? null : $"{n.DiffState}:{n.LeftNode?.GetString()}/{n.RightNode?.GetString()}";
 
-    [Fact]
-    public void ComparesTwoVersionsOfATextAndStepsThroughTheDifferences()
+    static IProject Project(string stFile, ProjectAttributes[] attributes, params string[] namesAndTexts)
     {
-        var model = new GenericDiffViewModel(new Provider { Left = "init\na\nX\nc", Right = "a\nb\nc\nd" });
-        model.UpdateContents();
-        Assert.Equal(new[] { 1, 1, 1 }, new[] { model.AdditionsCount, model.DeletionsCount, model.ChangesCount });
-        var first = model.RootNodes.First();
-        Assert.Equal("Added:init/", Row(first));
-        var change = model.GetNextDiff(first);
-        Assert.Equal("Opposite:X/b", Row(change));
-        var deleted = model.GetNextDiff(change);
-        Assert.Equal("Deleted:/d", Row(deleted));
-        Assert.Null(model.GetNextDiff(deleted));
-        Assert.Same(change, model.GetPreviousDiff(deleted));
-        Assert.Same(first, model.GetPreviousDiff(change));
+        var project = SystemInstances.Engine.Projects.CreateProject(Path.Combine(Path.GetTempPath(), "compare-tests", Guid.NewGuid().ToString()), stFile, attributes);
+        for (int i = 0; i < namesAndTexts.Length; i += 2)
+            Host.OM.AddObject(project.Handle, Guid.Empty, Guid.NewGuid(), new POUObject("PROGRAM " + namesAndTexts[i], namesAndTexts[i + 1]), namesAndTexts[i]);
+        return project;
+    }
+
+    [Fact]
+    public void ProjectCompareShowsTheObjectsAddedDeletedAndChangedSinceTheProjectFile()
+    {
+        _ = Host.OM;
+        var engine = SystemInstances.Engine;
+        var old = Project("Old.project", new ProjectAttributes[0], "Deleted", "", "Motor", "a := 1;", "Same", "b := 2;");
+        old.Save();
+        old.Close();
+        var primary = Project("New.project", new[] { ProjectAttributes.Primary }, "Added", "", "Motor", "a := 2;", "Same", "b := 2;");
+        var command = engine.CommandManager.GetCommand(new Guid("{501C9E3E-8E9A-425F-B26D-135A3ACCA0AA}"));
+        try
+        {
+            Assert.Throws<BatchInteractiveException>(() => command.ExecuteBatch(new[] { old.Path }));
+            engine.Frame = ComponentManager.Singleton.CreateInstance<IFrame>(new Guid("{F9E83065-701C-4cb4-90D4-DDC4C1FB8EB6}"));
+            engine.Frame.Form.Show();
+            command.ExecuteBatch(new[] { old.Path });
+
+            var view = (GenericDiffView)engine.Frame.ActiveView;
+            // Objects pair by name only; an added or deleted object counts with each of its lines, a changed one by its changed line.
+            Assert.Equal(new[] { "Added:Added/", "Deleted:/Deleted", "Equal:Motor/Motor", "Equal:Same/Same" }, view.Model.RootNodes.Select(Row));
+            Assert.Equal(new[] { 2, 2, 1 }, new[] { view.Model.AdditionsCount, view.Model.DeletionsCount, view.Model.ChangesCount });
+            for (int i = 0; i < 6; i++)
+                view.GoToNextDiff();
+            Assert.Equal("Opposite:a := 2;/a := 1;", Row(view.CurrentDiff));
+            // The line's row under its object is the one selected.
+            Assert.Same(view.CurrentDiff, view.Controls.OfType<TreeTableView>().Single().SelectedNodes.Single().ModelNode);
+            view.GoToPreviousDiff();
+            Assert.Equal("Deleted:/PROGRAM Deleted", Row(view.CurrentDiff));
+        }
+        finally
+        {
+            engine.Frame?.Form.Dispose();
+            engine.Frame = null;
+            primary.Close();
+        }
     }
 }

@@ -7,35 +7,12 @@ using PELTELOR.ElreVia.Core;
 using PELTELOR.ElreVia.Core.Components;
 using PELTELOR.ElreVia.Core.Device;
 using PELTELOR.ElreVia.Core.Objects;
+using PELTELOR.ElreVia.DeviceObject;
 using PELTELOR.ElreVia.ProjectArchive;
 using Xunit;
 
 [assembly: PlugInGuid("{8F2A6C41-3B5D-4E7A-9C18-D0E4F6A2B735}")]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
-
-// A device object as the device plug-in (not in this repository) makes it from a device description.
-[TypeGuid("{C3D4E5F6-2222-4333-8444-A55566677788}")]
-public class TestDevice : GenericObject2, IDeviceObject, IDeviceIdentification, IDeviceInfo
-{
-    [DefaultSerialization("Name")] [DefaultDuplication(DuplicationMethod.Copy)] string _stName;
-    [DefaultSerialization("Id")] [DefaultDuplication(DuplicationMethod.Copy)] string _stId;
-    [DefaultSerialization("Version")] [DefaultDuplication(DuplicationMethod.Copy)] string _stVersion;
-    public TestDevice() { }
-    public TestDevice(string stName, string stId) { _stName = stName; _stId = stId; _stVersion = "1.0.0.0"; }
-    public string Name => _stName;
-    public string Id => _stId;
-    public string Version => _stVersion;
-    public int Type => 4096;
-    public IDeviceIdentification DeviceIdentification => this;
-    public IDeviceInfo DeviceInfo => this;
-    public IMetaObject MetaObject { get; set; }
-    public Guid Namespace => new Guid("{1A2B3C4D-5E6F-4A1B-8C2D-3E4F5A6B7C8D}");
-    public IEmbeddedObject[] EmbeddedObjects => null;
-    public bool CheckName(string stName) => true;
-    public bool AcceptsChildObject(Type childObjectType) => true;
-    public bool AcceptsParentObject(IObject parentObject) => true;
-    public int CheckRelationships(IObject parentObject, IObject[] childObjects) => 0;
-}
 
 public class ProjectArchiveTests : IDisposable
 {
@@ -50,6 +27,7 @@ public class ProjectArchiveTests : IDisposable
     });
     static IObjectManager OM => SystemInstances.ObjectManager;
     static IDeviceRepository Devices => (IDeviceRepository)SystemInstances.Get(typeof(IDeviceRepository).FullName);
+    static IObjectFactory2 DeviceFactory => s_cm.Value.CreateInstance<IObjectFactory2>(TypeGuidAttribute.FromType(typeof(DeviceObjectFactory)).Guid);
     static IProjectArchiveService5 Service => s_cm.Value.CreateInstance<IProjectArchiveService5>(ServiceGuid);
     readonly string _dir = Path.Combine(Path.GetTempPath(), "archive-tests", Guid.NewGuid().ToString());
     public void Dispose() => Directory.Delete(_dir, true);
@@ -76,7 +54,7 @@ public class ProjectArchiveTests : IDisposable
         Devices.ImportDeviceNoSaveDeviceCache(Path.Combine(stDescDir, "device.xml"), null);
         Devices.SaveDeviceCache();
         var project = SystemInstances.Engine.Projects.CreateProject(_dir, "Plant.project", new[] { ProjectAttributes.Primary });
-        OM.AddObject(project.Handle, Guid.Empty, Guid.NewGuid(), new TestDevice(stDeviceName, stId), "PLC");
+        OM.AddObject(project.Handle, Guid.Empty, Guid.NewGuid(), DeviceFactory.Create(new[] { "4096", stId, "1.0.0.0" }), "PLC");
         foreach (var obj in others)
             OM.AddObject(project.Handle, Guid.Empty, Guid.NewGuid(), obj, "Other" + OM.GetAllObjects(project.Handle).Length);
         var category = s_cm.Value.CreateInstance<IProjectArchiveCategory>(DeviceCategoryGuid);
@@ -121,7 +99,7 @@ public class ProjectArchiveTests : IDisposable
     {
         var archive = CreateArchive(out var item);
         Service.LoadArchiveFile(archive, out _, out var items, out _, out _);
-        string stTarget = Path.Combine(_dir, "extracted"), stNotes = Path.Combine(stTarget, "notes.txt");
+        string stTarget = Path.Combine(_dir, "extracted"), stNotes = Path.Combine(stTarget, "notes.txt"), stProject = Path.Combine(_dir, "project", "Plant.project");
         Directory.CreateDirectory(stTarget);
         File.WriteAllText(stNotes, "local notes");
         string stInstalled = Path.Combine(InstalledFolder(item), "device.txt");
@@ -129,14 +107,14 @@ public class ProjectArchiveTests : IDisposable
         var files = new Dictionary<string, string> { { "notes.txt", stNotes } };
         var handler = new Handler { Answer = PromptOverwriteResult.DontOverwrite };
 
-        Assert.True(Service.ExtractArchiveFile(new MemoryStream(archive.ToArray()), Path.Combine(stTarget, "Plant.project"), items, files, handler));
-        Assert.True(File.Exists(Path.Combine(stTarget, "Plant.project")));
+        Assert.True(Service.ExtractArchiveFile(new MemoryStream(archive.ToArray()), stProject, items, files, handler));
+        Assert.True(File.Exists(stProject));
         Assert.Equal(new[] { "Device descriptions: Test PLC", "Additional Files: notes.txt" }, handler.Prompts);
         Assert.Equal("local notes", File.ReadAllText(stNotes));
         Assert.Equal("changed", File.ReadAllText(stInstalled));
 
         handler.Answer = PromptOverwriteResult.Overwrite;
-        Assert.True(Service.ExtractArchiveFile(new MemoryStream(archive.ToArray()), Path.Combine(stTarget, "Plant.project"), items, files, handler));
+        Assert.True(Service.ExtractArchiveFile(new MemoryStream(archive.ToArray()), stProject, items, files, handler));
         Assert.Equal("Project: Plant.project", handler.Prompts[2]);
         Assert.Equal("archived notes", File.ReadAllText(stNotes));
         Assert.Equal("original", File.ReadAllText(stInstalled));
@@ -150,7 +128,7 @@ public class ProjectArchiveTests : IDisposable
     [Fact]
     public void CompactArchiveHoldsTheProjectWithoutTheRemovedObjects()
     {
-        var removed = new TestDevice("Other PLC", "other");
+        var removed = DeviceFactory.Create();
         var (project, item) = NewProject("Compact PLC", removed);
         var guids = OM.GetAllObjects(project.Handle);
         Guid plc = guids.Single(g => OM.GetMetaObjectStub(project.Handle, g).Name == "PLC"), other = guids.Single(g => g != plc);

@@ -185,8 +185,8 @@ namespace ELREVIA.APPlugInAnalyzer.Internal
         private static void ProcessTypeDefinitions(MetadataReader metaReader, TypeAnalyzer typeAnalyzer, _AssemblyInfo assemblyInfo)
         {
             // A type handle can expand into several entries, for example with its nested types,
-            // which is why the results are flattened.
-            assemblyInfo.Types = metaReader.TypeDefinitions.Where(hTypeDefinition => !hTypeDefinition.IsNil)
+            // which is why the results are flattened. Nested types are left to that recursion.
+            assemblyInfo.Types = metaReader.TypeDefinitions.Where(hTypeDefinition => !hTypeDefinition.IsNil && !metaReader.GetTypeDefinition(hTypeDefinition).IsNested)
                 .SelectMany(hTypeDefinition => typeAnalyzer.ProcessType(hTypeDefinition, assemblyInfo, null))
                 .ToArray();
         }

@@ -239,10 +239,9 @@ namespace ELREVIA.Installer.WPF.Services
         }
 
         /// <summary>
-        /// Sends only the message type name as a string, not an InstallationsUpdatedMessage
-        /// instance.
+        /// Tells the installations list the installations as they are now (e.g. after a removal).
         /// </summary>
-        public void RefreshInstallations() => _ = _messenger.Send(nameof(InstallationsUpdatedMessage));
+        public void RefreshInstallations() => _ = _messenger.Send(new InstallationsUpdatedMessage(_serviceProvider.GetRequiredService<ELREVIA.Installer.Services.IInstallationTarget>().GetInstallations().ToArray()));
 
         private async Task<FrameworkElement> GetFrameworkElementAsync(string key, object? parameter)
         {

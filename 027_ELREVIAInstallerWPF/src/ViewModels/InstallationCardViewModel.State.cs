@@ -28,6 +28,8 @@ public sealed partial class InstallationCardViewModel
                ServiceLocator.CurrentLocator.GetRequiredService<ISetupRepositoryProvider>(), ServiceLocator.CurrentLocator.GetRequiredService<IDialogService>(),
                ServiceLocator.CurrentLocator.GetRequiredService<IDispatcher>(), messenger, ServiceLocator.CurrentLocator.GetRequiredService<IPackageDBContext>())
     {
+        // The repair command makes the card's task (its installation in value) and sends the message: the card carries the repair out.
+        messenger.Register<InstallationCardViewModel, WPF.Messages.RepairInstallationMessage>(this, (card, _) => card.RepairAsync());
     }
 
     /// <summary>The installation as the settings page lists it.</summary>
@@ -42,6 +44,25 @@ public sealed partial class InstallationCardViewModel
 
     /// <summary>The installed add-ons a newer version is available for.</summary>
     private IEnumerable<AddOn>? _packageUpdateCounter => Installation?.AddOns.Where(a => a.IsOutdated);
+
+    /// <summary>Repairs the installation of the card's pending repair task (the engine restores its missing setup files and add-on packages).</summary>
+    private async void RepairAsync()
+    {
+        if (RunningTask is not { State: TaskState.Queued, value: Installation installation } task)
+            return;
+        try
+        {
+            await task.ExecuteAsync(installation.RepairAsync);
+        }
+        catch (Exception ex)
+        {
+            _dialogService.ShowError(ex.Message, Properties.Resources.installation_failed);
+        }
+        finally
+        {
+            RunningTask = null;
+        }
+    }
 
     /// <summary>Runs the setup update as the card's task: a new installation of the newer setup with the same add-ons.</summary>
     private async Task InstallSetupUpdateAsync(ArtifactId<SetupKey, SetupVersion> id)

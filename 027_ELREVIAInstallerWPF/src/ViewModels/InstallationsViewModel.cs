@@ -55,6 +55,9 @@ namespace ELREVIA.Installer.WPF.ViewModels
             // The source is the target's live installation list, so the cards follow changes to
             // it.
             Installations.SetSource(installationTarget.Installations, i => i.Id);
+
+            // After a removal or a setup update the navigator tells the installations as they are now: the cards follow the live list again.
+            messenger.Register<InstallationsViewModel, WPF.Messages.InstallationsUpdatedMessage>(this, (r, _) => r.Installations.Process());
         }
 
 

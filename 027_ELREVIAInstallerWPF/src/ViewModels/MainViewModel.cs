@@ -49,6 +49,10 @@ namespace ELREVIA.Installer.WPF.ViewModels
                 MessageQueue.Enqueue(notification, "ok".ToUpper(), () => { });
             });
 
+            // The program's update (App): its task, sent for the update's progress view, is the window's running task; its version is announced.
+            _messenger.Register<MainViewModel, NavigateMessage>(this, (_, msg) => { if (msg.Parameter is ObservableTask task) RunningTask = task; });
+            _messenger.Register<MainViewModel, ELREVIA.Installer.Update.UpdateApplicationMessage>(this, (_, msg) => MessageQueue.Enqueue($"Installer version {msg.Version} is available.", "ok".ToUpper(), () => { }));
+
             _messenger.Register<MainViewModel, InstallerPlanMessage>(this, async (_, msg) =>
             {
                 // The handler is async void, so any exception that escapes ExecutePlanAsync is not

@@ -50,6 +50,8 @@ namespace ELREVIA.Installer.WPF.ViewModels
                 new RelayCommand(() => _navigator.NavigateTo(Navigation.Settings));
             AddInstallationCommand =
                 new RelayCommand(() => _navigator.NavigateTo(Navigation.NewInstallation));
+            CheckForUpdatesCommand =
+                new RelayCommand(CheckForUpdates);
 
             // The check is started from the constructor without being awaited; errors are logged
             // inside it.

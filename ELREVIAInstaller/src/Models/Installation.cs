@@ -99,8 +99,6 @@ public sealed partial class Installation
         }
         ProductId = ProductId.FromVariant(Description.ProductName, Description.Generation, Description.Variant);
         Version = new InstallationVersion($"{Description.Generation}.{Description.Version}", Description.ProductName, Description.Variant, Description.SetupDirectory, Description.Channel);
-        AddOns = Description.AddOns.Select(a => new AddOn(new AddOnKey(a.Id, a.Key), new AddOnVersion(SemanticVersion.Parse(a.Version)), new AddOnName(a.Name), new AddOnVendor(a.Vendor), a.Category, a.Hash,
-            () => factory.Context.Packages().Any(p => p.Id == a.Id && p.Version > SemanticVersion.Parse(a.Version) && p.Fits(Channel, NumericId))) { Path = Path.Combine(directory, a.File) }).ToList();
         var uninstaller = Path.Combine(directory, "Uninstall.exe");
         if (File.Exists(uninstaller))
         {
@@ -118,7 +116,9 @@ public sealed partial class Installation
     public string RepositoryId => Description.Repository;
     public InstallationVersion Version { get; }
     public UninstallerInfo? Uninstaller { get; }
-    public IReadOnlyList<AddOn> AddOns { get; }
+    /// <summary>The add-ons as the installation holds them now (read anew each time, so add-ons installed or uninstalled through this object are seen).</summary>
+    public IReadOnlyList<AddOn> AddOns => Description.AddOns.Select(a => new AddOn(new AddOnKey(a.Id, a.Key), new AddOnVersion(SemanticVersion.Parse(a.Version)), new AddOnName(a.Name), new AddOnVendor(a.Vendor), a.Category, a.Hash,
+        () => _factory.Context.Packages().Any(p => p.Id == a.Id && p.Version > SemanticVersion.Parse(a.Version) && p.Fits(Channel, NumericId))) { Path = Path.Combine(Id.Location, a.File) }).ToList();
     public int NumericId => ProductId.NumericId;
     /// <summary>How many setup generations (hotfix 0) of the product line were known up to the installed one.</summary>
     public int GenerationCount => Description.GenerationCount;

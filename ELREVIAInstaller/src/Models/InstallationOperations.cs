@@ -49,7 +49,8 @@ public sealed partial class Installation
         var package = _factory.Context.Packages().Where(p => p.Key.ToString() == id && p.Fits(channel, NumericId) && p.Version >= bounds[0] && (bounds.Length < 2 || p.Version <= bounds[1]))
                           .MaxBy(p => p.Version) ?? throw new KeyNotFoundException($"Add-on {id} {range} is in no package repository of channel '{channel}'.");
         if (interactive && !Confirm($"Install add-on {id} {package.Version} into '{Name}'?")) return false;
-        using var download = await package.Repository.Repository.GetContentAsync(package.Key, package.Version).ConfigureAwait(false)
+        // The repository's own awaits would come back to the caller's context (a UI thread that may wait for this): it runs on the pool.
+        using var download = await Task.Run(() => package.Repository.Repository.GetContentAsync(package.Key, package.Version)).ConfigureAwait(false)
                              ?? throw new InvalidOperationException($"Add-on {id} {package.Version} could not be read.");
         Add(package.Repository.Repository.PackageHandler, download);
         return true;
@@ -76,6 +77,20 @@ public sealed partial class Installation
         Remove(addOn);
         Save();
         return Task.FromResult(true);
+    }
+
+    /// <summary>Restores what is missing of the installation: the files of the setup it was made from, and its add-on packages (in their versions, from the channel's repositories).</summary>
+    public async Task RepairAsync()
+    {
+        if (Description.SetupDirectory is { } setup && Directory.Exists(setup))
+            foreach (var file in Directory.GetFiles(setup, "*", SearchOption.AllDirectories))
+                if (Path.Combine(Id.Location, Path.GetRelativePath(setup, file)) is var target && !File.Exists(target))
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                    File.Copy(file, target);
+                }
+        foreach (var addOn in AddOns.Where(a => a.Status is AddOnStatus.Missing))
+            await InstallPackages(addOn.AddOnKey.Value, $"{addOn.Version} - {addOn.Version}", false, Channel ?? PackageRepository.OnlineChannel).ConfigureAwait(false);
     }
 
     /// <summary>The add-on's description (from its manifest) and the package itself, taken out of the content download.</summary>

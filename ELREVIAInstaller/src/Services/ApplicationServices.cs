@@ -38,11 +38,19 @@ public interface ISettingsProvider
     bool AllowAddOnChannelsChanges => bool.TryParse(Get(nameof(AllowAddOnChannelsChanges)), out var allow) && allow;
 }
 
-public sealed class SettingsProvider(IConfiguration configuration) : ISettingsProvider
+public sealed class SettingsProvider : ISettingsProvider
 {
     public static readonly string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), ProductId.DefaultProductName, "Installer");
+    private readonly IConfiguration configuration;
     private Dictionary<string, string?> _values = new();
     private string? _file;
+
+    /// <summary>The user's settings file "settings.json" is read at once, so the views that need the settings find them loaded.</summary>
+    public SettingsProvider(IConfiguration configuration)
+    {
+        this.configuration = configuration;
+        Load("settings");
+    }
 
     public bool SettingsLoaded { get; private set; }
 

@@ -1,5 +1,7 @@
-// Stand-in for the IDE host framework: the engine. In the no-UI mode it runs the command line's
-// --executecommand="<batch command> <args>" through the registered command's batch form.
+// Stand-in for the IDE host framework: the engine. It opens the project and library files named on the
+// command line (the first becomes the primary project) and saves those the run changed when it shuts down.
+// In the no-UI mode it runs the command line's --executecommand="<batch command> <args>" through the
+// registered command's batch form, if the command is enabled.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -21,6 +23,7 @@ namespace PELTELOR.ElreVia.Core
         Thread _primaryThread;
         CommandLine _cmdLine;
         List<IStandardCommand> _commands;
+        readonly List<IProject> _commandLineProjects = new List<IProject>();
         bool _bShutdown;
 
         public IFrame Frame { get; set; }
@@ -47,6 +50,9 @@ namespace PELTELOR.ElreVia.Core
             _primaryContext = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
             _cmdLine = args == null ? new CommandLine() : new CommandLine(args);
             CommandLineManager = new HostCommandLineManager(_cmdLine, (options ?? new ICommandLineOptionDescription[0]).Concat(ComponentManager.Singleton.CreateInstances<ICommandLineOptionDescription>()));
+            // A named file that does not exist is left to the command-line manager's report.
+            foreach (var stPath in _cmdLine.Subjects.Where(s => System.IO.File.Exists(s) && Regex.IsMatch(s, @"\.(project|library)$", RegexOptions.IgnoreCase)))
+                _commandLineProjects.Add(((HostProjectManager)Projects).OpenFromCommandLine(System.IO.Path.GetFullPath(stPath)));
         }
 
         public void SetMessageService(IMessageService messageService) => MessageService = messageService;
@@ -74,6 +80,9 @@ namespace PELTELOR.ElreVia.Core
                 .OrderByDescending(c => c.BatchCommand.Length).FirstOrDefault();
             if (command == null)
                 throw new ArgumentException($"Unknown command: {stCommandLine}");
+            // As the frame's menu greys out a disabled command.
+            if (!command.Enabled)
+                throw new InvalidOperationException($"The command '{string.Join(" ", command.BatchCommand)}' is disabled.");
             command.ExecuteBatch(words.Skip(command.BatchCommand.Length).ToArray());
         }
 
@@ -84,6 +93,8 @@ namespace PELTELOR.ElreVia.Core
         {
             if (_bShutdown) return;
             _bShutdown = true;
+            foreach (var project in _commandLineProjects.Where(p => Projects.Projects.Contains(p) && SystemInstances.ObjectManager.GetUndoManager(p.Handle).Dirty))
+                project.Save();
             Exiting?.Invoke();
             if (Frame != null && !Frame.Form.IsDisposed)
                 Frame.Form.Dispose();

@@ -110,6 +110,18 @@ namespace PELTELOR.ElreVia.Core
             return project;
         }
 
+        /// <summary>Opens a project or library file named on the command line; the first one opened becomes the primary project.</summary>
+        internal IProject OpenFromCommandLine(string stPath)
+        {
+            var project = (HostProject)OpenProject(stPath, new Guid[0]);
+            if (PrimaryProject == null)
+            {
+                project.Attributes = new[] { ProjectAttributes.Primary, ProjectAttributes.ProvidesLanguageModel };
+                PrimaryProject = project;
+            }
+            return project;
+        }
+
         internal void Close(IProject project)
         {
             SystemInstances.ObjectManager.CloseProject(project.Handle);

@@ -44,7 +44,8 @@ namespace PELTELOR.ElreVia.Utilities
     {
         public static string GetExtension(string stPath) => Path.GetExtension(stPath);
         public static string GetFileName(string stPath) => Path.GetFileName(stPath);
-        public static string Combine(string stPath1, string stPath2) => Path.Combine(stPath1, stPath2);
+        /// <summary>Like the Windows path functions, takes '\\' as a folder separator too.</summary>
+        public static string Combine(string stPath1, string stPath2) => Path.Combine(stPath1, stPath2).Replace('\\', Path.DirectorySeparatorChar);
         public static string GetDirectoryName(string stPath) => Path.GetDirectoryName(stPath);
         public static string GetFileNameWithoutExtension(string stPath) => Path.GetFileNameWithoutExtension(stPath);
         public static string GetFullPath(string stPath) => Path.GetFullPath(stPath.Replace('\\', Path.DirectorySeparatorChar));

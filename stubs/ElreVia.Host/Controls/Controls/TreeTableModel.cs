@@ -1,5 +1,5 @@
-// Stand-in for the IDE host framework: the tree table view's model. This host shows a model as a flat
-// details list: one column per model column, one row per child node, drawn by the column's renderer.
+// Stand-in for the IDE host framework: the tree table view's model. This host shows a model as a
+// details list: one column per model column, one row per node of the tree, drawn by the column's renderer.
 namespace PELTELOR.ElreVia.Controls.Controls
 {
     public interface ITreeTableModel

@@ -1,5 +1,6 @@
 // Stand-in for the IDE host framework: the tree table view (a details list, one row per model node, one cell
-// per column) and the label renderer that draws a cell's value as text.
+// per column; every node is shown expanded, a child's row below its parent's, its first cell indented one
+// level further) and the label renderer that draws a cell's value as text.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -35,17 +36,21 @@ namespace PELTELOR.ElreVia.Controls.Controls
                 if (_model != null)
                 {
                     for (int c = 0; c < _model.ColumnCount; c++) Columns.Add(_model.GetColumnName(c), 100);
-                    for (int r = 0; r < _model.ChildCount; r++)
-                    {
-                        var modelNode = _model.GetChild(r);
-                        var values = Enumerable.Range(0, _model.ColumnCount).Select(modelNode.GetValue).ToArray();
-                        var item = new ListViewItem(values.Select(v => v?.ToString() ?? string.Empty).ToArray());
-                        item.Tag = new TreeTableViewNode(this, item, modelNode, values);
-                        Items.Add(item);
-                    }
+                    for (int r = 0; r < _model.ChildCount; r++) AddRows(_model.GetChild(r), 0);
                 }
                 EndUpdate();
+                AdjustColumnWidths();
             }
+        }
+
+        /// <summary>The node's row (its level in the item's IndentCount), then its children's rows one level deeper.</summary>
+        void AddRows(ITreeTableNode modelNode, int nLevel)
+        {
+            var values = Enumerable.Range(0, _model.ColumnCount).Select(modelNode.GetValue).ToArray();
+            var item = new ListViewItem(values.Select(v => v?.ToString() ?? string.Empty).ToArray()) { IndentCount = nLevel };
+            item.Tag = new TreeTableViewNode(this, item, modelNode, values);
+            Items.Add(item);
+            for (int c = 0; c < modelNode.ChildCount; c++) AddRows(modelNode.GetChild(c), nLevel + 1);
         }
 
         public IList<TreeTableViewNode> SelectedNodes => SelectedItems.Cast<ListViewItem>().Select(i => (TreeTableViewNode)i.Tag).ToList();
@@ -60,13 +65,33 @@ namespace PELTELOR.ElreVia.Controls.Controls
         {
             var renderer = _model?.GetColumnRenderer(e.ColumnIndex);
             if (renderer == null || !(e.Item.Tag is TreeTableViewNode node)) e.DrawDefault = true;
-            else renderer.DrawCell(node, e.ColumnIndex, e.Graphics);
+            else
+            {
+                renderer.DrawCell(node, e.ColumnIndex, e.Graphics);
+                // The renderer paints the whole cell: a selected row gets a frame over it.
+                if (e.Item.Selected && (Focused || !HideSelection))
+                    using (var pen = new Pen(SystemColors.Highlight, 2)) e.Graphics.DrawRectangle(pen, Rectangle.Inflate(e.Bounds, -1, -1));
+            }
+        }
+
+        protected override void OnResize(EventArgs e)
+        {
+            base.OnResize(e);
+            AdjustColumnWidths();
+        }
+
+        /// <summary>With KeepColumnWidthsAdjusted the columns share the view's width.</summary>
+        void AdjustColumnWidths()
+        {
+            if (KeepColumnWidthsAdjusted)
+                foreach (ColumnHeader column in Columns) column.Width = Math.Max(20, (ClientSize.Width - 4) / Columns.Count);
         }
 
         public bool DoNotShrinkColumnsAutomatically { get; set; }
         public bool ForceFocusOnClick { get; set; }
         public bool ImmediateEdit { get; set; }
-        public int Indent { get; set; }
+        /// <summary>The pixels a child row's first cell is indented by, per level.</summary>
+        public int Indent { get; set; } = 16;
         public bool KeepColumnWidthsAdjusted { get; set; }
         public bool NoSearchStrings { get; set; }
         public bool OpenEditOnDblClk { get; set; }
@@ -95,11 +120,16 @@ namespace PELTELOR.ElreVia.Controls.Controls
         /// <summary>The model node this row shows.</summary>
         public ITreeTableNode ModelNode { get; }
 
-        /// <summary>The cell's rectangle in the view: its column's span in its row; the margin is the 2 pixels to the left of the text.</summary>
+        /// <summary>The cell's rectangle in the view: its column's span in its row, the first column's after the row's
+        /// indent; the margin is the 2 pixels to the left of the text.</summary>
         public Rectangle GetBounds(int nColumnIndex, CellBoundsPortion portion)
         {
             var rect = _item.SubItems[nColumnIndex].Bounds;
-            if (nColumnIndex == 0) rect.Width = View.Columns[0].Width;
+            if (nColumnIndex == 0)
+            {
+                int nIndent = Math.Min(_item.IndentCount * View.Indent, View.Columns[0].Width);
+                rect = new Rectangle(rect.X + nIndent, rect.Y, View.Columns[0].Width - nIndent, rect.Height);
+            }
             if ((portion & CellBoundsPortion.Margin) == 0)
                 rect = new Rectangle(rect.X + 2, rect.Y, Math.Max(0, rect.Width - 2), rect.Height);
             return rect;

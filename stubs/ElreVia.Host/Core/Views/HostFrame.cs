@@ -1,5 +1,5 @@
-// Stand-in for the IDE host framework: the frame, a plain window with one menu that lists the
-// registered commands and runs the chosen one; the views it opens are tabs below the menu.
+// Stand-in for the IDE host framework: the frame, a plain window (its title names the primary project)
+// with one menu that lists the registered commands and runs the chosen one; the views it opens are tabs below the menu.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,14 +16,16 @@ namespace PELTELOR.ElreVia.Core.Views
 
         public HostFrame()
         {
-            Form = new Form { Text = "ELREVIA - " + ComponentManager.Singleton.ActiveProfileName, Width = 800, Height = 600 };
+            var primary = SystemInstances.Engine.Projects.PrimaryProject;
+            Form = new Form { Text = "ELREVIA - " + ComponentManager.Singleton.ActiveProfileName + (primary == null ? "" : " - " + primary.Name), Width = 800, Height = 600 };
             var menu = new ToolStripMenuItem("&Commands");
             foreach (var command in ((HostEngine)SystemInstances.Engine).Commands)
             {
                 var item = new ToolStripMenuItem(command.Name) { ToolTipText = command.ToolTipText };
                 item.Click += (s, e) =>
                 {
-                    try { command.ExecuteBatch(command.CreateBatchArguments()); }
+                    // No arguments: the user cancelled the command's own dialog.
+                    try { var arguments = command.CreateBatchArguments(); if (arguments != null) command.ExecuteBatch(arguments); }
                     catch (Exception ex) { SystemInstances.MessageService.Error(ex.Message, "CommandFailed"); }
                 };
                 // Asked when the menu opens: a command may look at the frame, which exists only then.

@@ -21,6 +21,7 @@ namespace ELREVIA.ValreFen.CLI
     {
         public sealed class FixedInstallationArgs
         {
+            public string? ProductId { get; set; }
             public string? Version { get; set; }
             public string? Channel { get; set; }
             public FileInfo? ChannelFile { get; set; }
@@ -137,13 +138,13 @@ namespace ELREVIA.ValreFen.CLI
                 var factory = services.GetInstallationFactory();
                 var system = services.GetInstallerServicesProvider().GetService().GetSystemCapabilities();
 
-                // Version takes precedence. Otherwise the channel's platform comes from --bit,
-                // then an interactive prompt, and finally the system's capabilities.
+                // A product id or version takes precedence. Otherwise the channel's platform comes
+                // from --bit, then an interactive prompt, and finally the system's capabilities.
                 var id = new Func<ProductId>(() =>
                 {
-                    if (args.Version != null)
+                    if (args.ProductId != null || args.Version != null)
                     {
-                        return new PatchId(args.Version);
+                        return new PatchId(args.ProductId ?? args.Version!);
                     }
                     else
                     {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Windows.Forms;
 using PELTELOR.ElreVia.Core;
 using PELTELOR.ElreVia.Core.Commands;
 using PELTELOR.ElreVia.Core.Components;
@@ -10,7 +11,8 @@ namespace PELTELOR.ElreVia.PLCopenXML
 {
 	/// <summary>
 	/// Batch "plcopenxml export &lt;file&gt; [&lt;project handle&gt;]": writes the data types, unions, interfaces, POUs and
-	/// library managers at the top of the project (the primary project by default) with their declarations as plain text.
+	/// library managers at the top of the project (the primary project by default) and below its applications, with their
+	/// declarations as plain text.
 	/// </summary>
 	[TypeGuid("{C5E81A36-2B94-4D7F-8A1C-6F3D9E2B7A45}")]
 	public class ExportPLCopenXMLCommand : AbstractPLCopenXMLCommand
@@ -18,11 +20,16 @@ namespace PELTELOR.ElreVia.PLCopenXML
 		public override string[] BatchCommand => new[] { "plcopenxml", "export" };
 		public override string Name => "Export PLCopenXML...";
 		public override string Description => "Exports the project's objects to a PLCopenXML file.";
+		protected override FileDialog CreateFileDialog() => new SaveFileDialog();
 
 		public override void ExecuteBatch(string[] arguments)
 		{
 			int nProjectHandle = ProjectHandle(arguments);
-			var roots = APEnvironment.ObjectMgr.GetAllObjects(nProjectHandle).Where(g => APEnvironment.ObjectMgr.GetMetaObjectStub(nProjectHandle, g).ParentObjectGuid == Guid.Empty).ToArray();
+			var roots = APEnvironment.ObjectMgr.GetAllObjects(nProjectHandle).Where(g =>
+			{
+				Guid parentGuid = APEnvironment.ObjectMgr.GetMetaObjectStub(nProjectHandle, g).ParentObjectGuid;
+				return parentGuid == Guid.Empty || APEnvironment.ObjectMgr.GetObjectToRead(nProjectHandle, parentGuid).Object is ApplicationObject.IApplicationObject;
+			}).ToArray();
 			var reporter = new Reporter();
 			PLCopenXMLExporter.Export(nProjectHandle, roots, arguments[0], reporter, reporter);
 			reporter.ThrowOnErrors();
@@ -36,6 +43,7 @@ namespace PELTELOR.ElreVia.PLCopenXML
 		public override string[] BatchCommand => new[] { "plcopenxml", "import" };
 		public override string Name => "Import PLCopenXML...";
 		public override string Description => "Imports the objects of a PLCopenXML file into the project.";
+		protected override FileDialog CreateFileDialog() => new OpenFileDialog();
 
 		public override void ExecuteBatch(string[] arguments)
 		{
@@ -56,7 +64,17 @@ namespace PELTELOR.ElreVia.PLCopenXML
 		public Icon SmallIcon => null;
 		public Icon LargeIcon => null;
 		public bool Enabled => SystemInstances.Engine?.Projects.PrimaryProject != null;
-		public string[] CreateBatchArguments() => null;
+		protected abstract FileDialog CreateFileDialog();
+
+		/// <summary>From the frame's menu: the file, chosen in the command's file dialog (null when it is cancelled).</summary>
+		public string[] CreateBatchArguments()
+		{
+			using (FileDialog dialog = CreateFileDialog())
+			{
+				dialog.Filter = "PLCopenXML files (*.xml)|*.xml|All files (*.*)|*.*";
+				return dialog.ShowDialog(SystemInstances.Engine.Frame?.Form) == DialogResult.OK ? new[] { dialog.FileName } : null;
+			}
+		}
 		public void AddedToUI() { }
 		public void RemovedFromUI() { }
 		public bool IsVisible(bool bContextMenu) => !bContextMenu;
