@@ -58,6 +58,8 @@ namespace ELREVIA.Installer.WPF
             IUpdater updater = sp.GetRequiredService<IUpdater>();
             IMessenger messenger = sp.GetRequiredService<IMessenger>();
             IShellService shellService = sp.GetRequiredService<IShellService>();
+            // The main view model receives the update messages sent below, before the window that shows it is made.
+            _ = sp.GetRequiredService<MainViewModel>();
 
             // This runs for second copies too, before they hand over their arguments.
             await RunSelfUpdate(

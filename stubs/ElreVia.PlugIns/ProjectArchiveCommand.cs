@@ -50,8 +50,6 @@ namespace PELTELOR.ElreVia.ProjectArchiveCommands
 
         public void ExecuteBatch(string[] arguments)
         {
-            if (arguments == null)
-                return;
             if (arguments.Length < 1)
                 throw new BatchTooFewArgumentsException(BatchCommand, arguments.Length, 1);
             int nProjectHandle = ProjectHandle;

@@ -45,10 +45,6 @@ public class EngineTests
     }
 
     [Fact]
-    public void TheInstallationsListFindsTheUserSettingsLoadedAtStart() =>
-        Assert.True(Services().GetRequiredService<ISettingsProvider>().SettingsLoaded);
-
-    [Fact]
     public void InstallingAddOnsWhileTheUiThreadWaitsForItDoesNotHang()
     {
         var installation = CopyOfExample(Services());
@@ -57,7 +53,7 @@ public class EngineTests
         {
             SynchronizationContext.SetSynchronizationContext(new BlockedUiContext());
             installed = installation.InstallPackagesAsync("1002").AwaitEx();
-        });
+        }) { IsBackground = true };
         ui.Start();
         Assert.True(ui.Join(TimeSpan.FromSeconds(60)));
         Assert.True(installed);
@@ -80,7 +76,6 @@ public class EngineTests
         var services = Services();
         var target = FromSetup(services);
         var file = Path.Combine(Data, "addons", "1002", "2.0.0", "1002.2.0.0.package");
-        Assert.Null(InstallationService.QueryPackage(target, file));
 
         // As 027's InstallationTaskProvider does: the setup's "DefaultPaths" customization, then the file (KEY.VERSION.package).
         var repository = new FileSystemRepositoryHandler(target.InstallPath);

@@ -50,7 +50,7 @@ namespace PELTELOR.ElreVia.Core
             _primaryContext = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
             _cmdLine = args == null ? new CommandLine() : new CommandLine(args);
             CommandLineManager = new HostCommandLineManager(_cmdLine, (options ?? new ICommandLineOptionDescription[0]).Concat(ComponentManager.Singleton.CreateInstances<ICommandLineOptionDescription>()));
-            // A named file that does not exist is left to the command-line manager's report.
+            // A named file that does not exist is left to the command-line manager's report (in the window).
             foreach (var stPath in _cmdLine.Subjects.Where(s => System.IO.File.Exists(s) && Regex.IsMatch(s, @"\.(project|library)$", RegexOptions.IgnoreCase)))
                 _commandLineProjects.Add(((HostProjectManager)Projects).OpenFromCommandLine(System.IO.Path.GetFullPath(stPath)));
         }
