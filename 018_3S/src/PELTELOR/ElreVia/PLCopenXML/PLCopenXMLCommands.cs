@@ -36,7 +36,7 @@ namespace PELTELOR.ElreVia.PLCopenXML
 		}
 	}
 
-	/// <summary>Batch "plcopenxml import &lt;file&gt; [&lt;project handle&gt;]": adds the file's data types, unions and libraries to the top of the project.</summary>
+	/// <summary>Batch "plcopenxml import &lt;file&gt; [&lt;project handle&gt;]": adds the file's data types, unions and libraries to the project's application (or its top).</summary>
 	[TypeGuid("{7A2F4C91-E63B-4B08-9D5A-1C8E3F6B2D74}")]
 	public class ImportPLCopenXMLCommand : AbstractPLCopenXMLCommand
 	{
@@ -47,8 +47,11 @@ namespace PELTELOR.ElreVia.PLCopenXML
 
 		public override void ExecuteBatch(string[] arguments)
 		{
+			int nProjectHandle = ProjectHandle(arguments);
+			// Below the project's application, where a new project keeps its objects and library manager; otherwise at the top.
+			Guid parentGuid = APEnvironment.ObjectMgr.GetAllObjects(nProjectHandle).FirstOrDefault(g => APEnvironment.ObjectMgr.GetObjectToRead(nProjectHandle, g).Object is ApplicationObject.IApplicationObject);
 			var reporter = new Reporter();
-			PLCopenXMLImporter.Import(ProjectHandle(arguments), Guid.Empty, arguments[0], reporter);
+			PLCopenXMLImporter.Import(nProjectHandle, parentGuid, arguments[0], reporter);
 			reporter.ThrowOnErrors();
 		}
 	}
