@@ -15,19 +15,24 @@ namespace PELTELOR.ElreVia.DUTObject
         IEmbeddedObject Interface { get; }
     }
 
-    [TypeGuid("{2DB7A4E1-6C35-4F80-9B1D-E3A5C7F9B1D2}")]
-    public class DUTObject : GenericObject2, IDUTObject
+    /// <summary>An object that is one plain text declaration (a data type's, an interface's), with no children.</summary>
+    public abstract class DeclarationTextObject : GenericObject2
     {
-        [DefaultSerialization("Declaration")] [DefaultDuplication(DuplicationMethod.Clone)] TextVarDeclObject _declaration = new TextVarDeclObject();
+        [DefaultSerialization("Declaration")] [DefaultDuplication(DuplicationMethod.Clone)] protected TextVarDeclObject _declaration = new TextVarDeclObject();
 
         public IEmbeddedObject Interface => _declaration;
         public IMetaObject MetaObject { get; set; }
         public Guid Namespace => new Guid("{A7C9E1B3-D5F7-4193-8B5D-7F9B1D3F5A60}");
         public IEmbeddedObject[] EmbeddedObjects => new IEmbeddedObject[] { _declaration };
-        public bool CheckName(string stName) => System.Text.RegularExpressions.Regex.IsMatch(stName ?? "", @"^[A-Za-z_]\w*$");
+        public bool CheckName(string stName) => Identifiers.IsValid(stName);
         public bool AcceptsChildObject(Type childObjectType) => false;
         public bool AcceptsParentObject(IObject parentObject) => true;
         public int CheckRelationships(IObject parentObject, IObject[] childObjects) => 0;
+    }
+
+    [TypeGuid("{2DB7A4E1-6C35-4F80-9B1D-E3A5C7F9B1D2}")]
+    public class DUTObject : DeclarationTextObject, IDUTObject
+    {
     }
 
     [TypeGuid("{661FEE33-9787-4975-9672-A21A5E4D3FB2}")]
@@ -46,19 +51,9 @@ namespace PELTELOR.ElreVia.InterfaceObject
     }
 
     [TypeGuid("{F45A92CB-E207-4660-8C52-A7EE81473B46}")]
-    public class InterfaceObject : GenericObject2, IInterfaceObject, Core.LanguageModel.ILanguageModelTextProvider
+    public class InterfaceObject : DUTObject.DeclarationTextObject, IInterfaceObject, Core.LanguageModel.ILanguageModelTextProvider
     {
-        [DefaultSerialization("Declaration")] [DefaultDuplication(DuplicationMethod.Clone)] TextVarDeclObject _declaration = new TextVarDeclObject();
-
-        public IEmbeddedObject Interface => _declaration;
         public string DeclarationText => _declaration.TextDocument;
         public string ImplementationText => null;
-        public IMetaObject MetaObject { get; set; }
-        public Guid Namespace => new Guid("{A7C9E1B3-D5F7-4193-8B5D-7F9B1D3F5A60}");
-        public IEmbeddedObject[] EmbeddedObjects => new IEmbeddedObject[] { _declaration };
-        public bool CheckName(string stName) => System.Text.RegularExpressions.Regex.IsMatch(stName ?? "", @"^[A-Za-z_]\w*$");
-        public bool AcceptsChildObject(Type childObjectType) => false;
-        public bool AcceptsParentObject(IObject parentObject) => true;
-        public int CheckRelationships(IObject parentObject, IObject[] childObjects) => 0;
     }
 }

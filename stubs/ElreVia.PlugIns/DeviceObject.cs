@@ -31,7 +31,7 @@ namespace PELTELOR.ElreVia.DeviceObject
         public IMetaObject MetaObject { get; set; }
         public Guid Namespace => new Guid("{7F5611B9-BA39-4872-8A98-ACC4732B2195}");
         public IEmbeddedObject[] EmbeddedObjects => null;
-        public bool CheckName(string stName) => System.Text.RegularExpressions.Regex.IsMatch(stName ?? "", @"^[A-Za-z_]\w*$");
+        public bool CheckName(string stName) => VarDeclObject.Identifiers.IsValid(stName);
         public bool AcceptsChildObject(Type childObjectType) => true;
         public bool AcceptsParentObject(IObject parentObject) => parentObject == null;
         public int CheckRelationships(IObject parentObject, IObject[] childObjects) => AcceptsParentObject(parentObject) ? 0 : 1;
@@ -63,7 +63,7 @@ namespace PELTELOR.ElreVia.ApplicationObject
         public IMetaObject MetaObject { get; set; }
         public Guid Namespace => new Guid("{7F5611B9-BA39-4872-8A98-ACC4732B2195}");
         public IEmbeddedObject[] EmbeddedObjects => null;
-        public bool CheckName(string stName) => System.Text.RegularExpressions.Regex.IsMatch(stName ?? "", @"^[A-Za-z_]\w*$");
+        public bool CheckName(string stName) => VarDeclObject.Identifiers.IsValid(stName);
         public bool AcceptsChildObject(Type childObjectType) => true;
         /// <summary>An application sits below a device.</summary>
         public bool AcceptsParentObject(IObject parentObject) => parentObject is IDeviceObject;

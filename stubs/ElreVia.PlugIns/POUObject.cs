@@ -43,7 +43,7 @@ namespace PELTELOR.ElreVia.POUObject
         public IMetaObject MetaObject { get; set; }
         public Guid Namespace => new Guid("{A7C9E1B3-D5F7-4193-8B5D-7F9B1D3F5A60}");
         public IEmbeddedObject[] EmbeddedObjects => new IEmbeddedObject[] { _declaration, _implementation };
-        public bool CheckName(string stName) => System.Text.RegularExpressions.Regex.IsMatch(stName ?? "", @"^[A-Za-z_]\w*$");
+        public bool CheckName(string stName) => Identifiers.IsValid(stName);
         /// <summary>POUs (methods, actions) and the objects of other plug-ins that name a POU as their parent (transitions).</summary>
         public bool AcceptsChildObject(Type childObjectType) => typeof(POUObject).IsAssignableFrom(childObjectType) || !childObjectType.Assembly.Equals(GetType().Assembly);
         public bool AcceptsParentObject(IObject parentObject) => true;

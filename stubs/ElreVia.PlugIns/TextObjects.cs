@@ -16,6 +16,12 @@ namespace PELTELOR.ElreVia.VarDeclObject
         void AddDeclaration(IVarDeclaration4 declaration);
     }
 
+    /// <summary>The names that declarations (and the objects named like them) may carry.</summary>
+    static class Identifiers
+    {
+        internal static bool IsValid(string stName) => System.Text.RegularExpressions.Regex.IsMatch(stName ?? "", @"^[A-Za-z_]\w*$");
+    }
+
     [TypeGuid("{3A5C7E9B-1D2F-4B6A-8C0E-5F7A9B1C3D24}")]
     public class TextVarDeclObject : GenericObject2, ITextVarDeclObject, IVarDeclObject, PELTELOR.ElreVia.Core.LanguageModel.ILanguageModelSnippetProvider
     {

@@ -95,26 +95,19 @@ namespace PELTELOR.ElreVia.Core
             return project;
         }
 
-        public IProject OpenProject(string stPath, Guid[] plugInGuids)
+        public IProject OpenProject(string stPath, Guid[] plugInGuids) => Open(stPath, false);
+
+        /// <summary>Opens a project or library file named on the command line; the first one opened becomes the primary project.</summary>
+        internal IProject OpenFromCommandLine(string stPath) => Open(stPath, true);
+
+        IProject Open(string stPath, bool bLibraryBecomesPrimary)
         {
             int nHandle;
             using (var stream = System.IO.File.OpenRead(stPath))
                 nHandle = SystemInstances.ObjectManager.LoadProject(stream, stPath, NewWorkingFolder());
             var project = new HostProject(nHandle, stPath);
             _projects.Add(project);
-            if (PrimaryProject == null && !project.Library)
-            {
-                project.Attributes = new[] { ProjectAttributes.Primary, ProjectAttributes.ProvidesLanguageModel };
-                PrimaryProject = project;
-            }
-            return project;
-        }
-
-        /// <summary>Opens a project or library file named on the command line; the first one opened becomes the primary project.</summary>
-        internal IProject OpenFromCommandLine(string stPath)
-        {
-            var project = (HostProject)OpenProject(stPath, new Guid[0]);
-            if (PrimaryProject == null)
+            if (PrimaryProject == null && (bLibraryBecomesPrimary || !project.Library))
             {
                 project.Attributes = new[] { ProjectAttributes.Primary, ProjectAttributes.ProvidesLanguageModel };
                 PrimaryProject = project;
