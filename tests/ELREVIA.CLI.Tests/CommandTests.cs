@@ -233,6 +233,19 @@ public class CommandTests
     }
 
     [Fact]
+    public async Task CreateInstallationRefusesNoAdditionalFolderForASetupWithoutOneAndTakesTheAddOnsFromTheGivenFolder()
+    {
+        var refused = TempPath();
+        var (code, _, error) = await Run("--createInstallation", "--targetDirectory", refused, "--productId", "3.5.19.1.0", "--noadditionalfolder");
+        Assert.Equal((-1, false, true), (code, Directory.Exists(refused), error.Contains("are mutually exclusive")));
+
+        var target = TempPath();
+        Assert.Equal(0, (await Run("--createInstallation", "--targetDirectory", target, "--productId", "3.5.19.1.0", "--advanced", "--installAddOns", "--id", "1002", "--location", "Extra")).Code);
+        Assert.True(File.Exists(Path.Combine(target, "Extra", "1002.2.0.0.package")));
+        Assert.Equal("2.0.0", (string?)JObject.Parse(File.ReadAllText(Path.Combine(target, "installation.json")))["AddOns"]!.Single()["Version"]);
+    }
+
+    [Fact]
     public async Task CreateInstallationFromFileInstallsTheFilesSetupButTheLicenceStopsAnUncheckedRun()
     {
         var (file, target) = (Data("setups", "ELREVIA", "3.5", "32", "19.0.0", "ELREVIA.profile"), TempPath());

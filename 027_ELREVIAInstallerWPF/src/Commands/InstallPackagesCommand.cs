@@ -31,7 +31,7 @@ namespace ELREVIA.Installer.WPF.Commands
         private async Task<int> InstallPackagesCommandActionAsync(FileInfo? packageFile, string? packages, FileInfo packageFilePath, IConsole console, string? channel, DirectoryInfo? location, string? startArgs)
         {
             // The installation in the given folder becomes the one this copy works on.
-            if (App.Services.GetRequiredService<IInstallationTarget>().GetInstallations().FirstOrDefault(i => i.Id.Location == location?.FullName) is { } target)
+            if (App.Services.GetRequiredService<IInstallationTarget>().GetInstallations().FirstOrDefault(i => location is not null && i.Id.Location == Path.TrimEndingDirectorySeparator(location.FullName)) is { } target)
                 App.Current.SharedInstallation = target;
             // Runs on the UI thread because it reads the main window and the add-on manager.
             var installationTask = App.Current.Dispatcher.InvokeAsync(async () =>

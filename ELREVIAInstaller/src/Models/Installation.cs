@@ -62,6 +62,8 @@ internal sealed class InstallationDescription
     public List<AddOnDescription> AddOns { get; set; } = new();
     [JsonProperty(NullValueHandling = NullValueHandling.Ignore)] public Customization.Settings? Settings { get; set; }
     public string? Profile { get; set; }
+    /// <summary>The folder (relative to the installation) that its additional packages are taken from; none when its setup has no fixed one.</summary>
+    public string? AdditionalFolder { get; set; }
 
     public void Save(string directory) => File.WriteAllText(Path.Combine(directory, FileName), JsonConvert.SerializeObject(this, Formatting.Indented));
 }
@@ -83,13 +85,14 @@ public sealed partial class Installation
 {
     private readonly InstallationFactory _factory;
 
-    internal Installation(InstallationFactory factory, string directory)
+    /// <summary>The installation in the folder; with a description, the installation it describes (not yet written to the folder).</summary>
+    internal Installation(InstallationFactory factory, string directory, InstallationDescription? description = null)
     {
         _factory = factory;
         Id = new InstallationId(directory);
         try
         {
-            Description = JsonConvert.DeserializeObject<InstallationDescription>(File.ReadAllText(Path.Combine(directory, InstallationDescription.FileName)))
+            Description = description ?? JsonConvert.DeserializeObject<InstallationDescription>(File.ReadAllText(Path.Combine(directory, InstallationDescription.FileName)))
                           ?? throw new InvalidDataException("The description is empty.");
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException or InvalidDataException)

@@ -42,7 +42,7 @@ public sealed class InstallationFactory(InstallerContext context)
         {
             Name = options.Name, Priority = options.Priority, ProductName = setup.Key.ProductName, Generation = setup.Key.VersionString,
             Variant = setup.Key.Variant, Version = setup.Version.Value, Channel = setup.Repository.Channel, Repository = setup.Repository.Name,
-            SetupDirectory = setup.Directory,
+            SetupDirectory = setup.Directory, AdditionalFolder = System.IO.Directory.Exists(Path.Combine(setup.Directory, "AddOns")) ? "AddOns" : null,
             GenerationCount = InstallerContext.Setups(new[] { setup.Repository }).Count(s => s.Key.Equals(setup.Key) && s.SemanticVersion is { Minor: 0 } v && v <= setup.SemanticVersion!)
         };
         var files = new List<(string Name, byte[] Content)>();
@@ -64,17 +64,17 @@ public sealed class InstallationFactory(InstallerContext context)
 /// <summary>An installation chosen but not yet on disk.</summary>
 public sealed class PendingInstallation
 {
-    private readonly InstallationDescription _description;
     private readonly IReadOnlyList<(string Name, byte[] Content)> _files;
 
     internal PendingInstallation(string directory, InstallationDescription description, IReadOnlyList<(string Name, byte[] Content)> files)
     {
         Directory = directory;
-        _description = description;
+        Description = description;
         _files = files;
     }
 
     public string Directory { get; }
+    internal InstallationDescription Description { get; }
 
     /// <summary>Copies the setup's files and the add-on packages into the folder and writes its description.</summary>
     public void Create(string? startArgs)
@@ -82,7 +82,7 @@ public sealed class PendingInstallation
         if (InstallationFactory.IsInstallation(Directory))
             throw new IOException($"An installation already exists in '{Directory}'.");
         System.IO.Directory.CreateDirectory(Directory);
-        var source = _description.SetupDirectory!;
+        var source = Description.SetupDirectory!;
         foreach (var file in System.IO.Directory.GetFiles(source, "*", SearchOption.AllDirectories))
         {
             var target = Path.Combine(Directory, Path.GetRelativePath(source, file));
@@ -94,7 +94,7 @@ public sealed class PendingInstallation
             System.IO.Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Directory, name))!);
             File.WriteAllBytes(Path.Combine(Directory, name), content);
         }
-        _description.StartArgs = startArgs;
-        _description.Save(Directory);
+        Description.StartArgs = startArgs;
+        Description.Save(Directory);
     }
 }

@@ -109,15 +109,28 @@ public static class PackageInstallationService
         var setup = sourceFile is not null ? SetupInstallationService.FromDirectory(Directory.Exists(sourceFile) ? new DirectoryInfo(sourceFile) : new FileInfo(sourceFile).Directory!)
             : criteria.Setup ?? (criteria.ProductId is null ? null : services.Factory.FindSetup(new PatchId(criteria.ProductId)));
         if (setup is null)
-            return new(InstallationFactory.IsInstallation(targetDirectory) ? services.Factory.Open(targetDirectory) : throw new DeploymentException(Error.InstallationDirectoryDoesNotExist, null));
+            return new(WithAdditionalFolder(services, InstallationFactory.IsInstallation(targetDirectory) ? services.Factory.Open(targetDirectory) : throw new DeploymentException(Error.InstallationDirectoryDoesNotExist, null)));
         var addOns = (criteria.AddOnIds ?? []).Concat(Completion(services, setup.Repository.Channel)).Distinct().ToList();
         var pending = await services.Factory.CreateAsync(setup, InstallationLocation.FromCustomFolder(new DirectoryInfo(targetDirectory)), addOns, o => o.Name = installationName).ConfigureAwait(false);
+        if (criteria.KindOfInstallation is { } kind && await kind(new Installation(services.Factory, pending.Directory, pending.Description), installationName, new SystemConsole()).ConfigureAwait(false) != 0)
+            throw new OperationCanceledException($"The installation {installationName} is not created.");
         if (Directory.Exists(pending.Directory) && Directory.EnumerateFileSystemEntries(pending.Directory).Any() && !InstallationFactory.IsInstallation(pending.Directory)
             && services.Options.ShowPrompt?.Invoke($"The folder '{pending.Directory}' is not empty. Install into it?") != true)
             throw new OperationCanceledException($"The installation into '{pending.Directory}' was cancelled.");
         output.WriteLine($"Creating the installation {installationName} of {setup.PatchId} in {pending.Directory}.");
         pending.Create(null);
-        return new(services.Factory.Open(pending.Directory));
+        return new(WithAdditionalFolder(services, services.Factory.Open(pending.Directory)));
+    }
+
+    /// <summary>The installation, with the download's additional destination (when one is configured) as its additional folder.</summary>
+    private static Installation WithAdditionalFolder(PackageInstallServices services, Installation installation)
+    {
+        if (services.Options.Manager?.Download.AdditionalDestination is { } folder)
+        {
+            installation.Description.AdditionalFolder = folder;
+            installation.Description.Save(installation.Id.Location);
+        }
+        return installation;
     }
 
     /// <summary>The add-ons whose packages in the channel provide the options' plug-ins and types (completion); an error for one that none provides.</summary>
