@@ -93,7 +93,18 @@ public class ElreViaStartTests
             using (var names = new StreamReader(project.GetEntry("__shared_data_storage_string_table__.auxiliary").Open(), Encoding.UTF8))
                 Assert.Contains("PersistentVars", names.ReadToEnd());
         }
+        // Extracted into a folder that does not exist yet, without the description in the repository: the project opens and the description is back.
+        Directory.Delete(stDescription, true);
+        string stExtracted = Path.Combine(s_stDir, "Extracted", "Plant.project");
+        Assert.Equal((0, "", ""), Run($"--noUI --profile=ELREVIA \"--executecommand=file extractarchive {stArchive} {stExtracted}\""));
+        Assert.Equal((0, "", ""), Run($"--noUI --profile=ELREVIA {stExtracted} \"--executecommand=file savearchive {stArchive}\""));
+        Assert.True(File.Exists(Path.Combine(stDescription, "device.xml")));
     }
+
+    [Fact]
+    public void ExtractingAMissingArchiveFails() =>
+        Assert.Equal((1, "", $"ELREVIA could not be run: Could not find file \"{s_stDir}/None.projectarchive\"\n"),
+            Run($"--noUI --profile=ELREVIA \"--executecommand=file extractarchive {s_stDir}/None.projectarchive {s_stDir}/None/Plant.project\""));
 
     [Fact]
     public void DisabledBatchCommandIsRefused() =>
