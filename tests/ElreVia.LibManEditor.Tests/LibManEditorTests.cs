@@ -120,7 +120,7 @@ public class LibManEditorTests
         menu.ShowDropDown();
         var items = menu.DropDownItems.Cast<ToolStripItem>().Where(i => i.Available).Select(i => i.Text).ToArray();
         menu.HideDropDown();
-        Assert.Equal(new[] { "Add Library...", "Export Library...", "Library Repository...", "Placeholders...", "Properties...", "Save Archive..." }, items.OrderBy(s => s));
+        Assert.Equal(new[] { "Add Library...", "Export Library...", "Extract Archive...", "Library Repository...", "Placeholders...", "Properties...", "Save Archive..." }, items.OrderBy(s => s));
     }
 
     [Fact]
