@@ -124,7 +124,7 @@ public sealed partial class Installation
         Description.AddOns.Remove(addOn);
     }
 
-    private void Save() => Description.Save(Id.Location);
+    internal void Save() => Description.Save(Id.Location);
 
     private static bool Confirm(string question)
     {

@@ -128,7 +128,7 @@ public static class PackageInstallationService
         if (services.Options.Manager?.Download.AdditionalDestination is { } folder)
         {
             installation.Description.AdditionalFolder = folder;
-            installation.Description.Save(installation.Id.Location);
+            installation.Save();
         }
         return installation;
     }
