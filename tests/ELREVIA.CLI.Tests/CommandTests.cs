@@ -8,6 +8,8 @@ namespace ELREVIA.CLI.Tests;
 /// Runs Program.Main as a user types the commands. The settings file and the example repositories
 /// (017's data/example) are copied beside the tests, where Program looks for them.
 /// </summary>
+// One collection with EngineTests: a command test removes the example installation (and puts it back) that the engine tests copy.
+[Collection("Example installation")]
 public class CommandTests
 {
     private static readonly string Example = Path.Combine(AppContext.BaseDirectory, "data", "example", "installations", "Example");

@@ -12,6 +12,7 @@ namespace ELREVIA.CLI.Tests;
 /// The engine calls the WPF installer (027) makes, over the engine's services and 017's settings and example
 /// data (027 itself runs only on Windows).
 /// </summary>
+[Collection("Example installation")]
 public class EngineTests
 {
     private static readonly string Data = Path.Combine(AppContext.BaseDirectory, "data", "example");
