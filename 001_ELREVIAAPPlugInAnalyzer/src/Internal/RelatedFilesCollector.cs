@@ -94,7 +94,12 @@ namespace ELREVIA.APPlugInAnalyzer.Internal
             else
             {
                 var fullPath = _fileSystem.Path.Combine(baseDir, spec);
-                if (_fileSystem.File.Exists(fullPath))
+                var baseFull = _fileSystem.Path.GetFullPath(baseDir).TrimEnd(_fileSystem.Path.DirectorySeparatorChar, _fileSystem.Path.AltDirectorySeparatorChar) + _fileSystem.Path.DirectorySeparatorChar;
+                if (!_fileSystem.Path.GetFullPath(fullPath).StartsWith(baseFull, StringComparison.Ordinal))
+                {
+                    _logger.LogError($"While checking the additional references for Assembly {assemblyLocation}, the path '{spec}' points outside the assembly folder, only paths inside it are allowed.");
+                }
+                else if (_fileSystem.File.Exists(fullPath))
                 {
                     // For an exact spec the caller's own text is kept as the relative path.
                     yield return (spec, fullPath);
