@@ -68,16 +68,18 @@ public abstract class RepositoryBase<TKey, TVersion> : IRepository<TKey, TVersio
         }
         var isInitialized = true;
         var queue = new Queue<IRepository<TKey, TVersion>>();
-        // No visited set: a repository reachable by two paths is checked, and recorded, twice, and
-        // a cycle of links never ends.
+        var visited = new HashSet<IRepository<TKey, TVersion>>();
+        // Each repository is checked, and recorded, once, even when reachable by several paths or
+        // through a cycle of links.
         queue.Enqueue(this);
+        visited.Add(this);
         while (queue.Any())
         {
             var repository = queue.Dequeue();
             if (!repository.IsInitialized(waitingFor, false)) isInitialized = false;
             foreach (var associatedRepository in repository.GetAssociatedRepositories())
             {
-                queue.Enqueue(associatedRepository);
+                if (visited.Add(associatedRepository)) queue.Enqueue(associatedRepository);
             }
         }
 
