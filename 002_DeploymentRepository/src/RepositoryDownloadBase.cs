@@ -219,10 +219,11 @@ namespace Deployment.Repository
             String responseJson = await responseMessage.Content.ReadAsStringAsync();
             DirectUriResponse firstResponse = JsonConvert.DeserializeObject<DirectUriResponse>(responseJson);
 
-            HttpClient secondClient = new HttpClient();
+            using HttpClient secondClient = new HttpClient();
             // ResponseHeadersRead lets the body stream in chunks instead of being buffered whole
             // before the loop.
-            HttpResponseMessage secondResponse = await secondClient.GetAsync(firstResponse.RequestUri, HttpCompletionOption.ResponseHeadersRead);
+            using HttpResponseMessage secondResponse = await secondClient.GetAsync(firstResponse.RequestUri, HttpCompletionOption.ResponseHeadersRead);
+            secondResponse.EnsureSuccessStatusCode();
 
             Int64? totalBytes = secondResponse.Content.Headers.ContentLength;
             // A zero or negative length is treated as unknown, so no report shows a total of 0.
