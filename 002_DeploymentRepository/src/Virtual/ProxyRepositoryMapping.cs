@@ -157,7 +157,7 @@ namespace Deployment.Repository.Virtual
         {
             var tcs = new TaskCompletionSource<string?>();
             FindPrefix(key, version)
-                .Subscribe(pfx => tcs.TrySetResult(pfx), () => tcs.TrySetResult(null));
+                .Subscribe(pfx => tcs.TrySetResult(pfx), ex => tcs.TrySetException(ex), () => tcs.TrySetResult(null));
             return await tcs.Task;
         }
 
