@@ -38,9 +38,11 @@ public class VirtualPackageRepositoryTests
             "packagerepositories:2:redirections:0:sourceKey=Other", "packagerepositories:2:redirections:0:targetKey=Tools", "packagerepositories:2:redirections:0:targetVersion=2.0.0",
             "packagerepositories:3:name=combined", "packagerepositories:3:kind=Combined", "packagerepositories:3:isPublic=true",
             "packagerepositories:3:sourceRepositories:0=reduced", "packagerepositories:3:sourceRepositories:1=redirected",
-            "packagerepositories:4:name=cached", "packagerepositories:4:kind=Cached", "packagerepositories:4:isPublic=true", "packagerepositories:4:sourceRepository=local", "packagerepositories:4:cacheStorage=cache");
+            "packagerepositories:4:name=cached", "packagerepositories:4:kind=Cached", "packagerepositories:4:isPublic=true", "packagerepositories:4:sourceRepository=local", "packagerepositories:4:cacheStorage=cache",
+            "packagerepositories:5:name=hiding", "packagerepositories:5:kind=Reduced", "packagerepositories:5:isPublic=true", "packagerepositories:5:sourceRepository=local",
+            "packagerepositories:5:positiveMatch=false", "packagerepositories:5:predicates:0:key=Tools", "packagerepositories:5:predicates:0:versionFrom=1.5.0");
         await using var collection = new PackageRepositoryCollection(configuration, b => b.UseInMemory(), new TestEnvironment());
-        Assert.Equal(new[] { "cached", "combined", "redirected", "reduced" }, (await collection.GetRepositoryNamesAsync()).Order());
+        Assert.Equal(new[] { "cached", "combined", "hiding", "redirected", "reduced" }, (await collection.GetRepositoryNamesAsync()).Order());
         var repositories = new Dictionary<string, IPackageRepository>();
         foreach (var name in await collection.GetRepositoryNamesAsync()) repositories[name] = (await collection.GetRepositoryAsync(name))!;
         var local = (LocalPackageRepository)repositories["reduced"].GetAssociatedRepositories().Single();
@@ -50,6 +52,10 @@ public class VirtualPackageRepositoryTests
         Assert.Equal(new[] { "Tools" }, (await reduced.EnumerateKeys().ToList()).Select(k => k.Id2));
         Assert.Equal(new[] { "1.0.0" }, await VersionsAsync(reduced, Tools));
         await Assert.ThrowsAsync<RepositoryNoSuchArtifactException>(() => reduced.GetContentAsync(Tools, V("2.0.0")));
+        // A negative match that hides only Tools' newer versions still lists the key.
+        var hiding = repositories["hiding"];
+        Assert.Equal(new[] { "Other", "Tools" }, (await hiding.EnumerateKeys().ToList()).Select(k => k.Id2).Order());
+        Assert.Equal(new[] { "1.0.0" }, await VersionsAsync(hiding, Tools));
 
         using (var redirected = await repositories["redirected"].GetContentAsync(Other, V("1.0.0")))
             Assert.Equal(Tools, local.PackageHandler.GetPackageManifest(redirected!).Key);

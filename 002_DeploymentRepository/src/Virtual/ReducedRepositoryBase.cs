@@ -91,10 +91,13 @@ namespace Deployment.Repository.Virtual
                 if (this.ArtifactHandler.KeyComparer.Compare(key, predicate.Key) != 0)
                     return false;
 
-                // A null version comes from key enumeration: any predicate on the key counts,
-                // whatever its version conditions, so keys are listed even if only some of their
-                // versions pass.
-                return (version is null) || Match2(predicate);
+                // A null version comes from key enumeration: with positiveMatch, any predicate on
+                // the key counts, whatever its version conditions, so keys are listed even if only
+                // some of their versions pass; otherwise only a predicate without version conditions
+                // counts, so a key stays listed while some of its versions remain exposed.
+                if (version is null)
+                    return positiveMatch || ((predicate.Version == null) && (predicate.VersionFrom == null) && (predicate.VersionTo == null));
+                return Match2(predicate);
             }
 
             bool Match2(ParsedReductionPredicate predicate)
