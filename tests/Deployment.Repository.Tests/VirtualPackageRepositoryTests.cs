@@ -107,6 +107,7 @@ public class VirtualPackageRepositoryTests
         var tools = browseData.Single(c => c.Key!.Id2 == "Tools").Collection!;
         Assert.Equal(new[] { "Motion", "IO" }, tools.Single(b => b.Version == V("2.0.0")).Tags);
         Assert.Equal("Tools Paket", tools.First().Name!.GetLocalized(new System.Globalization.CultureInfo("de-DE")));
+        Assert.IsType<Deployment.Repository.Package.Metadata.PlugIn>(tools.First().Components.Single().Items.Single());
         Assert.Null(await proxy.GetBrowseDataAsync(browse.ETag));
     }
 }

@@ -10,7 +10,7 @@ namespace Deployment.Repository.Package.Metadata
     {
         public override void WriteJson(JsonWriter writer, PackageItem value, JsonSerializer serializer)
         {
-            // Items of other subtypes, including PlugIn, produce no output.
+            // Items of other subtypes produce no output.
             if (value is VisualizationStyle)
             {
                 writer.WriteStartObject();
@@ -23,6 +23,13 @@ namespace Deployment.Repository.Package.Metadata
                 writer.WriteStartObject();
                 writer.WritePropertyName("Type");
                 writer.WriteValue("VisualizationExtensions");
+                writer.WriteEndObject();
+            }
+            else if (value is PlugIn)
+            {
+                writer.WriteStartObject();
+                writer.WritePropertyName("Type");
+                writer.WriteValue("PlugIn");
                 writer.WriteEndObject();
             }
         }
@@ -44,6 +51,9 @@ namespace Deployment.Repository.Package.Metadata
                     break;
                 case "VisualizationExtensions":
                     item = new VisualizationExtensions { };
+                    break;
+                case "PlugIn":
+                    item = new PlugIn { };
                     break;
                 default:
                     throw new JsonSerializationException("Unknown package dependency");
