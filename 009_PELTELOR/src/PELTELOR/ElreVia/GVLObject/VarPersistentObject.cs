@@ -718,7 +718,7 @@ namespace PELTELOR.ElreVia.GVLObject
 						int i = 0;
 						foreach (string stAttributes in astrAttributeKeytTemp)
 						{
-							string stAttributeValue = var.AttributesValue[i];
+							string stAttributeValue = var.AttributesValue[i++];
 							if (bCompilerVersionGreater35730 && stAttributes == CompileAttributes.ATTRIBUTE_COMMENT)
 							{
 								continue;
@@ -749,7 +749,6 @@ namespace PELTELOR.ElreVia.GVLObject
 								stAttribute = string.Format(stAttributeValueFormat, stAttributes, stAttributeValue);
 							}
 							builder.AppendLine("{" + stAttribute + "}");
-							i++;
 						}
 					}
 
