@@ -849,6 +849,10 @@ namespace PELTELOR.ElreVia.GVLObject
                             // of 2.
                             pv.GapBefore = varPersActual.DataLocation.Offset - (prevVarPers.DataLocation.Offset + gapBefore);
                         }
+                        else
+                        {
+                            pv.GapBefore = 0;
+                        }
                     }
                     // Advances even when no stored entry matched, so gaps are always measured from
                     // the directly preceding variable.
