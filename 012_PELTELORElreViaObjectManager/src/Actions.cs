@@ -540,6 +540,7 @@ namespace PELTELOR.ElreVia.ObjectManager
 					// it wasn't a merge
 					// -> remove the object
 					DoRemoveObjectRecurs(_nProjectHandle, data.NewGuid, data.NewGuid);
+					data.NewGuid = Guid.Empty;
 				}
 			}
 
@@ -615,8 +616,8 @@ namespace PELTELOR.ElreVia.ObjectManager
 		{
 			foreach (MultiAddUndoData data in _dataList)
 			{
-				// Every redo starts from a state without these objects; undo does not reset
-				// NewGuid.
+				// Every redo starts from a state without these objects; undo resets NewGuid after
+				// removing an added object.
 				Debug.Assert(data.NewGuid == Guid.Empty);
 				try
 				{
@@ -639,8 +640,6 @@ namespace PELTELOR.ElreVia.ObjectManager
 			// ObjectAdded event is raised in the third pass.
 			foreach (MultiAddUndoData data in _dataList)
 			{
-				// dereference object for optimal "garbage collection"
-				data.PastedObject = null;
 				if (data.NewGuid != Guid.Empty)
 				{
 					try
@@ -652,6 +651,8 @@ namespace PELTELOR.ElreVia.ObjectManager
 						data.Info.ExceptionDuringEvent(ex);
 					}
 				}
+				// dereference object for optimal "garbage collection"
+				data.PastedObject = null;
 			}
 
 			// Tell the world we've finally done it!
