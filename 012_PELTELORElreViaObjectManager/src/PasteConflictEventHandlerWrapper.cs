@@ -52,6 +52,7 @@ namespace PELTELOR.ElreVia.ObjectManager
         conflicts[i].Overwrite = e.GetOverwriteFlag(i);
       }
       var eventArgs = new PSPasteConflictEventArgs(conflicts);
+      eventArgs.Cancel = e.Cancel;
 
       _handler(sender, eventArgs);
 
