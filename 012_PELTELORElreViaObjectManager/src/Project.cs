@@ -1242,6 +1242,8 @@ namespace PELTELOR.ElreVia.ObjectManager
                         }
                         catch
                         {
+                            if (reporter == null && profile == null)
+                                throw;
                             if (reporter != null)
                             {
                                 reporter.SetCurrentObject(_nProjectHandle, metaObject.ObjectGuid);
@@ -1286,12 +1288,35 @@ namespace PELTELOR.ElreVia.ObjectManager
                         // with unserializable data!
                         string stMetaPath = GetWorkingFilePath(metaObject.ObjectGuid.ToString(), EXT_META);
                         string stObjectPath = GetWorkingFilePath(metaObject.ObjectGuid.ToString(), EXT_OBJECT);
-                        using (Stream metaStream = AuthFile.Create(stMetaPath))
+                        using (ChunkedMemoryStream metaMem = new ChunkedMemoryStream())
                         {
-                            using (Stream objectStream = AuthFile.Create(stObjectPath))
+                            using (ChunkedMemoryStream objectMem = new ChunkedMemoryStream())
                             {
-                                SaveToStream(metaStream, metaObject, metaObject.ObjectGuid, true, profile, reporter, false);
-                                SaveToStream(objectStream, metaObject.Object, metaObject.ObjectGuid, true, profile, reporter, false);
+                                SaveToStream(metaMem, metaObject, metaObject.ObjectGuid, true, profile, reporter, false);
+                                SaveToStream(objectMem, metaObject.Object, metaObject.ObjectGuid, true, profile, reporter, false);
+                                metaMem.Position = 0;
+                                objectMem.Position = 0;
+                                if (profile != null)
+                                {
+                                    using (Stream metaStreamOutput = archive.CreateEntry(GetZipEntryPath(metaObject.ObjectGuid.ToString(), EXT_META), flag).Open())
+                                    {
+                                        CopyStream(metaMem, metaStreamOutput);
+                                    }
+                                    using (Stream objectStreamOutput = archive.CreateEntry(GetZipEntryPath(metaObject.ObjectGuid.ToString(), EXT_OBJECT), flag).Open())
+                                    {
+                                        CopyStream(objectMem, objectStreamOutput);
+                                    }
+                                    NotifyTaskProgress(progress, metaObject.Name);
+                                    continue;
+                                }
+                                using (Stream metaStream = AuthFile.Create(stMetaPath))
+                                {
+                                    CopyStream(metaMem, metaStream);
+                                }
+                                using (Stream objectStream = AuthFile.Create(stObjectPath))
+                                {
+                                    CopyStream(objectMem, objectStream);
+                                }
                             }
                         }
                     }
