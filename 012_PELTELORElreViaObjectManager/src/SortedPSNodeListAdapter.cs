@@ -134,13 +134,13 @@ namespace PELTELOR.ElreVia.ObjectManager
           }
           else
           {
-            return Index-other.Index;
+            return Index!=other.Index ? Index-other.Index : Position-other.Position;
           }
         }
         else
         {
-          // Cousins are ordered by their parents; if the parents compare equal, or both are
-          // missing, this returns 0.
+          // Cousins are ordered by their parents; if both are missing, the parents' GUIDs and
+          // then the input order decide.
           if(Parent != null && other.Parent != null)
           {
             int nCompareResult = Parent.CompareTo(other.Parent);
@@ -158,7 +158,8 @@ namespace PELTELOR.ElreVia.ObjectManager
             return 1;
           }
         }
-        return 0;
+        int nGuidCompare = own_parentGuid.CompareTo(other_parentGuid);
+        return nGuidCompare != 0 ? nGuidCompare : Position-other.Position;
       } //IComparable<PSNodeAndPosition>/CompareTo
 
     } //PSNodeAndPosition
