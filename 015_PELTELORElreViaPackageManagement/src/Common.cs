@@ -118,7 +118,7 @@ namespace PELTELOR.ElreVia.PackageManagement
         /// <returns>The path name of the directory that contains the assembly.</returns>
         public static string GetCurrentExecutingDirectory(this Assembly assembly)
         {
-            return LongPath.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
+            return LongPath.GetDirectoryName(new Uri(assembly.CodeBase).LocalPath);
         }
 
         internal static bool IsLocalPath(String stUrl)
