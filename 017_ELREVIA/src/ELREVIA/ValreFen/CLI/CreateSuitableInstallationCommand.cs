@@ -34,12 +34,14 @@ public sealed class CreateSuitableInstallationCommand : Command
 
     // take the highest version.
     var mostRecentTarget = sortedTargets.FirstOrDefault();
-
+    if (mostRecentTarget == null)
+    {
+      console.Error.WriteLine("No installation target is available.");
+      return ReturnValues.Failed;
+    }
 
     // start the installation target
-    console.Out.Write("Create suitable installation for version " + mostRecentTarget!.InstallerVersion + " ... ");
-    // When no target provider supplies any target, mostRecentTarget is null and the null-forgiving
-    // operator above does not stop the exception on this dereference.
+    console.Out.Write("Create suitable installation for version " + mostRecentTarget.InstallerVersion + " ... ");
     await mostRecentTarget.CreateInstallationAsync();
     console.Out.WriteLine("Done.");
     return ReturnValues.Success;
