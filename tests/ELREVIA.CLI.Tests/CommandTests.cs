@@ -150,6 +150,8 @@ public class CommandTests
         Assert.Equal(0, (await Run("--installAddOn", "--location", dir, "--id", "1001")).Code);
         Assert.Equal(["1001.1.2.0.package"], Directory.GetFiles(Path.Combine(dir, "AddOns")).Select(Path.GetFileName));
         Assert.Equal(1, (await Run("--installAddOn", "--location", dir, "--id", "9999")).Code);
+        Assert.Equal(1, (await Run("--installAddOn", "--location", dir, "--id", "1001", "--version", "1.1.5")).Code);
+        Assert.Equal(["1001.1.2.0.package"], Directory.GetFiles(Path.Combine(dir, "AddOns")).Select(Path.GetFileName));
     }
 
     [Fact]

@@ -36,9 +36,9 @@ public sealed class InstallAddOnCommand : Command
     channel = await Common.ParseChannel(channel, channelFile, console) ?? PackageRepository.OnlineChannel;
     var installation = Common.GetInstallation(ServiceContainer.ServiceProvider.GetService<IInstallationTarget>(), location, console);
     var packageKey = Common.ParsePackageKey(id);
-    // Without a version, the version in the id is used. With one, a range "ID_VERSION - version"
-    // is built, e.g. "A/1.0" with "2.0" gives "1.0.0 - 2.0".
-    version = version == null || version == string.Empty ? packageKey!.Version.ToString() : packageKey.Version + " - " + version;
+    // Without a version, the version in the id is used. With one, only that exact version is
+    // used, as the range "version - version", e.g. "A/1.0" with "2.0" gives "2.0 - 2.0".
+    version = version == null || version == string.Empty ? packageKey!.Version.ToString() : version + " - " + version;
     // The return value of InstallPackages decides the exit code; an exception is not turned into
     // Failed here.
     if (await installation.InstallPackages(packageKey!.ToString(), version, interactive, channel))
