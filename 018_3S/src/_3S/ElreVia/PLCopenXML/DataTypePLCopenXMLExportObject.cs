@@ -105,7 +105,7 @@ namespace PELTELOR.ElreVia.PLCopenXML {
 					writer.WriteStartElement("EnumValue");
 					writer.WriteElementString("Name", enumValue.Key);
 					writer.WriteStartElement("Documentation");
-					writer.WriteStartElement("xhtml");
+					writer.WriteStartElement("xhtml", "http://www.w3.org/1999/xhtml");
 					// Each value's text is placed in an XHTML element so readers treat it as
 					// documentation markup.
 					writer.WriteAttributeString("xmlns", "http://www.w3.org/1999/xhtml");
