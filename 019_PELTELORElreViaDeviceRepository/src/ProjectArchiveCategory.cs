@@ -247,11 +247,16 @@ namespace PELTELOR.ElreVia.DeviceRepository
 				stArchiveFile = System.IO.Path.GetTempFileName();
 				try
 				{
-					// If packing fails, the temp file is still streamed. It is usually empty, so
-					// the archive item gets no usable zip and no exception is raised.
+					// If packing fails, the temp file is removed and the error is passed on to the
+					// caller.
 					AuthFile.PackIntoZip(stArchiveFile, astDeviceFiles, entryNames);
 				}
-				catch { }
+				catch
+				{
+					if (LongPathFile.Exists(stArchiveFile))
+						LongPathFile.Delete(stArchiveFile, false, false);
+					throw;
+				}
 
 				System.IO.FileStream fileStream = null;
 				try
