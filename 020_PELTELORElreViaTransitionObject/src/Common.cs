@@ -44,13 +44,13 @@ namespace PELTELOR.ElreVia.TransitionObject
 			IScanner scanner = APEnvironment.LanguageModelMgr.CreateScanner(snippet, false, false, false, false);
 			IToken token = new Token();
 
-			// Only the first operator token decides: PROGRAM rejects the parent and any other
+			// Only the first operator token decides: FUNCTION rejects the parent and any other
 			// operator accepts it. A declaration with no operator token is accepted.
 			while(scanner.GetNext(ref token) != TokenType.EOF)
 			{
 				if(token.Type == TokenType.Operator)
 				{
-					if(scanner.GetOperator(token) == Operator.Program)
+					if(scanner.GetOperator(token) == Operator.Function)
 						return false;
 					break;
 				}
