@@ -91,6 +91,7 @@ namespace PELTELOR.ElreVia.OnlineHelp
 
             bool bisWebResponding = false;
             HttpWebResponse webResponse = null;
+            HttpStatusCode statusCode = 0;
             try
             {
                 HttpWebRequest httpRequest = WebRequest.Create(OptionsHelper.OnlineHelpServer) as HttpWebRequest;
@@ -99,6 +100,7 @@ namespace PELTELOR.ElreVia.OnlineHelp
                 // 10 becomes 10000.
                 httpRequest.Timeout = WebHelpClient.OnlineTimeoutSeconds * 1000; ;
                 webResponse = httpRequest.GetResponse() as HttpWebResponse;
+                statusCode = webResponse.StatusCode;
                 webResponse.Close();
             }
             catch (WebException e)
@@ -124,7 +126,7 @@ namespace PELTELOR.ElreVia.OnlineHelp
             {
                 // These codes count as a reachable server; any other successful code leaves
                 // bisWebResponding false and the method returns null.
-                switch (webResponse.StatusCode)
+                switch (statusCode)
                 {
                     case HttpStatusCode.OK: // HTTP_STATUS_OK
                     case HttpStatusCode.MultipleChoices: // ERROR_HTTP_MIXED_REPLACE 
@@ -231,12 +233,17 @@ namespace PELTELOR.ElreVia.OnlineHelp
                 {
                     commandLine.AppendFormat(" --logfile=\"{0}\"", stLogFile);
                 }
-                s_nRemoteOnlineHelpProcessId = Process.Start(stRemoteOnlineHelp, commandLine.ToString()).Id;
+                Process remoteProcess = Process.Start(stRemoteOnlineHelp, commandLine.ToString());
+                s_nRemoteOnlineHelpProcessId = remoteProcess.Id;
 
                 // wait till OnlineHelp is ready to accept connections
-                while (AuthFile.Exists(stAuthFile))
+                while (AuthFile.Exists(stAuthFile) && !remoteProcess.HasExited)
                 {
                     Thread.Sleep(500);
+                }
+                if (remoteProcess.HasExited)
+                {
+                    throw new InvalidOperationException("OnlineHelp2.exe exited before it was ready.");
                 }
 
                 RemoteOnlineHelpClient remoteOnlineHelpClient = new RemoteOnlineHelpClient(stRemoteOnlineHelp);
