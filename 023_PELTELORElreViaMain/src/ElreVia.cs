@@ -351,7 +351,18 @@ namespace PELTELOR.ElreVia.Main
 
                 // Plug-in loading and license checks run on a worker thread. This loop keeps
                 // pumping messages so the wait form stays responsive until that thread ends.
-                Thread t = new Thread(() => InitializeComponentManager(cmdLine));
+                Thread t = new Thread(() =>
+                {
+                    try
+                    {
+                        InitializeComponentManager(cmdLine);
+                    }
+                    finally
+                    {
+                        // Posts a message so the waiting UI thread wakes up when this thread ends.
+                        pleaseWait.BeginInvoke(new Action(() => { }));
+                    }
+                });
                 t.Name = "Initialize Component Manager";
 
                 t.Start();
@@ -518,6 +529,7 @@ namespace PELTELOR.ElreVia.Main
 
                         var process = Process.Start(info);
                         var stream = process.StandardOutput;
+                        process.BeginErrorReadLine();
 
                         string stDetailedErrors = "";
                         string stLine = "";
@@ -556,7 +568,10 @@ namespace PELTELOR.ElreVia.Main
                                 if (MessageBox.Show(stErrorMessage + Environment.NewLine + stDetailedErrors + Environment.NewLine + Resources.ClearDeferred, "", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                                 {
                                     info.Arguments = "-cldi=\"true\"";
-                                    Process.Start(info).WaitForExit();
+                                    var clearProcess = Process.Start(info);
+                                    clearProcess.BeginOutputReadLine();
+                                    clearProcess.BeginErrorReadLine();
+                                    clearProcess.WaitForExit();
                                 }
                             }
                         }
