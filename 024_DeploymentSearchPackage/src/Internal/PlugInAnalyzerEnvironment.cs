@@ -51,7 +51,13 @@ namespace Deployment.Search.Package.Internal
 
             // The token is rendered as uppercase hex without dashes, e.g. bytes B7 7A become
             // "B77A"; the comparison ignores case, so lowercase tokens in the list still match.
-            string token = BitConverter.ToString(assemblyName.GetPublicKeyToken()).Replace("-", "");
+            byte[] publicKeyToken = assemblyName.GetPublicKeyToken();
+            if (publicKeyToken == null)
+            {
+                return false;
+            }
+
+            string token = BitConverter.ToString(publicKeyToken).Replace("-", "");
             return _nameToToken.TryGetValue(assemblyName.Name, out string value) && string.Equals(token, value, StringComparison.OrdinalIgnoreCase);
         }
     }
