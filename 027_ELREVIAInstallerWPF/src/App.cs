@@ -178,20 +178,20 @@ namespace ELREVIA.Installer.WPF
         }
 
         [ExcludeFromCodeCoverage]
-        protected override async void OnExit(ExitEventArgs e)
+        protected override void OnExit(ExitEventArgs e)
         {
             IFileSystem fileSystem = AppServices.ServiceProvider.GetRequiredService<IFileSystem>();
 
             ILoggerFactory loggerFactory = AppServices.ServiceProvider.GetRequiredService<ILoggerFactory>();
             // Logs are written to file before the host stops, while the logger factory is still
             // usable.
-            await loggerFactory.WriteToFile(fileSystem);
+            Task.Run(() => loggerFactory.WriteToFile(fileSystem)).GetAwaiter().GetResult();
 
             // Disposal of the provider and the single-instance handle only happens when the
             // provider is an IHost.
             if(AppServices.AppHost is IHost host)
             {
-                await host.StopAsync(TimeSpan.FromSeconds(2));
+                Task.Run(() => host.StopAsync(TimeSpan.FromSeconds(2))).GetAwaiter().GetResult();
                 if (AppServices.ServiceProvider is IDisposable disposable)
                 {
                     disposable.Dispose();
