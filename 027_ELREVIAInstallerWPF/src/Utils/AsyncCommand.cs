@@ -54,9 +54,9 @@ public partial class AsyncCommand : IAsyncCommand, ICommand
 
     void ICommand.Execute(object? parameter)
     {
-        // Started without awaiting, so exceptions from the action are not observed by this call.
+        // Started without awaiting; the safe wrapper observes exceptions and resets elevation.
         if (CanExecute())
-            _ = ExecuteAsync();
+            _ = FireAndForgetSafeAsync(ExecuteAsync());
     }
 
     public async Task FireAndForgetSafeAsync(Task task)
