@@ -77,13 +77,12 @@ public class ProjectInspector(FileInfo project)
                     }
                     else
                     {
-                        // The filter keeps only items already in matchingTypeInstallations and
-                        // then removes them by ID, so this sequence is empty as written.
+                        // The filter keeps installations that match a profile folder and are not
+                        // already in matchingTypeInstallations, compared by ID.
                         var matchingInstallations = localInstallations!
                             .Where(local => inspectionData!.installationTypeInfo!
                                 .Select(inst => inst.Profile)
-                                .Any(profile => local.MatchesCustomizationDistributionFolder(profile)
-                                && local.MatchesCustomizationToolsVersion(inspectionData!.installationTypeInfo!.First(inst => inst.Profile == profile).ToolsVersion)))
+                                .Any(profile => local.MatchesCustomizationDistributionFolder(profile)))
                             .Where(local => matchingTypeInstallations.Cast<Installation>().All(inst => inst.ID != local.ID));
 
                         var matching = matchingInstallations.Select(local => new
