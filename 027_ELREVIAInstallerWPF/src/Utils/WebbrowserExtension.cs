@@ -39,8 +39,12 @@ public static class WebbrowserExtension
     private static async void OnHtmlChanged(DependencyObject dependencyObject, DependencyPropertyChangedEventArgs dependencyPropertyChangedEventArgs)
     {
         var webBrowser = (WebView2)dependencyObject;
-        // A null new value, such as when the property is cleared, throws here.
-        var html = dependencyPropertyChangedEventArgs.NewValue.ToString();
+        // A null new value, such as when the property is cleared, leaves the current page as it is.
+        var html = dependencyPropertyChangedEventArgs.NewValue?.ToString();
+        if (html == null)
+        {
+            return;
+        }
 
         // The core must exist before navigation, otherwise NavigateToString and Source cannot be
         // used.
@@ -51,7 +55,11 @@ public static class WebbrowserExtension
     private static async void OnUriChanged(DependencyObject dependencyObject, DependencyPropertyChangedEventArgs dependencyPropertyChangedEventArgs)
     {
         var webBrowser = (WebView2)dependencyObject;
-        var uri = dependencyPropertyChangedEventArgs.NewValue.ToString();
+        var uri = dependencyPropertyChangedEventArgs.NewValue?.ToString();
+        if (uri == null)
+        {
+            return;
+        }
 
         await webBrowser.EnsureCoreWebView2Async(null);
         // A relative or malformed string throws UriFormatException inside the async void handler.
