@@ -68,6 +68,8 @@ namespace ELREVIA.Installer.WPF.ViewModels
         {
             Reset();
             IsLoading = true;
+            try
+            {
             // Yields so the loading state can show before the heavy work starts.
             await Task.Yield();
             switch (parameter)
@@ -197,7 +199,11 @@ namespace ELREVIA.Installer.WPF.ViewModels
                     break;
                 }
             }
-            IsLoading = false;
+            }
+            finally
+            {
+                IsLoading = false;
+            }
         }
 
         public override void Standby() => Reset();
