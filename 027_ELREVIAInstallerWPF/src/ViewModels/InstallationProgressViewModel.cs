@@ -176,6 +176,11 @@ namespace ELREVIA.Installer.WPF.ViewModels
                 Environment.Exit((int)ValreFen.Installation.ErrorCodes.CANCELED);
                 return false;
             }
+            catch (Exception ex)
+            {
+                logger.LogError(ex, "Installation failed");
+                return false;
+            }
         }
 
         private void LaunchDownload(PackageInfo[] packages, ObservableTask downloadTask)
