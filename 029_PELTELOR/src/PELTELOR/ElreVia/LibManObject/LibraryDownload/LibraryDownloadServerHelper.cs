@@ -18,7 +18,7 @@ namespace PELTELOR.ElreVia.LibManObject.LibraryDownload {
 
             if (APEnvironment.SecureServerProviders.Any()) {
                 foreach (var prov in APEnvironment.SecureServerProviders) {
-                    result.AddRange(prov.GetServerUrls(ServerUsage.LibraryRepository));
+                    result.AddRange(prov.GetServerUrls(ServerUsage.LibraryDownload));
                 }
             } else {
                 foreach (var val in LibraryDownloadOptionsHelper.LibraryDownloadServers)
