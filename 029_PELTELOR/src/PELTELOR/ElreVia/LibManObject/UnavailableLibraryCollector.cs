@@ -138,7 +138,7 @@ namespace PELTELOR.ElreVia.LibManObject
             var err = item.TryLoad(_ctx);
             // The optional attribute is only re-checked through the loading service when loading
             // failed, so successful loads skip that query.
-            if (err != null && isOptional)
+            if (err != null && !isOptional)
             {
                 isOptional = BasicLoadingService.IsOptional(item);
             }
