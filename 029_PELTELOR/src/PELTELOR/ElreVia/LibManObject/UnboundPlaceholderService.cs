@@ -583,9 +583,12 @@ namespace PELTELOR.ElreVia.LibManObject
                     _delayedPlaceholders = null;
                 }
                
-                // Runs for every Initialization end, also when nothing was queued, and expects a
-                // primary project at that point.
-                APEnvironment.LibraryLoader.CloseUnusedLibraryProjects(APEnvironment.Engine.Projects.PrimaryProject.Handle);
+                // Runs for every Initialization end, also when nothing was queued, as long as a
+                // primary project is open at that point.
+                if (APEnvironment.Engine.Projects.PrimaryProject != null)
+                {
+                    APEnvironment.LibraryLoader.CloseUnusedLibraryProjects(APEnvironment.Engine.Projects.PrimaryProject.Handle);
+                }
             }
 
             // Any stage end returns to Synchronization, so resolution is immediate again until the
