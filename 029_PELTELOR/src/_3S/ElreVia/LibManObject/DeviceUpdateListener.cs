@@ -75,7 +75,7 @@ namespace PELTELOR.ElreVia.LibManObject {
 			// devices must not overwrite the snapshot taken before the change.
 			if (!CurrentMainDevice.HasValue) {
 				IMetaObjectStub rootMO = APEnvironment.DeviceMgr.GetPlcDevice(project.Handle, e.ObjectGuid);
-				if (rootMO != null) {
+				if (rootMO != null && rootMO.ObjectGuid == e.ObjectGuid) {
 					DevicePlaceholdersBeforeDeviceChange = GetAllPlaceholdersBelowDevice(project.Handle, rootMO.ObjectGuid);
 					CurrentMainDevice = rootMO.ObjectGuid;
 				}
