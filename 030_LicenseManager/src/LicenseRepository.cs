@@ -22,26 +22,14 @@ namespace LicenseManager
 
         public LicenseRepository()
         {
-            // With no usable settings entry the path is empty, and the existence check and file
-            // creation below run with that empty path.
+            // With no usable settings entry the path is empty, and the file creation below is
+            // skipped until Initialize supplies a path.
             _stRepositoryPath = RepositoryPath;
 
             // ensure repository is setup
-            if (!AuthFile.Exists(_stRepositoryPath))
+            if (!string.IsNullOrEmpty(_stRepositoryPath))
             {
-                // A new repository holds only an empty Tickets root, which the add, remove and
-                // read calls select by that name.
-                using (AuthFileStream sw = AuthFile.Create(_stRepositoryPath))
-                {
-                    XmlWriter xw = XmlWriter.Create(sw);
-
-                    xw.WriteStartDocument();
-                    xw.WriteStartElement("Tickets");
-                    xw.WriteEndElement();
-
-                    xw.Flush();
-                    xw.Close();
-                }
+                EnsureRepositoryFile();
             }
         }
 
@@ -91,6 +79,27 @@ namespace LicenseManager
             if (!string.IsNullOrEmpty(stRepositoryPath))
             {
                 _stRepositoryPath = stRepositoryPath;
+                EnsureRepositoryFile();
+            }
+        }
+
+        private void EnsureRepositoryFile()
+        {
+            if (!AuthFile.Exists(_stRepositoryPath))
+            {
+                // A new repository holds only an empty Tickets root, which the add, remove and
+                // read calls select by that name.
+                using (AuthFileStream sw = AuthFile.Create(_stRepositoryPath))
+                {
+                    XmlWriter xw = XmlWriter.Create(sw);
+
+                    xw.WriteStartDocument();
+                    xw.WriteStartElement("Tickets");
+                    xw.WriteEndElement();
+
+                    xw.Flush();
+                    xw.Close();
+                }
             }
         }
 

@@ -63,6 +63,23 @@ public class LicensingTests
     }
 
     [Fact]
+    public void RepositoryWithoutSettingsStoresTicketsAtTheInitializedPath()
+    {
+        var stFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
+        try
+        {
+            var repository = Create<ILicenseRepository>("{8E9708A1-9E3E-4AF4-AA0F-C123090391AA}");
+            repository.Initialize(stFile);
+            Assert.True(repository.AddTicket(Ticket));
+            Assert.Equal(new[] { Ticket }, repository.Tickets);
+        }
+        finally
+        {
+            File.Delete(stFile);
+        }
+    }
+
+    [Fact]
     public void ActivationIsRefusedByTheLicenseServer()
     {
         var performer = Create<ILicenseActivationPerformer>("{7F313A53-17A3-4F7F-A62A-E1F756523F38}");
