@@ -296,11 +296,11 @@ namespace PELTELOR.ElreVia.ProjectCompare
       switch (nColumnIndex)
       {
         case 0:
-          // Throws when the side is null, as on the empty side of added or deleted rows.
-          return _leftNode.GetString();
+          // Returns an empty string when the side is null, as on the empty side of added or deleted rows.
+          return _leftNode != null ? _leftNode.GetString() : string.Empty;
 
         case 1:
-          return _rightNode.GetString();
+          return _rightNode != null ? _rightNode.GetString() : string.Empty;
 
         default:
           return string.Empty;

@@ -44,6 +44,8 @@ public class ProjectCompareTests
             // Objects pair by name only; an added or deleted object counts with each of its lines, a changed one by its changed line.
             Assert.Equal(new[] { "Added:Added/", "Deleted:/Deleted", "Equal:Motor/Motor", "Equal:Same/Same" }, view.Model.RootNodes.Select(Row));
             Assert.Equal(new[] { 2, 2, 1 }, new[] { view.Model.AdditionsCount, view.Model.DeletionsCount, view.Model.ChangesCount });
+            // An added object has no right side: its tool tip there is empty.
+            Assert.Equal(new[] { "Added", "" }, new[] { 0, 1 }.Select(view.Model.RootNodes.First().GetToolTipText));
             for (int i = 0; i < 6; i++)
                 view.GoToNextDiff();
             Assert.Equal("Opposite:a := 2;/a := 1;", Row(view.CurrentDiff));
