@@ -659,7 +659,7 @@ namespace PELTELOR.ElreVia.ObjectManager
 			// This way we make sure all MergeTargetChanged events have been called before ObjectChanged events, as collected in
 			// event.EventArgs.AddedObject.InstanceProperties.ObjectChanges.
 			// NB: Single adds hold back their ObjectChanged event until the entire add has been completed, so we better do
-			//     the same for multiple adds. Before  #16718 was fixed, multiple adds would fire their events immediately.
+			//     the same for multiple adds.
 			foreach (MultiAddUndoData data in _dataList)
 			{
 				if (data.EventArgs != null)
