@@ -20,7 +20,7 @@ namespace ELREVIA.InstallerIntegration.RequiredAddOns
         private delegate void AddMessagesDelegate(IEnumerable<IMessage> msgs);
         private static readonly Version EmptyVersion = new Version();
         private readonly Task _task;
-        private readonly CancellationTokenSource _tcs = null;
+        private readonly CancellationTokenSource _cts = null;
         private readonly ConcurrentQueue<RequiredAddOnsAction> _queuedActions = new ConcurrentQueue<RequiredAddOnsAction>();
         private readonly ConcurrentDictionary<string, IAddOnInformation[]> _cache = new ConcurrentDictionary<string, IAddOnInformation[]>();
         private IAddOnInformation[] _requiredAddons = Array.Empty<IAddOnInformation>();
@@ -30,10 +30,10 @@ namespace ELREVIA.InstallerIntegration.RequiredAddOns
         {
             if (InstallerService.IsInstallerAvailable)
             {
-                _tcs = new CancellationTokenSource();
+                _cts = new CancellationTokenSource();
                 // The task exists only when the installer is available, which is why Dispose uses
                 // null-conditional calls on both fields.
-                _task = Task.Run(() => ProcessQueue(_tcs.Token));
+                _task = Task.Run(() => ProcessQueue(_cts.Token));
             }
 
         }
@@ -199,7 +199,7 @@ namespace ELREVIA.InstallerIntegration.RequiredAddOns
             {
                 if (disposing)
                 {
-                    _tcs?.Cancel();
+                    _cts?.Cancel();
                     // Blocks until the background loop has seen the cancellation and stopped.
                     _task?.Wait();
                 }

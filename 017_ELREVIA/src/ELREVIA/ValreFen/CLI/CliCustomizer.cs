@@ -22,9 +22,9 @@ namespace ELREVIA.ValreFen.CLI
 			{
 				// Load configured settings
 
-				var plugin = PackageManager.S.FromName(p.SettingsFolder);
+				var provider = PackageManager.S.FromName(p.SettingsFolder);
 
-				var pSettings = setMan.GetSettings(plugin);
+				var pSettings = setMan.GetSettings(provider);
 
 				// And use https with TLS12 for package and update downloads
 
@@ -34,7 +34,7 @@ namespace ELREVIA.ValreFen.CLI
 				pSettings.UseHttps = true;
 				// Without this save, the two flags would apply only to the in-memory settings
 				// object.
-				setMan.SaveSettings(plugin, pSettings);
+				setMan.SaveSettings(provider, pSettings);
 			}
 		}
 	}
