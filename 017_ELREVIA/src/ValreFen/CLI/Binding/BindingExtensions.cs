@@ -40,7 +40,7 @@ public static class BindingExtensions
             if (found.Count == 1)
                 return found[0];
             console.Error.WriteLine(found.Count == 0 ? "No installation found." : $"{found.Count} installations found; give {Constants.AdditionalFolderOption}.");
-            return (Installation?)null;
+            return null;
         });
 
     /// <summary>Numbers separated by commas, semicolons or blanks.</summary>
