@@ -59,7 +59,7 @@ namespace ELREVIA.ValreFen.CLI
 
                 console.ResetTerminalForeground();
 
-                return canCreate ? 0 : 1;
+                return canCreate ? ReturnValues.Success : ReturnValues.Failed;
             });
         }
     }

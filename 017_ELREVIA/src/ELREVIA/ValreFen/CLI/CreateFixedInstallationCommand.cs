@@ -207,7 +207,7 @@ namespace ELREVIA.ValreFen.CLI
                 if (location is null)
                 {
                     console.Error.WriteLine("Not able to resolve an installation location.");
-                    return 1;
+                    return ReturnValues.Failed;
                 }
 
                 // An empty name is treated like no name: it falls back to the entry assembly name,
@@ -235,10 +235,10 @@ namespace ELREVIA.ValreFen.CLI
                 // The factory callback marks the installation as internal priority and applies the
                 // chosen name.
                 var installation = await factory.CreateAsync(id.Resolve(system),
-                    location, addons, manager =>
+                    location, addons, options =>
                 {
-                    manager.Priority = Priority.Internal;
-                    manager.Name = name;
+                    options.Priority = Priority.Internal;
+                    options.Name = name;
                 });
 
                 // Empty start args are passed on as null.
@@ -246,7 +246,7 @@ namespace ELREVIA.ValreFen.CLI
 
                 installation.Create(startArgs);
 
-                return 0;
+                return ReturnValues.Success;
             });
         }
     }

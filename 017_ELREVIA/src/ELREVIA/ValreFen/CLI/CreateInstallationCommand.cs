@@ -217,7 +217,7 @@ namespace ELREVIA.ValreFen.CLI
 							console.Out.WriteLine(string.Format(Strings.DownloadFailed, addOnPackageIds.ListAddOnPackageIds()));
 							// A failed add-on download returns 1, while errors caught below return
 							// -1, so callers can tell the two cases apart.
-							return 1;
+							return ReturnValues.Failed;
 						}
 					}
 				}
@@ -248,7 +248,7 @@ namespace ELREVIA.ValreFen.CLI
 				return -1;
 			}
 
-			return 0;
+			return ReturnValues.Success;
 		}
 
 		/// <summary>
@@ -265,10 +265,10 @@ namespace ELREVIA.ValreFen.CLI
 				// Only a setup that defines an additional folder can be paired with the
 				// no-additional-folder option.
 				console.Error.WriteLine(string.Format(Strings.SwitchesMutualExclusiveError, Strings.NoAdditionalFolderOptionDescription, Strings.AdditionalFolderOptionDescription));
-				return 1;
+				return ReturnValues.Failed;
 			}
 
-			return 0;
+			return ReturnValues.Success;
 		}
 	}
 }

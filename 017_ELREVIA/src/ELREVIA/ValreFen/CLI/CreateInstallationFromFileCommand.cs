@@ -81,10 +81,10 @@ namespace ELREVIA.ValreFen.CLI
 			{
 				console.Error.WriteLine($"{installationResult.Exception}");
 				// An installation failure returns 1, while a failed path check returns -1.
-				return 1;
+				return ReturnValues.Failed;
 			}
 
-			return 0;
+			return ReturnValues.Success;
 		}
 	}
 }

@@ -75,12 +75,12 @@ namespace ELREVIA.ValreFen.CLI
                 var installation = await this
                     .GetInstallation(console, channelFile, channel, location, system).ToTask();
                 if (installation == null)
-                    return 1;
+                    return ReturnValues.Failed;
 
                 console.SuppressContinuousOutput();
                 var info = await GetInfoAsync(installation, channel, system);
                 await console.WriteAllText(outputfile, info.ToString());
-                return 0;
+                return ReturnValues.Success;
             });
         }
 

@@ -66,7 +66,7 @@ namespace ELREVIA.ValreFen.CLI
                 var installation = await this
                     .GetInstallation(console, channelFile, channel, location, system).ToTask();
                 if (installation == null)
-                    return 1;
+                    return ReturnValues.Failed;
 
                 var channelProvider = new ChannelProvider(installation, Resources.SharedApp_UpdateChannel, Constants.ChannelOption);
                 var channelName = string.IsNullOrEmpty(channel) ? await channelProvider.GetChannelAsync(system).ToTask().ConfigureAwait(false) : channel;
@@ -101,7 +101,7 @@ namespace ELREVIA.ValreFen.CLI
 
                 console.SuppressContinuousOutput();
                 await console.WriteAllText(outputfile, builder.ToString());
-                return 0;
+                return ReturnValues.Success;
             });
         }
     }
