@@ -13,7 +13,6 @@ using System.Linq;
 
 namespace PELTELOR.ElreVia.ObjectManager
 {
-	using ArgNullEx = ArgumentNullException;
 
 	/// <summary>
 	/// Identity is the project handle plus object GUID; the loaded object is cached, may be dropped
@@ -112,12 +111,12 @@ namespace PELTELOR.ElreVia.ObjectManager
 		{
 			if (obj == null)
 			{
-				throw new ArgNullEx("obj");
+				throw new ArgumentNullException("obj");
 			}
 
 			if (stName == null)
 			{
-				throw new ArgNullEx("stName");
+				throw new ArgumentNullException("stName");
 			}
 
 			_nProjectHandle = nProjectHandle;
@@ -244,8 +243,7 @@ namespace PELTELOR.ElreVia.ObjectManager
 			{
 				if (value != null)
 				{
-					GuidToObjectPropertyDictionary tmp = ((GuidToObjectPropertyDictionary)value);
-					PropertyTypeGuids = GetPropertyTypeGuids(tmp);
+					PropertyTypeGuids = GetPropertyTypeGuids((GuidToObjectPropertyDictionary)value);
 				}
 				else
 				{
@@ -290,7 +288,7 @@ namespace PELTELOR.ElreVia.ObjectManager
 		{
 			if (property == null)
 			{
-				throw new ArgNullEx("property");
+				throw new ArgumentNullException("property");
 			}
 
 			// Passing false skips the read-only check, for internal callers that already hold
@@ -668,7 +666,7 @@ namespace PELTELOR.ElreVia.ObjectManager
 			{
 				if (value == null)
 				{
-					throw new ArgNullEx("value");
+					throw new ArgumentNullException("value");
 				}
 
 				_stName = value;
@@ -909,7 +907,7 @@ namespace PELTELOR.ElreVia.ObjectManager
 		{
 			if (obj == null)
 			{
-				throw new ArgNullEx("obj");
+				throw new ArgumentNullException("obj");
 			}
 
 			if (!IsToModify)

@@ -5,7 +5,6 @@ using PELTELOR.ElreVia.Utilities;
 
 namespace PELTELOR.ElreVia.ObjectManager
 {
-	using ArgNullEx = ArgumentNullException;
 
 	/// <summary>
 	/// Represents an object of an unknown type.
