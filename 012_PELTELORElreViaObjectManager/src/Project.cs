@@ -1168,17 +1168,17 @@ namespace PELTELOR.ElreVia.ObjectManager
             try
             {
                 archive = new System.IO.Compression.ZipArchive(stream, System.IO.Compression.ZipArchiveMode.Update, true);
-                System.IO.Compression.CompressionLevel flag = System.IO.Compression.CompressionLevel.NoCompression;
+                System.IO.Compression.CompressionLevel compressionLevel = System.IO.Compression.CompressionLevel.NoCompression;
                 switch (_compressionLevel)
                 {
                     case ProjectCompressionLevel.Disabled:
-                        flag = System.IO.Compression.CompressionLevel.NoCompression;
+                        compressionLevel = System.IO.Compression.CompressionLevel.NoCompression;
                         break;
                     case ProjectCompressionLevel.Fast:
-                        flag = System.IO.Compression.CompressionLevel.Fastest;
+                        compressionLevel = System.IO.Compression.CompressionLevel.Fastest;
                         break;
                     case ProjectCompressionLevel.Maximum:
-                        flag = System.IO.Compression.CompressionLevel.Optimal;
+                        compressionLevel = System.IO.Compression.CompressionLevel.Optimal;
                         break;
                 }
                 
@@ -1298,11 +1298,11 @@ namespace PELTELOR.ElreVia.ObjectManager
                                 objectMem.Position = 0;
                                 if (profile != null)
                                 {
-                                    using (Stream metaStreamOutput = archive.CreateEntry(GetZipEntryPath(metaObject.ObjectGuid.ToString(), EXT_META), flag).Open())
+                                    using (Stream metaStreamOutput = archive.CreateEntry(GetZipEntryPath(metaObject.ObjectGuid.ToString(), EXT_META), compressionLevel).Open())
                                     {
                                         CopyStream(metaMem, metaStreamOutput);
                                     }
-                                    using (Stream objectStreamOutput = archive.CreateEntry(GetZipEntryPath(metaObject.ObjectGuid.ToString(), EXT_OBJECT), flag).Open())
+                                    using (Stream objectStreamOutput = archive.CreateEntry(GetZipEntryPath(metaObject.ObjectGuid.ToString(), EXT_OBJECT), compressionLevel).Open())
                                     {
                                         CopyStream(objectMem, objectStreamOutput);
                                     }
@@ -1327,7 +1327,7 @@ namespace PELTELOR.ElreVia.ObjectManager
                     {
                         Debug.Assert(metaStreamInput != null);
                         string stEntry = GetZipEntryPath(metaObject.ObjectGuid.ToString(), EXT_META);
-                        using (Stream metaStreamOutput = archive.CreateEntry(stEntry, flag).Open())
+                        using (Stream metaStreamOutput = archive.CreateEntry(stEntry, compressionLevel).Open())
                         {
                             CopyStream(metaStreamInput, metaStreamOutput);
                         }
@@ -1339,7 +1339,7 @@ namespace PELTELOR.ElreVia.ObjectManager
                     {
                         Debug.Assert(objectStreamInput != null);
                         string stEntry = GetZipEntryPath(metaObject.ObjectGuid.ToString(), EXT_OBJECT);
-                        using (Stream objectStreamOutput = archive.CreateEntry(stEntry, flag).Open())
+                        using (Stream objectStreamOutput = archive.CreateEntry(stEntry, compressionLevel).Open())
                         {
                             CopyStream(objectStreamInput, objectStreamOutput);
                         }
@@ -1389,7 +1389,7 @@ namespace PELTELOR.ElreVia.ObjectManager
                         if (auxStreamInput != null)
                         {
                             string stEntry = GetZipEntryPath(auxName, EXT_AUXILIARY);
-                            using (Stream auxStreamOutput = archive.CreateEntry(stEntry, flag).Open())
+                            using (Stream auxStreamOutput = archive.CreateEntry(stEntry, compressionLevel).Open())
                             {
                                 CopyStream(auxStreamInput, auxStreamOutput);
                             }
@@ -1406,7 +1406,7 @@ namespace PELTELOR.ElreVia.ObjectManager
                     using (Stream stringTableStream = CreateStreamFromKnownEntry(entry))
                     {
                         Debug.Assert(stringTableStream != null);
-                        using (Stream objectStream = archive.CreateEntry(entry.Name, flag).Open())
+                        using (Stream objectStream = archive.CreateEntry(entry.Name, compressionLevel).Open())
                         {
                             CopyStream(stringTableStream, objectStream);
                         }

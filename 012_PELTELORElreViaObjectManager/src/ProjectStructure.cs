@@ -998,7 +998,7 @@ internal class ProjectStructure : IProjectStructure9
 				changeAction == PSChangeAction.Remove ||
 				changeAction == PSChangeAction.Move)
 			{
-				bool bMerged1 = true;
+				bool bKeep = true;
 
 				// With FastRemoveNoUndo set, this pass is skipped and every Add, Remove and Move
 				// is kept. Implied child changes are then not dropped.
@@ -1017,7 +1017,7 @@ internal class ProjectStructure : IProjectStructure9
 							{
 								//finalChanges[i] is a parent of 'element', don't add 'element' because
 								//it is already implied by finalChanges[i].
-								bMerged1 = false;
+								bKeep = false;
 							}
 							else if (IsParentNode(element.AffectedNode, finalChanges[i].AffectedNode, parentNodeCache))
 							{
@@ -1029,7 +1029,7 @@ internal class ProjectStructure : IProjectStructure9
 					}
 				}
 
-				if (bMerged1)
+				if (bKeep)
 					finalChanges.Add(element);
 			}
 			else

@@ -856,8 +856,8 @@ namespace PELTELOR.ElreVia.GVLObject
 								{
 									if (strNameChecksum.Contains("__"))
 									{
-										int lastindexpixel = strNameChecksum.LastIndexOf("__");
-										strNameChecksum = strNameChecksum.Substring(0, lastindexpixel);
+										int nLastSeparator = strNameChecksum.LastIndexOf("__");
+										strNameChecksum = strNameChecksum.Substring(0, nLastSeparator);
 									}
 								}
 
