@@ -194,7 +194,6 @@ internal class ProjectStructure : IProjectStructure9
 
 			//Add the nodes in one atom to allow a single transaction with validation of
 			//IObjectManager2.ChangeStarted instead of one for each object.
-			//Related to CDS-50661.
 			StructuredView.AddMultipleObjects(svPendingAdditions, ProjectHandle);
 
 			// Results follow the sorted order, shallow levels first, not the order of roots.
@@ -256,7 +255,6 @@ internal class ProjectStructure : IProjectStructure9
 
 			//If there are no "indexed" nodes, keep the original order,
 			//otherwise position indexed nodes before unindexed ones.
-			//Related to CDS-50739.
 			if (x.Index != -1)
 				return -1;
 			if (y.Index != -1)
@@ -880,7 +878,7 @@ internal class ProjectStructure : IProjectStructure9
 					//Preferrably, consolidate events at most locally related.
 					//This ensures that the undo manager recognizes them as belonging together,
 					//necessary when compound action aborts were done after the rename => requery
-					//CDS-8252: Pass tests with "rebuild all" not always successful.
+					//Pass tests with "rebuild all" not always successful.
 					for (int i = consolidatedChanges.Count - 1; i >= 0; i--)
 					{
 						if (consolidatedChanges[i].Action == PSChangeAction.Rename &&

@@ -15,7 +15,7 @@ namespace PELTELOR.ElreVia.PLCopenXML
 	/// Imports a library manager element: registers each listed library or placeholder in the
 	/// library manager under the parent object, then applies customer data and parameter lists.
 	/// </summary>
-	[SuppressMessage("Major Code Smell", "S1200:Classes should not be coupled to too many other classes (Single Responsibility Principle)", Justification = "Will be fixed with CDS-81640")]
+	[SuppressMessage("Major Code Smell", "S1200:Classes should not be coupled to too many other classes (Single Responsibility Principle)")]
 	internal class LibrariesPLCopenXMLImportObject : AbstractPLCopenXMLImportObject
     {
 		/// <summary>
@@ -69,7 +69,7 @@ namespace PELTELOR.ElreVia.PLCopenXML
 			get { return s_stName; }
 		}
 		
-		[SuppressMessage("Critical Code Smell", "S3776:Cognitive Complexity of methods should not be too high", Justification = "Will be fixed with CDS-81640")]
+		[SuppressMessage("Critical Code Smell", "S3776:Cognitive Complexity of methods should not be too high")]
 		public override Guid Import(int nProjectHandle, Guid parentObjectGuid, IPLCopenXMLImportReporter reporter)
 		{
 			// добавляем отдельные библиотеки в менеджер библиотек

@@ -50,7 +50,7 @@ namespace PELTELOR.ElreVia.PLCopenXML {
 			get { return false; }
 		}
 
-		[SuppressMessage("Critical Code Smell", "S3776:Cognitive Complexity of methods should not be too high", Justification = "Will be fixed with CDS-81640")]
+		[SuppressMessage("Critical Code Smell", "S3776:Cognitive Complexity of methods should not be too high")]
 		internal override void Export(XmlWriter writer, IPLCopenXMLExportSettings settings, IPLCopenXMLExportReporter reporter) {
 			writer.WriteStartElement("Libraries");
 

@@ -18,7 +18,7 @@ using PELTELOR.ElreVia.ProjectInfoObject;
 
 namespace PELTELOR.ElreVia.LibManObject
 {
-    [SuppressMessage("Major Code Smell", "S1200:Classes should not be coupled to too many other classes (Single Responsibility Principle)", Justification = "Should be resolved with CDS-78428")]
+    [SuppressMessage("Major Code Smell", "S1200:Classes should not be coupled to too many other classes (Single Responsibility Principle)")]
     public abstract class AbstractFileBasedManagedLibraryRepository : AbstractManagedLibraryRepository
     {
         private const string CACHE_FILE_VERSION = "3-5-15-0";
@@ -997,7 +997,7 @@ namespace PELTELOR.ElreVia.LibManObject
                     Debug.Assert(metaObjectStub != null);
 
                     // The LibraryManager object itself might be stored in a nonroot folder: We only examine the LibrarManager object if it is not stored in a folder.
-                    // This is to avoid the same reference being listed multiple times (CDS-33556).
+                    // This is to avoid the same reference being listed multiple times.
                     if (!typeof(ILibManObject).IsAssignableFrom(metaObjectStub.ObjectType) || metaObjectStub.ParentObjectGuid != Guid.Empty) {
                         continue;
                     }
@@ -1499,7 +1499,7 @@ namespace PELTELOR.ElreVia.LibManObject
         /// a message, and then the entire result is emptied, so callers see either all libraries or
         /// none.
         /// </summary>
-        [SuppressMessage("Critical Code Smell", "S3776:Cognitive Complexity of methods should not be too high", Justification = "Should be resolved with CDS-78428")]
+        [SuppressMessage("Critical Code Smell", "S3776:Cognitive Complexity of methods should not be too high")]
         private static IEnumerable<MessageProvider> CollectCache(string stRoot, out LDictionary<string, IManagedLibrary> cachedLibraries, out LDictionary<Guid, ILibraryCategory> cachedLibraryCategories)
         {
             LList<MessageProvider> messages = new LList<MessageProvider>();

@@ -26,7 +26,7 @@ namespace PELTELOR.ElreVia.LibManObject
 		/// <summary>Managed items are given to the language model as placeholders resolving to themselves.</summary>
 		internal static bool TreatManagedLibManItemsAsPlaceholders => APEnvironment.CompilerVersionMgr.CompilerVersionGreaterEq(3, 5, 0);
 
-		internal static bool UnconditionalFixOfCDS39236() => APEnvironment.CompilerVersionMgr.CompilerVersionGreaterEq(3, 5, 4);
+		internal static bool UseDisplayNameAsPlaceholderName() => APEnvironment.CompilerVersionMgr.CompilerVersionGreaterEq(3, 5, 4);
 
 		internal static string CanonicalizePath(string stPath) => string.IsNullOrEmpty(stPath) ? null : Path.GetFullPath(stPath);
 

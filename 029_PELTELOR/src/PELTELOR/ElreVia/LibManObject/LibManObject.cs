@@ -851,7 +851,7 @@ namespace PELTELOR.ElreVia.LibManObject
 			var plcLogicGuid = Guid.Empty;
 			// The flag is read once per call and widens the display-name rule used for managed
 			// items below.
-			var fTreatManagedLibItemsAsPlaceholders = Common.UnconditionalFixOfCDS39236();
+			var fTreatManagedLibItemsAsPlaceholders = Common.UseDisplayNameAsPlaceholderName();
 
 			// Only the direct parent decides whether the model is tied to a PLC logic or to an
 			// application. Any other parent type leaves both GUIDs empty.
@@ -1614,7 +1614,7 @@ namespace PELTELOR.ElreVia.LibManObject
 
 			var applicationGuid = Guid.Empty;
 			var plcLogicGuid = Guid.Empty;
-			var fTreatManagedLibItemsAsPlaceholders = Common.UnconditionalFixOfCDS39236();
+			var fTreatManagedLibItemsAsPlaceholders = Common.UseDisplayNameAsPlaceholderName();
 
 			if (_metaObject.ParentObjectGuid != Guid.Empty)
 			{
