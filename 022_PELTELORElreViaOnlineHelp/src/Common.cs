@@ -208,14 +208,14 @@ namespace PELTELOR.ElreVia.OnlineHelp
                 }
             }
 
-            string stAuthFile = null;
+            string stSyncFile = null;
             try
             {
                 string stRemoteOnlineHelp = Path.Combine(ComponentManager.Singleton.CommonFolder, "OnlineHelp2.exe");
                 // Random name for the sync file the viewer removes once it accepts connections; it
                 // is also used as the sync handshake token.
-                stAuthFile = Path.GetRandomFileName();
-                AuthFile.Create(stAuthFile).Close();
+                stSyncFile = Path.GetRandomFileName();
+                AuthFile.Create(stSyncFile).Close();
                 string stLogFile = APEnvironment.Engine.CommandLineManager.GetOption("onlinehelplogfile");
                 LStringBuilder commandLine = new LStringBuilder();
                 // Passes our process id to the viewer as --pid.
@@ -226,7 +226,7 @@ namespace PELTELOR.ElreVia.OnlineHelp
                 {
                     commandLine.AppendFormat(" --fallbackrootchm=\"{0}\"", OnlineHelpFallbackRootChm);
                 }
-                commandLine.AppendFormat(" --syncfile=\"{0}\"", stAuthFile);
+                commandLine.AppendFormat(" --syncfile=\"{0}\"", stSyncFile);
                 commandLine.AppendFormat(" --culture=\"{0}\"", onlineHelpCultureInfo);
                 commandLine.AppendFormat(" --extensionfolder=\"{0}\"", OnlineHelpExtensionFolder);
                 if (!string.IsNullOrEmpty(stLogFile))
@@ -237,7 +237,7 @@ namespace PELTELOR.ElreVia.OnlineHelp
                 s_nRemoteOnlineHelpProcessId = remoteProcess.Id;
 
                 // wait till OnlineHelp is ready to accept connections
-                while (AuthFile.Exists(stAuthFile) && !remoteProcess.HasExited)
+                while (AuthFile.Exists(stSyncFile) && !remoteProcess.HasExited)
                 {
                     Thread.Sleep(500);
                 }
@@ -273,11 +273,11 @@ namespace PELTELOR.ElreVia.OnlineHelp
                 // during cleanup are ignored.
                 try
                 {
-                    if (stAuthFile != null)
+                    if (stSyncFile != null)
                     {
-                        if (AuthFile.Exists(stAuthFile))
+                        if (AuthFile.Exists(stSyncFile))
                         {
-                            AuthFile.Delete(stAuthFile);
+                            AuthFile.Delete(stSyncFile);
                         }
                     }
                 }
@@ -451,10 +451,10 @@ namespace PELTELOR.ElreVia.OnlineHelp
         internal static IOnlineHelpService CreateOnlineHelpService()
         {
             // An OEM-configured service type guid takes precedence over the built-in service.
-            if (((PELTELOR.ElreVia.Core.IEngine3)APEnvironment.Engine).OEMCustomization.HasValue("Frame", "OnlineHelpService"))
+            if (APEnvironment.Engine.OEMCustomization.HasValue("Frame", "OnlineHelpService"))
             {
                 return APEnvironment.CreateOnlineHelpService(
-                    (Guid)((PELTELOR.ElreVia.Core.IEngine3)APEnvironment.Engine).OEMCustomization.GetValue("Frame", "OnlineHelpService"));
+                    (Guid)APEnvironment.Engine.OEMCustomization.GetValue("Frame", "OnlineHelpService"));
             }
             return new OnlineHelpService();
         }
