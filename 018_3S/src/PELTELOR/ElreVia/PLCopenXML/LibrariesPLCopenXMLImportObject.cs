@@ -440,11 +440,11 @@ namespace PELTELOR.ElreVia.PLCopenXML
 					}
 
 					// добавляем манагед библиотеку с заданным именем
-					ILibManItem plcHldObj = extLibMan.CreateManagedLibManItem(stName);
-					plcHldObj.Namespace = stNamespace;
+					ILibManItem libManItem = extLibMan.CreateManagedLibManItem(stName);
+					libManItem.Namespace = stNamespace;
 
 					// Set extended attributes if supported
-					if (plcHldObj is IExtendedLibManItemAttributes extItemAttrib)
+					if (libManItem is IExtendedLibManItemAttributes extItemAttrib)
 					{
 						extItemAttrib.HideWhenReferencedAsDependency = bHideWhenReferencedAsDependency;
 						extItemAttrib.PublishSymbolsInContainer = bPublishSymbolsInContainer;
@@ -455,7 +455,7 @@ namespace PELTELOR.ElreVia.PLCopenXML
 						throw new NotSupportedException("Setting 'HideWhenReferencedAsDependency' or 'PublishSymbolsInContainer' requires at least IExtendedLibManItemAttributes.");
 					}
 
-					if (plcHldObj is IExtendedLibManItemAttributes2 extItemAttrib2)
+					if (libManItem is IExtendedLibManItemAttributes2 extItemAttrib2)
 					{
 						extItemAttrib2.SystemLibrary = bSystemLibrary;
 					}
@@ -464,7 +464,7 @@ namespace PELTELOR.ElreVia.PLCopenXML
 						throw new NotSupportedException("Adding a library as system library requires at least IExtendedLibManItemAttributes2.");
 					}
 
-					if (plcHldObj is IExtendedLibManItemAttributes3 extItemAttrib3)
+					if (libManItem is IExtendedLibManItemAttributes3 extItemAttrib3)
 					{
 						extItemAttrib3.LinkAllContent = bLinkAll;
 					}
@@ -473,7 +473,7 @@ namespace PELTELOR.ElreVia.PLCopenXML
 						throw new NotSupportedException("Link all requires at least IExtendedLibManAttributes3.");
 					}
 
-					Dictionary<string, IExpression> libParams = (extLibMan as ILibManObject11)?.GetParameterValues(plcHldObj.Name);
+					Dictionary<string, IExpression> libParams = (extLibMan as ILibManObject11)?.GetParameterValues(libManItem.Name);
 					if (libParams != null && parameters != null)
 					{
 						foreach (var param in parameters)
@@ -486,7 +486,7 @@ namespace PELTELOR.ElreVia.PLCopenXML
 						throw new NotSupportedException("Parameters require at least ILibManItem3.");
 					}
 					
-					extLibMan.Add(plcHldObj);
+					extLibMan.Add(libManItem);
 				}
 				finally
 				{

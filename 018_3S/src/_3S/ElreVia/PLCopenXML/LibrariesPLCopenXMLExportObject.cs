@@ -141,8 +141,8 @@ namespace PELTELOR.ElreVia.PLCopenXML {
 			writer.WriteStartElement("ParameterList");
 			writer.WriteAttributeString("LibraryId", stLibraryId);
 
-			Dictionary<string, IExpression> libManItems = lmo11.GetParameterValues(stLibraryId);
-			ExportParameterTable(writer, libManItems);
+			Dictionary<string, IExpression> parameterValues = lmo11.GetParameterValues(stLibraryId);
+			ExportParameterTable(writer, parameterValues);
 
 			writer.WriteEndElement();
 		}
@@ -150,10 +150,10 @@ namespace PELTELOR.ElreVia.PLCopenXML {
 		/// <summary>
 		/// A parameter with a null value is written with its name only and no "Value" attribute.
 		/// </summary>
-		private static void ExportParameterTable(XmlWriter writer, Dictionary<string, IExpression> libManItems) {
+		private static void ExportParameterTable(XmlWriter writer, Dictionary<string, IExpression> parameterValues) {
 			writer.WriteStartElement("Parameters");
 
-			foreach (KeyValuePair<string, IExpression> paramValue in libManItems) {
+			foreach (KeyValuePair<string, IExpression> paramValue in parameterValues) {
 				writer.WriteStartElement("Parameter");
 				writer.WriteAttributeString("Name", paramValue.Key);
 				if (paramValue.Value != null) {
