@@ -96,10 +96,10 @@ namespace PELTELOR.ElreVia.Main
             if (!bProcessesRunning)
                 bCheckPendingDeferredInstallations = MaybeCompleteDeferredInstallations(bNoUI);
 
-            new Action(() => Run2(bNoUI, bCheckPendingDeferredInstallations, bProcessesRunning)).Invoke();
+            new Action(() => RunUIOrNoUI(bNoUI, bCheckPendingDeferredInstallations, bProcessesRunning)).Invoke();
         }
 
-        void Run2(bool bNoUI, bool bCheckPendingDeferredInstallations, bool bProcessesRunning)
+        void RunUIOrNoUI(bool bNoUI, bool bCheckPendingDeferredInstallations, bool bProcessesRunning)
         {
             CommandLine cmdLine = new CommandLine();
 
@@ -720,8 +720,7 @@ namespace PELTELOR.ElreVia.Main
             }
             catch (Exception ex)
             {
-                string rCrashMessage = Resources.FrameInstantiationFailed;
-                Console.Error.WriteLine(string.Format(rCrashMessage, ex.Message));
+                Console.Error.WriteLine(string.Format(Resources.FrameInstantiationFailed, ex.Message));
                 SystemInstances.Engine.Shutdown();
                 Environment.Exit(1);
                 return;
