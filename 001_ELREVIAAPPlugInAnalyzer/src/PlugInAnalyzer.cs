@@ -54,18 +54,18 @@ namespace ELREVIA.APPlugInAnalyzer
                 // stop the rest of the bundle from being reported.
                 try
                 {
-                    var itfAssemblies = _analyzer.Analyze(interfaceFile, context);
+                    var analyzedAssemblies = _analyzer.Analyze(interfaceFile, context);
 
-                    foreach (var itfAssembly in itfAssemblies)
+                    foreach (var assembly in analyzedAssemblies)
                     {
-                        var fullName = itfAssembly.GetFullName();
+                        var fullName = assembly.GetFullName();
 
                         // The first analyzed assembly with a given full name wins; later files
                         // yielding the same identity are ignored, so input order decides which
                         // location is reported.
                         if (!assemblies.ContainsKey(fullName))
                         {
-                            assemblies[fullName] = itfAssembly;
+                            assemblies[fullName] = assembly;
                         }
                     }
                 }
@@ -131,13 +131,13 @@ namespace ELREVIA.APPlugInAnalyzer
                 {
                     var all = _analyzer.Analyze(file, context);
 
-                    foreach (var itfAssembly in all)
+                    foreach (var assembly in all)
                     {
-                        var fullName = itfAssembly.GetFullName();
+                        var fullName = assembly.GetFullName();
 
                         if (!assemblies.ContainsKey(fullName))
                         {
-                            assemblies[fullName] = itfAssembly;
+                            assemblies[fullName] = assembly;
                         }
                     }
                 }

@@ -160,9 +160,9 @@ namespace ELREVIA.APPlugInAnalyzer.Internal
                 p =>
                 {
                     var attrs = p.GetCustomAttributes(typeof(DefaultParameterValueAttribute), false);
-                    // The OfType filter makes the cast redundant; a default of null gives
+                    // A default of null gives
                     // hasDefault true with a null text, which prints as an empty value.
-                    var defval = (DefaultParameterValueAttribute)attrs?.OfType<DefaultParameterValueAttribute>().FirstOrDefault();
+                    var defval = attrs?.OfType<DefaultParameterValueAttribute>().FirstOrDefault();
                     return (defval != null, defval?.Value?.ToString());
                 }
             );

@@ -39,8 +39,8 @@ namespace ELREVIA.APPlugInAnalyzer.Internal
             bool isNestedPublic = typeDef.Attributes.HasFlag(TypeAttributes.NestedPublic);
             // ClassSemanticsMask has the same value as TypeAttributes.Interface, so this is true
             // only for interface definitions.
-            bool isClass = (typeDef.Attributes & TypeAttributes.ClassSemanticsMask) == TypeAttributes.ClassSemanticsMask;
-            bool isSerializable = (typeDef.Attributes & TypeAttributes.AnsiClass) == 0;
+            bool isInterface = (typeDef.Attributes & TypeAttributes.ClassSemanticsMask) == TypeAttributes.ClassSemanticsMask;
+            bool isClass = (typeDef.Attributes & TypeAttributes.AnsiClass) == 0;
             bool isAbstract = typeDef.Attributes.HasFlag(TypeAttributes.Abstract);
 
             // Process attributes
@@ -58,9 +58,9 @@ namespace ELREVIA.APPlugInAnalyzer.Internal
             if (assemblyInfo.IsInterface())
             {
                 // The == operator binds tighter than &, so this reads as (isPublic ==
-                // isNestedPublic) & isClass. In an interface assembly, only interfaces where both
+                // isNestedPublic) & isInterface. In an interface assembly, only interfaces where both
                 // flags or neither flag are set get skipped.
-                if (isPublic == isNestedPublic & isClass)
+                if (isPublic == isNestedPublic & isInterface)
                     yield break;
             }
             else
@@ -73,7 +73,7 @@ namespace ELREVIA.APPlugInAnalyzer.Internal
 
             // CreateTypeInfo returns null for <Module> and for unhandled kinds. In that case the
             // nested types of that definition are not visited either.
-            _TypeInfo? typeInfo = CreateTypeInfo(assemblyInfo, parentTypeInfo, typeDef, isClass, isSerializable);
+            _TypeInfo? typeInfo = CreateTypeInfo(assemblyInfo, parentTypeInfo, typeDef, isInterface, isClass);
             if (typeInfo != null)
             {
                 // These values come from the attribute pass above and replace anything
