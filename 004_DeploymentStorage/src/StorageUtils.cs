@@ -39,17 +39,17 @@ public static class StorageUtils
         fileWithoutExtension = default;
         extension = default;
         if (storageKey is null) { return; }
-        var split1 = storageKey.Split('/');
+        var segments = storageKey.Split('/');
         // For "a/b/c.txt" the prefix is "a/b"; a key without "/" yields an empty prefix, not null.
-        prefix = string.Join("/", split1.Take(split1.Length - 1));
-        file = split1.Last();
+        prefix = string.Join("/", segments.Take(segments.Length - 1));
+        file = segments.Last();
         if (file.IndexOf('.') >= 0)
         {
             // Only the last dot separates the extension: "x.tar.gz" gives "x.tar" and "gz", and
             // ".env" gives an empty name and "env".
-            var split2 = file.Split('.');
-            fileWithoutExtension = string.Join(".", split2.Take(split2.Length - 1));
-            extension = split2.Last();
+            var nameParts = file.Split('.');
+            fileWithoutExtension = string.Join(".", nameParts.Take(nameParts.Length - 1));
+            extension = nameParts.Last();
         }
         else
         {

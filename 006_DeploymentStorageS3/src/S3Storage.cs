@@ -558,13 +558,13 @@ namespace Deployment.Storage.S3
 
 				// S3 multi-object delete accepts at most 1000 keys per request. The lazy Skip
 				// chain re-enumerates the source on each pass.
-				IEnumerable<string> args = remaining.Take(1000);
+				IEnumerable<string> batch = remaining.Take(1000);
 				remaining = remaining.Skip(1000);
 
 				var request = new DeleteObjectsRequest()
 				{
 					BucketName = _bucket,
-					Objects = args.Select(key => new KeyVersion { Key = key }).ToList()
+					Objects = batch.Select(key => new KeyVersion { Key = key }).ToList()
 				};
 
 				await _s3.DeleteObjectsAsync(request, cancellationToken);

@@ -169,9 +169,7 @@ namespace Deployment.Storage.ZipArchive
                 if (entry == null)
                     throw new StorageNoSuchKeyException(nameof(key), "Object does not exist.");
 
-                // The variable name says SHA-512, but the hash is SHA-256, giving a 64-character
-                // hex tag.
-                using var sha512 = SHA256.Create();
+                using var sha256 = SHA256.Create();
 
                 var buffer = new byte[81920];
                 // Length is an int, so entries of 2 GiB or more overflow it.
@@ -179,22 +177,22 @@ namespace Deployment.Storage.ZipArchive
                 int read;
                 using (var entryStream = entry.Open())
                 {
-                    sha512.Initialize();
+                    sha256.Initialize();
 
                     while ((read = entryStream.Read(buffer, 0, buffer.Length)) > 0)
                     {
                         cancellationToken.ThrowIfCancellationRequested();
-                        sha512.TransformBlock(buffer, 0, read, null, 0);
+                        sha256.TransformBlock(buffer, 0, read, null, 0);
                         length += read;
                     }
 
-                    sha512.TransformFinalBlock(Array.Empty<byte>(), 0, 0);
+                    sha256.TransformFinalBlock(Array.Empty<byte>(), 0, 0);
                 }
 
                 var lastModified = entry.LastWriteTime.UtcDateTime;
                 // The tag is the lowercase hex of the content hash, for example "ab12..." with the
                 // dashes removed.
-                var eTag = BitConverter.ToString(sha512.Hash).Replace("-", "").ToLowerInvariant();
+                var eTag = BitConverter.ToString(sha256.Hash).Replace("-", "").ToLowerInvariant();
 
                 return new StorageObjectMetadata(length, lastModified, eTag);
             }

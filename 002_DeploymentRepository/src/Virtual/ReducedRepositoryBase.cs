@@ -97,10 +97,10 @@ namespace Deployment.Repository.Virtual
                 // counts, so a key stays listed while some of its versions remain exposed.
                 if (version is null)
                     return positiveMatch || ((predicate.Version == null) && (predicate.VersionFrom == null) && (predicate.VersionTo == null));
-                return Match2(predicate);
+                return MatchesVersion(predicate);
             }
 
-            bool Match2(ParsedReductionPredicate predicate)
+            bool MatchesVersion(ParsedReductionPredicate predicate)
             {
                 // Exact version and the inclusive From/To bounds must all hold when set; with From
                 // 1.0 and To 2.0, 2.0 passes and 2.1 fails.

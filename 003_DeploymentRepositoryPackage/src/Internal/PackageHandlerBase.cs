@@ -81,9 +81,9 @@ namespace Deployment.Repository.Package.Internal
                 // Copying through a temporary stream spills large icons past 1048576 bytes to disk
                 // before the final array is built.
                 using (TemporaryStream iconStream = new TemporaryStream(_environment.FileSystem, 1048576, true))
-                using (Stream extensionStream = entry.Open())
+                using (Stream entryStream = entry.Open())
                 {
-                    extensionStream.CopyTo(iconStream);
+                    entryStream.CopyTo(iconStream);
                     return iconStream.ToArray();
                 }
             }
@@ -240,9 +240,9 @@ namespace Deployment.Repository.Package.Internal
                 return null;
             }
 
-            using (Stream tagsStream = languageModelEntry.Open())
+            using (Stream languageModelStream = languageModelEntry.Open())
             {
-                return PackageLanguageModelVersion.GetLanguageModelVersion(tagsStream);
+                return PackageLanguageModelVersion.GetLanguageModelVersion(languageModelStream);
             }
         }
 
