@@ -79,11 +79,11 @@ namespace Deployment.Search.Package
 
 				using (var contentResult = repository.PackageHandler.OpenPackage(download))
 				{ 
-					using (var fileStream = new ZipArchive(contentResult.Stream))
+					using (var archive = new ZipArchive(contentResult.Stream))
 					{
 						// Entries with an empty Name are directory records; their folders are
 						// created on demand from file entries below.
-						foreach (var entry in fileStream.Entries.Where(e => !string.IsNullOrEmpty(e.Name)))
+						foreach (var entry in archive.Entries.Where(e => !string.IsNullOrEmpty(e.Name)))
 						{
 							// Some guards against silly archives:
 							// - Make sure that the platform's path separators are used

@@ -236,13 +236,13 @@ namespace Deployment.Search.Package
         /// StringLower holds the invariant-lowercased text for case-insensitive matching, for
         /// example "Ab" becomes "ab".
         /// </summary>
-        private T CreateLocalizedString<T>(PPackage package, CultureInfo language, string tring) where T : class, ILocalizedString, new()
+        private T CreateLocalizedString<T>(PPackage package, CultureInfo language, string text) where T : class, ILocalizedString, new()
         {
             return new T
             {
                 Language = language,
-                String = tring,
-                StringLower = tring?.ToLowerInvariant(),
+                String = text,
+                StringLower = text?.ToLowerInvariant(),
                 Package = package
             };
         }
@@ -295,11 +295,11 @@ namespace Deployment.Search.Package
             };
             // Types are set after the plug-in is built because each type needs the plug-in as its
             // parent.
-            result.Types = CreateType(result, plugInComponent.TypeInfos);
+            result.Types = CreateTypes(result, plugInComponent.TypeInfos);
             return result;
         }
 
-        private ICollection<PType> CreateType(PPlugIn plugIn, IEnumerable<TypeInformation> typeInformations)
+        private ICollection<PType> CreateTypes(PPlugIn plugIn, IEnumerable<TypeInformation> typeInformations)
         {
             return typeInformations
                 .Select(ti => CreateType(plugIn, ti))
