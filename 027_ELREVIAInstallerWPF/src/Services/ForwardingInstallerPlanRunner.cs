@@ -38,7 +38,6 @@ public sealed class ForwardingInstallerPlanRunner : IInstallerPlanRunner
       if (actionRunner is null)
          return false;
 
-      var result = await actionRunner.RunAsync(plan, observable.TokenSource.Token);
-      return result;
+      return await actionRunner.RunAsync(plan, observable.TokenSource.Token);
    }, cancellationToken);
 }

@@ -93,7 +93,7 @@ public sealed partial class InstallationTaskProvider : IInstallationTaskProvider
             return localPath;
         }, downloadTask);
 
-        var installationTask2 = FireAndForget(async () =>
+        var packageInstallTask = FireAndForget(async () =>
         {
             // Installation waits for the download, so a failed download also fails this task.
             string localPath = await packageDownloadTask.ConfigureAwait(false);
@@ -161,12 +161,12 @@ public sealed partial class InstallationTaskProvider : IInstallationTaskProvider
             await InstallAddOnChecked(target, addOn, packageHandler, channel ?? packageHandler.Channel).ConfigureAwait(false);
     }
 
-    private async Task InstallAddOnChecked(Installation target, PackageInfo packageId, ILocalPackageHandler packageHandler, string channel)
+    private async Task InstallAddOnChecked(Installation target, PackageInfo package, ILocalPackageHandler packageHandler, string channel)
     {
         // Dependencies are resolved recursively, and a cyclic dependency would recurse without
         // end.
-        await InstallPackagesChecked(target, packageHandler.GetDependencies(packageId, target), packageHandler, channel).ConfigureAwait(false);
-        if (target.AddOns?.FirstOrDefault(p => p.ArtifactId == packageId.ArtifactId) is { } addOn)
+        await InstallPackagesChecked(target, packageHandler.GetDependencies(package, target), packageHandler, channel).ConfigureAwait(false);
+        if (target.AddOns?.FirstOrDefault(p => p.ArtifactId == package.ArtifactId) is { } addOn)
         {
             await addOn.InstallDownloadInSetup(target.InstallPath + @"\Setup\Addons", channel).ConfigureAwait(false);
         }
@@ -187,10 +187,10 @@ public sealed partial class InstallationTaskProvider : IInstallationTaskProvider
             }
         };
 
-        foreach (var packageId in packages)
+        foreach (var package in packages)
         {
-            observable.Update(new { Description = $"Download {packageId.Name} ({packageId.PackageKey}), Version: {packageId.Version}" });
-            await packageId.DownloadPackageWithDependencies(channel, progress, targetFolder).ConfigureAwait(false);
+            observable.Update(new { Description = $"Download {package.Name} ({package.PackageKey}), Version: {package.Version}" });
+            await package.DownloadPackageWithDependencies(channel, progress, targetFolder).ConfigureAwait(false);
         }
         return true;
     }

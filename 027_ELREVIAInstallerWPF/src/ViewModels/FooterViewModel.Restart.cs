@@ -9,7 +9,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
     public partial class FooterViewModel
     {
         private readonly IRegistryService _registryService = Ioc.Default.GetRequiredService<IRegistryService>();
-        private static AssemblyName Assembly { get; } = typeof(FooterViewModel).Assembly.GetName();
+        private static AssemblyName ProgramAssemblyName { get; } = typeof(FooterViewModel).Assembly.GetName();
 
         /// <summary>Starts this program again with elevated rights ("runas") and ends this instance; nothing happens if the user refuses.</summary>
         private void Restart()

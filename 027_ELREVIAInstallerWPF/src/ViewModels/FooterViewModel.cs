@@ -20,7 +20,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
         {
             AboutCommand    = new AsyncRelayCommand(() => navigator.ShowDialogAsync(Navigation.About, Properties.Resources.About));
             RestartCommand  = new RelayCommand(Restart);
-            Copyright       = string.Format(Properties.Resources.CopyrightTemplate, "ELREVIA Development GmbH", Assembly.Version);
+            Copyright       = string.Format(Properties.Resources.CopyrightTemplate, "ELREVIA Development GmbH", ProgramAssemblyName.Version);
             IsElevated      = _registryService.IsElevated;
 
             BackgroundTask = new();

@@ -43,7 +43,7 @@ public sealed partial class InstallationCardViewModel
     public bool IsCheckDone => true;
 
     /// <summary>The installed add-ons a newer version is available for.</summary>
-    private IEnumerable<AddOn>? _packageUpdateCounter => Installation?.AddOns.Where(a => a.IsOutdated);
+    private IEnumerable<AddOn>? _outdatedAddOns => Installation?.AddOns.Where(a => a.IsOutdated);
 
     /// <summary>Repairs the installation of the card's pending repair task (the engine restores its missing setup files and add-on packages).</summary>
     private async void RepairAsync()

@@ -35,7 +35,7 @@ public sealed partial class InstallationCardViewModel : ViewModelBase, IInstalla
         set => SetProperty(ref _opTask, value);
     }
 
-    public int? PackageUpdateCount => _packageUpdateCounter?.Count();
+    public int? PackageUpdateCount => _outdatedAddOns?.Count();
 
 
     public InstallationCardViewModel(Installation installation,
@@ -82,8 +82,7 @@ public sealed partial class InstallationCardViewModel : ViewModelBase, IInstalla
 
             // Exposes the repair as the running task before the repair message goes out, so the
             // card can show progress.
-            var opTask = new ObservableTask { value = inst! };
-            RunningTask = opTask;
+            RunningTask = new ObservableTask { value = inst! };
 
             await Task.CompletedTask;
             _messenger.Send(new RepairInstallationMessage());

@@ -235,9 +235,9 @@ namespace ELREVIA.Installer.WPF.ViewModels
             {
                 async void OnCatched(Exception ex)
                 {
-                    const string query = "An error has occurred while searching the Elrevia Repository.\nEither there are not packages available for your current installation or the repository is offline.\nPlease try again later.";
+                    const string searchErrorText = "An error has occurred while searching the Elrevia Repository.\nEither there are not packages available for your current installation or the repository is offline.\nPlease try again later.";
 
-                    await _dialogService.ShowMessageDialogAsync("Search Error", $"{query}\n\nException: {ex.Message}", MessageDialogType.Caution).ConfigureAwait(true);
+                    await _dialogService.ShowMessageDialogAsync("Search Error", $"{searchErrorText}\n\nException: {ex.Message}", MessageDialogType.Caution).ConfigureAwait(true);
                 }
 
                 // Search the channel of the enabled repository
@@ -352,18 +352,18 @@ namespace ELREVIA.Installer.WPF.ViewModels
                 // Takes only the first page, starting at 0 with at most 15 packages.
                 var searchResult = await packageRepository.SearchAsync(SearchText.Trim(), 0, 15, linkedCts.Token).ConfigureAwait(true);
 
-                var packageKeyToAdd = new List<AddOnDetailViewModel>();
+                var addOnsToAdd = new List<AddOnDetailViewModel>();
                 foreach (var item in searchResult.Packages)
                 {
                     var key = item.Key;
 
                     // Reuses an existing view model with the same key so that its selection and
                     // state survive a new search.
-                    packageKeyToAdd.Add(AvailableAddOns.FirstOrDefault(p => p.Key.Equals(key))
+                    addOnsToAdd.Add(AvailableAddOns.FirstOrDefault(p => p.Key.Equals(key))
                         ?? NewAddOn(key, item.Version, packageRepository));
                 }
 
-                AvailableAddOns.AddOrUpdate(packageRepository, packageKeyToAdd);
+                AvailableAddOns.AddOrUpdate(packageRepository, addOnsToAdd);
 
                 return searchResult.Packages.Any();
             }
@@ -622,14 +622,14 @@ Download new version?";
                 return;
             }
 
-            async Task internalAction(bool? setAsDefault)
+            async Task OnMissingChannelAnswerAsync(bool? setAsDefault)
             {
                 // A null answer (Cancel) leads to the reset confirmation. Yes and No both add the
                 // default channel. Only Yes stores it in the settings and clears the available
                 // list.
                 if (setAsDefault is null)
                 {
-                    await internalAction2().ConfigureAwait(true);
+                    await ConfirmResetToDefaultAsync().ConfigureAwait(true);
 
                     return;
                 }
@@ -646,7 +646,7 @@ Download new version?";
                 }
             }
 
-            async Task internalAction2()
+            async Task ConfirmResetToDefaultAsync()
             {
                 const string message = "Reset all to default? (This will override all previously configured add-on channels)";
 
@@ -667,7 +667,7 @@ Download new version?";
 'No' will set add a new channel but don't activate it in your settings.
 'Cancel' will reset everything to default.";
 
-            await _dialogService.ShowMessageDialogAsync("Missing Channel", message, MessageDialogType.Question, MessageDialogButton.YesNoCancel, internalAction).ConfigureAwait(true);
+            await _dialogService.ShowMessageDialogAsync("Missing Channel", message, MessageDialogType.Question, MessageDialogButton.YesNoCancel, OnMissingChannelAnswerAsync).ConfigureAwait(true);
         }
         private async Task ShowNoChannelEnabledMessageAsync(int channelCount)
         {
@@ -678,7 +678,7 @@ Download new version?";
                 return;
             }
 
-            async Task internalAction(bool? setEnabled)
+            async Task OnInactiveChannelAnswerAsync(bool? setEnabled)
             {
                 // Only an explicit false returns. A null answer goes on like Yes.
                 if (setEnabled == false)
@@ -713,7 +713,7 @@ Do you want to activate all AddOn channels?
 
 'No' will allow you to set up a new channel.";
 
-            await _dialogService.ShowMessageDialogAsync("Inactive channel", message, MessageDialogType.Question, MessageDialogButton.YesNo, internalAction).ConfigureAwait(true);
+            await _dialogService.ShowMessageDialogAsync("Inactive channel", message, MessageDialogType.Question, MessageDialogButton.YesNo, OnInactiveChannelAnswerAsync).ConfigureAwait(true);
         }
     }
 }

@@ -131,8 +131,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
                         }
                     });
 
-                    var packageData = await Task.Run(() => Recursion(packageRepository, resolvedPackageReferences));
-                    PackageDisplayInformations = packageData;
+                    PackageDisplayInformations = await Task.Run(() => BuildDisplayEntries(packageRepository, resolvedPackageReferences));
 
                     AcceptedPackageSignature[] SortOut(AcceptedPackageSignature[] data)
                     {
@@ -211,7 +210,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
         /// <summary>
         /// Builds the display entries in parallel, so their order does not match the input.
         /// </summary>
-        private IList<PackageMetaInfoViewModel> Recursion(IPackageRepository packageRepository, List<PackageInfo> packageInfos) 
+        private IList<PackageMetaInfoViewModel> BuildDisplayEntries(IPackageRepository packageRepository, List<PackageInfo> packageInfos) 
         {
             var result = new List<PackageMetaInfoViewModel>();
             var syncObject = new object();

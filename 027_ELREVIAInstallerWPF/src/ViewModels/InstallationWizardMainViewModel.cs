@@ -41,11 +41,11 @@ namespace ELREVIA.Installer.WPF.ViewModels
             };
 
             // An unknown key maps to null and leaves the current content as it is.
-            if (page is IActivatable obj)
+            if (page is IActivatable activatable)
             {
-                this.Content = (ViewModelBase)obj;
+                this.Content = (ViewModelBase)activatable;
                 // Fire and forget: errors from the page's activation are not seen here.
-                _ = obj.ActivateAsync(parameter);
+                _ = activatable.ActivateAsync(parameter);
             }
         }
 

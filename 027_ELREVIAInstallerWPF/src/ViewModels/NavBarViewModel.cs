@@ -89,7 +89,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
                     // Matches setups of the same variant whose product names are equal once "
                     // Professional Edition" is removed, so both editions count as the same
                     // product.
-                    var latestSetup = repository.Setups.Values.Select(x => x.Key).Where(x =>
+                    var sameProductSetups = repository.Setups.Values.Select(x => x.Key).Where(x =>
                         x.Variant == setup.Variant && GetElreviaProductName(x) == GetElreviaProductName(setup));
                     _logger.LogDebug("Getting latest setup done.");
 
@@ -101,7 +101,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
                     _logger.LogDebug("Loading ValreFen versions...");
                     // Only versions newer than the installed one are kept, so an up-to-date
                     // installer finds none.
-                    var versions = repository.Setups.Keys.Where(x => latestSetup.Contains(x.Key))
+                    var versions = repository.Setups.Keys.Where(x => sameProductSetups.Contains(x.Key))
                         .Select(x => x.Version).Where(x => x > version);
                     _logger.LogDebug("Loading ValreFen versions done.");
 

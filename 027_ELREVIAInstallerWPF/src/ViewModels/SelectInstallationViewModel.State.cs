@@ -12,7 +12,7 @@ public sealed partial class SelectInstallationViewModel
     private readonly INavigator navigator = Ioc.Default.GetRequiredService<INavigator>();
     private readonly ICustomization customization = WPF.Customization.Current;
     private readonly ObservableCollection<Installation> installations = new();
-    private string? modeldata;
+    private string? explanation;
     private string? error;
     private bool continueEnabled;
     private Installation? selectedItem;

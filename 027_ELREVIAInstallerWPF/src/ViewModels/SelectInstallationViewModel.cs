@@ -11,8 +11,8 @@ public sealed partial class SelectInstallationViewModel : ViewModelBase, IActiva
 {
     public string? Explanation
     {
-        get => modeldata;
-        set => Set(ref modeldata, value);
+        get => explanation;
+        set => Set(ref explanation, value);
     }
 
     public string? Error

@@ -55,19 +55,19 @@ public sealed partial class SettingsViewModel : ViewModelBase, IActivatable
 
         // Factories that rebuild the channel models from the currently loaded repositories
         // whenever a reload succeeds.
-        var setupRepository = () => setupRepositoryProvider.LoadedRepositories.Select(repo => new ChannelModel(repo)).ToList();
-        var addOnRepository = () => addOnRepositoryProvider.LoadedRepositories.Select(repo => new AddOnChannelModel(repo)).ToList();
+        var loadSetupChannels = () => setupRepositoryProvider.LoadedRepositories.Select(repo => new ChannelModel(repo)).ToList();
+        var loadAddOnChannels = () => addOnRepositoryProvider.LoadedRepositories.Select(repo => new AddOnChannelModel(repo)).ToList();
 
         SetupChannels = new ViewModelReloadCollection<ISetupRepository>(setupRepositoryProvider.LoadedRepositories.Select(repo => new ChannelModel(repo)).ToList())
         {
             Dispatcher = currentDispatcherWrapper
         }.RegisterForFailureMessages(messenger)
-         .RegisterForSuccessMessages(messenger, setupRepository, () => setupRepositoryProvider.LoadedRepositories);
+         .RegisterForSuccessMessages(messenger, loadSetupChannels, () => setupRepositoryProvider.LoadedRepositories);
         AddOnChannels = new ViewModelReloadCollection<IPackageRepository>(addOnRepositoryProvider.LoadedRepositories.Select(repo => new AddOnChannelModel(repo)).ToList())
         {
             Dispatcher = currentDispatcherWrapper
         }.RegisterForFailureMessages(messenger)
-         .RegisterForSuccessMessages(messenger, addOnRepository, () => addOnRepositoryProvider.LoadedRepositories);
+         .RegisterForSuccessMessages(messenger, loadAddOnChannels, () => addOnRepositoryProvider.LoadedRepositories);
         
         // Installations are keyed by Id; an existing item counts as unchanged only while its card
         // model still has the same Location.
