@@ -851,7 +851,7 @@ namespace PELTELOR.ElreVia.LibManObject
 			var plcLogicGuid = Guid.Empty;
 			// The flag is read once per call and widens the display-name rule used for managed
 			// items below.
-			var fTreatManagedLibItemsAsPlaceholders = Common.UseDisplayNameAsPlaceholderName();
+			var fUseDisplayNameAsPlaceholderName = Common.UseDisplayNameAsPlaceholderName();
 
 			// Only the direct parent decides whether the model is tied to a PLC logic or to an
 			// application. Any other parent type leaves both GUIDs empty.
@@ -967,7 +967,7 @@ namespace PELTELOR.ElreVia.LibManObject
 					{
 						var stPlaceholderName = default(string);
 						if (APEnvironment.CompilerVersionMgr.CompilerVersionGreaterEq(3, 5, 4, 40) // v3.5.4.40:349657
-							|| fTreatManagedLibItemsAsPlaceholders)
+							|| fUseDisplayNameAsPlaceholderName)
 						{
 							// we have to use the displayname instead of the name because
 							//   the project info of the found managed lib can be different
@@ -1324,10 +1324,10 @@ namespace PELTELOR.ElreVia.LibManObject
 					// The dependencies of a container library with qualified-only access are added
 					// with bParentIsContainerWithQualifiedOnly set. AddLibToLM then clears
 					// QualifiedOnly on libraries that publish symbols.
-					var isLibProject = mgrLib.ProjectInfo.TryGetTypedValue<bool?>("IsContainerLibrary") == true
+					var isContainerWithQualifiedOnly = mgrLib.ProjectInfo.TryGetTypedValue<bool?>("IsContainerLibrary") == true
 						&& mgrLib.ProjectInfo.TryGetTypedValue<string>("LanguageModelAttribute") == CompileAttributes.ATTRIBUTE_QUALIFIED_ACCESS_ONLY;
 
-					AddLibsToLm(lmbuilder, deps, ctx, libm, bPoolLibs, isLibProject);
+					AddLibsToLm(lmbuilder, deps, ctx, libm, bPoolLibs, isContainerWithQualifiedOnly);
 				}
 			}
 		}
@@ -1614,7 +1614,7 @@ namespace PELTELOR.ElreVia.LibManObject
 
 			var applicationGuid = Guid.Empty;
 			var plcLogicGuid = Guid.Empty;
-			var fTreatManagedLibItemsAsPlaceholders = Common.UseDisplayNameAsPlaceholderName();
+			var fUseDisplayNameAsPlaceholderName = Common.UseDisplayNameAsPlaceholderName();
 
 			if (_metaObject.ParentObjectGuid != Guid.Empty)
 			{
@@ -1701,7 +1701,7 @@ namespace PELTELOR.ElreVia.LibManObject
 					{
 						var stPlaceholderName = default(string);
 						if (APEnvironment.CompilerVersionMgr.CompilerVersionGreaterEq(3, 5, 4, 40) // v3.5.4.40:349657
-							|| fTreatManagedLibItemsAsPlaceholders)
+							|| fUseDisplayNameAsPlaceholderName)
 						{
 							// we have to use the displayname instead of the name because
 							//   the project info of the found managed lib can be different
@@ -2432,8 +2432,7 @@ namespace PELTELOR.ElreVia.LibManObject
 				{
 					var ret = CloneAndAssignContainingLibManObject(ctx, item);
 
-					var roretroret = ret as AbstractLibManItem;
-					roretroret?.TryLoad(ctx);
+					(ret as AbstractLibManItem)?.TryLoad(ctx);
 
 					yield return ret;
 				}

@@ -128,7 +128,7 @@ namespace PELTELOR.ElreVia.LibManObject
 				try
 				{
 					Exception newEx = ProjectLoaderService.TryLoadLibraryInternal(library, stPath, out bool loadedWithAutoUpgrade,
-						out IProject libraryProject, out IFileReference dummyFileReference);
+						out IProject libraryProject, out IFileReference fileReference);
 
 					if (newEx != null)
 					{
@@ -141,7 +141,7 @@ namespace PELTELOR.ElreVia.LibManObject
 					libraryProject.Id = stProjectId ?? library.DisplayName.ToLowerInvariant();
 					// Registered before the language model step, so that step and any later
 					// lookups see the library as loaded even if the step then returns an error.
-					LibrariesPerApplicationTable.AddToTable(stPath, libraryProject.Handle, dummyFileReference);
+					LibrariesPerApplicationTable.AddToTable(stPath, libraryProject.Handle, fileReference);
 
 					// start watching for key of the dongle which is required by the library
 					if (library is IManagedLibrary5 m5 && m5.RequiredLicenseInfo is ICodeMeterLibraryLicenseInfo2 dongleInfo)

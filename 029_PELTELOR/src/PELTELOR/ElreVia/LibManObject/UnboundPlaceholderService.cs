@@ -347,11 +347,11 @@ namespace PELTELOR.ElreVia.LibManObject
                 var moToModify = APEnvironment.ObjectMgr.GetObjectToModify(moToRead.ProjectHandle, moToRead.ObjectGuid);
                 try
                 {
-                    if (moToModify.Object is ILibManObject5 b2Redir)
+                    if (moToModify.Object is ILibManObject5 libManObject5)
                     {
                         foreach (var item in placeholderWithCandidate)
                         {
-                            b2Redir.PlaceholderRedirection.SetRedirectedPlaceholderResolution(item.Key, item.Value);
+                            libManObject5.PlaceholderRedirection.SetRedirectedPlaceholderResolution(item.Key, item.Value);
                         }
                     }
                 }
@@ -418,16 +418,16 @@ namespace PELTELOR.ElreVia.LibManObject
         /// Check if the given placeholder needs to be resolved.
         /// </summary>
         private static bool IsUnresolvedPlaceholderWithoutRedirection(
-            ILibManObject5 lmo, IPlaceholderLibManItem4 child5)
+            ILibManObject5 lmo, IPlaceholderLibManItem4 placeholder)
         {
             // Resolving with an empty default tells whether the placeholder already resolves
             // through redirection or other means.
             return string.IsNullOrEmpty(
                     Common.ResolvePlaceholderLibrary(
                         null, lmo.MetaObject.ProjectHandle, lmo.MetaObject.ObjectGuid, 
-                        child5.PlaceholderName, string.Empty, true, child5.ResolverGuid, 
+                        placeholder.PlaceholderName, string.Empty, true, placeholder.ResolverGuid, 
                         out _, out _, out _))
-                    && !ExtendedLibManItemAttributes.CreateFromItem(child5).Optional; // Optional are not auto-resolved
+                    && !ExtendedLibManItemAttributes.CreateFromItem(placeholder).Optional; // Optional are not auto-resolved
         }
 
         private static bool IsSuitableForAutoResolveUnbound(string displayName)
@@ -507,9 +507,9 @@ namespace PELTELOR.ElreVia.LibManObject
             foreach (IMetaObjectStub libManStub in libManMetaStubs)
             {
                 var libManGuid = libManStub.ObjectGuid;
-                var topLevelLibMan = APEnvironment.ObjectMgr.GetObjectToRead(
+                var libManObject = APEnvironment.ObjectMgr.GetObjectToRead(
                     libManStub.ProjectHandle, libManStub.ObjectGuid)?.Object as ILibManObject;
-                var libList = topLevelLibMan?.GetAllLibraries(false) ?? new ILibManItem[0];
+                var libList = libManObject?.GetAllLibraries(false) ?? new ILibManItem[0];
                 foreach (var lib in libList)
                 {
                     ResolveUnboundPlaceholdersRecursively(handle, libManGuid, lib, null);
@@ -555,20 +555,20 @@ namespace PELTELOR.ElreVia.LibManObject
                     {
                         // One processed-names set per library manager, so shared dependencies
                         // queued by several items are resolved once per manager.
-                        IDictionary<Guid, HashSet<string>> filterPerMetaObject = new LDictionary<Guid, HashSet<string>>();
+                        IDictionary<Guid, HashSet<string>> processedNamesPerMetaObject = new LDictionary<Guid, HashSet<string>>();
                         foreach (var placeholderResolutionItem in _delayedPlaceholders)
                         {
                             var moToRead = APEnvironment.ObjectMgr.GetObjectToRead(
                                 placeholderResolutionItem.Handle, placeholderResolutionItem.ObjectGuid);
                             
-                            if (!filterPerMetaObject.ContainsKey(placeholderResolutionItem.ObjectGuid))
+                            if (!processedNamesPerMetaObject.ContainsKey(placeholderResolutionItem.ObjectGuid))
                             {
-                                filterPerMetaObject[placeholderResolutionItem.ObjectGuid] = new HashSet<string>();
+                                processedNamesPerMetaObject[placeholderResolutionItem.ObjectGuid] = new HashSet<string>();
                             }
 
                             ResolveUnboundPlaceholdersRecursively(
                                 moToRead, placeholderResolutionItem.Item.Id,
-                                filterPerMetaObject[placeholderResolutionItem.ObjectGuid],
+                                processedNamesPerMetaObject[placeholderResolutionItem.ObjectGuid],
                                 placeholderResolutionItem.Filter);
                         }
                     }
