@@ -291,8 +291,8 @@ namespace PELTELOR.ElreVia.ProjectCompare
 
       // The last argument lets the engine report Opposite pairs unless the node kind disables it;
       // properties are never ignored.
-      IDiffItem[] diffList = diffEngine.Compare(this.SaveCastToNonGenericList(leftNodes),
-                                                this.SaveCastToNonGenericList(rightNodes),
+      IDiffItem[] diffList = diffEngine.Compare(this.SafeCastToNonGenericList(leftNodes),
+                                                this.SafeCastToNonGenericList(rightNodes),
                                                 OpposingNodeComparer.Singleton, _contentProvider.ParentViewer.IgnoreWhitespace,
                                                 _contentProvider.ParentViewer.IgnoreComments,
                                                 false,
@@ -407,7 +407,7 @@ namespace PELTELOR.ElreVia.ProjectCompare
     /// <typeparam name="T">List contents type.</typeparam>
     /// <param name="list">List to cast.</param>
     /// <returns>Cast or new list.</returns>
-    private IList SaveCastToNonGenericList<T>(IList<T> list)
+    private IList SafeCastToNonGenericList<T>(IList<T> list)
     {
       Debug.Assert(list != null, "list != null");
 
@@ -776,8 +776,7 @@ namespace PELTELOR.ElreVia.ProjectCompare
       {
         for (int i = 0; i < Sentinel.ChildCount; i++)
         {
-          GenericDiffViewNode currentNode = (GenericDiffViewNode)Sentinel.GetChild(i);
-          yield return currentNode;
+          yield return (GenericDiffViewNode)Sentinel.GetChild(i);
         }
       }
     }
@@ -827,7 +826,7 @@ namespace PELTELOR.ElreVia.ProjectCompare
     /// <summary>
     /// Sums accepted rows whose state shares a flag with the given state over the whole tree.
     /// </summary>
-    internal int GetAcceptionCount(DiffState state)
+    internal int GetAcceptedCount(DiffState state)
     {
       int count = 0;
       foreach (GenericDiffViewNode viewNode in this.RootNodes)

@@ -222,9 +222,9 @@ namespace PELTELOR.ElreVia.ProjectCompare
 
     public void SwapChildren(int nIndex1, int nIndex2)
     {
-      GenericDiffViewNode dummy = _childNodes[nIndex1];
+      GenericDiffViewNode swapped = _childNodes[nIndex1];
       _childNodes[nIndex1] = _childNodes[nIndex2];
-      _childNodes[nIndex2] = dummy;
+      _childNodes[nIndex2] = swapped;
       // Indexes are stored in each child, so after a swap both must be rewritten or navigation
       // goes to the wrong sibling.
       _childNodes[nIndex1]._nIndexInParent = nIndex1;
