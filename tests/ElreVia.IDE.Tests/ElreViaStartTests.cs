@@ -145,7 +145,10 @@ public class ElreViaStartTests
         // The title names the primary project, the one named on the command line.
         using (var p = Start("--profile=WindowTest " + WriteProject("Window.project")))
         {
+            // Under load, the other tests' processes may keep the display busy for a moment.
             var display = XOpenDisplay(null);
+            for (int i = 0; i < 50 && display == IntPtr.Zero; i++, Thread.Sleep(100))
+                display = XOpenDisplay(null);
             Assert.NotEqual(IntPtr.Zero, display);
             IntPtr window = IntPtr.Zero;
             for (int i = 0; i < 300 && window == IntPtr.Zero && !p.HasExited; i++, Thread.Sleep(100))
