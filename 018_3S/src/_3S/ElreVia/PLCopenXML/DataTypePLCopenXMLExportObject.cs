@@ -108,7 +108,6 @@ namespace PELTELOR.ElreVia.PLCopenXML {
 					writer.WriteStartElement("xhtml", "http://www.w3.org/1999/xhtml");
 					// Each value's text is placed in an XHTML element so readers treat it as
 					// documentation markup.
-					writer.WriteAttributeString("xmlns", "http://www.w3.org/1999/xhtml");
 					writer.WriteString(enumValue.Value);
 					writer.WriteEndElement();
 					writer.WriteEndElement();
