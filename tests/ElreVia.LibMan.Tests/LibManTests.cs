@@ -31,13 +31,14 @@ public class LibManTests
     static readonly string s_stDir = Path.Combine(Path.GetTempPath(), "libman-tests", Guid.NewGuid().ToString());
 
     /// <summary>A library project file with its project information.</summary>
-    static string WriteLibrary(string stTitle, string stVersion, string stFileName = null, bool bCompiled = false)
+    static string WriteLibrary(string stTitle, string stVersion, string stFileName = null, bool bCompiled = false, string stCompany = "Acme")
     {
         var project = Engine.Projects.CreateProject(s_stDir, stFileName ?? $"{stTitle}-{stVersion}.library", new ProjectAttributes[0]);
         var info = new ProjectInfoObject();
         info.PutValue("Title", stTitle);
         info.PutValue("Version", new ExactVersion(new Version(stVersion)));
-        info.PutValue("Company", "Acme");
+        if (stCompany != null)
+            info.PutValue("Company", stCompany);
         OM.AddObject(project.Handle, Guid.Empty, new Guid("{085AFE48-C5D8-4ea5-AB0D-2C6A6C07C7B4}"), info, "Project Information");
         if (bCompiled)
             OM.PutAuxiliaryFileEntry(project.Handle, "__languagemodel", new MemoryStream(new byte[] { 1 }));
@@ -68,11 +69,40 @@ public class LibManTests
         Assert.Null(repository.InstallLibrary(WriteLibrary("Util", "1.2.0.0"), () => false));
         repository.UninstallLibrary(library);
         Assert.DoesNotContain(repository.GetAllLibraries(), l => l.DisplayName == library.DisplayName);
+        // the cache the uninstall wrote is shorter than the one before, and still reads
+        Assert.Equal(EConsistencyResult.Consistent, repository.CheckConsistency(out _));
     }
 
     [Fact]
     public void AnUnsignedCompiledLibraryIsRefused() =>
         Assert.Throws<ManagedLibraryNotVerifiedException>(() => Repository.InstallLibrary(WriteLibrary("Secret", "1.0.0.0", "Secret.compiled-library", true), () => true));
+
+    [Fact]
+    public void ALibraryWithoutCompanyIsRefusedAndItsProjectClosed()
+    {
+        string stPath = WriteLibrary("Anonymous", "1.0.0.0", stCompany: null);
+        Assert.Throws<ManagedLibraryNoCompanyException>(() => Repository.InstallLibrary(stPath, () => true));
+        Assert.DoesNotContain(Engine.Projects.Projects, p => p.Path == stPath);
+    }
+
+    [Fact]
+    public void ACachedLibraryWhoseFileIsGoneIsSkippedAndTheLaterOnesStay()
+    {
+        string stRoot = Path.Combine(s_stDir, "Cached");
+        var repository = new FolderManagedLibraryRepository("Cached", stRoot);
+        repository.InstallLibrary(WriteLibrary("First", "1.0.0.0"), () => false);
+        repository.InstallLibrary(WriteLibrary("Second", "1.0.0.0"), () => false);
+
+        // the library listed first in the cache loses its file, its folder stays
+        var cache = new System.Xml.XmlDocument();
+        cache.Load(Path.Combine(stRoot, "cache.3-5-15-0"));
+        var first = (System.Xml.XmlElement)cache.DocumentElement.GetElementsByTagName("Library")[0];
+        foreach (var stFile in Directory.GetFiles(Path.GetDirectoryName(Path.Combine(stRoot, first.GetAttribute("Path")))))
+            File.Delete(stFile);
+
+        var reloaded = new FolderManagedLibraryRepository("Cached", stRoot);
+        Assert.Equal(new[] { first.GetAttribute("Title") == "First" ? "Second" : "First" }, reloaded.GetAllLibraries().Select(l => l.Title));
+    }
 
     [Fact]
     public void LibraryManagerResolvesPlaceholdersAndReportsAnUnavailableLibrary()

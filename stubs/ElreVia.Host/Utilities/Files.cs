@@ -20,7 +20,7 @@ namespace PELTELOR.ElreVia.Utilities
         public static void SetCreationTimeUtc(string stPath, System.DateTime time) => File.SetCreationTimeUtc(stPath, time);
         public static void SetLastAccessTimeUtc(string stPath, System.DateTime time) => File.SetLastAccessTimeUtc(stPath, time);
         public static void SetLastWriteTimeUtc(string stPath, System.DateTime time) => File.SetLastWriteTimeUtc(stPath, time);
-        public static AuthFileStream OpenWrite(string stPath) => new AuthFileStream(stPath, FileMode.Create);
+        public static AuthFileStream OpenWrite(string stPath) => new AuthFileStream(stPath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None);
         public static bool Exists(string stPath) => File.Exists(stPath);
         public static void Delete(string stPath) => File.Delete(stPath);
         public static void Copy(string stSource, string stDest, bool bOverwrite) => File.Copy(stSource, stDest, bOverwrite);

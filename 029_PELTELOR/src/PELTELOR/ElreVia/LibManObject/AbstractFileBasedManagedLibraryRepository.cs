@@ -412,7 +412,8 @@ namespace PELTELOR.ElreVia.LibManObject
 
                         // The stored path only locates the version folder. The real library file
                         // is looked up again, in the order of ALL_LIB_EXTENSIONS, so a file
-                        // written with a changed extension (see WriteCache) is still found.
+                        // written with a changed extension (see WriteCache) is still found. An
+                        // entry whose folder holds none is skipped, and the later entries are read.
                         DirectoryInfo dir = new DirectoryInfo(Path.GetDirectoryName(stPath));
                         FileInfo[] files = null;
                         foreach (string ext in ManagedLibraryManager.ALL_LIB_EXTENSIONS) {
@@ -422,7 +423,7 @@ namespace PELTELOR.ElreVia.LibManObject
                             }
                         }
                         if (files == null || files.Length == 0) {
-                            break;
+                            continue;
                         }
                         stPath = files[0].FullName;
 
@@ -479,9 +480,10 @@ namespace PELTELOR.ElreVia.LibManObject
             string stCacheFile = Path.Combine(stRootFolder, CACHE_FILE);
             string stRootDir = Path.GetDirectoryName(stCacheFile);
 
-            // OpenWrite does not truncate. The file is opened before anything is written, and an
-            // exception between here and Close leaves the stream open.
-            XmlTextWriter writer = new XmlTextWriter(AuthFile.OpenWrite(stCacheFile), Encoding.Unicode);
+            // Create truncates, so a shorter cache leaves no stale bytes behind. The file is opened
+            // before anything is written, and an exception between here and Close leaves the
+            // stream open.
+            XmlTextWriter writer = new XmlTextWriter(AuthFile.Create(stCacheFile), Encoding.Unicode);
             writer.Formatting = Formatting.Indented;
             writer.WriteStartElement("LibraryRepository");
             long timestampLegacyCache = GetTimestampLegacyCacheTimestamp(stRootFolder);
@@ -1133,51 +1135,54 @@ namespace PELTELOR.ElreVia.LibManObject
         {
             if (stPath == null) { throw new ArgumentNullException("stPath"); }
             using (new PasswordContext(stPath)) {
-                GetInterfaceLibraryInfo(stPath, out string title, out Version version, out string company, out bool isInterfaceLibrary, out int? projectHandle);
-                if (isInterfaceLibrary) {
-                    // Install the library temporarily just to install the library with the same major and minor version 
-                    // that has the greatest revision number and the library with the same major and minor version that has 
-                    // the smallest revision number that is larger than the version of the library to install
-                    // in order to be able to check interface compatibility.
+                int? projectHandle = null;
+                try {
+                    GetInterfaceLibraryInfo(stPath, out string title, out Version version, out string company, out bool isInterfaceLibrary, out projectHandle);
+                    if (isInterfaceLibrary) {
+                        // Install the library temporarily just to install the library with the same major and minor version 
+                        // that has the greatest revision number and the library with the same major and minor version that has 
+                        // the smallest revision number that is larger than the version of the library to install
+                        // in order to be able to check interface compatibility.
 
-                    IManagedLibrary result = null;
-                    try {
-                        result = DoInstallLibrary(stPath, queryOverwriteCallback, true, null);
-                        // Neighbours are looked up by the real title and company, so the prefixed
-                        // sandbox copy itself is never found as a neighbour.
+                        IManagedLibrary result = null;
+                        try {
+                            result = DoInstallLibrary(stPath, queryOverwriteCallback, true, null);
+                            // Neighbours are looked up by the real title and company, so the prefixed
+                            // sandbox copy itself is never found as a neighbour.
+                            GetNeighborVersions(title, company, version, out IManagedLibrary olderLibrary, out IManagedLibrary newerLibrary);
+                            if (result != null) {
+                                if (olderLibrary != null) {
+                                    CheckInterfaceCompatibility(stPath, olderLibrary, result, true);
+                                }
+                                if (newerLibrary != null) {
+                                    CheckInterfaceCompatibility(stPath, result, newerLibrary, false);
+                                }
+                            }
+                        } finally {
+                            if (result != null) {
+                                UninstallLibrary(result);
+                            }
+                        }
+                    }
+                    else {
+                        // If we install a non-interface library and an older version is installed, that has 
+                        // the IsInterfaceLibraryFlag set, an error message is reported.
+
                         GetNeighborVersions(title, company, version, out IManagedLibrary olderLibrary, out IManagedLibrary newerLibrary);
-                        if (result != null) {
-                            if (olderLibrary != null) {
-                                CheckInterfaceCompatibility(stPath, olderLibrary, result, true);
-                            }
-                            if (newerLibrary != null) {
-                                CheckInterfaceCompatibility(stPath, result, newerLibrary, false);
-                            }
-                        }
-                    } finally {
-                        if (result != null) {
-                            UninstallLibrary(result);
+                        if (olderLibrary != null && olderLibrary.ProjectInfo != null 
+                            && olderLibrary.ProjectInfo.ContainsValue("IsInterfaceLibrary") && (bool)olderLibrary.ProjectInfo.GetValue("IsInterfaceLibrary")) {
+                            throw new ManagedLibraryIncompatibleException(stPath, olderLibrary.DisplayName, Strings.LibraryIsNotAnInterfaceLibraryAnyMore);
                         }
                     }
-                }
-                else {
-                    // If we install a non-interface library and an older version is installed, that has 
-                    // the IsInterfaceLibraryFlag set, an error message is reported.
 
-                    GetNeighborVersions(title, company, version, out IManagedLibrary olderLibrary, out IManagedLibrary newerLibrary);
-                    if (olderLibrary != null && olderLibrary.ProjectInfo != null 
-                        && olderLibrary.ProjectInfo.ContainsValue("IsInterfaceLibrary") && (bool)olderLibrary.ProjectInfo.GetValue("IsInterfaceLibrary")) {
-                        throw new ManagedLibraryIncompatibleException(stPath, olderLibrary.DisplayName, Strings.LibraryIsNotAnInterfaceLibraryAnyMore);
+                    return DoInstallLibrary(stPath, queryOverwriteCallback, false, projectHandle);
+                } finally {
+                    // The project opened while reading the info is closed on every path, a failed
+                    // install included.
+                    if (projectHandle != null) {
+                        APEnvironment.Engine.Projects.GetProjectByHandle(projectHandle.Value)?.Close();
                     }
                 }
-
-                IManagedLibrary result2 = DoInstallLibrary(stPath, queryOverwriteCallback, false, projectHandle);
-
-                if (projectHandle != null) {
-                    APEnvironment.Engine.Projects.GetProjectByHandle(projectHandle.Value)?.Close();
-                }
-
-                return result2;
             }
         }
 
