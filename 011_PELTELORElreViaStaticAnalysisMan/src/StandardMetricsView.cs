@@ -471,7 +471,7 @@ namespace PELTELOR.ElreVia.StaticAnalysisManager
                             }
                             try
                             {
-                                using (AuthFileStream authFileStream = AuthFile.OpenWrite(saveFileDialog.FileName))
+                                using (AuthFileStream authFileStream = AuthFile.Create(saveFileDialog.FileName))
                                 {
                                     StringBuilder stringBuilder = new StringBuilder();
                                     _model.Export(stringBuilder, ";", true);
@@ -552,8 +552,9 @@ namespace PELTELOR.ElreVia.StaticAnalysisManager
                 }
                 return;
             }
-            catch ( Exception )
+            catch ( Exception exception )
             {
+                APEnvironment.MessageService.Error( exception.Message, Common.STATIC_ANALYSIS_MESSAGE_KEY );
             }
             finally
             {

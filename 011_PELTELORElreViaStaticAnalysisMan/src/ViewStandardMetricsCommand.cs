@@ -50,7 +50,7 @@ namespace PELTELOR.ElreVia.StaticAnalysisManager.Commands
                 model.Refill(Guid.Empty);
                 var sb = new StringBuilder();
                 model.Export(sb, ";", true);
-                using (var stream = AuthFile.OpenWrite(arguments[0]))
+                using (var stream = AuthFile.Create(arguments[0]))
                 using (var writer = new StreamWriter(stream))
                     writer.Write(sb);
                 return;

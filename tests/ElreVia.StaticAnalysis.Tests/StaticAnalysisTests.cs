@@ -45,6 +45,8 @@ public class StaticAnalysisTests
             "IF a > 10 THEN\r\n\ta := 0;\r\nELSIF a < 0 THEN\r\n\ta := 1;\r\nEND_IF\r\nFOR b := 1 TO 3 DO\r\n\ta := a + b;\r\nEND_FOR\r\nfb();");
         AddPou(h, Guid.Empty, "FB", "FUNCTION_BLOCK FB\r\nVAR_INPUT\r\n\tx : BOOL;\r\nEND_VAR\r\n", "(* nothing *)");
         var csv = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv");
+        // an earlier, longer export is replaced whole
+        File.WriteAllText(csv, new string('x', 1000));
 
         var command = SystemInstances.Engine.CommandManager.GetCommand(new Guid("{9A1C3E5B-7D9F-4B1D-A3C5-E7F9B1D3F5A8}"));
         Assert.True(command.Enabled);
