@@ -955,14 +955,16 @@ internal class ProjectStructure : IProjectStructure9
 					for (int i = consolidatedChanges.Count - 1; i >= 0; i--)
 					{
 						// Only an earlier Add for the same node is merged into a Remove. The pair
-						// becomes a single PSMove built from the nodes' parents and indices.
+						// becomes a single PSMove built from the nodes' parents and indices. The
+						// added node's object is gone by now, so its place is read from the removed
+						// node, which keeps the place it was removed from.
 						if (consolidatedChanges[i].Action == PSChangeAction.Add &&
 							Object.Equals(consolidatedChanges[i].AffectedNode, element.Change.AffectedNode))
 						{
 							consolidatedChanges[i] =
 								new PSMove(element.Change.AffectedNode,
-								((IPSRemove)consolidatedChanges[i]).AffectedNode.ParentNode,
-									((IPSRemove)consolidatedChanges[i]).AffectedNode.Index,
+								element.Change.AffectedNode.ParentNode,
+									element.Change.AffectedNode.Index,
 									element.Change.AffectedNode.ParentNode,
 									element.Change.AffectedNode.Index);
 							bMerged3 = true;

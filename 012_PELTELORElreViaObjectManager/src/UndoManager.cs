@@ -63,9 +63,10 @@ namespace PELTELOR.ElreVia.ObjectManager
                 // Clearing the save point means Dirty reports false again until a new save point
                 // is set on a non-empty stack.
                 this._savePoint = null;
-                // An open compound action is discarded here, but _nOpenCompoundActions is left as
-                // is, so a later EndCompoundAction still sees the old nesting depth.
-                this._compoundAction = null;
+                // An open compound action loses the actions recorded so far but stays open, so the
+                // nesting depth still matches and a later EndCompoundAction closes it.
+                if (this._compoundAction != null)
+                    this._compoundAction = new CompoundUndoableAction(this._compoundAction.Description);
             }
         }
 

@@ -123,6 +123,38 @@ public class ObjectManagerTests
         OM.CloseProject(h);
     }
 
+    [Fact]
+    public void AnObjectAddedAndRemovedInOneCompoundActionIsReportedAsOneChange()
+    {
+        int h = NewProject();
+        var ps = OM.GetProjectStructure(h);
+        var reported = new System.Collections.Generic.List<IPSChange>();
+        ps.Changed += (s, e) => reported.AddRange(e.Changes);
+        var undo = OM.GetUndoManager(h);
+        undo.BeginCompoundAction("add and remove");
+        OM.RemoveObject(h, Add(h, Guid.Empty, "A"));
+        undo.EndCompoundAction();
+        Assert.Single(reported);
+        Assert.Empty(OM.GetAllObjects(h));
+        OM.CloseProject(h);
+    }
+
+    [Fact]
+    public void ClearingTheHistoryInsideACompoundActionKeepsTheActionOpen()
+    {
+        int h = NewProject();
+        var undo = OM.GetUndoManager(h);
+        undo.BeginCompoundAction("two objects");
+        Add(h, Guid.Empty, "A");
+        undo.Clear();
+        Add(h, Guid.Empty, "B");
+        undo.EndCompoundAction();
+        Assert.Equal(new[] { "two objects" }, ((IUndoManager2)undo).UndoActions);
+        undo.Undo();
+        Assert.Equal(new[] { "A" }, Names(h));
+        OM.CloseProject(h);
+    }
+
     static int SaveAndOpen(int h, Action<int> prepare, string stPassword)
     {
         prepare?.Invoke(h);
