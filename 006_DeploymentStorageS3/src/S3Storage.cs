@@ -420,24 +420,25 @@ namespace Deployment.Storage.S3
 		{
 			StorageUtils.ValidateKey(key, false, nameof(key));
 
-			if (ifETagMismatch != null)
-			{
-				var res = await _s3.GetObjectMetadataAsync(_bucket, key, cancellationToken);
-				StorageObjectMetadata metadata = new StorageObjectMetadata(res.ContentLength, res.LastModified, CreateStableS3ETag(res.ContentLength, res.LastModified));
-				// Matching ETag returns metadata with no stream so the caller can keep its copy.
-				if (metadata.ETag == ifETagMismatch) {
-					return new StorageObjectContent(metadata, null);
-				}
-			}
-
 			try
 			{
-				var res = await _s3.GetObjectAsync(_bucket, key, cancellationToken);
-				var metadata = new StorageObjectMetadata(res.ContentLength, res.LastModified, CreateStableS3ETag(res.ContentLength, res.LastModified));
+				if (ifETagMismatch != null)
+				{
+					var res = await _s3.GetObjectMetadataAsync(_bucket, key, cancellationToken);
+					StorageObjectMetadata metadata = new StorageObjectMetadata(res.ContentLength, res.LastModified, CreateStableS3ETag(res.ContentLength, res.LastModified));
+					// Matching ETag returns metadata with no stream so the caller can keep its copy.
+					if (metadata.ETag == ifETagMismatch) {
+						return new StorageObjectContent(metadata, null);
+					}
+				}
+
+				var response = await _s3.GetObjectAsync(_bucket, key, cancellationToken);
+				var responseMetadata = new StorageObjectMetadata(response.ContentLength, response.LastModified, CreateStableS3ETag(response.ContentLength, response.LastModified));
 				// The caller owns the response stream and must dispose the returned content.
-				return new StorageObjectContent(metadata, res.ResponseStream);
+				return new StorageObjectContent(responseMetadata, response.ResponseStream);
 			}
-			catch (AmazonS3Exception ex) when (ex.ErrorCode == "NoSuchKey")
+			// A missing key answers a metadata request with "NotFound", as it has no body.
+			catch (AmazonS3Exception ex) when (ex.ErrorCode is "NoSuchKey" or "NotFound")
 			{
 				var res = await ExistsAsync(key, cancellationToken);
 				if (res == ExistsResult.IsDirectory)
@@ -666,9 +667,9 @@ namespace Deployment.Storage.S3
 				Prefix = key
 			};
 
-			// Prefix match with one result: an equal key means a file, a longer key means
-			// something lies under the prefix. Note "ab" also counts as a directory for key "a" if
-			// only "ab" exists.
+			// Prefix match with one result: an equal key means a file. A longer key is only a
+			// sibling such as "ab" for key "a", unless a key lies under "a/", which makes "a" a
+			// directory.
 			var res = await _s3.ListObjectsV2Async(request, cancellationToken);
 			var hit = res.S3Objects.FirstOrDefault();
 
@@ -677,7 +678,9 @@ namespace Deployment.Storage.S3
 				return ExistsResult.No;
 			} else if (hit.Key.Length > key.Length)
 			{
-				return ExistsResult.IsDirectory;
+				request.Prefix = key + "/";
+				res = await _s3.ListObjectsV2Async(request, cancellationToken);
+				return res.S3Objects.Any() ? ExistsResult.IsDirectory : ExistsResult.No;
 			}
 			return ExistsResult.IsFile;
 		}

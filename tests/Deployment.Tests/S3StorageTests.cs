@@ -53,11 +53,16 @@ public class S3StorageTests
         Assert.Equal(new[] { "a/one.txt" }, await storage.EnumerateObjectsAsync("a/"));
         await storage.CopyObjectAsync("a/one.txt", storage, "c/copy.txt");
         await Assert.ThrowsAsync<StorageInvalidKeyException>(() => storage.CreateObjectAsync("b.txt/x", new MemoryStream()));
+        // "a" holds "a/one.txt", so it is a directory; "b" only shares its first letter with "b.txt"
+        await Assert.ThrowsAsync<StorageInvalidKeyException>(() => storage.CreateObjectAsync("a", new MemoryStream()));
+        await storage.CreateObjectAsync("b", new MemoryStream(Encoding.UTF8.GetBytes("bee")));
+        await storage.DeleteObjectAsync("b");
 
         await storage.DeleteObjectAsync("b.txt");
         await storage.DeleteObjectsAsync(new[] { "a/one.txt" });
         Assert.Equal(new[] { "c/copy.txt" }, await storage.EnumerateObjectsAsync());
         await Assert.ThrowsAsync<StorageNoSuchKeyException>(() => storage.GetObjectContentAsync("b.txt"));
+        await Assert.ThrowsAsync<StorageNoSuchKeyException>(() => storage.GetObjectContentAsync("b.txt", metadata.ETag));
         await storage.DisposeAsync();
     }
 
