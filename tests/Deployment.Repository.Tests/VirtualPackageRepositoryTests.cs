@@ -109,5 +109,13 @@ public class VirtualPackageRepositoryTests
         Assert.Equal("Tools Paket", tools.First().Name!.GetLocalized(new System.Globalization.CultureInfo("de-DE")));
         Assert.IsType<Deployment.Repository.Package.Metadata.PlugIn>(tools.First().Components.Single().Items.Single());
         Assert.Null(await proxy.GetBrowseDataAsync(browse.ETag));
+
+        // a run whose pulls fail, as when the host stops during it, keeps what is mirrored
+        updated = proxy.WhenUpdated.FirstAsync().ToTask();
+        await scheduler.Updater!(new CancellationToken(true));
+        result = await updated;
+        Assert.NotEmpty(result.Exceptions);
+        Assert.Empty(result.DeletedArtifacts);
+        Assert.Equal(new[] { "1.0.0", "2.0.0" }, await VersionsAsync(proxy, Tools));
     }
 }

@@ -112,7 +112,7 @@ namespace Deployment.Repository.Virtual
 
         /// <summary>
         /// Any failure is stored in the result rather than thrown, so one bad artifact does not end
-        /// the run; that artifact then lands in no set and may be deleted as missing.
+        /// the run; that artifact counts as unchanged, so its cached objects are kept.
         /// </summary>
         private async Task PullArtifactAsync(ArtifactId<TKey, TVersion> artifact, State state, CancellationToken cancellationToken)
         {
@@ -163,6 +163,7 @@ namespace Deployment.Repository.Virtual
             catch (Exception ex)
             {
                 state.Result.Exceptions.Add(ex);
+                state.Result.UnchangedArtifacts.Add(artifact);
             }
         }
 
