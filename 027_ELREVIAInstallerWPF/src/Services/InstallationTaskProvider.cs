@@ -78,19 +78,23 @@ public sealed partial class InstallationTaskProvider : IInstallationTaskProvider
             progress.ProgressUpdate += HandleProgressUpdate;
 
             downloadTask.State = TaskState.WaitingForQueue;
-            // The semaphore is released only on success, so a failed download keeps its slot
-            // taken.
+            // The slot is released whether the download succeeds or fails.
             await downloadSemaphore.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                downloadTask.Update(new { Description = $"started download {packageName}, version: {packageVersion}", State = TaskState.Busy });
+                var localPath = await packageInfo.DownloadPackageWithDependencies(channel, progress, targetFolder: targetFolder).ConfigureAwait(false);
+                downloadTask.Update(new { Description = "finished download" });
 
-            downloadTask.Update(new { Description = $"started download {packageName}, version: {packageVersion}", State = TaskState.Busy });
-            var localPath = await packageInfo.DownloadPackageWithDependencies(channel, progress, targetFolder: targetFolder).ConfigureAwait(false);
-            downloadTask.Update(new { Description = "finished download" });
+                // The handler is removed so later progress events no longer update this task.
+                progress.ProgressUpdate -= HandleProgressUpdate;
 
-            // The handler is removed so later progress events no longer update this task.
-            progress.ProgressUpdate -= HandleProgressUpdate;
-            downloadSemaphore.Release();
-
-            return localPath;
+                return localPath;
+            }
+            finally
+            {
+                downloadSemaphore.Release();
+            }
         }, downloadTask);
 
         var packageInstallTask = FireAndForget(async () =>
@@ -100,26 +104,30 @@ public sealed partial class InstallationTaskProvider : IInstallationTaskProvider
 
             installationTask.State = TaskState.WaitingForQueue;
             await installSemaphore.WaitAsync().ConfigureAwait(false);
-
-            if (PackageFileHelper.SplitPackageId(localPath) is var (packageName, v) && v is not null &&
-                targetInstallation.InstallPath is not null &&
-                PackageExists(localPath))
+            try
             {
-                installationTask.Update(new { Description = $"installing {Path.GetFileName(localPath)}", State = TaskState.Busy });
-                await targetInstallation.InstallPackage(localPath).ConfigureAwait(false);
-                installationTask.Update(new { Description = "installed" });
-
-                if (targetInstallation.Error is null)
+                if (PackageFileHelper.SplitPackageId(localPath) is var (packageName, v) && v is not null &&
+                    targetInstallation.InstallPath is not null &&
+                    PackageExists(localPath))
                 {
-                    foreach (var profile in targetProfiles)
-                        targetInstallation.AssignedProfile = targetInstallation.SetupProfiles?.Contains(profile) ?? false ? profile : targetInstallation.AssignedProfile;
-                    installationTask.Update(new { Description = $"assigned profiles: {string.Join(", ", targetProfiles)}"});
+                    installationTask.Update(new { Description = $"installing {Path.GetFileName(localPath)}", State = TaskState.Busy });
+                    await targetInstallation.InstallPackage(localPath).ConfigureAwait(false);
+                    installationTask.Update(new { Description = "installed" });
+
+                    if (targetInstallation.Error is null)
+                    {
+                        foreach (var profile in targetProfiles)
+                            targetInstallation.AssignedProfile = targetInstallation.SetupProfiles?.Contains(profile) ?? false ? profile : targetInstallation.AssignedProfile;
+                        installationTask.Update(new { Description = $"assigned profiles: {string.Join(", ", targetProfiles)}"});
+                    }
                 }
             }
-
-            // The slot is released even when the checks skip the install, but not when the install
-            // throws.
-            installSemaphore.Release();
+            finally
+            {
+                // The slot is released whether the checks skip the install, it succeeds or it
+                // throws.
+                installSemaphore.Release();
+            }
             return true;
         }, installationTask);
         return (downloadTask, installationTask);
@@ -156,7 +164,7 @@ public sealed partial class InstallationTaskProvider : IInstallationTaskProvider
 
         // Non-add-on packages are installed directly, and add-ons follow one by one so their
         // dependencies install first.
-        await repository.InstallPackages(file => Path.Combine(target.InstallPath!, file), channel ?? packageHandler.Channel, packages.Where(package => !requestedAddOns.Select(p => p.ArtifactId).Contains(package.ArtifactId) || package.AddOn), Enumerable.Empty<ArtifactId<PackageKey, SemanticVersion>>()).ConfigureAwait(false);
+        await repository.InstallPackages(file => Path.Combine(target.InstallPath!, file), channel ?? packageHandler.Channel, packages.Where(package => !requestedAddOns.Select(p => p.ArtifactId).Contains(package.ArtifactId)), Enumerable.Empty<ArtifactId<PackageKey, SemanticVersion>>()).ConfigureAwait(false);
         foreach (var addOn in requestedAddOns)
             await InstallAddOnChecked(target, addOn, packageHandler, channel ?? packageHandler.Channel).ConfigureAwait(false);
     }

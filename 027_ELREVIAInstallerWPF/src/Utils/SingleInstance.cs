@@ -13,11 +13,15 @@ internal sealed class SingleInstance : IDisposable
     /// </summary>
     private readonly Mutex _mutex;
 
+    /// <summary>Whether this instance owns the mutex, from creating it or from WaitForMutex.</summary>
+    private bool _ownsMutex;
+
     /// <summary>Copies started with the same <paramref name="name"/> share one mutex; the first one owns it.</summary>
     public SingleInstance(string? name)
     {
         _mutex = new(true, name ?? "ValreFen.GUI.SingleInstance", out bool createdNew);
         IsAlreadyRunning = !createdNew;
+        _ownsMutex = createdNew;
     }
 
     public bool IsAlreadyRunning { get; }
@@ -32,6 +36,7 @@ internal sealed class SingleInstance : IDisposable
     {
         while (!_mutex.WaitOne())
             Thread.Sleep(0);
+        _ownsMutex = true;
     }
 
     /// <summary>
@@ -49,8 +54,13 @@ internal sealed class SingleInstance : IDisposable
         });
     }
 
+    /// <summary>
+    /// An owned mutex is released first, so the next copy does not find it abandoned.
+    /// </summary>
     public void Dispose()
     {
+        if (_ownsMutex)
+            _mutex.ReleaseMutex();
         _mutex.Dispose();
     }
 }

@@ -158,7 +158,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
                         _autoCheckForUpdatesTriggered = true;
                     }
 
-                    await SearchAddOnsAsync(addOnChannels, onCatched: OnCatched, onFinally: OnFinally).ConfigureAwait(true);
+                    await SearchAddOnsAsync(addOnChannels.Where(channel => channel.GetEffectiveIsEnabled(Metadata.Channel.IsEnabledKey)), onCatched: OnCatched, onFinally: OnFinally).ConfigureAwait(true);
                 }
                 else
                 {
@@ -167,24 +167,21 @@ namespace ELREVIA.Installer.WPF.ViewModels
                 }
             }
 
-            // Cleared before the two availability checks below run. The local function reads the
-            // field when it is called, so those checks receive false.
-            _enableAllAddOnChannels = false;
-
             async void UpdateSetupChannelsAvailability(IEnumerable<ISetupRepository> setupChannels) =>
                 await IsAnyChannelEnabled(setupChannels, _enableAllSetupChannels).ConfigureAwait(true);
 
-            // Only effectively enabled channels are passed on. If none are enabled,
-            // IsAnyChannelEnabled gets an empty array rather than a ViewModelCollection. It then
-            // skips the "missing channel" dialog and shows the "no channel enabled" dialog with a
-            // count of 0.
-            var addOnChannels = AddOnChannels.Where(channel => channel.GetEffectiveIsEnabled(Metadata.Channel.IsEnabledKey)).ToArray();
-            var setupChannels = SetupChannels.Where(channel => channel.GetEffectiveIsEnabled(Metadata.Channel.IsEnabledKey)).ToArray();
+            // All channels are passed on, so that IsAnyChannelEnabled sees the disabled ones too:
+            // it counts them for the "no channel enabled" dialog and enables them all when that
+            // dialog's Yes asked for it. The search then runs over the enabled channels only.
+            var addOnChannels = AddOnChannels.ToArray();
+            var setupChannels = SetupChannels.ToArray();
 
             // Both calls are async void and run fire-and-forget. Their exceptions and completion
-            // cannot be observed here.
+            // cannot be observed here. Each reads the enable-all flag before its first await, so
+            // the flag is cleared only after both calls.
             UpdateAddOnChannelsAvailability(addOnChannels);
             UpdateSetupChannelsAvailability(setupChannels);
+            _enableAllAddOnChannels = false;
         }
 
         public void Standby()
@@ -373,8 +370,8 @@ namespace ELREVIA.Installer.WPF.ViewModels
             {
                 try
                 {
-                    // Aggregate until we got a valid result
-                    haveSearchResult = haveSearchResult || await searchCore(packageRepository).ConfigureAwait(true);
+                    // Every channel is searched; the result tells whether any of them had packages.
+                    haveSearchResult = await searchCore(packageRepository).ConfigureAwait(true) || haveSearchResult;
                 }
                 catch (Exception ex)
                 {
