@@ -150,6 +150,7 @@ public class ElreViaStartTests
             for (int i = 0; i < 50 && display == IntPtr.Zero; i++, Thread.Sleep(100))
                 display = XOpenDisplay(null);
             Assert.NotEqual(IntPtr.Zero, display);
+            XSetErrorHandler(s_ignoreXErrors);
             IntPtr window = IntPtr.Zero;
             for (int i = 0; i < 300 && window == IntPtr.Zero && !p.HasExited; i++, Thread.Sleep(100))
                 window = FindWindow(display, XDefaultRootWindow(display), "ELREVIA - WindowTest - Window");
@@ -166,7 +167,8 @@ public class ElreViaStartTests
 
     static IntPtr FindWindow(IntPtr display, IntPtr parent, string stTitle)
     {
-        XQueryTree(display, parent, out _, out _, out var children, out int n);
+        if (XQueryTree(display, parent, out _, out _, out var children, out int n) == 0)
+            return IntPtr.Zero;
         try
         {
             for (int i = 0; i < n; i++)
@@ -193,6 +195,11 @@ public class ElreViaStartTests
         public IntPtr message_type; public int format; public IntPtr l0, l1, l2, l3, l4;
     }
 
+    // The other test processes' windows on the display may go away during the walk; an X error
+    // then fails only that call, instead of Xlib's default handler ending the test process.
+    delegate int XErrorHandler(IntPtr display, IntPtr error);
+    static readonly XErrorHandler s_ignoreXErrors = (display, error) => 0;
+    [DllImport("libX11.so.6")] static extern IntPtr XSetErrorHandler(XErrorHandler handler);
     [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(string name);
     [DllImport("libX11.so.6")] static extern IntPtr XDefaultRootWindow(IntPtr display);
     [DllImport("libX11.so.6")] static extern int XQueryTree(IntPtr display, IntPtr w, out IntPtr root, out IntPtr parent, out IntPtr children, out int n);
