@@ -667,9 +667,9 @@ namespace Deployment.Storage.S3
 				Prefix = key
 			};
 
-			// Prefix match with one result: an equal key means a file. A longer key is only a
-			// sibling such as "ab" for key "a", unless a key lies under "a/", which makes "a" a
-			// directory.
+			// Prefix match with one result: an equal key means a file, and a hit under "a/" makes
+			// key "a" a directory. Any other longer hit is a sibling such as "a-b" or "ab", which
+			// sorts before or after the keys under "a/", so only a second listing tells.
 			var res = await _s3.ListObjectsV2Async(request, cancellationToken);
 			var hit = res.S3Objects.FirstOrDefault();
 
@@ -678,6 +678,10 @@ namespace Deployment.Storage.S3
 				return ExistsResult.No;
 			} else if (hit.Key.Length > key.Length)
 			{
+				if (hit.Key[key.Length] == '/')
+				{
+					return ExistsResult.IsDirectory;
+				}
 				request.Prefix = key + "/";
 				res = await _s3.ListObjectsV2Async(request, cancellationToken);
 				return res.S3Objects.Any() ? ExistsResult.IsDirectory : ExistsResult.No;
